@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using HarmonyLib;
+using UnityEngine;
+using CyriBex.Core;
+
+namespace CyriBex.World
+{
+    /// <summary>Pure distant-cloth rules, free of Valheim/Unity object dependencies.</summary>
+    public static class DistantClothRules
+    {
+        public static bool Reduce(bool enabled, bool local, float distanceSquared, bool fighting)
+        { return enabled && !local && !fighting && distanceSquared > 3600f; }
+    }
+
+    /// <summary>Reduces only remote Magica cloth before its renderers are updated.</summary>
+    internal static class DistantCloth
+    {
+        private sealed class State
+        {
+            public readonly Dictionary<Behaviour, bool> Cloth = new Dictionary<Behaviour, bool>();
+            public readonly Dictionary<Cloth, bool> Legacy = new Dictionary<Cloth, bool>();
+            public Animator Animator; public AnimatorCullingMode Culling; public bool Reduced;
+        }
+        private static class Patches
+        {
+            [HarmonyPatch(typeof(Player), "Update"), HarmonyPostfix]
+            private static void Tick(Player __instance)
+            {
+                // This runs only from the local player's Update, at most every half second of
+                // unscaled time.
+                if (__instance != Player.m_localPlayer || Time.unscaledTime < _due) return;
+                _due = Time.unscaledTime + 0.5f;
+                foreach (var player in Player.GetAllPlayers())
+                {
+                    if (player == null) continue;
+                    // State is captured the first time a player is seen, so the original enabled
+                    // flags are recorded before anything is disabled.
+                    State state; if (!States.TryGetValue(player, out state)) States[player] = state = Capture(player);
+                    // An attack or block by either player keeps that player's cloth at full
+                    // detail.
+                    bool fighting = player.InAttack() || player.IsBlocking() || __instance.InAttack() || __instance.IsBlocking();
+                    if (!DistantClothRules.Reduce(_on != null && _on.Value, player == __instance, (player.transform.position - __instance.transform.position).sqrMagnitude, fighting))
+                    { Restore(state); continue; }
+                    // Players that are already reduced are skipped, so the captured flags are not
+                    // overwritten on every tick.
+                    if (state.Reduced) continue;
+                    foreach (var item in state.Cloth.Keys) if (item != null) item.enabled = false;
+                    foreach (var item in state.Legacy.Keys) if (item != null) item.enabled = false;
+                    if (state.Animator != null) state.Animator.cullingMode = AnimatorCullingMode.CullUpdateTransforms;
+                    state.Reduced = true;
+                }
+            }
+            [HarmonyPatch(typeof(VisEquipment), "UpdateLodgroup"), HarmonyPrefix]
+            private static void Equipment(VisEquipment __instance)
+            {
+                Player player = __instance.GetComponentInParent<Player>(); State state;
+                // New equipment may add cloth components, so the old ones get their flags back and
+                // the state is captured again on the next tick.
+                if (player != null && States.TryGetValue(player, out state)) { Restore(state); States.Remove(player); }
+            }
+            [HarmonyPatch(typeof(Player), "OnDestroy"), HarmonyPrefix]
+            private static void Leaving(Player __instance)
+            {
+                // When the local player goes, every remote player is restored and the table is
+                // emptied.
+                if (__instance == Player.m_localPlayer) { RestoreAll(); return; }
+                State state; if (States.TryGetValue(__instance, out state)) { Restore(state); States.Remove(__instance); }
+            }
+        }
+        private static readonly Dictionary<Player, State> States = new Dictionary<Player, State>();
+        private static Setting<bool> _on;
+        private static float _due;
+
+        public static void Init(SettingsPage page)
+        {
+            _on = page.Toggle("distant_cloth", "Reduce distant player cloth", true);
+            // Toggling the setting restores everyone and resets the timer, so the next tick
+            // evaluates again at once.
+            _on.Changed += RestoreAll;
+            var harmony = new Harmony("miteren.cyribex.world.distantcloth"); LedgerTrack.Patch(harmony, "world distant cloth");
+            harmony.PatchAll(typeof(Patches)); Ledger.Add("world distant cloth state", delegate { RestoreAll(); _on.Changed -= RestoreAll; _on = null; });
+        }
+
+        private static void Restore(State state)
+        {
+            if (!state.Reduced) return;
+            foreach (var entry in state.Cloth) if (entry.Key != null) entry.Key.enabled = entry.Value;
+            foreach (var entry in state.Legacy) if (entry.Key != null) entry.Key.enabled = entry.Value;
+            if (state.Animator != null) state.Animator.cullingMode = state.Culling;
+            state.Reduced = false;
+        }
+        /// <summary>
+        /// Setting _due to 0 makes the next local Update re-evaluate immediately.
+        /// </summary>
+        private static void RestoreAll() { foreach (var state in States.Values) Restore(state); States.Clear(); _due = 0f; }
+        private static State Capture(Player player)
+        {
+            var state = new State { Animator = player.m_animator };
+            // Inactive children are included, so components that are switched off are tracked too.
+            foreach (var item in player.GetComponentsInChildren<MagicaCloth2.MagicaCloth>(true)) state.Cloth[item] = item.enabled;
+            // Unity's built-in cloth components are tracked separately.
+            foreach (var item in player.GetComponentsInChildren<Cloth>(true)) state.Legacy[item] = item.enabled;
+            if (state.Animator != null) state.Culling = state.Animator.cullingMode;
+            return state;
+        }
+    }
+
+    public static class DungeonLayerRules
+    {
+        public const float InteriorHeight = 3000f;
+        public const float DefaultHysteresis = 100f, DefaultGrace = 10f, DefaultMaxWait = 5f;
+        public const string DefaultPrefabs = "Player,Player_tombstone,Raft,Karve,VikingShip,VikingShip_Ashlands,Cart,portal,portal_wood,portal_stone,LocationProxy,dungeon_forestcrypt_door,dungeon_sunkencrypt_irongate,dungeon_queen_door,sunken_crypt_gate";
+        public static bool Active(bool enabled, bool server) { return enabled && server; }
+        public enum Layer { Unknown, Surface, Interior }
+        /// <summary>
+        /// For example, with hysteresis 100, heights above 3100 are Interior, heights below 2900
+        /// are Surface, and heights in between keep the previous layer. NaN and infinite heights
+        /// are Unknown.
+        /// </summary>
+        public static Layer Classify(float height, Layer previous, float hysteresis)
+        {
+            if (float.IsNaN(height) || float.IsInfinity(height)) return Layer.Unknown;
+            if (height > InteriorHeight + hysteresis) return Layer.Interior;
+            if (height < InteriorHeight - hysteresis) return Layer.Surface;
+            return previous;
+        }
+        public static HashSet<string> ParsePrefabs(string text)
+        {
+            // Prefab names are case-sensitive asset identities.
+            var output = new HashSet<string>(StringComparer.Ordinal);
+            // Commas, semicolons and line breaks separate names. Blank entries are dropped and
+            // duplicates collapse.
+            foreach (var entry in (text ?? "").Split(new[] { ',', ';', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var trimmed = entry.Trim();
+                if (trimmed.Length > 0) output.Add(trimmed);
+            }
+            return output;
+        }
+        public static bool AlwaysSend(ISet<string> names, string prefab) { return prefab != null && names.Contains(prefab); }
+
+        public sealed class Peer<T>
+        {
+            private readonly Dictionary<T, Wait> _waiting = new Dictionary<T, Wait>();
+            private readonly HashSet<T> _seen = new HashSet<T>();
+            private readonly List<T> _remove = new List<T>();
+            private Layer _layer;
+            private double _lastTime = double.NaN, _graceUntil;
+            private bool _filter;
+            private float _hysteresis;
+            private struct Wait { public double Since; public ulong Receipt; }
+            public int Pending { get { return _waiting.Count; } }
+            public void BeginRound(float height, double now, float hysteresis, double grace)
+            {
+                _seen.Clear(); _hysteresis = hysteresis;
+                Layer current = Classify(height, _layer, hysteresis);
+                // The grace period restarts on the first round, when the clock goes backwards, or
+                // when the layer changes. A change at 50 with grace 10 filters nothing until 60.
+                if (double.IsNaN(_lastTime) || now < _lastTime || current != _layer) _graceUntil = now + grace;
+                _layer = current; _lastTime = now;
+                // Filtering also needs the peer outside the hysteresis band, not just classified.
+                _filter = current != Layer.Unknown && now >= _graceUntil && Math.Abs(height - InteriorHeight) > hysteresis && !double.IsNaN(now) && !double.IsInfinity(now);
+                // While filtering is off, every pending wait is discarded, so waits start fresh
+                // later.
+                if (!_filter) _waiting.Clear();
+            }
+            public bool ShouldDefer(T id, float height, bool known, bool protectedObject, double now, double maxWait, ulong receipt = 0UL)
+            {
+                // The object is classified without a previous layer, so objects inside the band
+                // are Unknown and never deferred.
+                Layer objectLayer = Classify(height, Layer.Unknown, _hysteresis);
+                if (!_filter || !known || protectedObject || objectLayer == Layer.Unknown || objectLayer == _layer) { _waiting.Remove(id); return false; }
+                _seen.Add(id); Wait wait;
+                // A new receipt restarts the wait. With Since 10 and maxWait 5, the object is
+                // deferred until 15.
+                if (!_waiting.TryGetValue(id, out wait) || wait.Receipt != receipt) _waiting[id] = wait = new Wait { Since = now, Receipt = receipt };
+                return now - wait.Since < maxWait;
+            }
+            /// <summary>
+            /// Waits for ids that were not deferred this round are dropped, so the table holds only
+            /// objects still being held back.
+            /// </summary>
+            public void EndRound()
+            { _remove.Clear(); foreach (var entry in _waiting) if (!_seen.Contains(entry.Key)) _remove.Add(entry.Key); foreach (var id in _remove) _waiting.Remove(id); }
+        }
+    }
+}
