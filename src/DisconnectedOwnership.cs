@@ -66,7 +66,7 @@ namespace CyriBex.World
     /// server-main-thread only; ZNet.Disconnect is invoked there and Update
     /// paces bounded object accounting without coroutines.
     /// </summary>
-    internal static class DisconnectedOwnership
+    internal static partial class DisconnectedOwnership
     {
         static Setting<bool> _on;
         static Harmony _harmony;

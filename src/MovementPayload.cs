@@ -306,42 +306,4 @@ namespace CyriBex.World
         }
     }
 
-    public static class MovementPayloadRules
-    {
-        /// <summary>
-        /// Position and velocity thresholds are in world units and units per second; rotation is in
-        /// degrees, as returned by Quaternion.Angle.
-        /// </summary>
-        public const double PositionThreshold = .02, RotationThreshold = .5, VelocityThreshold = .02, AngularVelocityThreshold = .02;
-        public const double MaximumStaleness = 1.0 / 10;
-
-        public struct Change
-        {
-            public double Position, Rotation, Velocity, AngularVelocity;
-            public bool Stopped, ContextChanged;
-        }
-
-        public static bool ShouldPublish(Change change, double elapsed, bool forced)
-        {
-            if (forced || change.Stopped || change.ContextChanged) return true;
-            // A clock that went backwards, a non-finite gap or a gap of 0.1 s or more publishes no
-            // matter how small the change.
-            if (!Finite(elapsed) || elapsed < 0 || elapsed >= MaximumStaleness) return true;
-            // Below the staleness limit, any one channel reaching its threshold publishes: 0.015
-            // units and 0.3 degrees after 0.05 s are held back, while 0.02 units is sent.
-            return Reached(change.Position, PositionThreshold) || Reached(change.Rotation, RotationThreshold) ||
-                   Reached(change.Velocity, VelocityThreshold) || Reached(change.AngularVelocity, AngularVelocityThreshold);
-        }
-        /// <summary>
-        /// NaN and negative distances count as reached, so they are sent rather than held back.
-        /// </summary>
-        private static bool Reached(double value, double threshold) { return !Finite(value) || value < 0 || value >= threshold; }
-        /// <summary>
-        /// True only for a drop from above 0.000001 to at or below it; an object already at rest
-        /// does not count as stopping again.
-        /// </summary>
-        public static bool Stopped(double previousSpeedSquared, double speedSquared)
-        { return previousSpeedSquared > 0.000001 && speedSquared <= 0.000001; }
-        private static bool Finite(double value) { return !double.IsNaN(value) && !double.IsInfinity(value); }
-    }
 }

@@ -18,7 +18,7 @@ using Object = UnityEngine.Object;
 namespace CyriBex.World
 {
     // A random-event banner with a draining time bar; the vanilla event bar is hidden while it shows.
-    public static class RaidBanner
+    public static partial class RaidBanner
     {
         /// <summary>
         /// With no setting, before Init or after TearDown, the banner counts as enabled.

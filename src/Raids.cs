@@ -11,87 +11,24 @@ namespace CyriBex.World
 {
     // Draws the raid banner: the event's title, a line that drains over the event's duration,
     // and a countdown. The client polls its own copy of the active RandomEvent.
-    public static class RaidBanner
+    public static partial class RaidBanner
     {
-        private static Setting<bool> _on;
 
-        /// <summary>
-        /// Before Init runs, the setting is null, so the banner counts as on.
-        /// </summary>
-        public static bool Enabled => _on == null || _on.Value;
 
-        private static Harmony _harmony;
 
-        private static GameObject _root;
-        private static RectTransform _rt;
-        private static TMPro.TextMeshProUGUI _title, _countdown;
-        private static Image _barFill;
 
-        public static bool IsShowing => Enabled && _root != null && _root.activeSelf;
 
-        public static void Init(SettingsPage page)
-        {
-            _on = page.Toggle("raid_banner", "Raid banner", true);
 
-            _harmony = new Harmony("miteren.cyribex.world.raidbanner");
-            _harmony.PatchAll(typeof(Patches));
-            LedgerTrack.Patch(_harmony, "world raid banner");
 
-            var host = new GameObject("CyriBex.RaidBannerHost");
 
-            // Keeps the host and its Watcher alive across scene loads, so polling carries on
-            // between worlds.
-            UnityEngine.Object.DontDestroyOnLoad(host);
 
-            host.AddComponent<Watcher>();
 
-            LedgerTrack.Object(host, "world raid banner host");
 
-            Ledger.Add("world raid banner state", TearDown);
-        }
 
-        // Tears down the UI on a late reload so the next Init builds a fresh copy.
-        private static void TearDown()
-        {
-            if (_root != null)
-                UnityEngine.Object.Destroy(_root);
 
-            _root = null;
-            _rt = null;
-            _title = null;
-            _countdown = null;
-            _barFill = null;
-            _on = null;
-            _harmony = null;
-            // Clears any forced banner too, so it can't carry over into the next Init.
-            _forced = false;
-        }
 
-        // A forced banner stands in for a real event so the layout can be eyeballed in isolation;
-        // it wins over a real event while alive.
-        private static bool _forced;
-        private static string _forcedName = "";
-        private static float _forcedDuration;
-        private static float _forcedTimeLeft;
 
-        public static void Force(string name, float duration)
-        {
-            _forced = true;
-            // An empty name falls back to a default event, and a zero or negative duration to 161
-            // seconds.
-            _forcedName = string.IsNullOrEmpty(name) ? "army_eikthyr" : name;
-            _forcedDuration = duration > 0f ? duration : 161f;
-            // Starts at the full duration, so the bar opens at fraction 1.
-            _forcedTimeLeft = _forcedDuration;
-        }
 
-        public static void ClearForce()
-        {
-            _forced = false;
-            _forcedName = "";
-            _forcedDuration = 0f;
-            _forcedTimeLeft = 0f;
-        }
 
         // Diagnostic line telling whether the banner has an event to show and how long is left.
         public static string Status()
@@ -125,201 +62,10 @@ namespace CyriBex.World
                 " on=" + Enabled;
         }
 
-        /// <summary>
-        /// Shows the matching event's localized start message, or the raw name when no event
-        /// matches or localization isn't ready.
-        /// </summary>
-        private static string ForcedTitle(string name)
-        {
-            RandEventSystem rand = RandEventSystem.instance;
 
-            if (rand != null && rand.m_events != null && Localization.instance != null)
-                foreach (RandomEvent ev in rand.m_events)
-                    if (ev != null && ev.m_name == name && !string.IsNullOrEmpty(ev.m_startMessage))
-                        return Localization.instance.Localize(ev.m_startMessage);
 
-            return name;
-        }
 
-        // Builds the banner once: title on top, draining line, countdown chip below.
-        private static void EnsureUI()
-        {
-            if (_root != null)
-                return;
 
-            // Nothing is built until the HUD and canvas exist; Watcher retries every frame until
-            // they do.
-            if (Hud.instance == null || Root.Canvas == null)
-                return;
-
-            _root = new GameObject("CyriBex.RaidBanner",
-                typeof(RectTransform));
-            _root.transform.SetParent(Root.Canvas.transform, false);
-            _rt = (RectTransform)_root.transform;
-
-            // Anchored and pivoted at top centre, so -Top moves the banner down from the canvas's
-            // top edge.
-            _rt.anchorMin = _rt.anchorMax = new Vector2(0.5f, 1f);
-            _rt.pivot = new Vector2(0.5f, 1f);
-            _rt.sizeDelta = new Vector2(RaidRules.Width, RaidRules.Height);
-            _rt.anchoredPosition = new Vector2(0f, -RaidRules.Top);
-
-            HudParts.HideOnMap(_root);
-
-            _title = HudParts.Label(_root.transform, "Title", "", RaidRules.TitleSize, 0f);
-
-            HudText.Style(_title);
-
-            // Long titles stay on one line and end in an ellipsis instead of spilling past
-            // TitleHeight.
-            _title.textWrappingMode = TMPro.TextWrappingModes.NoWrap;
-            _title.overflowMode = TMPro.TextOverflowModes.Ellipsis;
-
-            Band(_title.rectTransform, 0f, RaidRules.TitleHeight, 0f);
-
-            _barFill = HudParts.Bar(_root.transform, "Line", 4f);
-
-            _barFill.color = Theme.Bad;
-
-            // The band is set on the fill's parent, so the whole bar moves, not just its fill.
-            Band(_barFill.transform.parent as RectTransform, RaidRules.LineTop, RaidRules.Line, 0f);
-
-            var chip = new GameObject("Time", typeof(RectTransform));
-
-            chip.transform.SetParent(_root.transform, false);
-
-            HudParts.Box(chip.transform, Theme.PanelHud, Theme.Border, Theme.Radius);
-
-            Band(chip.transform as RectTransform, RaidRules.ChipTop, RaidRules.ChipHeight, RaidRules.ChipWidth);
-
-            _countdown = UI.Kit.Label(chip.transform, "Countdown", "00:00");
-
-            HudText.Style(_countdown, false);
-
-            _countdown.fontSize = Theme.TextSize(TextRole.SmText);
-            _countdown.color = Theme.Text;
-            _countdown.alignment = TMPro.TextAlignmentOptions.Center;
-            _countdown.rectTransform.anchorMin = Vector2.zero;
-            _countdown.rectTransform.anchorMax = Vector2.one;
-            _countdown.rectTransform.offsetMax = _countdown.rectTransform.offsetMin = Vector2.zero;
-
-            // Starts hidden; Watcher shows it only while there is an event to draw.
-            _root.SetActive(false);
-        }
-
-        /// <summary>
-        /// A width of 0 stretches across the root (anchors 0 to 1, zero size delta). A positive
-        /// width centres a fixed-width box. Top is measured down from the root's top edge.
-        /// </summary>
-        private static void Band(RectTransform rt, float top, float height, float width)
-        {
-            rt.anchorMin = new Vector2(width > 0f ? 0.5f : 0f, 1f);
-            rt.anchorMax = new Vector2(width > 0f ? 0.5f : 1f, 1f);
-            rt.pivot = new Vector2(0.5f, 1f);
-            rt.sizeDelta = new Vector2(width, height);
-            rt.anchoredPosition = new Vector2(0f, -top);
-        }
-
-        // Polls the forced or active event each frame and drives the banner from it.
-        private sealed class Watcher : MonoBehaviour
-        {
-            private void Update()
-            {
-                // Turning the setting off only hides the banner; the UI stays built for when it is
-                // turned back on.
-                if (!Enabled)
-                {
-                    if (_root != null && _root.activeSelf)
-                        _root.SetActive(false);
-
-                    return;
-                }
-
-                EnsureUI();
-
-                if (_root == null)
-                    return;
-
-                string title = null;
-                float left = 0f;
-                float total = 0f;
-                bool showing = false;
-
-                if (_forced)
-                {
-                    // Uses scaled frame time, so the forced countdown slows or stops with
-                    // Time.timeScale.
-                    _forcedTimeLeft -= Time.deltaTime;
-
-                    // On expiry the banner hides for this frame; a real event is picked up from
-                    // the next frame.
-                    if (_forcedTimeLeft <= 0f)
-                        ClearForce();
-                    else
-                    {
-                        showing = true;
-                        title = ForcedTitle(_forcedName);
-                        left = _forcedTimeLeft;
-                        total = _forcedDuration;
-                    }
-                }
-                else if (RandEventSystem.instance != null)
-                {
-                    RandomEvent ev = RandEventSystem.instance.GetActiveEvent();
-                    string hudText = ev?.GetHudText();
-
-                    if (ev != null)
-                    {
-                        bool bossHud = EnemyHud.instance != null && EnemyHud.instance.ShowingBossHud();
-
-                        // The event's own clock is tested here; the countdown below uses
-                        // m_duration, which RaidDuration may have rewritten on clients.
-                        if (RaidRules.ShowsEvent(bossHud, ev.GetTime(), hudText))
-                        {
-                            showing = true;
-                            // Falls back to the unlocalized hud text when Localization isn't up.
-                            title = Localization.instance != null ? Localization.instance.Localize(hudText) : hudText;
-                            total = ev.m_duration;
-                            left = Mathf.Max(0f, total - ev.m_time);
-                        }
-                    }
-                }
-
-                if (!showing)
-                {
-                    if (_root.activeSelf)
-                        _root.SetActive(false);
-
-                    return;
-                }
-
-                if (!_root.activeSelf)
-                    _root.SetActive(true);
-
-                if (_title != null && _title.text != title)
-                    _title.text = title;
-
-                if (_countdown != null)
-                    _countdown.text = RaidRules.FormatCountdown(left);
-
-                HudParts.SetBar(_barFill, RaidRules.DrainingBarFraction(left, total));
-            }
-        }
-
-        private static class Patches
-        {
-            // Hides the vanilla event bar while this banner is showing, so the two don't overlap.
-            [HarmonyPatch(typeof(Hud), nameof(Hud.UpdateEvent))]
-            [HarmonyPostfix]
-            private static void HudUpdateEventPostfix(Hud __instance)
-            {
-
-                // As a postfix, this runs after vanilla's own handling of the bar, so hiding it
-                // here wins for the frame.
-                if (IsShowing && __instance != null && __instance.m_eventBar != null)
-                    __instance.m_eventBar.SetActive(false);
-            }
-        }
     }
 
     // The server rolls each event's duration and writes it to a world key; clients apply it to

@@ -8,7 +8,7 @@
  */
 using System;
 using UnityEngine;
-using static WeatherDef;
+using static CyriBex.World.WeatherDef;
 
 namespace CyriBex.World;
 /// <summary>One visible warning and one impact per strike slot.</summary>

@@ -16,34 +16,6 @@ using static CyriBex.Core.ModuleSetParity;
 
 namespace CyriBex.World;
 
-/// <summary>The pure rules of bed use and the owner-free sleep hover.</summary>
-public static class UnownedBedRules
-{
-    /// <summary>A normal use sleeps without changing spawn; repeated and alternate use stay native.</summary>
-    public static bool CanUse(bool enabled, bool repeat, bool alternate) => enabled && !repeat && !alternate;
-
-    /// <summary>With the switch on, alternate use on the current bed skips the native current-bed branch.</summary>
-    public static bool UseNativeSleep(bool enabled, bool current, bool alternate) => current && !(enabled && alternate);
-
-    /// <summary>
-    /// An owned bed shows the owner's name, an empty owner name gives the plain bed name, and an
-    /// unowned bed reads as unclaimed. The alternate-use line, claim or set spawn, appears only for
-    /// unowned beds or the player's own.
-    /// </summary>
-    public static string SleepHover(bool gamepad, bool nonClassic, bool unowned, string ownerName, bool mine)
-    {
-        string alternate = gamepad ? (nonClassic ? "$KEY_JoyAltKeys" : "$KEY_JoyAltPlace") : "$KEY_AltPlace";
-        string sleep = gamepad ? "$KEY_JoyUse" : "$KEY_Use";
-        var owner = unowned ? "$piece_bed_unclaimed"
-            : string.IsNullOrEmpty(ownerName) ? "$piece_bed"
-            : Lang.T("world.bed_of", "{0}'s $piece_bed", ownerName);
-        var result = $"{owner}\n[<color=yellow><b>{sleep}</b></color>] $piece_bed_sleep {Lang.T("world.spawn_unchanged", "(spawn unchanged)")}";
-        return unowned || mine
-            ? $"{result}\n[<color=yellow><b>{alternate} + {sleep}</b></color>] {(unowned ? "$piece_bed_claim" : "$piece_bed_setspawn")}"
-            : result;
-    }
-}
-
 /// <summary>Lets a bed be slept in without claiming it or setting spawn, and lets a claim skip the exposure
 /// check where the shared policy allows it.</summary>
 internal static class UnownedBeds

@@ -1,0 +1,14 @@
+// Stand-in for the PatchAll(Type) overload that the plug-in's files call and Lib.Harmony 2.4.3 lacks:
+// it patches with the one class's Harmony attributes, as Lib.Harmony's own class processor does.
+using System;
+
+namespace HarmonyLib
+{
+    public static class HarmonyPatchAllExtension
+    {
+        public static void PatchAll(this Harmony harmony, Type type)
+        {
+            harmony.CreateClassProcessor(type).Patch();
+        }
+    }
+}

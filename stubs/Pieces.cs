@@ -1,0 +1,438 @@
+// Stand-in for the game's items, pieces, production stations, events and other world objects. Each keeps
+// its values in fields or its ZDO and does its own small part of the game's work (a smelter turns ore into
+// bars over its seconds per product, a plant grows over its grow time, a random event runs its duration).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public class ItemDrop : MonoBehaviour
+{
+    public ItemData m_itemData = new ItemData();
+    public class ItemData
+    {
+        public int m_stack = 1;
+        public SharedData m_shared = new SharedData();
+        public GameObject m_dropPrefab;
+        public class SharedData
+        {
+            public string m_name = "";
+            public float m_weight = 1f;
+            public int m_maxStackSize = 1;
+            public Sprite[] m_icons = new Sprite[0];
+            public StatusEffect m_equipStatusEffect;
+        }
+        public Sprite GetIcon() { return m_shared.m_icons.FirstOrDefault(); }
+    }
+}
+
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+    public void Awake() { instance = this; }
+    public void CopyOtherDB(ObjectDB other) { m_items = other.m_items.ToList(); m_StatusEffects = other.m_StatusEffects.ToList(); }
+    public GameObject GetItemPrefab(string name) { return m_items.FirstOrDefault(i => i.name == name); }
+    public GameObject GetItemPrefab(int hash) { return m_items.FirstOrDefault(i => StableHash.Of(i.name) == hash); }
+    public StatusEffect GetStatusEffect(int hash) { return m_StatusEffects.FirstOrDefault(s => s.NameHash() == hash); }
+}
+
+public class Piece : MonoBehaviour
+{
+    public string m_name = "";
+    public long m_creator;
+    public ZNetView m_nview;
+    public static readonly List<Piece> s_allPieces = new List<Piece>();
+    private void Awake() { m_nview = GetComponent<ZNetView>(); s_allPieces.Add(this); }
+    private void OnDestroy() { s_allPieces.Remove(this); }
+    public void SetCreator(long uid) { m_creator = uid; m_nview?.GetZDO()?.Set(ZDOVars.s_creator, uid); }
+    public long GetCreator() { return m_creator; }
+    public bool IsCreator() { return m_creator == Player.m_localPlayer?.GetPlayerID(); }
+}
+
+public class Bed : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public Transform m_spawnPoint;
+    public bool Roofed = true, EnemiesNear, FireNear = true;
+    private void Awake() { m_nview = GetComponent<ZNetView>(); m_spawnPoint = transform; }
+    public long GetOwner() { return m_nview.GetZDO().GetLong(ZDOVars.s_owner); }
+    public string GetOwnerName() { return m_nview.GetZDO().GetString(ZDOVars.s_ownerName); }
+    public bool IsMine() { Player p = Player.m_localPlayer; return p != null && GetOwner() == p.GetPlayerID(); }
+    public bool IsCurrent() { return IsMine() && Player.m_localPlayer.m_bedSpawn == m_nview.GetZDO().m_uid; }
+    public void SetOwner(long uid, string name) { m_nview.GetZDO().Set(ZDOVars.s_owner, uid); m_nview.GetZDO().Set(ZDOVars.s_ownerName, name); }
+    public bool CheckEnemies(Player human) { if (EnemiesNear) { human.Message(MessageHud.MessageType.Center, "$msg_bedenemiesnearby"); } return !EnemiesNear; }
+    public bool CheckExposure(Player human) { if (!Roofed) { human.Message(MessageHud.MessageType.Center, "$msg_cantsleep $msg_bedneedroof"); } return Roofed; }
+    public bool CheckFire(Player human) { if (!FireNear) { human.Message(MessageHud.MessageType.Center, "$msg_bednofire"); } return FireNear; }
+    public bool CheckWet(Player human) { bool wet = human.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet); if (wet) { human.Message(MessageHud.MessageType.Center, "$msg_bedwet"); } return !wet; }
+    public string GetHoverText() { return GetOwner() == 0 ? "$piece_bed_unclaimed" : GetOwnerName() + "'s $piece_bed"; }
+    /// <summary>Claims an unowned bed and sets the spawn there, or sleeps in one's own bed.</summary>
+    public bool Interact(Humanoid human, bool repeat, bool alt)
+    {
+        if (repeat) { return false; }
+        Player player = human as Player;
+        long owner = GetOwner();
+        if (owner == 0L)
+        {
+            if (!CheckExposure(player)) { return false; }
+            SetOwner(player.GetPlayerID(), player.GetPlayerName());
+            player.m_bedSpawn = m_nview.GetZDO().m_uid;
+            return true;
+        }
+        if (IsMine())
+        {
+            if (!EnvMan.CanSleep()) { human.Message(MessageHud.MessageType.Center, "$msg_cantsleep"); return false; }
+            if (!CheckEnemies(player) || !CheckExposure(player) || !CheckFire(player) || !CheckWet(player)) { return false; }
+            human.AttachStart(m_spawnPoint, gameObject, true, true, false, "attach_bed", new Vector3(0f, 0.5f, 0f));
+            return false;
+        }
+        return false;
+    }
+}
+
+public class Fermenter : MonoBehaviour
+{
+    public enum Status { Empty, Fermenting, Exposed, Ready }
+    public ZNetView m_nview;
+    public float m_fermentationDuration = 2400f;
+    public bool Exposed;
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public string GetContent() { return m_nview.GetZDO().GetString(ZDOVars.s_content); }
+    public double GetFermentationTime()
+    {
+        DateTime start = new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_startTime));
+        return start.Ticks == 0 ? -1.0 : (ZNet.instance.GetTime() - start).TotalSeconds;
+    }
+    public Status GetStatus()
+    {
+        if (string.IsNullOrEmpty(GetContent())) { return Status.Empty; }
+        if (GetFermentationTime() > m_fermentationDuration) { return Status.Ready; }
+        return Exposed ? Status.Exposed : Status.Fermenting;
+    }
+    public void RPC_AddItem(long sender, string name)
+    {
+        if (GetStatus() != Status.Empty) { return; }
+        m_nview.GetZDO().Set(ZDOVars.s_content, name);
+        m_nview.GetZDO().Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks);
+    }
+    public void ResetFermentationTimer() { if (GetStatus() == Status.Fermenting) { m_nview.GetZDO().Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks); } }
+    public void RPC_Tap(long sender) { if (GetStatus() == Status.Ready) { DropAllItems(); } }
+    public void DropAllItems() { m_nview.GetZDO().Set(ZDOVars.s_content, ""); m_nview.GetZDO().Set(ZDOVars.s_startTime, 0L); }
+}
+
+public class Fireplace : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public float m_secPerFuel = 3f;
+    public float m_maxFuel = 10f;
+    public GameObject m_enabledObject;
+    double _last = -1;
+    public void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public float GetFuel() { return m_nview.GetZDO().GetFloat(ZDOVars.s_fuel); }
+    public bool IsBurning() { return GetFuel() > 0f; }
+    private void Update() { UpdateFireplace(); }
+    public void UpdateFireplace()
+    {
+        if (m_nview == null || !m_nview.IsOwner()) { return; }
+        double now = ZNet.instance.GetTimeSeconds();
+        float dt = _last < 0 ? 0f : (float)(now - _last);
+        _last = now;
+        float fuel = Mathf.Max(0f, GetFuel() - dt / m_secPerFuel);
+        m_nview.GetZDO().Set(ZDOVars.s_fuel, fuel);
+    }
+}
+
+public class Smelter : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public float m_secPerProduct = 30f;
+    public int Produced;
+    double _last = -1, _progress;
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public int GetQueueSize() { return m_nview.GetZDO().GetInt(ZDOVars.s_content); }
+    public void AddOre(int n) { m_nview.GetZDO().Set(ZDOVars.s_content, GetQueueSize() + n); }
+    private void Update() { UpdateSmelter(); }
+    public void UpdateSmelter()
+    {
+        if (m_nview == null || !m_nview.IsOwner()) { return; }
+        double now = ZNet.instance.GetTimeSeconds();
+        double dt = _last < 0 ? 0 : now - _last;
+        _last = now;
+        if (GetQueueSize() <= 0) { _progress = 0; return; }
+        _progress += dt;
+        while (_progress >= m_secPerProduct && GetQueueSize() > 0) { _progress -= m_secPerProduct; AddOre(-1); Produced++; }
+    }
+}
+
+public class CookingStation : MonoBehaviour
+{
+    [Serializable] public class ItemConversion { public ItemDrop m_from, m_to; public float m_cookTime = 10f; }
+    public ZNetView m_nview;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    public Transform[] m_slots = new Transform[1];
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+    private void Update() { UpdateCooking(); }
+    public void UpdateCooking() { }
+}
+
+public class Beehive : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public float m_secPerUnit = 1200f;
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+    private void Update() { UpdateBees(); }
+    public void UpdateBees() { }
+}
+
+public class Plant : MonoBehaviour
+{
+    public enum Status { Healthy, NoSun, NotCultivated, WrongBiome, NoSpace, TooHot, TooCold }
+    public ZNetView m_nview;
+    public float m_growTime = 3000f, m_growTimeMax = 3000f;
+    public GameObject[] m_grownPrefabs = new GameObject[0];
+    public Status m_status;
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public float GetGrowTime() { return m_growTime; }
+    public void UpdateHealth(double timeSincePlanted) { m_status = Status.Healthy; }
+    public double TimeSincePlanted() { return (ZNet.instance.GetTime() - new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_plantTime))).TotalSeconds; }
+    public bool Grown() { return TimeSincePlanted() > GetGrowTime(); }
+}
+
+public class Pickable : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public int m_amount = 1;
+    public float m_respawnTimeMinutes;
+    public GameObject m_itemPrefab;
+    public int Dropped;
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public bool GetPicked() { return m_nview.GetZDO().GetBool("picked"); }
+    public void RPC_Pick(long sender, int bonus)
+    {
+        if (GetPicked()) { return; }
+        Dropped += m_amount + bonus;
+        m_nview.GetZDO().Set("picked", true);
+        m_nview.GetZDO().Set(ZDOVars.s_pickedTime, ZNet.instance.GetTime().Ticks);
+    }
+    public void UpdateRespawn() { }
+}
+
+public class ItemStand : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public string m_visualName = "";
+    public GameObject m_visualItem;
+    public StatusEffect m_guardianPower;
+    public void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public bool HaveAttachment() { return m_visualName.Length > 0; }
+    public string GetAttachedItem() { return m_visualName; }
+    public void SetVisualItem(string itemName, int variant, int quality) { m_visualName = itemName ?? ""; }
+}
+
+public class OfferingBowl : MonoBehaviour
+{
+    public string m_name = "";
+    public ItemDrop m_bossItem;
+    public int m_bossItems = 1;
+    public GameObject m_bossPrefab;
+    public bool m_useItemStands;
+    public string m_useItemText = "";
+    public int Spawned;
+    public string GetHoverText() { return m_name + "\n[E] " + m_useItemText; }
+    /// <summary>Takes the boss items from the user's inventory and summons.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || m_bossItem == null) { return false; }
+        string item = m_bossItem.m_itemData.m_shared.m_name;
+        if (user.GetInventory().CountItems(item) < m_bossItems) { user.Message(MessageHud.MessageType.Center, "$msg_incompleteoffering"); return false; }
+        user.GetInventory().RemoveItem(item, m_bossItems);
+        Spawned++;
+        return true;
+    }
+}
+
+public class Trader : MonoBehaviour
+{
+    [Serializable] public class TradeItem { public ItemDrop m_prefab; public int m_stack = 1; public int m_price = 100; public string m_requiredGlobalKey = ""; }
+    public List<TradeItem> m_items = new List<TradeItem>();
+    public List<TradeItem> GetAvailableItems()
+    {
+        return m_items.Where(i => string.IsNullOrEmpty(i.m_requiredGlobalKey) || ZoneSystem.instance.GetGlobalKey(i.m_requiredGlobalKey)).ToList();
+    }
+}
+
+public class Ship : MonoBehaviour
+{
+    public static readonly List<Ship> s_currentShips = new List<Ship>();
+    public ZNetView m_nview;
+    public Vector3 Wind = Vector3.forward;
+    private void Awake() { m_nview = GetComponent<ZNetView>(); s_currentShips.Add(this); }
+    private void OnDestroy() { s_currentShips.Remove(this); }
+    public Vector3 GetSailForce(float sailSize, float dt) { return Wind * sailSize; }
+}
+
+public class Fish : MonoBehaviour
+{
+    public bool Hooked;
+    public bool RandomizeWaypoint(bool canHook, DateTime now) { Hooked = canHook; return canHook; }
+}
+
+public class FishingFloat : MonoBehaviour
+{
+    static readonly List<FishingFloat> s_all = new List<FishingFloat>();
+    private void Awake() { s_all.Add(this); }
+    private void OnDestroy() { s_all.Remove(this); }
+    public static List<FishingFloat> GetAllInstances() { return s_all; }
+}
+
+public class BaseAI : MonoBehaviour
+{
+    public static bool CanSeeTarget(Transform me, Vector3 eyePoint, float hearRange, float viewRange, bool isAlerted, bool mistVision, Character target)
+    {
+        return target != null && Vector3.Distance(me.position, target.transform.position) <= viewRange;
+    }
+}
+
+public class SpawnSystem : MonoBehaviour
+{
+    [Serializable] public class SpawnData { public string m_name = ""; public GameObject m_prefab; public bool m_enabled = true; public string m_requiredGlobalKey = ""; }
+    public readonly List<string> Spawned = new List<string>();
+    public void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner) { Spawned.Add(critter.m_prefab != null ? critter.m_prefab.name : critter.m_name); }
+}
+
+public class RandomEvent
+{
+    public string m_name = "";
+    public bool m_enabled = true;
+    public float m_duration = 60f;
+    public float m_time;
+    public string m_startMessage = "";
+    public List<SpawnSystem.SpawnData> m_spawn = new List<SpawnSystem.SpawnData>();
+    public RandomEvent Clone() { RandomEvent e = (RandomEvent)MemberwiseClone(); e.m_spawn = m_spawn.ToList(); return e; }
+    public float GetTime() { return m_time; }
+}
+
+public class RandEventSystem : MonoBehaviour
+{
+    public static RandEventSystem instance;
+    public List<RandomEvent> m_events = new List<RandomEvent>();
+    public RandomEvent m_randomEvent;
+    public float m_eventIntervalMin = 46f;
+    public float m_eventChance = 20f;
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) { instance = null; } }
+    private void Update() { UpdateRandomEvent(Time.deltaTime); }
+    public RandomEvent GetActiveEvent() { return m_randomEvent; }
+    public RandomEvent GetEvent(string name) { return m_events.FirstOrDefault(e => e.m_name == name); }
+    public void SetRandomEvent(RandomEvent ev, Vector3 pos) { m_randomEvent = ev; if (ev != null) { ev.m_time = 0f; } }
+    public void UpdateRandomEvent(float dt)
+    {
+        if (m_randomEvent == null) { return; }
+        m_randomEvent.m_time += dt;
+        if (m_randomEvent.m_time > m_randomEvent.m_duration) { m_randomEvent = null; }
+    }
+    public bool HaveGlobalKeys(RandomEvent ev) { return true; }
+    public bool PlayerIsReadyForEvent(Player player, RandomEvent ev) { return true; }
+    public void Load(ZPackage pkg, int version) { string name = pkg.ReadString(); float time = pkg.ReadSingle(); RandomEvent ev = GetEvent(name); if (ev != null) { m_randomEvent = ev.Clone(); m_randomEvent.m_time = time; } }
+}
+
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+    public PlayerProfile m_playerProfile = new PlayerProfile();
+    public float m_respawnLoadDuration = 8f;
+    public bool m_respawnAfterDeath;
+    public Vector3 Spawn;
+    private void Awake() { instance = this; }
+    private void Start() { }
+    public PlayerProfile GetPlayerProfile() { return m_playerProfile; }
+    public bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt) { point = Spawn; usedLogoutPoint = false; return true; }
+}
+
+public class VisEquipment : MonoBehaviour
+{
+    public float SnowLevel;
+    public void UpdateLodgroup() { }
+    public void RefreshSnowLevel() { }
+}
+
+public class WaterVolume : MonoBehaviour
+{
+    public static readonly List<WaterVolume> Instances = new List<WaterVolume>();
+    public MeshRenderer m_waterSurface;
+    public float Level = 30f;
+    private void Awake() { Instances.Add(this); }
+    private void OnDestroy() { Instances.Remove(this); }
+    public static List<WaterVolume> GetAllInstances() { return Instances; }
+    public float GetWaterSurface(Vector3 point, float waveFactor = 1f) { return Level; }
+}
+
+public class ZSFX : MonoBehaviour
+{
+    public static readonly List<ZSFX> Instances = new List<ZSFX>();
+    public AudioClip[] m_audioClips = new AudioClip[0];
+    public float m_minPitch = 1f, m_maxPitch = 1f, m_minVol = 1f, m_maxVol = 1f;
+    public AudioSource m_audioSource;
+    private void Awake() { Instances.Add(this); m_audioSource = GetComponent<AudioSource>(); }
+    private void OnDestroy() { Instances.Remove(this); }
+    public float GetVolumeModifier() { return 1f; }
+    public void Play() { if (m_audioSource != null && m_audioClips.Length > 0) { m_audioSource.clip = m_audioClips[0]; m_audioSource.Play(); } }
+}
+
+public class ZSyncTransform : MonoBehaviour
+{
+    public static readonly List<ZSyncTransform> Instances = new List<ZSyncTransform>();
+    public bool m_syncPosition = true, m_syncRotation = true, m_syncScale, m_syncBodyVelocity;
+    public ZNetView m_nview;
+    public float m_syncTime;
+    public bool m_wasOwner;
+    public int Writes;
+    private void Awake() { m_nview = GetComponent<ZNetView>(); Instances.Add(this); }
+    public void OnDisable() { Instances.Remove(this); }
+    private void Update() { if (m_nview != null && m_nview.IsOwner()) { OwnerSync(); } }
+    /// <summary>Writes the transform into the ZDO when it moved.</summary>
+    public void OwnerSync()
+    {
+        ZDO zdo = m_nview.GetZDO();
+        if (zdo == null) { return; }
+        if (m_syncPosition && zdo.GetPosition() != transform.position) { zdo.SetPosition(transform.position); Writes++; }
+    }
+    public void SyncNow() { OwnerSync(); }
+}
+
+public class ClutterSystem : MonoBehaviour
+{
+    public static ClutterSystem instance;
+    [Serializable] public class Clutter { public string m_name = ""; public GameObject m_prefab; public bool m_enabled = true; }
+    public List<Clutter> m_clutter = new List<Clutter>();
+    private void Awake() { instance = this; }
+}
+
+public class AudioMan : MonoBehaviour
+{
+    public static AudioMan instance;
+    public UnityEngine.Audio.AudioMixer m_masterMixer = new UnityEngine.Audio.AudioMixer();
+    private void Awake() { instance = this; }
+}
+
+public class ZSteamMatchmaking
+{
+    public static ZSteamMatchmaking instance;
+    public int MaxPlayers;
+    public void RegisterServer(string name, bool password, string gameVersion, uint networkVersion, bool publicServer, string worldName, bool crossplay)
+    {
+        MaxPlayers = 10;
+    }
+}
+
+public struct Vector2s : IEquatable<Vector2s>
+{
+    public short x, y;
+    public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; }
+    public bool Equals(Vector2s o) { return x == o.x && y == o.y; }
+    public override bool Equals(object o) { return o is Vector2s v && Equals(v); }
+    public override int GetHashCode() { return x * 65536 + y; }
+    public static bool operator ==(Vector2s a, Vector2s b) { return a.Equals(b); }
+    public static bool operator !=(Vector2s a, Vector2s b) { return !a.Equals(b); }
+}

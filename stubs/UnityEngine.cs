@@ -1,0 +1,840 @@
+// Stand-in for the Unity engine (UnityEngine, UnityEngine.UI, UnityEngine.Audio, UnityEngine.Rendering,
+// TMPro): plain objects that hold their state so that the plug-in's code runs outside the engine. Nothing
+// is drawn or played. GameObject.AddComponent runs Awake; Frames.Tick runs Update on live components.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum ColorSpace { Gamma, Linear }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4, RGBAHalf = 17, R8 = 63 }
+    public enum RenderTextureFormat { ARGB32, Default, R8 = 16 }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+
+    public class Object
+    {
+        public string name { get; set; } = "";
+        public HideFlags hideFlags { get; set; }
+        internal bool destroyed;
+        public static implicit operator bool(Object o) { return !ReferenceEquals(o, null) && !o.destroyed; }
+        public static bool operator ==(Object a, Object b)
+        {
+            bool an = ReferenceEquals(a, null) || a.destroyed, bn = ReferenceEquals(b, null) || b.destroyed;
+            if (an || bn) { return an && bn; }
+            return ReferenceEquals(a, b);
+        }
+        public static bool operator !=(Object a, Object b) { return !(a == b); }
+        public override bool Equals(object o) { return o is Object u ? this == u : (o == null && destroyed); }
+        public override int GetHashCode() { return base.GetHashCode(); }
+        public int GetInstanceID() { return base.GetHashCode(); }
+        public override string ToString() { return name; }
+
+        public static void Destroy(Object o)
+        {
+            if (o == null) { return; }
+            if (o is GameObject go) { go.DestroyAll(); }
+            else if (o is Component c) { c.gameObject.RemoveComponent(c); }
+            o.destroyed = true;
+        }
+        public static void Destroy(Object o, float delay) { Destroy(o); }
+        public static void DestroyImmediate(Object o) { Destroy(o); }
+        public static void DontDestroyOnLoad(Object o) { }
+        public static T Instantiate<T>(T original) where T : Object { return Instantiate(original, null); }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            if (original is GameObject go)
+            {
+                GameObject copy = new GameObject(go.name + "(Clone)");
+                copy.transform.parent = parent;
+                copy.transform.position = go.transform.position;
+                foreach (Component c in go.Components.Where(k => !(k is Transform))) { copy.AddComponent(c.GetType()); }
+                return copy as T;
+            }
+            T clone = (T)original.MemberwiseClone();
+            clone.name = original.name + "(Clone)";
+            return clone;
+        }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            T clone = Instantiate(original, null);
+            if (clone is GameObject go) { go.transform.position = position; go.transform.rotation = rotation; }
+            return clone;
+        }
+        public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
+        public static T[] FindObjectsOfType<T>() where T : Object
+        {
+            return GameObject.Live.SelectMany(g => g.Components).OfType<T>().ToArray();
+        }
+    }
+
+    public static class Resources
+    {
+        // Assets that no scene holds: the host registers them here so FindObjectsOfTypeAll can see them.
+        public static readonly List<Object> Loaded = new List<Object>();
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object
+        {
+            return Loaded.OfType<T>().Concat(Object.FindObjectsOfType<T>()).Distinct().ToArray();
+        }
+    }
+
+    public class GameObject : Object
+    {
+        internal static readonly List<GameObject> Live = new List<GameObject>();
+        internal readonly List<Component> Components = new List<Component>();
+        public bool activeSelf { get; private set; } = true;
+        public bool activeInHierarchy { get { return activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
+        public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public Transform transform { get; private set; }
+        public GameObject gameObject { get { return this; } }
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name)
+        {
+            this.name = name;
+            transform = new Transform();
+            Attach(transform);
+            Live.Add(this);
+        }
+        public GameObject(string name, params Type[] components) : this(name)
+        {
+            foreach (Type t in components) { AddComponent(t); }
+        }
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            GameObject go = new GameObject(type.ToString());
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            go.AddComponent<Collider>();
+            return go;
+        }
+        void Attach(Component c) { c.gameObject = this; c.name = name; Components.Add(c); }
+        public Component AddComponent(Type t)
+        {
+            if (t == typeof(RectTransform) && transform is RectTransform) { return transform; }
+            Component c = (Component)Activator.CreateInstance(t, true);
+            if (c is Transform moved)
+            {
+                Components.Remove(transform);
+                moved.position = transform.position;
+                moved.parent = transform.parent;
+                foreach (Transform child in transform.children.ToArray()) { child.parent = moved; }
+                transform = moved;
+            }
+            Attach(c);
+            if (activeInHierarchy) { c.Call("Awake"); c.Call("OnEnable"); }
+            return c;
+        }
+        public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
+        public T GetComponent<T>() { return Components.OfType<T>().FirstOrDefault(); }
+        public Component GetComponent(Type t) { return Components.FirstOrDefault(t.IsInstanceOfType); }
+        public T GetComponentInChildren<T>() { return GetComponentsInChildren<T>().FirstOrDefault(); }
+        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            IEnumerable<T> mine = Components.OfType<T>();
+            foreach (Transform child in transform.children)
+            {
+                if (includeInactive || child.gameObject.activeSelf) { mine = mine.Concat(child.gameObject.GetComponentsInChildren<T>(includeInactive)); }
+            }
+            return mine.ToArray();
+        }
+        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        public void SetActive(bool value)
+        {
+            if (activeSelf == value) { return; }
+            activeSelf = value;
+            foreach (Component c in Components.ToArray()) { c.Call(value ? "OnEnable" : "OnDisable"); }
+        }
+        internal void RemoveComponent(Component c)
+        {
+            if (!Components.Remove(c)) { return; }
+            c.Call("OnDisable");
+            c.Call("OnDestroy");
+            c.destroyed = true;
+        }
+        internal void DestroyAll()
+        {
+            if (!Live.Remove(this)) { return; }
+            foreach (Transform child in transform.children.ToArray()) { Destroy(child.gameObject); }
+            foreach (Component c in Components.ToArray()) { RemoveComponent(c); }
+            if (transform.parent != null) { transform.parent.children.Remove(transform); }
+        }
+    }
+
+    public class Component : Object
+    {
+        public GameObject gameObject { get; internal set; }
+        public Transform transform { get { return gameObject.transform; } }
+        public string tag { get { return gameObject.tag; } set { gameObject.tag = value; } }
+        public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
+        public Component GetComponent(Type t) { return gameObject.GetComponent(t); }
+        public T GetComponentInChildren<T>() { return gameObject.GetComponentInChildren<T>(); }
+        public T[] GetComponentsInChildren<T>() { return gameObject.GetComponentsInChildren<T>(); }
+        public T[] GetComponentsInChildren<T>(bool includeInactive) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
+        public T GetComponentInParent<T>()
+        {
+            for (Transform t = transform; t != null; t = t.parent) { T c = t.gameObject.GetComponent<T>(); if (c != null) { return c; } }
+            return default(T);
+        }
+        public bool TryGetComponent<T>(out T component) { return gameObject.TryGetComponent(out component); }
+        internal void Call(string method)
+        {
+            for (Type t = GetType(); t != null && t != typeof(Component); t = t.BaseType)
+            {
+                MethodInfo m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                if (m != null) { m.Invoke(this, null); return; }
+            }
+        }
+    }
+
+    public class Behaviour : Component
+    {
+        bool _enabled = true;
+        public bool enabled
+        {
+            get { return _enabled; }
+            set { if (_enabled == value) { return; } _enabled = value; Call(value ? "OnEnable" : "OnDisable"); }
+        }
+        public bool isActiveAndEnabled { get { return enabled && gameObject.activeInHierarchy; } }
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        public void Invoke(string method, float delay) { Call(method); }
+        public void InvokeRepeating(string method, float delay, float rate) { }
+        public void CancelInvoke(string method) { }
+        public void CancelInvoke() { }
+        public Coroutine StartCoroutine(System.Collections.IEnumerator routine) { Frames.Routines.Add(routine); return new Coroutine(routine); }
+        public void StopCoroutine(Coroutine routine) { Frames.Routines.Remove(routine.Routine); }
+        public void StopAllCoroutines() { }
+    }
+
+    public class Coroutine { internal readonly System.Collections.IEnumerator Routine; internal Coroutine(System.Collections.IEnumerator r) { Routine = r; } }
+    public class YieldInstruction { }
+    public sealed class WaitForSeconds : YieldInstruction { public WaitForSeconds(float seconds) { } }
+
+    /// <summary>The engine's frame loop, which the host calls: Tick advances Time and runs Update on live components.</summary>
+    public static class Frames
+    {
+        internal static readonly List<System.Collections.IEnumerator> Routines = new List<System.Collections.IEnumerator>();
+        public static void Tick(float dt = 0.02f)
+        {
+            Time.deltaTime = dt;
+            Time.timeAsDouble += dt;
+            Time.realtimeSinceStartupAsDouble += dt;
+            Time.frameCount++;
+            foreach (GameObject go in GameObject.Live.ToArray())
+            {
+                if (!go.activeInHierarchy) { continue; }
+                foreach (Component c in go.Components.ToArray())
+                {
+                    if (!c.destroyed && (!(c is Behaviour b) || b.enabled)) { c.Call("Update"); }
+                }
+            }
+            foreach (System.Collections.IEnumerator r in Routines.ToArray()) { if (!r.MoveNext()) { Routines.Remove(r); } }
+            foreach (GameObject go in GameObject.Live.ToArray())
+            {
+                if (!go.activeInHierarchy) { continue; }
+                foreach (Component c in go.Components.ToArray())
+                {
+                    if (!c.destroyed && (!(c is Behaviour b) || b.enabled)) { c.Call("LateUpdate"); }
+                }
+            }
+        }
+    }
+
+    public static class Time
+    {
+        public static float deltaTime { get; set; } = 0.02f;
+        public static double timeAsDouble { get; set; }
+        public static float time { get { return (float)timeAsDouble; } }
+        public static float unscaledTime { get { return (float)timeAsDouble; } }
+        public static double realtimeSinceStartupAsDouble { get; set; }
+        public static float realtimeSinceStartup { get { return (float)realtimeSinceStartupAsDouble; } }
+        public static int frameCount { get; set; }
+        public static float timeScale { get; set; } = 1f;
+    }
+
+    public static class Application
+    {
+        public static bool isBatchMode { get; set; }
+        public static bool isPlaying { get; set; } = true;
+    }
+
+    public static class Debug
+    {
+        public static readonly List<string> Lines = new List<string>();
+        public static void Log(object message) { Lines.Add(message + ""); }
+        public static void LogWarning(object message) { Lines.Add("Warning: " + message); }
+        public static void LogError(object message) { Lines.Add("Error: " + message); }
+    }
+
+    public static class Mathf
+    {
+        public const float PI = (float)Math.PI;
+        public const float Infinity = float.PositiveInfinity;
+        public const float Epsilon = float.Epsilon;
+        public static float Abs(float v) { return Math.Abs(v); }
+        public static int Abs(int v) { return Math.Abs(v); }
+        public static float Min(float a, float b) { return Math.Min(a, b); }
+        public static int Min(int a, int b) { return Math.Min(a, b); }
+        public static float Max(float a, float b) { return Math.Max(a, b); }
+        public static int Max(int a, int b) { return Math.Max(a, b); }
+        public static float Clamp(float v, float min, float max) { return v < min ? min : v > max ? max : v; }
+        public static int Clamp(int v, int min, int max) { return v < min ? min : v > max ? max : v; }
+        public static float Clamp01(float v) { return Clamp(v, 0f, 1f); }
+        public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
+        public static float InverseLerp(float a, float b, float v) { return a == b ? 0f : Clamp01((v - a) / (b - a)); }
+        public static float MoveTowards(float c, float target, float d) { return Math.Abs(target - c) <= d ? target : c + Math.Sign(target - c) * d; }
+        public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = t * t * (3f - 2f * t); return from + (to - from) * t; }
+        public static float Sqrt(float v) { return (float)Math.Sqrt(v); }
+        public static float Sin(float v) { return (float)Math.Sin(v); }
+        public static float Cos(float v) { return (float)Math.Cos(v); }
+        public static float Pow(float a, float b) { return (float)Math.Pow(a, b); }
+        public static float Exp(float v) { return (float)Math.Exp(v); }
+        public static float Floor(float v) { return (float)Math.Floor(v); }
+        public static int FloorToInt(float v) { return (int)Math.Floor(v); }
+        public static int CeilToInt(float v) { return (int)Math.Ceiling(v); }
+        public static int RoundToInt(float v) { return (int)Math.Round(v, MidpointRounding.ToEven); }
+        public static float Round(float v) { return (float)Math.Round(v, MidpointRounding.ToEven); }
+        public static float Repeat(float t, float length) { return Clamp(t - Floor(t / length) * length, 0f, length); }
+        public static float PerlinNoise(float x, float y) { return 0.5f + 0.5f * (float)Math.Sin(x * 12.9898 + y * 78.233); }
+        public static bool Approximately(float a, float b) { return Math.Abs(a - b) < 1e-6f * Math.Max(1f, Math.Max(Math.Abs(a), Math.Abs(b))); }
+        public static float Sign(float v) { return v >= 0f ? 1f : -1f; }
+    }
+
+    public static class Random
+    {
+        static System.Random _rng = new System.Random(0);
+        public struct State { internal int Seed; internal int Draws; }
+        static State _state;
+        public static State state
+        {
+            get { return _state; }
+            set { _state = value; _rng = new System.Random(value.Seed); for (int i = 0; i < value.Draws; i++) { _rng.Next(); } }
+        }
+        public static void InitState(int seed) { state = new State { Seed = seed }; }
+        static double Next() { _state.Draws++; return _rng.Next() / (double)int.MaxValue; }
+        public static float value { get { return (float)Next(); } }
+        public static float Range(float min, float max) { return min + (float)Next() * (max - min); }
+        public static int Range(int min, int max) { return max <= min ? min : min + (int)(Next() * (max - min - 1) + 0.5); }
+        public static Vector3 insideUnitSphere { get { return new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)) * 0.57f; } }
+        public static Vector2 insideUnitCircle { get { return new Vector2(Range(-1f, 1f), Range(-1f, 1f)) * 0.7f; } }
+    }
+
+    public struct Vector2
+    {
+        public float x, y;
+        public Vector2(float x, float y) { this.x = x; this.y = y; }
+        public static Vector2 zero { get { return new Vector2(0f, 0f); } }
+        public static Vector2 one { get { return new Vector2(1f, 1f); } }
+        public float magnitude { get { return Mathf.Sqrt(x * x + y * y); } }
+        public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
+        public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.x - b.x, a.y - b.y); }
+        public static Vector2 operator *(Vector2 a, float d) { return new Vector2(a.x * d, a.y * d); }
+        public static float Distance(Vector2 a, Vector2 b) { return (a - b).magnitude; }
+        public static implicit operator Vector2(Vector3 v) { return new Vector2(v.x, v.y); }
+        public override string ToString() { return "(" + x + ", " + y + ")"; }
+    }
+
+    public struct Vector2Int : IEquatable<Vector2Int>
+    {
+        public int x, y;
+        public Vector2Int(int x, int y) { this.x = x; this.y = y; }
+        public static Vector2Int zero { get { return new Vector2Int(0, 0); } }
+        public static bool operator ==(Vector2Int a, Vector2Int b) { return a.x == b.x && a.y == b.y; }
+        public static bool operator !=(Vector2Int a, Vector2Int b) { return !(a == b); }
+        public bool Equals(Vector2Int o) { return this == o; }
+        public override bool Equals(object o) { return o is Vector2Int v && this == v; }
+        public override int GetHashCode() { return x * 73856093 ^ y * 19349663; }
+        public override string ToString() { return "(" + x + ", " + y + ")"; }
+    }
+
+    public struct Vector3 : IEquatable<Vector3>
+    {
+        public float x, y, z;
+        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public Vector3(float x, float y) : this(x, y, 0f) { }
+        public static Vector3 zero { get { return new Vector3(0f, 0f, 0f); } }
+        public static Vector3 one { get { return new Vector3(1f, 1f, 1f); } }
+        public static Vector3 up { get { return new Vector3(0f, 1f, 0f); } }
+        public static Vector3 down { get { return new Vector3(0f, -1f, 0f); } }
+        public static Vector3 forward { get { return new Vector3(0f, 0f, 1f); } }
+        public static Vector3 right { get { return new Vector3(1f, 0f, 0f); } }
+        public float magnitude { get { return Mathf.Sqrt(sqrMagnitude); } }
+        public float sqrMagnitude { get { return x * x + y * y + z * z; } }
+        public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
+        public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
+        public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
+        public static Vector3 operator -(Vector3 a) { return new Vector3(-a.x, -a.y, -a.z); }
+        public static Vector3 operator *(Vector3 a, float d) { return new Vector3(a.x * d, a.y * d, a.z * d); }
+        public static Vector3 operator *(float d, Vector3 a) { return a * d; }
+        public static Vector3 operator /(Vector3 a, float d) { return new Vector3(a.x / d, a.y / d, a.z / d); }
+        public static bool operator ==(Vector3 a, Vector3 b) { return (a - b).sqrMagnitude < 1e-10f; }
+        public static bool operator !=(Vector3 a, Vector3 b) { return !(a == b); }
+        public bool Equals(Vector3 o) { return x == o.x && y == o.y && z == o.z; }
+        public override bool Equals(object o) { return o is Vector3 v && Equals(v); }
+        public override int GetHashCode() { return x.GetHashCode() ^ y.GetHashCode() << 2 ^ z.GetHashCode() >> 2; }
+        public static float Distance(Vector3 a, Vector3 b) { return (a - b).magnitude; }
+        public static float Dot(Vector3 a, Vector3 b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
+        public static Vector3 Cross(Vector3 a, Vector3 b) { return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x); }
+        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 normal)
+        {
+            float n = Dot(normal, normal);
+            return n < 1e-10f ? v : v - normal * (Dot(v, normal) / n);
+        }
+        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
+        public override string ToString() { return "(" + x.ToString("0.0") + ", " + y.ToString("0.0") + ", " + z.ToString("0.0") + ")"; }
+    }
+
+    public struct Quaternion
+    {
+        public float x, y, z, w;
+        public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+        public static Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
+        public static Quaternion Euler(float x, float y, float z)
+        {
+            double cx = Math.Cos(x * Math.PI / 360), sx = Math.Sin(x * Math.PI / 360), cy = Math.Cos(y * Math.PI / 360), sy = Math.Sin(y * Math.PI / 360);
+            double cz = Math.Cos(z * Math.PI / 360), sz = Math.Sin(z * Math.PI / 360);
+            return new Quaternion((float)(sx * cy * cz + cx * sy * sz), (float)(cx * sy * cz - sx * cy * sz), (float)(cx * cy * sz - sx * sy * cz), (float)(cx * cy * cz + sx * sy * sz));
+        }
+        public static Quaternion Euler(Vector3 e) { return Euler(e.x, e.y, e.z); }
+        public static float Angle(Quaternion a, Quaternion b)
+        {
+            float dot = Math.Min(Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w), 1f);
+            return dot > 0.999999f ? 0f : (float)(Math.Acos(dot) * 2 * 180 / Math.PI);
+        }
+        public static Vector3 operator *(Quaternion q, Vector3 v)
+        {
+            Vector3 u = new Vector3(q.x, q.y, q.z);
+            return u * (2f * Vector3.Dot(u, v)) + v * (q.w * q.w - Vector3.Dot(u, u)) + Vector3.Cross(u, v) * (2f * q.w);
+        }
+    }
+
+    public struct Color
+    {
+        public float r, g, b, a;
+        public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b) : this(r, g, b, 1f) { }
+        public static Color white { get { return new Color(1f, 1f, 1f); } }
+        public static Color black { get { return new Color(0f, 0f, 0f); } }
+        public static Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
+        public static Color gray { get { return new Color(0.5f, 0.5f, 0.5f); } }
+        public static Color Lerp(Color x, Color y, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
+        }
+        public static Color operator *(Color c, float d) { return new Color(c.r * d, c.g * d, c.b * d, c.a * d); }
+        public static Color operator *(Color x, Color y) { return new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a); }
+        public static Color operator +(Color x, Color y) { return new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a); }
+        public static bool operator ==(Color x, Color y) { return x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a; }
+        public static bool operator !=(Color x, Color y) { return !(x == y); }
+        public override bool Equals(object o) { return o is Color c && this == c; }
+        public override int GetHashCode() { return r.GetHashCode() ^ g.GetHashCode() ^ b.GetHashCode() ^ a.GetHashCode(); }
+        public static implicit operator Color(Color32 c) { return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f); }
+        public override string ToString() { return "RGBA(" + r.ToString("0.000") + ", " + g.ToString("0.000") + ", " + b.ToString("0.000") + ", " + a.ToString("0.000") + ")"; }
+    }
+
+    public struct Color32
+    {
+        public byte r, g, b, a;
+        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public static implicit operator Color32(Color c)
+        {
+            return new Color32((byte)Mathf.RoundToInt(Mathf.Clamp01(c.r) * 255f), (byte)Mathf.RoundToInt(Mathf.Clamp01(c.g) * 255f),
+                (byte)Mathf.RoundToInt(Mathf.Clamp01(c.b) * 255f), (byte)Mathf.RoundToInt(Mathf.Clamp01(c.a) * 255f));
+        }
+    }
+
+    public struct Rect
+    {
+        public float x, y, width, height;
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+    }
+
+    public struct LayerMask
+    {
+        static readonly List<string> Names = new List<string> { "Default" };
+        public static int NameToLayer(string name) { if (!Names.Contains(name)) { Names.Add(name); } return Names.IndexOf(name); }
+        public static int GetMask(params string[] names) { int m = 0; foreach (string n in names) { m |= 1 << NameToLayer(n); } return m; }
+    }
+
+    public class Transform : Component, System.Collections.IEnumerable
+    {
+        internal readonly List<Transform> children = new List<Transform>();
+        Transform _parent;
+        public Vector3 position { get; set; }
+        public Quaternion rotation { get; set; } = Quaternion.identity;
+        public Vector3 localPosition { get { return position; } set { position = value; } }
+        public Vector3 localScale { get; set; } = Vector3.one;
+        public Vector3 forward { get { return rotation * Vector3.forward; } }
+        public Transform parent
+        {
+            get { return _parent; }
+            set { if (_parent != null) { _parent.children.Remove(this); } _parent = value; if (value != null) { value.children.Add(this); } }
+        }
+        public void SetParent(Transform p) { parent = p; }
+        public void SetParent(Transform p, bool worldPositionStays) { parent = p; }
+        public int childCount { get { return children.Count; } }
+        public Transform GetChild(int i) { return children[i]; }
+        public Transform Find(string n) { return children.FirstOrDefault(c => c.gameObject.name == n); }
+        public Transform root { get { return _parent == null ? this : _parent.root; } }
+        public void SetAsLastSibling() { }
+        public System.Collections.IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
+    }
+
+    public class RectTransform : Transform
+    {
+        public Vector2 anchorMin { get; set; }
+        public Vector2 anchorMax { get; set; }
+        public Vector2 pivot { get; set; }
+        public Vector2 anchoredPosition { get; set; }
+        public Vector2 sizeDelta { get; set; }
+        public Vector2 offsetMin { get; set; }
+        public Vector2 offsetMax { get; set; }
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point;
+        public float distance;
+        public Collider collider;
+    }
+
+    public static class Physics
+    {
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask)
+        {
+            hit = default(RaycastHit);
+            return false;
+        }
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
+        {
+            return false;
+        }
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask)
+        {
+            int n = 0;
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+            {
+                if (n < results.Length && c.enabled && Vector3.Distance(c.transform.position, position) <= radius) { results[n++] = c; }
+            }
+            return n;
+        }
+    }
+
+    public class Shader : Object
+    {
+        static readonly List<string> Properties = new List<string>();
+        public static Shader Find(string name) { return new Shader { name = name }; }
+        public static int PropertyToID(string name) { if (!Properties.Contains(name)) { Properties.Add(name); } return Properties.IndexOf(name); }
+    }
+
+    public class Texture : Object
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+        public FilterMode filterMode { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
+    }
+
+    public class Texture2D : Texture
+    {
+        Color[] _pixels;
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; _pixels = new Color[width * height]; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
+        public void SetPixel(int x, int y, Color c) { _pixels[y * width + x] = c; }
+        public Color GetPixel(int x, int y) { return _pixels[y * width + x]; }
+        public void SetPixels(Color[] colors) { _pixels = (Color[])colors.Clone(); }
+        public void SetPixels32(Color32[] colors) { _pixels = colors.Select(c => (Color)c).ToArray(); }
+        public Color[] GetPixels() { return (Color[])_pixels.Clone(); }
+        public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+    }
+
+    public class Texture2DArray : Texture
+    {
+        public int depth { get; }
+        public Texture2DArray(int width, int height, int depth, TextureFormat format, bool mipChain) { this.width = width; this.height = height; this.depth = depth; }
+    }
+
+    public class RenderTexture : Texture
+    {
+        public static RenderTexture active { get; set; }
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { }
+        public RenderTexture(int width, int height, int depth, UnityEngine.Experimental.Rendering.GraphicsFormat format) : this(width, height, depth) { }
+        public bool Create() { return true; }
+        public void Release() { }
+        public bool IsCreated() { return true; }
+    }
+
+    public static class Graphics
+    {
+        public static readonly List<string> Calls = new List<string>();
+        public static void Blit(Texture source, RenderTexture dest) { Calls.Add("Blit " + (source == null ? "" : source.name)); }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) { Calls.Add("Blit " + (mat == null ? "" : mat.name)); }
+        public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
+    }
+
+    public static class QualitySettings { public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Linear; }
+
+    public class Material : Object
+    {
+        readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; }
+        public Material(Shader shader) { this.shader = shader; name = shader == null ? "" : shader.name; }
+        public Material(Material source) { shader = source.shader; name = source.name; foreach (var kv in source._values) { _values[kv.Key] = kv.Value; } }
+        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
+        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
+        public bool HasProperty(string n) { return _values.ContainsKey(n); }
+        public bool HasProperty(int id) { return _values.ContainsKey("#" + id); }
+        T Get<T>(string n) { return _values.TryGetValue(n, out object v) && v is T t ? t : default(T); }
+        public void SetColor(string n, Color c) { _values[n] = c; }
+        public void SetColor(int id, Color c) { _values["#" + id] = c; }
+        public Color GetColor(string n) { return Get<Color>(n); }
+        public Color GetColor(int id) { return Get<Color>("#" + id); }
+        public void SetFloat(string n, float v) { _values[n] = v; }
+        public void SetFloat(int id, float v) { _values["#" + id] = v; }
+        public float GetFloat(string n) { return Get<float>(n); }
+        public float GetFloat(int id) { return Get<float>("#" + id); }
+        public void SetInt(string n, int v) { _values[n] = v; }
+        public void SetInt(int id, int v) { _values["#" + id] = v; }
+        public void SetTexture(string n, Texture t) { _values[n] = t; }
+        public void SetTexture(int id, Texture t) { _values["#" + id] = t; }
+        public Texture GetTexture(string n) { return Get<Texture>(n); }
+        public Texture GetTexture(int id) { return Get<Texture>("#" + id); }
+        public void SetVector(string n, Vector4 v) { _values[n] = v; }
+        public void SetVector(int id, Vector4 v) { _values["#" + id] = v; }
+        public void EnableKeyword(string k) { _values["kw:" + k] = true; }
+        public void DisableKeyword(string k) { _values.Remove("kw:" + k); }
+    }
+
+    public struct Vector4
+    {
+        public float x, y, z, w;
+        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+    }
+
+    public class MaterialPropertyBlock
+    {
+        readonly Dictionary<int, object> _values = new Dictionary<int, object>();
+        public void Clear() { _values.Clear(); }
+        public bool isEmpty { get { return _values.Count == 0; } }
+        public void SetColor(int id, Color c) { _values[id] = c; }
+        public void SetColor(string n, Color c) { _values[Shader.PropertyToID(n)] = c; }
+        public Color GetColor(int id) { return _values.TryGetValue(id, out object v) ? (Color)v : default(Color); }
+        public void SetFloat(int id, float v) { _values[id] = v; }
+        public void SetFloat(string n, float v) { _values[Shader.PropertyToID(n)] = v; }
+        public float GetFloat(int id) { return _values.TryGetValue(id, out object v) ? (float)v : 0f; }
+        public void SetTexture(int id, Texture t) { _values[id] = t; }
+        public void SetVector(int id, Vector4 v) { _values[id] = v; }
+    }
+
+    public class Renderer : Component
+    {
+        MaterialPropertyBlock _block = new MaterialPropertyBlock();
+        public bool enabled { get; set; } = true;
+        public Material sharedMaterial { get { return sharedMaterials.FirstOrDefault(); } set { sharedMaterials = new[] { value }; } }
+        public Material[] sharedMaterials { get; set; } = new Material[0];
+        public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
+        public Material[] materials { get { return sharedMaterials; } set { sharedMaterials = value; } }
+        public UnityEngine.Rendering.ShadowCastingMode shadowCastingMode { get; set; }
+        public bool HasPropertyBlock() { return !_block.isEmpty; }
+        public void GetPropertyBlock(MaterialPropertyBlock block) { block.Clear(); CopyInto(_block, block); }
+        public void SetPropertyBlock(MaterialPropertyBlock block) { _block = new MaterialPropertyBlock(); if (block != null) { CopyInto(block, _block); } }
+        static void CopyInto(MaterialPropertyBlock from, MaterialPropertyBlock to)
+        {
+            FieldInfo f = typeof(MaterialPropertyBlock).GetField("_values", BindingFlags.Instance | BindingFlags.NonPublic);
+            foreach (var kv in (Dictionary<int, object>)f.GetValue(from)) { ((Dictionary<int, object>)f.GetValue(to))[kv.Key] = kv.Value; }
+        }
+    }
+
+    public class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
+    public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } } }
+    public class ParticleSystemRenderer : Renderer { }
+
+    public class Mesh : Object
+    {
+        public Vector3[] vertices { get; set; } = new Vector3[0];
+        public Color32[] colors32 { get; set; } = new Color32[0];
+        public Color[] colors { get; set; } = new Color[0];
+        public int vertexCount { get { return vertices.Length; } }
+        public void GetColors(List<Color32> into) { into.Clear(); into.AddRange(colors32); }
+        public void GetColors(List<Color> into) { into.Clear(); into.AddRange(colors); }
+        public void SetColors(List<Color32> from) { colors32 = from.ToArray(); }
+        public void SetColors(List<Color> from) { colors = from.ToArray(); }
+    }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) { return new Sprite { texture = texture, rect = rect, name = texture == null ? "" : texture.name }; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) { return Create(texture, rect, pivot); }
+    }
+
+    public class Cloth : Behaviour { }
+    public class Animator : Behaviour { public AnimatorCullingMode cullingMode { get; set; } }
+    public class Canvas : Behaviour { public int sortingOrder { get; set; } }
+    public class Light : Behaviour { public Color color { get; set; } public float intensity { get; set; } }
+
+    public class ParticleSystem : Component
+    {
+        public bool isPlaying { get; private set; }
+        public int particleCount { get; private set; }
+        public void Play() { isPlaying = true; }
+        public void Stop() { isPlaying = false; }
+        public void Clear() { particleCount = 0; }
+        public void Emit(int count) { particleCount += count; }
+        public void Emit(EmitParams p, int count) { particleCount += count; }
+        public MainModule main { get { return new MainModule(this); } }
+        public EmissionModule emission { get { return new EmissionModule(this); } }
+        public ShapeModule shape { get { return new ShapeModule(this); } }
+        internal float rate; internal Color startColor; internal float radius; internal bool emitting = true;
+        public struct MainModule
+        {
+            readonly ParticleSystem _s;
+            internal MainModule(ParticleSystem s) { _s = s; }
+            public MinMaxGradient startColor { get { return new MinMaxGradient(_s.startColor); } set { _s.startColor = value.color; } }
+            public int maxParticles { get; set; }
+        }
+        public struct EmissionModule
+        {
+            readonly ParticleSystem _s;
+            internal EmissionModule(ParticleSystem s) { _s = s; }
+            public bool enabled { get { return _s.emitting; } set { _s.emitting = value; } }
+            public MinMaxCurve rateOverTime { get { return new MinMaxCurve(_s.rate); } set { _s.rate = value.constant; } }
+            public float rateOverTimeMultiplier { get { return _s.rate; } set { _s.rate = value; } }
+        }
+        public struct ShapeModule
+        {
+            readonly ParticleSystem _s;
+            internal ShapeModule(ParticleSystem s) { _s = s; }
+            public float radius { get { return _s.radius; } set { _s.radius = value; } }
+        }
+        public struct MinMaxCurve
+        {
+            public float constant;
+            public MinMaxCurve(float c) { constant = c; }
+            public static implicit operator MinMaxCurve(float c) { return new MinMaxCurve(c); }
+        }
+        public struct MinMaxGradient
+        {
+            public Color color;
+            public MinMaxGradient(Color c) { color = c; }
+            public static implicit operator MinMaxGradient(Color c) { return new MinMaxGradient(c); }
+        }
+        public struct EmitParams
+        {
+            public Vector3 position { get; set; }
+            public Vector3 velocity { get; set; }
+            public Color32 startColor { get; set; }
+            public float startSize { get; set; }
+            public float startLifetime { get; set; }
+        }
+    }
+
+    public class AudioClip : Object
+    {
+        public float length { get; set; } = 1f;
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) { return new AudioClip { name = name, length = lengthSamples / (float)frequency }; }
+        public bool SetData(float[] data, int offsetSamples) { return true; }
+    }
+
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public float spatialBlend { get; set; }
+        public bool loop { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public bool isPlaying { get; private set; }
+        public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
+        public readonly List<AudioClip> Played = new List<AudioClip>();
+        public void Play() { isPlaying = clip != null; if (clip != null) { Played.Add(clip); } }
+        public void PlayOneShot(AudioClip c) { if (c != null) { Played.Add(c); } }
+        public void PlayOneShot(AudioClip c, float volumeScale) { PlayOneShot(c); }
+        public void Stop() { isPlaying = false; }
+    }
+
+    public class AudioLowPassFilter : Behaviour { public float cutoffFrequency { get; set; } = 5000f; }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixerGroup : Object { }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On }
+    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
+}
+
+namespace UnityEngine.Experimental.Rendering
+{
+    public enum GraphicsFormat { R8G8B8A8_UNorm = 8, R8_UNorm = 1, R16G16B16A16_SFloat = 48 }
+}
+
+namespace UnityEngine.UI
+{
+    public class Graphic : Behaviour
+    {
+        public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
+        public RectTransform rectTransform { get { return transform as RectTransform; } }
+    }
+    public class Image : Graphic { public Sprite sprite { get; set; } public bool preserveAspect { get; set; } }
+    public class RawImage : Graphic { public Texture texture { get; set; } }
+    public class Text : Graphic { public string text { get; set; } }
+}
+
+namespace TMPro
+{
+    public enum TextWrappingModes { Normal, NoWrap }
+    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+    public enum TextAlignmentOptions { Left = 513, Center = 514, Right = 516, TopLeft = 257, Top = 258 }
+    public class TMP_Text : UnityEngine.UI.Graphic
+    {
+        public string text { get; set; } = "";
+        public float fontSize { get; set; } = 18f;
+        public bool enableWordWrapping { get; set; } = true;
+        public TextAlignmentOptions alignment { get; set; }
+        public bool richText { get; set; } = true;
+        public TextWrappingModes textWrappingMode { get; set; }
+        public TextOverflowModes overflowMode { get; set; }
+    }
+    public class TextMeshProUGUI : TMP_Text { }
+}
+namespace UnityEngine
+{
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() { return new T(); }
+    }
+}
+namespace UnityEngine.Audio
+{
+    public class AudioMixer : Object
+    {
+        public readonly List<AudioMixerGroup> Groups = new List<AudioMixerGroup> { new AudioMixerGroup { name = "Master" }, new AudioMixerGroup { name = "SFX" } };
+        public AudioMixerGroup[] FindMatchingGroups(string path) { return Groups.Where(g => g.name.StartsWith(path ?? "")).ToArray(); }
+    }
+}

@@ -1,0 +1,162 @@
+// Stand-in for the game's world, environment, character and piece types. EnvMan keeps the environment
+// list, the current environment and the day clock (from ZNet's world time); ZoneSystem keeps the global
+// keys; Player and SEMan keep the status effects; the pieces keep their ZDO values. Update runs with the
+// frame tick (UnityEngine.Frames.Tick), as the engine would run it.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public class EnvSetup
+{
+    public string m_name = "";
+    public bool m_default, m_isWet, m_isCold, m_isFreezing, m_isColdAtNight, m_isFreezingAtNight, m_alwaysDark;
+    public Color m_ambColorDay = Color.gray, m_ambColorNight = Color.black;
+    public Color m_fogColorDay = Color.white, m_fogColorMorning = Color.white, m_fogColorEvening = Color.white, m_fogColorNight = Color.black;
+    public Color m_fogColorSunDay = Color.white, m_fogColorSunMorning = Color.white, m_fogColorSunEvening = Color.white;
+    public Color m_sunColorDay = Color.white, m_sunColorMorning = Color.white, m_sunColorEvening = Color.white, m_sunColorNight = Color.black;
+    public float m_fogDensityDay = 0.001f, m_fogDensityMorning = 0.001f, m_fogDensityEvening = 0.001f, m_fogDensityNight = 0.001f;
+    public float m_lightIntensityDay = 1.2f, m_lightIntensityNight;
+    public float m_auroraIntensityMorning, m_auroraIntensityEvening, m_auroraIntensityNight;
+    public float m_windMin, m_windMax = 1f;
+    public GameObject m_envObject;
+    public GameObject[] m_psystems = new GameObject[0];
+    public bool m_psystemsOutsideOnly;
+    public EnvSetup Clone() { return (EnvSetup)MemberwiseClone(); }
+}
+
+public class EnvEntry { public string m_environment = ""; public EnvSetup m_env; public float m_weight = 1f; }
+
+public class BiomeEnvSetup { public string m_name = ""; public Heightmap.Biome m_biome; public List<EnvEntry> m_environments = new List<EnvEntry>(); }
+
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+    public static bool s_isCold, s_isFreezing, s_isWet;
+    public List<EnvSetup> m_environments = new List<EnvSetup>();
+    public List<BiomeEnvSetup> m_biomes = new List<BiomeEnvSetup>();
+    public long m_dayLengthSec = 1200;
+    public long m_environmentDuration = 20;
+    public long m_environmentPeriod;
+    public EnvSetup m_currentEnv, m_prevEnv, m_nextEnv;
+    public string m_forceEnv = "";
+    public float m_transitionTimer = 2f;
+    public float m_debugTimeOfDay = -1f;
+    public double m_skipTime;
+    public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
+    public bool m_inAshlandsOrDeepnorth;
+    bool _skipping;
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) { instance = null; } }
+    private void Update()
+    {
+        long sec = (long)(ZNet.instance == null ? 0 : ZNet.instance.GetTimeSeconds());
+        if (_skipping) { UpdateTimeSkip(Time.deltaTime); }
+        UpdateEnvironment(sec, m_currentBiome);
+    }
+    public EnvSetup GetEnv(string name) { return m_environments.FirstOrDefault(e => e.m_name == name); }
+    public EnvSetup GetCurrentEnvironment() { return m_currentEnv; }
+    public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; }
+    /// <summary>Moves to the forced environment, or the biome's first, and sets the cold and wet flags from it.</summary>
+    public void UpdateEnvironment(long sec, Heightmap.Biome biome)
+    {
+        m_environmentPeriod = sec / Math.Max(1, m_environmentDuration);
+        EnvSetup env = m_forceEnv.Length > 0 ? GetEnv(m_forceEnv) : null;
+        if (env == null)
+        {
+            BiomeEnvSetup b = m_biomes.FirstOrDefault(x => x.m_biome == biome);
+            env = b != null && b.m_environments.Count > 0 ? b.m_environments[0].m_env : m_environments.FirstOrDefault(e => e.m_default) ?? m_environments.FirstOrDefault();
+        }
+        if (env != null && env != m_currentEnv) { QueueEnvironment(env); }
+        if (m_currentEnv != null) { SetEnv(m_currentEnv, 1f, 0f, 0f, 0f, Time.deltaTime); }
+    }
+    void QueueEnvironment(EnvSetup env) { m_prevEnv = m_currentEnv; m_nextEnv = env; m_currentEnv = env; m_transitionTimer = 0f; }
+    public void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
+    {
+        s_isWet = env.m_isWet;
+        s_isCold = env.m_isCold || (IsNight() && env.m_isColdAtNight);
+        s_isFreezing = env.m_isFreezing || (IsNight() && env.m_isFreezingAtNight);
+        RenderSettingsLog.Add(env.m_name + " fog " + env.m_fogDensityDay.ToString("0.####"));
+    }
+    public static readonly List<string> RenderSettingsLog = new List<string>();
+    public int GetDay() { return GetDay(ZNet.instance == null ? 0 : ZNet.instance.GetTimeSeconds()); }
+    public int GetDay(double time) { return (int)(time / m_dayLengthSec); }
+    public float GetDayFraction() { return m_debugTimeOfDay >= 0f ? m_debugTimeOfDay : (float)((ZNet.instance == null ? 0 : ZNet.instance.GetTimeSeconds()) % m_dayLengthSec / m_dayLengthSec); }
+    public static bool IsDay() { return instance != null && instance.GetDayFraction() >= 0.25f && instance.GetDayFraction() < 0.75f; }
+    public static bool IsNight() { return !IsDay(); }
+    public static bool IsCold() { return s_isCold && !s_isFreezing; }
+    public static bool IsFreezing() { return s_isFreezing; }
+    public static bool IsWet() { return s_isWet; }
+    public static bool CanSleep() { return IsNight() || (instance != null && instance.GetDayFraction() > 0.7f); }
+    public bool IsTimeSkipping() { return _skipping; }
+    /// <summary>Starts the sleep skip: the world's clock moves on to the next morning over the following frames.</summary>
+    public void SkipToMorning()
+    {
+        double now = ZNet.instance.GetTimeSeconds();
+        double morning = (GetDay(now) + 1) * (double)m_dayLengthSec + m_dayLengthSec * 0.25;
+        m_skipTime = morning;
+        _skipping = true;
+    }
+    public void UpdateTimeSkip(float dt)
+    {
+        if (!_skipping) { return; }
+        ZNet.instance.WorldTime = m_skipTime;
+        _skipping = false;
+    }
+}
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+    public readonly HashSet<string> m_globalKeys = new HashSet<string>();
+    public readonly HashSet<Vector2i> m_loadedZones = new HashSet<Vector2i>();
+    public float m_waterLevel = 30f;
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) { instance = null; } }
+    public static Vector2i GetZone(Vector3 point) { return new Vector2i(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f)); }
+    public static int GetSectorIndex(Vector2i zone) { return (zone.y + 256) * 512 + zone.x + 256; }
+    public bool IsZoneLoaded(Vector3 point) { return m_loadedZones.Contains(GetZone(point)); }
+    public bool IsZoneLoaded(Vector2i zone) { return m_loadedZones.Contains(zone); }
+    public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLowerInvariant()); }
+    public void SetGlobalKey(string name) { RPC_SetGlobalKey(ZDOMan.GetSessionID(), name); }
+    public void RemoveGlobalKey(string name) { RPC_RemoveGlobalKey(ZDOMan.GetSessionID(), name); }
+    public void RPC_SetGlobalKey(long sender, string name) { GlobalKeyAdd(name, true); }
+    public void RPC_RemoveGlobalKey(long sender, string name) { m_globalKeys.Remove(name.ToLowerInvariant()); }
+    public void GlobalKeyAdd(string keyStr, bool canSaveToServerOptionKeys = true) { m_globalKeys.Add(keyStr.ToLowerInvariant()); }
+    public List<string> GetGlobalKeys() { return m_globalKeys.ToList(); }
+    public void UpdateTTL(float dt) { }
+}
+
+public struct BiomeSector { public Heightmap.Biome Biome; public BiomeSector(Heightmap.Biome biome) { Biome = biome; } }
+
+public class WorldGenerator
+{
+    public static WorldGenerator instance;
+    /// <summary>Biomes by distance from the centre, in rings of 2000 metres.</summary>
+    public Func<float, float, Heightmap.Biome> BiomeAt = (x, z) =>
+    {
+        float d = Mathf.Sqrt(x * x + z * z);
+        return d < 2000f ? Heightmap.Biome.Meadows : d < 4000f ? Heightmap.Biome.BlackForest : d < 6000f ? Heightmap.Biome.Plains : Heightmap.Biome.Mountain;
+    };
+    public BiomeSector GetBiomeSector(Vector3 p, bool includeOcean = true) { return new BiomeSector(BiomeAt(p.x, p.z)); }
+    public BiomeSector GetBiomeSector(float x, float z, bool includeOcean = true) { return new BiomeSector(BiomeAt(x, z)); }
+    public Heightmap.Biome GetBiome(Vector3 p) { return BiomeAt(p.x, p.z); }
+    public Heightmap.Biome GetBiome(float x, float z) { return BiomeAt(x, z); }
+    public float GetHeight(float x, float z) { return 32f; }
+}
+
+public class Heightmap : MonoBehaviour
+{
+    [Flags] public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    public static readonly List<Heightmap> Instances = new List<Heightmap>();
+    public Mesh m_renderMesh = new Mesh();
+    public Mesh m_collisionMesh = new Mesh();
+    public Material m_material;
+    public Biome[] m_cornerBiomes = { Biome.Meadows, Biome.Meadows, Biome.Meadows, Biome.Meadows };
+    private void Awake() { Instances.Add(this); }
+    private void OnDestroy() { Instances.Remove(this); }
+    public static List<Heightmap> GetAllHeightmaps() { return Instances; }
+    public static Color GetBiomeColor(Biome biome) { return new Color(((int)biome & 7) / 7f, ((int)biome >> 3 & 7) / 7f, ((int)biome >> 6 & 7) / 7f, 0f); }
+    public static bool GetHeight(Vector3 p, out float height) { height = 32f; return true; }
+    public void RebuildRenderMesh() { }
+}
