@@ -9,6 +9,11 @@ using BepInEx.Configuration;
 
 namespace BepInEx
 {
+    public static class Paths
+    {
+        public static string ConfigPath { get; set; } = Path.Combine(Path.GetTempPath(), "cyribex-config");
+    }
+
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {

@@ -49,6 +49,9 @@ public class SE_Stats : StatusEffect
     public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
 }
 
+public class SE_Rested : SE_Stats { }
+public class SE_Poison : StatusEffect { public float m_damageLeft, m_damagePerHit; }
+
 public class SE_Wet : SE_Stats
 {
     public override void UpdateStatusEffect(float dt) { base.UpdateStatusEffect(dt); }
@@ -106,6 +109,7 @@ public class Skills { public enum SkillType { None, Swords, Knives, Clubs, Polea
 
 public class Character : MonoBehaviour
 {
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss }
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
     public float m_health = 100f;
@@ -162,6 +166,7 @@ public class Inventory
     readonly List<ItemDrop.ItemData> _items = new List<ItemDrop.ItemData>();
     public List<ItemDrop.ItemData> GetAllItems() { return _items; }
     public void AddItem(ItemDrop.ItemData item) { _items.Add(item); }
+    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false) { return _items.FirstOrDefault(i => i.m_shared.m_name == name); }
     public int CountItems(string name) { return _items.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack); }
     public bool RemoveItem(string name, int amount)
     {
@@ -175,11 +180,19 @@ public class Inventory
     }
 }
 
+public class PlayerStats { public readonly Dictionary<string, float> m_stats = new Dictionary<string, float>(); }
+
 public class PlayerProfile
 {
     public string m_playerName = "";
     public long m_playerID = 1;
     public string GetName() { return m_playerName; }
+    public Vector3? CustomSpawn, DeathPoint;
+    public PlayerStats m_playerStats = new PlayerStats();
+    public bool HaveCustomSpawnPoint() { return CustomSpawn.HasValue; }
+    public Vector3 GetCustomSpawnPoint() { return CustomSpawn ?? Vector3.zero; }
+    public bool HaveDeathPoint() { return DeathPoint.HasValue; }
+    public Vector3 GetDeathPoint() { return DeathPoint ?? Vector3.zero; }
     public long GetPlayerID() { return m_playerID; }
 }
 
@@ -204,6 +217,8 @@ public class Player : Humanoid
     public bool InShelter() { return Sheltered; }
     public bool InLoadingScreen() { return m_loading; }
     public ItemDrop.ItemData GetAttachedItem() { return null; }
+    public Animator m_animator;
+    public bool m_underRoof;
     /// <summary>Adds or removes the native wet, cold and freezing effects as the environment says.</summary>
     public void UpdateEnvStatusEffects(float dt)
     {
@@ -250,4 +265,8 @@ public class Hud : MonoBehaviour
     }
 }
 
-public class Minimap : MonoBehaviour { public static Minimap instance; private void Awake() { instance = this; } }
+public class Minimap : MonoBehaviour { public static Minimap instance; public UnityEngine.UI.RawImage m_mapImageLarge, m_mapImageSmall; private void Awake() { instance = this; } }
+
+public class EnemyHud : MonoBehaviour { public static EnemyHud instance; private void Awake() { instance = this; } }
+public class GameCamera : MonoBehaviour { public static GameCamera instance; private void Awake() { instance = this; } }
+public class ClosedCaptions { public enum CaptionType { Default, Dialogue, Text, Enemy } }

@@ -7,6 +7,11 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
+public static class StringExtensionMethods
+{
+    public static int GetStableHashCode(this string s) { return StableHash.Of(s); }
+}
+
 public static class StableHash
 {
     public static int Of(string s) { unchecked { int h = 5381; foreach (char c in s ?? "") { h = h * 33 + c; } return h; } }
@@ -56,7 +61,9 @@ public class ZDO
     public Vector3 GetPosition() { return _position; }
     public void SetPosition(Vector3 p) { _position = p; DataRevision++; }
     public Quaternion GetRotation() { return Get(StableHash.Of("rotation"), Quaternion.identity); }
-    public Vector2i GetSector() { return ZoneSystem.GetZone(_position); }
+    public Vector2s GetSector() { return ZoneSystem.GetZone(_position); }
+    public Vector2s GetSectorIndex() { return ZoneSystem.GetZone(_position); }
+    public int TempRemoveEarmark = -1;
     public long GetOwner() { return _owner; }
     public bool HasOwner() { return _owner != 0; }
     public bool IsOwner() { return ZDOMan.instance != null && _owner == ZDOMan.GetSessionID(); }
@@ -94,16 +101,6 @@ public class ZDO
     public void Set(int hash, byte[] value) { Put(hash, value); }
 }
 
-public struct Vector2i : IEquatable<Vector2i>
-{
-    public int x, y;
-    public Vector2i(int x, int y) { this.x = x; this.y = y; }
-    public bool Equals(Vector2i o) { return x == o.x && y == o.y; }
-    public override bool Equals(object o) { return o is Vector2i v && Equals(v); }
-    public override int GetHashCode() { return x * 73856093 ^ y * 19349663; }
-    public static bool operator ==(Vector2i a, Vector2i b) { return a.Equals(b); }
-    public static bool operator !=(Vector2i a, Vector2i b) { return !a.Equals(b); }
-}
 
 public class ZDOMan
 {
@@ -114,7 +111,14 @@ public class ZDOMan
     uint _next = 1;
     public ZDOMan(long sessionID) { s_sessionID = sessionID; instance = this; }
     public static long GetSessionID() { return s_sessionID; }
-    public class ZDOPeer { public ZNetPeer m_peer; public readonly Dictionary<ZDOID, long> m_zdos = new Dictionary<ZDOID, long>(); public readonly HashSet<ZDOID> m_forceSend = new HashSet<ZDOID>(); }
+    public class ZDOPeer
+    {
+        public struct PeerZDOInfo { public uint m_dataRevision; public long m_ownerRevision; public float m_syncTime; }
+        public ZNetPeer m_peer;
+        public readonly Dictionary<ZDOID, PeerZDOInfo> m_zdos = new Dictionary<ZDOID, PeerZDOInfo>();
+        public readonly HashSet<ZDOID> m_forceSend = new HashSet<ZDOID>();
+        public bool ShouldSend(ZDO zdo) { return !m_zdos.TryGetValue(zdo.m_uid, out PeerZDOInfo i) || zdo.DataRevision > i.m_dataRevision || zdo.OwnerRevision > i.m_ownerRevision; }
+    }
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
         ZDO zdo = new ZDO(new ZDOID(s_sessionID, _next++), position);
@@ -127,7 +131,7 @@ public class ZDOMan
     public void DestroyZDO(ZDO zdo) { m_objectsByID.Remove(zdo.m_uid); }
     public List<ZDO> GetAllZDOs() { return m_objectsByID.Values.ToList(); }
     public void CreateSyncList(ZDOPeer peer, List<ZDO> toSync) { toSync.AddRange(m_objectsByID.Values.Where(z => z.GetOwner() != peer.m_peer.m_uid)); }
-    public bool SendZDOs(ZDOPeer peer, bool flush) { var list = new List<ZDO>(); CreateSyncList(peer, list); foreach (ZDO z in list) { peer.m_zdos[z.m_uid] = z.DataRevision; } return list.Count > 0; }
+    public bool SendZDOs(ZDOPeer peer, bool flush) { var list = new List<ZDO>(); CreateSyncList(peer, list); list.RemoveAll(z => !peer.ShouldSend(z)); foreach (ZDO z in list) { peer.m_zdos[z.m_uid] = new ZDOPeer.PeerZDOInfo { m_dataRevision = z.DataRevision, m_ownerRevision = z.OwnerRevision, m_syncTime = Time.time }; } return list.Count > 0; }
     public void ShutDown() { m_objectsByID.Clear(); }
 }
 
@@ -159,6 +163,7 @@ public class ZPackage
     public Vector3 ReadVector3() { return Next<Vector3>(); }
     public ZDOID ReadZDOID() { return Next<ZDOID>(); }
     public int Size() { return _items.Count; }
+    public System.IO.BinaryReader m_reader = new System.IO.BinaryReader(new System.IO.MemoryStream());
     public int GetPos() { return _read; }
     public void SetPos(int pos) { _read = pos; }
     public byte[] GetArray() { return _items.OfType<byte[]>().FirstOrDefault() ?? new byte[0]; }
@@ -203,6 +208,7 @@ public class ZNetPeer
     public ZRpc m_rpc;
     public ISocket m_socket;
     public long m_uid;
+    public long m_playerID;
     public string m_playerName = "";
     public Vector3 m_refPos;
     public ZDOID m_characterID;
@@ -241,10 +247,11 @@ public class ZRoutedRpc
     }
 }
 
+public enum OnlineBackendType { Steamworks, PlayFab, CustomSocket }
+
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
-    public enum OnlineBackendType { Steamworks, PlayFab, CustomSocket }
     public static OnlineBackendType m_onlineBackend = OnlineBackendType.Steamworks;
     public bool IsServerInstance = true;
     public bool Dedicated;
@@ -279,6 +286,7 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() { return _zdo; }
     public void SetZDO(ZDO zdo) { _zdo = zdo; }
     public bool IsValid() { return _zdo != null && _zdo.IsValid(); }
+    public void ResetZDO() { _zdo = null; }
     public bool IsOwner() { return _zdo != null && _zdo.IsOwner(); }
     public void ClaimOwnership() { _zdo?.SetOwner(ZDOMan.GetSessionID()); }
     public string GetPrefabName() { return Utils.GetPrefabName(gameObject); }
@@ -301,6 +309,8 @@ public class ZNetScene : MonoBehaviour
     private void Awake() { instance = this; }
     public GameObject GetPrefab(string name) { return m_prefabs.FirstOrDefault(p => p.name == name); }
     public GameObject GetPrefab(int hash) { return m_prefabs.FirstOrDefault(p => StableHash.Of(p.name) == hash); }
+    public bool InLoadingScreen() { return false; }
+    public bool HaveInstanceInSector(Vector2s sector) { return m_instances.Keys.Any(z => z.GetSector() == sector); }
     public ZNetView FindInstance(ZDO zdo) { return m_instances.TryGetValue(zdo, out ZNetView v) ? v : null; }
     /// <summary>Creates a live object for a ZDO from the prefab its hash names.</summary>
     public GameObject CreateObject(ZDO zdo)
@@ -349,7 +359,9 @@ public static class ZInput
 
 public class Localization
 {
-    public static Localization instance { get; set; } = new Localization();
+    public static Localization m_instance = new Localization();
+    public static Localization instance { get { return m_instance; } set { m_instance = value; } }
+    public readonly Dictionary<string, string> m_cache = new Dictionary<string, string>();
     public static event Action OnLanguageChange;
     public readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
     public void AddWord(string key, string text) { m_translations[key] = text; }

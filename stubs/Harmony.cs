@@ -1,4 +1,4 @@
-// Stand-in for the PatchAll(Type) overload that the plug-in's files call and Lib.Harmony 2.4.3 lacks:
+// Stand-in for the PatchAll(Type) and UnpatchSelf() members that the plug-in's files call and Lib.Harmony 2.4.3 lacks:
 // it patches with the one class's Harmony attributes, as Lib.Harmony's own class processor does.
 using System;
 
@@ -9,6 +9,11 @@ namespace HarmonyLib
         public static void PatchAll(this Harmony harmony, Type type)
         {
             harmony.CreateClassProcessor(type).Patch();
+        }
+
+        public static void UnpatchSelf(this Harmony harmony)
+        {
+            harmony.UnpatchAll(harmony.Id);
         }
     }
 }

@@ -48,6 +48,7 @@ public class Piece : MonoBehaviour
     private void OnDestroy() { s_allPieces.Remove(this); }
     public void SetCreator(long uid) { m_creator = uid; m_nview?.GetZDO()?.Set(ZDOVars.s_creator, uid); }
     public long GetCreator() { return m_creator; }
+    public bool IsPlacedByPlayer() { return m_creator != 0; }
     public bool IsCreator() { return m_creator == Player.m_localPlayer?.GetPlayerID(); }
 }
 
@@ -207,6 +208,7 @@ public class Pickable : MonoBehaviour
     public GameObject m_itemPrefab;
     public int Dropped;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public bool m_picked;
     public bool GetPicked() { return m_nview.GetZDO().GetBool("picked"); }
     public void RPC_Pick(long sender, int bonus)
     {
@@ -239,6 +241,7 @@ public class OfferingBowl : MonoBehaviour
     public bool m_useItemStands;
     public string m_useItemText = "";
     public int Spawned;
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return item != null && Interact(user, false, false); }
     public string GetHoverText() { return m_name + "\n[E] " + m_useItemText; }
     /// <summary>Takes the boss items from the user's inventory and summons.</summary>
     public bool Interact(Humanoid user, bool hold, bool alt)
@@ -254,7 +257,7 @@ public class OfferingBowl : MonoBehaviour
 
 public class Trader : MonoBehaviour
 {
-    [Serializable] public class TradeItem { public ItemDrop m_prefab; public int m_stack = 1; public int m_price = 100; public string m_requiredGlobalKey = ""; }
+    [Serializable] public class TradeItem { public ItemDrop m_prefab; public int m_stack = 1; public int m_price = 100; public string m_requiredGlobalKey = ""; public string m_tooltip = ""; public EffectList m_buyPlayerEffects = new EffectList(); }
     public List<TradeItem> m_items = new List<TradeItem>();
     public List<TradeItem> GetAvailableItems()
     {
@@ -280,6 +283,9 @@ public class Fish : MonoBehaviour
 
 public class FishingFloat : MonoBehaviour
 {
+    public float m_range = 20f;
+    public bool InWater = true;
+    public bool IsInWater() { return InWater; }
     static readonly List<FishingFloat> s_all = new List<FishingFloat>();
     private void Awake() { s_all.Add(this); }
     private void OnDestroy() { s_all.Remove(this); }
@@ -311,6 +317,7 @@ public class RandomEvent
     public List<SpawnSystem.SpawnData> m_spawn = new List<SpawnSystem.SpawnData>();
     public RandomEvent Clone() { RandomEvent e = (RandomEvent)MemberwiseClone(); e.m_spawn = m_spawn.ToList(); return e; }
     public float GetTime() { return m_time; }
+    public string GetHudText() { return m_name; }
 }
 
 public class RandEventSystem : MonoBehaviour
@@ -374,14 +381,24 @@ public class ZSFX : MonoBehaviour
     public AudioClip[] m_audioClips = new AudioClip[0];
     public float m_minPitch = 1f, m_maxPitch = 1f, m_minVol = 1f, m_maxVol = 1f;
     public AudioSource m_audioSource;
+    public ClosedCaptions.CaptionType m_captionType;
+    public ZDOID m_sfxCreator = ZDOID.None;
     private void Awake() { Instances.Add(this); m_audioSource = GetComponent<AudioSource>(); }
     private void OnDestroy() { Instances.Remove(this); }
     public float GetVolumeModifier() { return 1f; }
     public void Play() { if (m_audioSource != null && m_audioClips.Length > 0) { m_audioSource.clip = m_audioClips[0]; m_audioSource.Play(); } }
 }
 
-public class ZSyncTransform : MonoBehaviour
+public interface IMonoUpdater { }
+
+public class ZSyncTransform : MonoBehaviour, IMonoUpdater
 {
+    public Rigidbody m_body;
+    public ZSyncTransform m_characterParentSync;
+    public bool m_tempParentCached;
+    public Vector3 GetVelocity() { return Vector3.zero; }
+    public static Vector3 GetPosition(ZDO zdo) { return zdo.GetPosition(); }
+    public bool GetRelativePosition(ZDO zdo, out ZDOID parent, out string attachJoint, out Vector3 relativePos, out Quaternion relativeRot, out Vector3 relativeVel) { parent = ZDOID.None; attachJoint = ""; relativePos = Vector3.zero; relativeRot = Quaternion.identity; relativeVel = Vector3.zero; return false; }
     public static readonly List<ZSyncTransform> Instances = new List<ZSyncTransform>();
     public bool m_syncPosition = true, m_syncRotation = true, m_syncScale, m_syncBodyVelocity;
     public ZNetView m_nview;
@@ -404,6 +421,10 @@ public class ZSyncTransform : MonoBehaviour
 public class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance;
+    public float m_amountScale = 1f;
+    public int Cleared;
+    public void ClearAll() { Cleared++; }
+    public Vector3 GetVegPatchCenter(Vector2Int patch) { return new Vector3(patch.x * 16f, 0f, patch.y * 16f); }
     [Serializable] public class Clutter { public string m_name = ""; public GameObject m_prefab; public bool m_enabled = true; }
     public List<Clutter> m_clutter = new List<Clutter>();
     private void Awake() { instance = this; }
@@ -436,3 +457,50 @@ public struct Vector2s : IEquatable<Vector2s>
     public static bool operator ==(Vector2s a, Vector2s b) { return a.Equals(b); }
     public static bool operator !=(Vector2s a, Vector2s b) { return !a.Equals(b); }
 }
+
+public class EffectList
+{
+    [Serializable] public class EffectData { public GameObject m_prefab; public bool m_enabled = true; }
+    public EffectData[] m_effectPrefabs = new EffectData[0];
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    {
+        return m_effectPrefabs.Where(e => e.m_enabled && e.m_prefab != null).Select(e => UnityEngine.Object.Instantiate(e.m_prefab, basePos, baseRot)).ToArray();
+    }
+}
+
+public class EffectArea : MonoBehaviour
+{
+    [Flags] public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128 }
+    public Type m_type;
+    public static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
+    private void Awake() { s_allAreas.Add(this); }
+    private void OnDestroy() { s_allAreas.Remove(this); }
+}
+
+public class PrivateArea : MonoBehaviour
+{
+    public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
+    public float m_radius = 32f;
+    public bool Enabled = true;
+    private void Awake() { m_allAreas.Add(this); }
+    private void OnDestroy() { m_allAreas.Remove(this); }
+    public bool IsEnabled() { return Enabled; }
+    public bool IsInside(Vector3 point, float radius) { return Vector3.Distance(transform.position, point) < m_radius + radius; }
+    public static bool InsideFactionArea(Vector3 point, Character.Faction faction) { return false; }
+}
+
+public class Floating : MonoBehaviour
+{
+    public static float GetWaterLevel(Vector3 point, ref WaterVolume previous) { if (previous == null) { previous = WaterVolume.Instances.FirstOrDefault(); } return previous == null ? -10000f : previous.GetWaterSurface(point); }
+}
+
+public class TombStone : MonoBehaviour { }
+public class Vagon : MonoBehaviour { }
+public class Teleport : MonoBehaviour { }
+public class TeleportWorld : MonoBehaviour { }
+public class DungeonGenerator : MonoBehaviour { }
+public class LocationProxy : MonoBehaviour { }
+public class TreeBase : MonoBehaviour { }
+public class TreeLog : MonoBehaviour { }
+
+public enum GlobalKeys { PlayerEvents, NoPortals, NoMap, Preset }

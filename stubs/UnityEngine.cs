@@ -133,6 +133,8 @@ namespace UnityEngine
         public T GetComponent<T>() { return Components.OfType<T>().FirstOrDefault(); }
         public Component GetComponent(Type t) { return Components.FirstOrDefault(t.IsInstanceOfType); }
         public T GetComponentInChildren<T>() { return GetComponentsInChildren<T>().FirstOrDefault(); }
+        public T GetComponentInParent<T>() { return transform.GetComponentInParent<T>(); }
+        public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -174,6 +176,9 @@ namespace UnityEngine
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
         public Component GetComponent(Type t) { return gameObject.GetComponent(t); }
         public T GetComponentInChildren<T>() { return gameObject.GetComponentInChildren<T>(); }
+        public T GetComponentInChildren<T>(bool includeInactive) { return gameObject.GetComponentInChildren<T>(includeInactive); }
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> into) { into.Clear(); into.AddRange(gameObject.GetComponentsInChildren<T>(includeInactive)); }
+        public void GetComponentsInChildren<T>(List<T> into) { GetComponentsInChildren(false, into); }
         public T[] GetComponentsInChildren<T>() { return gameObject.GetComponentsInChildren<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
         public T GetComponentInParent<T>()
@@ -284,6 +289,7 @@ namespace UnityEngine
         public static float Min(float a, float b) { return Math.Min(a, b); }
         public static int Min(int a, int b) { return Math.Min(a, b); }
         public static float Max(float a, float b) { return Math.Max(a, b); }
+        public static float Max(params float[] values) { return values.Max(); }
         public static int Max(int a, int b) { return Math.Max(a, b); }
         public static float Clamp(float v, float min, float max) { return v < min ? min : v > max ? max : v; }
         public static int Clamp(int v, int min, int max) { return v < min ? min : v > max ? max : v; }
@@ -425,6 +431,8 @@ namespace UnityEngine
         public static Color black { get { return new Color(0f, 0f, 0f); } }
         public static Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
         public static Color gray { get { return new Color(0.5f, 0.5f, 0.5f); } }
+        public float grayscale { get { return 0.299f * r + 0.587f * g + 0.114f * b; } }
+        public Color linear { get { return new Color(Mathf.Pow(r, 2.2f), Mathf.Pow(g, 2.2f), Mathf.Pow(b, 2.2f), a); } }
         public static Color Lerp(Color x, Color y, float t)
         {
             t = Mathf.Clamp01(t);
@@ -452,6 +460,22 @@ namespace UnityEngine
         }
     }
 
+    public struct Bounds
+    {
+        public Vector3 center, size;
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
+        public Vector3 extents { get { return size * 0.5f; } }
+        public Vector3 min { get { return center - extents; } }
+        public Vector3 max { get { return center + extents; } }
+        public float SqrDistance(Vector3 p) { Vector3 a = min, b = max; float dx = Math.Max(0f, Math.Max(a.x - p.x, p.x - b.x)), dy = Math.Max(0f, Math.Max(a.y - p.y, p.y - b.y)), dz = Math.Max(0f, Math.Max(a.z - p.z, p.z - b.z)); return dx * dx + dy * dy + dz * dz; }
+        public bool Contains(Vector3 p) { Vector3 a = min, b = max; return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z; }
+    }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+    public enum CubemapFace { Unknown = -1, PositiveX, NegativeX, PositiveY, NegativeY, PositiveZ, NegativeZ }
+    public static class GL { public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { } public static void PushMatrix() { } public static void PopMatrix() { } public static void LoadOrtho() { } }
     public struct Rect
     {
         public float x, y, width, height;
@@ -486,6 +510,9 @@ namespace UnityEngine
         public Transform Find(string n) { return children.FirstOrDefault(c => c.gameObject.name == n); }
         public Transform root { get { return _parent == null ? this : _parent.root; } }
         public void SetAsLastSibling() { }
+        public bool hasChanged { get; set; }
+        public Vector3 lossyScale { get { return localScale; } }
+        public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.parent) { if (t == p) { return true; } } return false; }
         public System.Collections.IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
     }
 
@@ -500,8 +527,13 @@ namespace UnityEngine
         public Vector2 offsetMax { get; set; }
     }
 
+    public class Rigidbody : Component { public Vector3 velocity { get; set; } }
+    public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; public Vector3 center { get; set; } }
+
     public class Collider : Component
     {
+        public Bounds bounds { get { return new Bounds(transform.position, Vector3.one); } }
+        public Vector3 ClosestPoint(Vector3 p) { return transform.position; }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
     }
@@ -539,6 +571,7 @@ namespace UnityEngine
     {
         static readonly List<string> Properties = new List<string>();
         public static Shader Find(string name) { return new Shader { name = name }; }
+        public bool isSupported { get { return true; } }
         public static int PropertyToID(string name) { if (!Properties.Contains(name)) { Properties.Add(name); } return Properties.IndexOf(name); }
     }
 
@@ -578,6 +611,10 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { }
         public RenderTexture(int width, int height, int depth, UnityEngine.Experimental.Rendering.GraphicsFormat format) : this(width, height, depth) { }
         public bool Create() { return true; }
+        public int anisoLevel { get; set; }
+        public float mipMapBias { get; set; }
+        public void GenerateMips() { }
+        public RenderTexture(RenderTextureDescriptor d) : this(d.width, d.height, d.depthBufferBits) { }
         public void Release() { }
         public bool IsCreated() { return true; }
     }
@@ -588,6 +625,19 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest) { Calls.Add("Blit " + (source == null ? "" : source.name)); }
         public static void Blit(Texture source, RenderTexture dest, Material mat) { Calls.Add("Blit " + (mat == null ? "" : mat.name)); }
         public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
+        public static void SetRenderTarget(RenderTexture rt, int mip, CubemapFace face, int depthSlice) { RenderTexture.active = rt; }
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { Blit(source, dest, mat); }
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass, int destDepthSlice) { Blit(source, dest, mat); }
+    }
+
+    public struct RenderTextureDescriptor
+    {
+        public int width, height, depthBufferBits, volumeDepth, mipCount;
+        public bool useMipMap, autoGenerateMips, sRGB;
+        public UnityEngine.Experimental.Rendering.GraphicsFormat graphicsFormat;
+        public UnityEngine.Rendering.TextureDimension dimension;
+        public RenderTextureDescriptor(int width, int height) : this() { this.width = width; this.height = height; volumeDepth = 1; }
+        public RenderTextureDescriptor(int width, int height, UnityEngine.Experimental.Rendering.GraphicsFormat format, int depth) : this(width, height) { graphicsFormat = format; depthBufferBits = depth; }
     }
 
     public static class QualitySettings { public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Linear; }
@@ -621,6 +671,9 @@ namespace UnityEngine
         public void SetVector(string n, Vector4 v) { _values[n] = v; }
         public void SetVector(int id, Vector4 v) { _values["#" + id] = v; }
         public void EnableKeyword(string k) { _values["kw:" + k] = true; }
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") { return _values.TryGetValue("tag:" + tag, out object v) ? (string)v : defaultValue; }
+        public void SetOverrideTag(string tag, string value) { _values["tag:" + tag] = value; }
+        public bool SetPass(int pass) { return true; }
         public void DisableKeyword(string k) { _values.Remove("kw:" + k); }
     }
 
@@ -634,6 +687,7 @@ namespace UnityEngine
     {
         readonly Dictionary<int, object> _values = new Dictionary<int, object>();
         public void Clear() { _values.Clear(); }
+        public bool HasProperty(int id) { return _values.ContainsKey(id); }
         public bool isEmpty { get { return _values.Count == 0; } }
         public void SetColor(int id, Color c) { _values[id] = c; }
         public void SetColor(string n, Color c) { _values[Shader.PropertyToID(n)] = c; }
@@ -655,6 +709,7 @@ namespace UnityEngine
         public Material[] materials { get { return sharedMaterials; } set { sharedMaterials = value; } }
         public UnityEngine.Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         public bool HasPropertyBlock() { return !_block.isEmpty; }
+        public void GetSharedMaterials(List<Material> into) { into.Clear(); into.AddRange(sharedMaterials); }
         public void GetPropertyBlock(MaterialPropertyBlock block) { block.Clear(); CopyInto(_block, block); }
         public void SetPropertyBlock(MaterialPropertyBlock block) { _block = new MaterialPropertyBlock(); if (block != null) { CopyInto(block, _block); } }
         static void CopyInto(MaterialPropertyBlock from, MaterialPropertyBlock to)
@@ -664,10 +719,10 @@ namespace UnityEngine
         }
     }
 
-    public class MeshRenderer : Renderer { }
+    public class MeshRenderer : Renderer { public bool receiveShadows { get; set; } = true; }
     public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
     public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } } }
-    public class ParticleSystemRenderer : Renderer { }
+    public class ParticleSystemRenderer : Renderer { public float lengthScale { get; set; } = 2f; public float velocityScale { get; set; } public float maxParticleSize { get; set; } = 0.5f; public ParticleSystemRenderMode renderMode { get; set; } }
 
     public class Mesh : Object
     {
@@ -675,6 +730,7 @@ namespace UnityEngine
         public Color32[] colors32 { get; set; } = new Color32[0];
         public Color[] colors { get; set; } = new Color[0];
         public int vertexCount { get { return vertices.Length; } }
+        public void GetUVs(int channel, List<Vector2> into) { into.Clear(); into.AddRange(vertices.Select(v => new Vector2(v.x, v.z))); }
         public void GetColors(List<Color32> into) { into.Clear(); into.AddRange(colors32); }
         public void GetColors(List<Color> into) { into.Clear(); into.AddRange(colors); }
         public void SetColors(List<Color32> from) { colors32 = from.ToArray(); }
@@ -700,6 +756,7 @@ namespace UnityEngine
         public int particleCount { get; private set; }
         public void Play() { isPlaying = true; }
         public void Stop() { isPlaying = false; }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { isPlaying = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { Clear(); } }
         public void Clear() { particleCount = 0; }
         public void Emit(int count) { particleCount += count; }
         public void Emit(EmitParams p, int count) { particleCount += count; }
@@ -713,6 +770,10 @@ namespace UnityEngine
             internal MainModule(ParticleSystem s) { _s = s; }
             public MinMaxGradient startColor { get { return new MinMaxGradient(_s.startColor); } set { _s.startColor = value.color; } }
             public int maxParticles { get; set; }
+            public bool playOnAwake { get; set; }
+            public ParticleSystemSimulationSpace simulationSpace { get; set; }
+            public MinMaxCurve startLifetime { get; set; }
+            public MinMaxCurve startSize { get; set; }
         }
         public struct EmissionModule
         {
@@ -727,6 +788,9 @@ namespace UnityEngine
             readonly ParticleSystem _s;
             internal ShapeModule(ParticleSystem s) { _s = s; }
             public float radius { get { return _s.radius; } set { _s.radius = value; } }
+            public float length { get; set; }
+            public float radiusThickness { get; set; }
+            public Vector3 position { get; set; }
         }
         public struct MinMaxCurve
         {
@@ -765,6 +829,7 @@ namespace UnityEngine
         public float spatialBlend { get; set; }
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
+        public float maxDistance { get; set; } = 500f;
         public bool isPlaying { get; private set; }
         public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public readonly List<AudioClip> Played = new List<AudioClip>();
@@ -785,12 +850,16 @@ namespace UnityEngine.Audio
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On }
+    public enum TextureDimension { Unknown = -1, None, Any, Tex2D, Tex3D, Cube, Tex2DArray }
+    public enum CullMode { Off, Front, Back }
+    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
 }
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { R8G8B8A8_UNorm = 8, R8_UNorm = 1, R16G16B16A16_SFloat = 48 }
+    public enum GraphicsFormat { R8_UNorm = 1, R8G8B8A8_UNorm = 8, R8G8B8A8_SRGB = 29, R16G16B16A16_SFloat = 48 }
+    public static class GraphicsFormatUtility { public static bool IsSRGBFormat(GraphicsFormat f) { return f == GraphicsFormat.R8G8B8A8_SRGB; } }
 }
 
 namespace UnityEngine.UI
@@ -802,7 +871,7 @@ namespace UnityEngine.UI
         public RectTransform rectTransform { get { return transform as RectTransform; } }
     }
     public class Image : Graphic { public Sprite sprite { get; set; } public bool preserveAspect { get; set; } }
-    public class RawImage : Graphic { public Texture texture { get; set; } }
+    public class RawImage : Graphic { public Texture texture { get; set; } public Material material { get; set; } public Material defaultMaterial { get; } = new Material(Shader.Find("UI/Default")); }
     public class Text : Graphic { public string text { get; set; } }
 }
 

@@ -25,7 +25,7 @@ public class EnvSetup
     public EnvSetup Clone() { return (EnvSetup)MemberwiseClone(); }
 }
 
-public class EnvEntry { public string m_environment = ""; public EnvSetup m_env; public float m_weight = 1f; }
+public class EnvEntry { public string m_environment = ""; public EnvSetup m_env; public float m_weight = 1f; public bool m_ashlandsOverride, m_deepnorthOverride; }
 
 public class BiomeEnvSetup { public string m_name = ""; public Heightmap.Biome m_biome; public List<EnvEntry> m_environments = new List<EnvEntry>(); }
 
@@ -70,7 +70,13 @@ public class EnvMan : MonoBehaviour
         if (env != null && env != m_currentEnv) { QueueEnvironment(env); }
         if (m_currentEnv != null) { SetEnv(m_currentEnv, 1f, 0f, 0f, 0f, Time.deltaTime); }
     }
-    void QueueEnvironment(EnvSetup env) { m_prevEnv = m_currentEnv; m_nextEnv = env; m_currentEnv = env; m_transitionTimer = 0f; }
+    public List<EnvEntry> GetAvailableEnvironments(Heightmap.Biome biome) { BiomeEnvSetup b = m_biomes.FirstOrDefault(x => x.m_biome == biome); return b == null ? null : b.m_environments; }
+    public EnvSetup SelectWeightedEnvironment(List<EnvEntry> environments) { return environments.OrderByDescending(e => e.m_weight).Select(e => e.m_env).FirstOrDefault(); }
+    public string GetEnvironmentOverride() { return m_forceEnv.Length > 0 ? m_forceEnv : null; }
+    public float RescaleDayFraction(float fraction) { return fraction; }
+    public void InterpolateEnvironment(EnvSetup from, EnvSetup to, float t) { }
+    public void QueueEnvironment(string name) { EnvSetup e = GetEnv(name); if (e != null) { QueueEnvironment(e); } }
+    public void QueueEnvironment(EnvSetup env) { m_prevEnv = m_currentEnv; m_nextEnv = env; m_currentEnv = env; m_transitionTimer = 0f; }
     public void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
     {
         s_isWet = env.m_isWet;
@@ -109,14 +115,15 @@ public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
     public readonly HashSet<string> m_globalKeys = new HashSet<string>();
-    public readonly HashSet<Vector2i> m_loadedZones = new HashSet<Vector2i>();
+    public readonly HashSet<Vector2s> m_loadedZones = new HashSet<Vector2s>();
     public float m_waterLevel = 30f;
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) { instance = null; } }
-    public static Vector2i GetZone(Vector3 point) { return new Vector2i(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f)); }
-    public static int GetSectorIndex(Vector2i zone) { return (zone.y + 256) * 512 + zone.x + 256; }
+    public static Vector2s GetZone(Vector3 point) { return new Vector2s(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f)); }
+    public static Vector2s GetSectorIndex(Vector3 point) { return GetZone(point); }
+    public bool GetGroundHeight(Vector3 p, out float height) { height = WorldGenerator.instance == null ? 32f : WorldGenerator.instance.GetHeight(p.x, p.z); return true; }
     public bool IsZoneLoaded(Vector3 point) { return m_loadedZones.Contains(GetZone(point)); }
-    public bool IsZoneLoaded(Vector2i zone) { return m_loadedZones.Contains(zone); }
+    public bool IsZoneLoaded(Vector2s zone) { return m_loadedZones.Contains(zone); }
     public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLowerInvariant()); }
     public void SetGlobalKey(string name) { RPC_SetGlobalKey(ZDOMan.GetSessionID(), name); }
     public void RemoveGlobalKey(string name) { RPC_RemoveGlobalKey(ZDOMan.GetSessionID(), name); }
@@ -124,7 +131,19 @@ public class ZoneSystem : MonoBehaviour
     public void RPC_RemoveGlobalKey(long sender, string name) { m_globalKeys.Remove(name.ToLowerInvariant()); }
     public void GlobalKeyAdd(string keyStr, bool canSaveToServerOptionKeys = true) { m_globalKeys.Add(keyStr.ToLowerInvariant()); }
     public List<string> GetGlobalKeys() { return m_globalKeys.ToList(); }
-    public void UpdateTTL(float dt) { }
+    public readonly Dictionary<Vector2s, float> m_zoneTTL = new Dictionary<Vector2s, float>();
+    public float m_zoneTTL_seconds = 4f;
+    /// <summary>Unloads a loaded zone that has held no object instance for the TTL.</summary>
+    public void UpdateTTL(float dt)
+    {
+        foreach (Vector2s zone in m_loadedZones.ToList())
+        {
+            if (ZNetScene.instance.HaveInstanceInSector(zone)) { m_zoneTTL[zone] = 0f; continue; }
+            m_zoneTTL[zone] = (m_zoneTTL.TryGetValue(zone, out float t) ? t : 0f) + dt;
+            if (m_zoneTTL[zone] > m_zoneTTL_seconds) { m_loadedZones.Remove(zone); m_zoneTTL.Remove(zone); }
+        }
+    }
+    private void Update() { UpdateTTL(Time.deltaTime); }
 }
 
 public struct BiomeSector { public Heightmap.Biome Biome; public BiomeSector(Heightmap.Biome biome) { Biome = biome; } }
@@ -159,4 +178,5 @@ public class Heightmap : MonoBehaviour
     public static Color GetBiomeColor(Biome biome) { return new Color(((int)biome & 7) / 7f, ((int)biome >> 3 & 7) / 7f, ((int)biome >> 6 & 7) / 7f, 0f); }
     public static bool GetHeight(Vector3 p, out float height) { height = 32f; return true; }
     public void RebuildRenderMesh() { }
+    public bool IsDistantLod;
 }
