@@ -153,7 +153,29 @@ namespace CyriBex.Core
     {
         internal ConfigEntry<T> Entry;
         public T Default { get; internal set; }
-        public T Value { get { return Entry.Value; } set { Entry.Value = value; } }
+        /// <summary>The value in effect: the server's where it has sent one, else this machine's own.</summary>
+        public T Value { get { return ServerHasValue ? ServerValue : Entry.Value; } set { Entry.Value = value; } }
+        /// <summary>This machine's own value, as its config file holds it.</summary>
+        public T Local { get { return Entry.Value; } }
+        public bool ServerHasValue { get; private set; }
+        public T ServerValue { get; private set; }
+        public string ServerText { get { return ServerHasValue ? Convert.ToString(ServerValue, CultureInfo.InvariantCulture) : null; } }
+        public string LocalText { get { return Convert.ToString(Entry.Value, CultureInfo.InvariantCulture); } }
+        /// <summary>Takes the value that the server sent, or drops it with null.</summary>
+        public void ReceiveServer(T value, bool has = true)
+        {
+            ServerValue = value;
+            ServerHasValue = has;
+            RaiseChanged();
+        }
+        /// <summary>Stores a new local value from its text; false with the reason where the text does not fit the setting.</summary>
+        public bool TrySetLocal(string text, out string reason)
+        {
+            try { Entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+            catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException) { reason = e.Message; return false; }
+            reason = null;
+            return true;
+        }
     }
 
     public sealed class ButtonSetting : Setting
@@ -302,7 +324,7 @@ namespace CyriBex.Core
     public static class ModuleSetParity
     {
         public enum ServerPresence { Unknown, Offline, WithCyriBex, WithoutCyriBex }
-        static readonly Dictionary<string, int> Protocols = new Dictionary<string, int>();
+        static readonly Dictionary<string, string> Protocols = new Dictionary<string, string>();
         static readonly Dictionary<string, ModulePresence> ServerModules = new Dictionary<string, ModulePresence>();
         public static ServerPresence Presence { get; private set; } = ServerPresence.Offline;
         public static int ModuleRevision { get; private set; }
@@ -324,7 +346,7 @@ namespace CyriBex.Core
             ModuleRevision++;
         }
 
-        public static void RegisterProtocol(string module, string name, int version) { Protocols[module + "/" + name] = version; ModuleRevision++; }
+        public static void RegisterProtocol(string module, string name, string version) { Protocols[module + "/" + name] = version; ModuleRevision++; }
         public static void UnregisterProtocol(string module, string name) { Protocols.Remove(module + "/" + name); ModuleRevision++; }
     }
 
@@ -351,7 +373,8 @@ namespace CyriBex.Core
         public string Id, Name, Environment, WarnId, WarnName, NextName;
         public int Severity;
         public bool HasWarning, HasForecast, HasEnvironmentSeconds;
-        public float WarningSeconds, NextSeconds, EnvironmentSeconds;
+        public float WarningSeconds;
+        public double NextSeconds, EnvironmentSeconds;
     }
 
     /// <summary>The hooks through which a weather module tells the shared HUD and map what the weather is.</summary>
@@ -364,13 +387,13 @@ namespace CyriBex.Core
         public static void NotifyChanged() { Changed?.Invoke(); }
         public static WeatherDisplayData Read() { return Provider == null ? default(WeatherDisplayData) : Provider(); }
 
-        public static string ForecastLine(string next, float seconds)
+        public static string ForecastLine(string next, double seconds)
         {
             if (string.IsNullOrEmpty(next)) { return ""; }
             return Lang.T("core.forecast_in", "{0} in {1}", next, Duration(seconds));
         }
 
-        public static string Duration(float seconds)
+        public static string Duration(double seconds)
         {
             int s = Math.Max(0, (int)Math.Ceiling(seconds));
             return s >= 60 ? (s / 60) + "m " + (s % 60).ToString("00") + "s" : s + "s";

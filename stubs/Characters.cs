@@ -50,7 +50,7 @@ public class SE_Stats : StatusEffect
 }
 
 public class SE_Rested : SE_Stats { }
-public class SE_Poison : StatusEffect { public float m_damageLeft, m_damagePerHit; }
+public class SE_Poison : StatusEffect { public float m_damageLeft, m_damagePerHit, m_timer; }
 
 public class SE_Wet : SE_Stats
 {
@@ -132,6 +132,7 @@ public class Character : MonoBehaviour
     public bool IsPlayer() { return this is Player; }
     public bool IsOwner() { return m_nview == null || m_nview.IsOwner(); }
     public bool InInterior() { return Interior; }
+    public static bool InInterior(Vector3 p) { return s_characters.Any(c => c.Interior && Vector3.Distance(c.transform.position, p) < 1f); }
     public static bool InInterior(Transform t) { Character c = t.GetComponent<Character>(); return c != null && c.Interior; }
     public bool InAttack() { return false; }
     public bool IsBlocking() { return false; }
@@ -180,7 +181,7 @@ public class Inventory
     }
 }
 
-public class PlayerStats { public readonly Dictionary<string, float> m_stats = new Dictionary<string, float>(); }
+public class PlayerStats : Dictionary<string, float> { }
 
 public class PlayerProfile
 {
@@ -244,7 +245,7 @@ public class MessageHud : MonoBehaviour
     public static MessageHud instance;
     public static readonly List<string> Shown = new List<string>();
     private void Awake() { instance = this; }
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showIconInPlace = false) { Shown.Add(text); }
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showIconInPlace = false, bool localize = true) { Shown.Add(text); }
 }
 
 public class Hud : MonoBehaviour
@@ -267,6 +268,6 @@ public class Hud : MonoBehaviour
 
 public class Minimap : MonoBehaviour { public static Minimap instance; public UnityEngine.UI.RawImage m_mapImageLarge, m_mapImageSmall; private void Awake() { instance = this; } }
 
-public class EnemyHud : MonoBehaviour { public static EnemyHud instance; private void Awake() { instance = this; } }
+public class EnemyHud : MonoBehaviour { public static EnemyHud instance; public bool BossShown; public bool ShowingBossHud() { return BossShown; } private void Awake() { instance = this; } }
 public class GameCamera : MonoBehaviour { public static GameCamera instance; private void Awake() { instance = this; } }
 public class ClosedCaptions { public enum CaptionType { Default, Dialogue, Text, Enemy } }

@@ -75,6 +75,7 @@ public class ZDO
     public int GetInt(int hash, int defaultValue = 0) { return Get(hash, defaultValue); }
     public int GetInt(string name, int defaultValue = 0) { return GetInt(StableHash.Of(name), defaultValue); }
     public void Set(int hash, int value) { Put(hash, value); }
+    public void Set(int hash, int value, bool okForNotOwner) { Put(hash, value); }
     public void Set(string name, int value) { Put(StableHash.Of(name), value); }
     public float GetFloat(int hash, float defaultValue = 0f) { return Get(hash, defaultValue); }
     public float GetFloat(string name, float defaultValue = 0f) { return GetFloat(StableHash.Of(name), defaultValue); }

@@ -99,7 +99,7 @@ public class Fermenter : MonoBehaviour
     public float m_fermentationDuration = 2400f;
     public bool Exposed;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
-    public string GetContent() { return m_nview.GetZDO().GetString(ZDOVars.s_content); }
+    public int GetContent() { string c = m_nview.GetZDO().GetString(ZDOVars.s_content); return string.IsNullOrEmpty(c) ? 0 : StableHash.Of(c); }
     public double GetFermentationTime()
     {
         DateTime start = new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_startTime));
@@ -107,7 +107,7 @@ public class Fermenter : MonoBehaviour
     }
     public Status GetStatus()
     {
-        if (string.IsNullOrEmpty(GetContent())) { return Status.Empty; }
+        if (GetContent() == 0) { return Status.Empty; }
         if (GetFermentationTime() > m_fermentationDuration) { return Status.Ready; }
         return Exposed ? Status.Exposed : Status.Fermenting;
     }
@@ -228,7 +228,7 @@ public class ItemStand : MonoBehaviour
     public StatusEffect m_guardianPower;
     public void Awake() { m_nview = GetComponent<ZNetView>(); }
     public bool HaveAttachment() { return m_visualName.Length > 0; }
-    public string GetAttachedItem() { return m_visualName; }
+    public int GetAttachedItem() { return m_visualName.Length == 0 ? 0 : StableHash.Of(m_visualName); }
     public void SetVisualItem(string itemName, int variant, int quality) { m_visualName = itemName ?? ""; }
 }
 
@@ -395,9 +395,9 @@ public class ZSyncTransform : MonoBehaviour, IMonoUpdater
 {
     public Rigidbody m_body;
     public ZSyncTransform m_characterParentSync;
-    public bool m_tempParentCached;
+    public ZDOID m_tempParentCached = ZDOID.None;
     public Vector3 GetVelocity() { return Vector3.zero; }
-    public static Vector3 GetPosition(ZDO zdo) { return zdo.GetPosition(); }
+    public Vector3 GetPosition() { return transform.position; }
     public bool GetRelativePosition(ZDO zdo, out ZDOID parent, out string attachJoint, out Vector3 relativePos, out Quaternion relativeRot, out Vector3 relativeVel) { parent = ZDOID.None; attachJoint = ""; relativePos = Vector3.zero; relativeRot = Quaternion.identity; relativeVel = Vector3.zero; return false; }
     public static readonly List<ZSyncTransform> Instances = new List<ZSyncTransform>();
     public bool m_syncPosition = true, m_syncRotation = true, m_syncScale, m_syncBodyVelocity;

@@ -136,6 +136,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>() { return transform.GetComponentInParent<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> into) { into.Clear(); into.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             IEnumerable<T> mine = Components.OfType<T>();
@@ -475,7 +476,7 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum CubemapFace { Unknown = -1, PositiveX, NegativeX, PositiveY, NegativeY, PositiveZ, NegativeZ }
-    public static class GL { public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { } public static void PushMatrix() { } public static void PopMatrix() { } public static void LoadOrtho() { } }
+    public static class GL { public const int QUADS = 7; public static bool sRGBWrite { get; set; } public static void Begin(int mode) { } public static void End() { } public static void Color(UnityEngine.Color c) { } public static void Vertex3(float x, float y, float z) { } public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { } public static void PushMatrix() { } public static void PopMatrix() { } public static void LoadOrtho() { } }
     public struct Rect
     {
         public float x, y, width, height;
@@ -527,7 +528,7 @@ namespace UnityEngine
         public Vector2 offsetMax { get; set; }
     }
 
-    public class Rigidbody : Component { public Vector3 velocity { get; set; } }
+    public class Rigidbody : Component { public Vector3 velocity { get; set; } public Vector3 angularVelocity { get; set; } public Quaternion rotation { get; set; } = Quaternion.identity; }
     public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; public Vector3 center { get; set; } }
 
     public class Collider : Component
@@ -552,6 +553,8 @@ namespace UnityEngine
             hit = default(RaycastHit);
             return false;
         }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q) { return Raycast(origin, direction, out hit, maxDistance, layerMask); }
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction q) { return OverlapSphereNonAlloc(position, radius, results, layerMask); }
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
         {
             return false;
@@ -627,12 +630,13 @@ namespace UnityEngine
         public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
         public static void SetRenderTarget(RenderTexture rt, int mip, CubemapFace face, int depthSlice) { RenderTexture.active = rt; }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { Blit(source, dest, mat); }
+        public static void Blit(Texture source, RenderTexture dest, int sourceDepthSlice, int destDepthSlice) { Blit(source, dest); }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass, int destDepthSlice) { Blit(source, dest, mat); }
     }
 
     public struct RenderTextureDescriptor
     {
-        public int width, height, depthBufferBits, volumeDepth, mipCount;
+        public int width, height, depthBufferBits, volumeDepth, mipCount, msaaSamples;
         public bool useMipMap, autoGenerateMips, sRGB;
         public UnityEngine.Experimental.Rendering.GraphicsFormat graphicsFormat;
         public UnityEngine.Rendering.TextureDimension dimension;
@@ -755,6 +759,8 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public int particleCount { get; private set; }
         public void Play() { isPlaying = true; }
+        public void Play(bool withChildren) { Play(); }
+        public void Clear(bool withChildren) { Clear(); }
         public void Stop() { isPlaying = false; }
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { isPlaying = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { Clear(); } }
         public void Clear() { particleCount = 0; }
@@ -796,6 +802,7 @@ namespace UnityEngine
         {
             public float constant;
             public MinMaxCurve(float c) { constant = c; }
+            public MinMaxCurve(float min, float max) { constant = (min + max) / 2f; }
             public static implicit operator MinMaxCurve(float c) { return new MinMaxCurve(c); }
         }
         public struct MinMaxGradient

@@ -41,8 +41,10 @@ public class EnvMan : MonoBehaviour
     public EnvSetup m_currentEnv, m_prevEnv, m_nextEnv;
     public string m_forceEnv = "";
     public float m_transitionTimer = 2f;
-    public float m_debugTimeOfDay = -1f;
-    public double m_skipTime;
+    public bool m_debugTimeOfDay;
+    public float m_debugTime = 0.5f;
+    public bool m_skipTime;
+    public double m_skipTarget;
     public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
     public bool m_inAshlandsOrDeepnorth;
     bool _skipping;
@@ -74,7 +76,7 @@ public class EnvMan : MonoBehaviour
     public EnvSetup SelectWeightedEnvironment(List<EnvEntry> environments) { return environments.OrderByDescending(e => e.m_weight).Select(e => e.m_env).FirstOrDefault(); }
     public string GetEnvironmentOverride() { return m_forceEnv.Length > 0 ? m_forceEnv : null; }
     public float RescaleDayFraction(float fraction) { return fraction; }
-    public void InterpolateEnvironment(EnvSetup from, EnvSetup to, float t) { }
+    public EnvSetup InterpolateEnvironment(EnvSetup from, EnvSetup to, float t) { EnvSetup e = from.Clone(); e.m_fogDensityDay = from.m_fogDensityDay + (to.m_fogDensityDay - from.m_fogDensityDay) * t; e.m_fogColorDay = Color.Lerp(from.m_fogColorDay, to.m_fogColorDay, t); e.m_name = t < 0.5f ? from.m_name : to.m_name; return e; }
     public void QueueEnvironment(string name) { EnvSetup e = GetEnv(name); if (e != null) { QueueEnvironment(e); } }
     public void QueueEnvironment(EnvSetup env) { m_prevEnv = m_currentEnv; m_nextEnv = env; m_currentEnv = env; m_transitionTimer = 0f; }
     public void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
@@ -87,7 +89,7 @@ public class EnvMan : MonoBehaviour
     public static readonly List<string> RenderSettingsLog = new List<string>();
     public int GetDay() { return GetDay(ZNet.instance == null ? 0 : ZNet.instance.GetTimeSeconds()); }
     public int GetDay(double time) { return (int)(time / m_dayLengthSec); }
-    public float GetDayFraction() { return m_debugTimeOfDay >= 0f ? m_debugTimeOfDay : (float)((ZNet.instance == null ? 0 : ZNet.instance.GetTimeSeconds()) % m_dayLengthSec / m_dayLengthSec); }
+    public float GetDayFraction() { return m_debugTimeOfDay ? m_debugTime : (float)((ZNet.instance == null ? 0 : ZNet.instance.GetTimeSeconds()) % m_dayLengthSec / m_dayLengthSec); }
     public static bool IsDay() { return instance != null && instance.GetDayFraction() >= 0.25f && instance.GetDayFraction() < 0.75f; }
     public static bool IsNight() { return !IsDay(); }
     public static bool IsCold() { return s_isCold && !s_isFreezing; }
@@ -100,14 +102,16 @@ public class EnvMan : MonoBehaviour
     {
         double now = ZNet.instance.GetTimeSeconds();
         double morning = (GetDay(now) + 1) * (double)m_dayLengthSec + m_dayLengthSec * 0.25;
-        m_skipTime = morning;
+        m_skipTarget = morning;
+        m_skipTime = true;
         _skipping = true;
     }
     public void UpdateTimeSkip(float dt)
     {
         if (!_skipping) { return; }
-        ZNet.instance.WorldTime = m_skipTime;
+        ZNet.instance.WorldTime = m_skipTarget;
         _skipping = false;
+        m_skipTime = false;
     }
 }
 
@@ -125,6 +129,8 @@ public class ZoneSystem : MonoBehaviour
     public bool IsZoneLoaded(Vector3 point) { return m_loadedZones.Contains(GetZone(point)); }
     public bool IsZoneLoaded(Vector2s zone) { return m_loadedZones.Contains(zone); }
     public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLowerInvariant()); }
+    public bool GetGlobalKey(string name, out string value) { value = m_globalKeys.Where(k => k.StartsWith(name.ToLowerInvariant() + " ")).Select(k => k.Substring(name.Length + 1)).FirstOrDefault(); return value != null || GetGlobalKey(name); }
+    public bool GetGlobalKey(GlobalKeys key) { return GetGlobalKey(key.ToString()); }
     public void SetGlobalKey(string name) { RPC_SetGlobalKey(ZDOMan.GetSessionID(), name); }
     public void RemoveGlobalKey(string name) { RPC_RemoveGlobalKey(ZDOMan.GetSessionID(), name); }
     public void RPC_SetGlobalKey(long sender, string name) { GlobalKeyAdd(name, true); }
@@ -146,7 +152,13 @@ public class ZoneSystem : MonoBehaviour
     private void Update() { UpdateTTL(Time.deltaTime); }
 }
 
-public struct BiomeSector { public Heightmap.Biome Biome; public BiomeSector(Heightmap.Biome biome) { Biome = biome; } }
+public class BiomeSector
+{
+    public Heightmap.Biome Biome;
+    public BiomeSector(Heightmap.Biome biome) { Biome = biome; }
+    public static implicit operator Heightmap.Biome(BiomeSector s) { return s == null ? Heightmap.Biome.None : s.Biome; }
+    public static implicit operator BiomeSector(Heightmap.Biome b) { return new BiomeSector(b); }
+}
 
 public class WorldGenerator
 {
@@ -164,17 +176,17 @@ public class WorldGenerator
     public float GetHeight(float x, float z) { return 32f; }
 }
 
-public class Heightmap : MonoBehaviour
+public class Heightmap : MonoBehaviour, IMonoUpdater
 {
     [Flags] public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
-    public static readonly List<Heightmap> Instances = new List<Heightmap>();
+    public static readonly List<IMonoUpdater> Instances = new List<IMonoUpdater>();
     public Mesh m_renderMesh = new Mesh();
     public Mesh m_collisionMesh = new Mesh();
     public Material m_material;
     public Biome[] m_cornerBiomes = { Biome.Meadows, Biome.Meadows, Biome.Meadows, Biome.Meadows };
     private void Awake() { Instances.Add(this); }
     private void OnDestroy() { Instances.Remove(this); }
-    public static List<Heightmap> GetAllHeightmaps() { return Instances; }
+    public static List<Heightmap> GetAllHeightmaps() { return Instances.OfType<Heightmap>().ToList(); }
     public static Color GetBiomeColor(Biome biome) { return new Color(((int)biome & 7) / 7f, ((int)biome >> 3 & 7) / 7f, ((int)biome >> 6 & 7) / 7f, 0f); }
     public static bool GetHeight(Vector3 p, out float height) { height = 32f; return true; }
     public void RebuildRenderMesh() { }
