@@ -160,6 +160,12 @@ public class BiomeSector
     public static implicit operator BiomeSector(Heightmap.Biome b) { return new BiomeSector(b); }
 }
 
+public static class AltBiomeWorldData
+{
+    public const float CellSize = 64f;
+    public static int WorldSpaceToMapSpace(float v) { return (int)Math.Round(v / CellSize); }
+}
+
 public class WorldGenerator
 {
     public static WorldGenerator instance;
@@ -171,6 +177,7 @@ public class WorldGenerator
     };
     public BiomeSector GetBiomeSector(Vector3 p, bool includeOcean = true) { return new BiomeSector(BiomeAt(p.x, p.z)); }
     public BiomeSector GetBiomeSector(float x, float z, bool includeOcean = true) { return new BiomeSector(BiomeAt(x, z)); }
+    public BiomeSector GetBiomeSector(int mapX, int mapY, bool includeOcean) { return new BiomeSector(BiomeAt(mapX * AltBiomeWorldData.CellSize, mapY * AltBiomeWorldData.CellSize)); }
     public Heightmap.Biome GetBiome(Vector3 p) { return BiomeAt(p.x, p.z); }
     public Heightmap.Biome GetBiome(float x, float z) { return BiomeAt(x, z); }
     public float GetHeight(float x, float z) { return 32f; }
