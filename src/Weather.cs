@@ -236,7 +236,7 @@ public static class Weather
     private static void Start(int biome, WeatherDef def, double now, bool broadcast)
     {
         var state = WeatherForecastRules.Start(def, now);
-        state.Shift = (int)ColdRules.ForDisplayed(def.Id, biome, start: true);
+        state.Shift = (int)ColdRules.ForDisplayed(def.Id, biome, true);
         States[biome] = state;
         if (broadcast) Persist(true);
     }

@@ -40,7 +40,7 @@ namespace CyriBex.World
                     // An attack or block by either player keeps that player's cloth at full
                     // detail.
                     bool fighting = player.InAttack() || player.IsBlocking() || __instance.InAttack() || __instance.IsBlocking();
-                    if (!DistantClothRules.Reduce(_on != null && _on.Value, player == __instance, (player.transform.position - __instance.transform.position).sqrMagnitude, fighting))
+                    if (!DistantClothRules.Reduce(_on == null || _on.Value, player == __instance, (player.transform.position - __instance.transform.position).sqrMagnitude, fighting))
                     { Restore(state); continue; }
                     // Players that are already reduced are skipped, so the captured flags are not
                     // overwritten on every tick.
@@ -72,14 +72,15 @@ namespace CyriBex.World
         private static Setting<bool> _on;
         private static float _due;
 
-        public static void Init(SettingsPage page)
+        /// <summary>Without a page (1.5.1 retired the distant_cloth setting) the reduction is always on.</summary>
+        public static void Init(SettingsPage page = null)
         {
-            _on = page.Toggle("distant_cloth", "Reduce distant player cloth", true);
+            _on = page?.Toggle("distant_cloth", "Reduce distant player cloth", true);
             // Toggling the setting restores everyone and resets the timer, so the next tick
             // evaluates again at once.
-            _on.Changed += RestoreAll;
+            if (_on != null) _on.Changed += RestoreAll;
             var harmony = new Harmony("miteren.cyribex.world.distantcloth"); LedgerTrack.Patch(harmony, "world distant cloth");
-            harmony.PatchAll(typeof(Patches)); Ledger.Add("world distant cloth state", delegate { RestoreAll(); _on.Changed -= RestoreAll; _on = null; });
+            harmony.PatchAll(typeof(Patches)); Ledger.Add("world distant cloth state", delegate { RestoreAll(); if (_on != null) _on.Changed -= RestoreAll; _on = null; });
         }
 
         private static void Restore(State state)

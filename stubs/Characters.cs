@@ -12,6 +12,14 @@ public class HitData
     public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak }
     public struct DamageModPair { public DamageType m_type; public DamageModifier m_modifier; }
+    public struct DamageModifiers
+    {
+        public DamageModifier m_fire, m_frost, m_poison, m_lightning, m_blunt;
+        public DamageModifier GetModifier(DamageType type)
+        {
+            switch (type) { case DamageType.Fire: return m_fire; case DamageType.Frost: return m_frost; case DamageType.Poison: return m_poison; case DamageType.Lightning: return m_lightning; case DamageType.Blunt: return m_blunt; default: return DamageModifier.Normal; }
+        }
+    }
     public struct DamageTypes
     {
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
@@ -139,7 +147,8 @@ public class Character : MonoBehaviour
     public bool IsRunning() { return false; }
     public bool IsTeleporting() { return false; }
     public Vector3 GetCenterPoint() { return transform.position + Vector3.up; }
-    public HitData.DamageModPair[] GetDamageModifiers() { return new HitData.DamageModPair[0]; }
+    public HitData.DamageModifiers m_damageModifiers;
+    public HitData.DamageModifiers GetDamageModifiers() { return m_damageModifiers; }
     public float GetHealth() { return m_health; }
     public void Damage(HitData hit) { Hits.Add(hit); m_health -= hit.GetTotalDamage(); }
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { MessageHud.Shown.Add(msg); }
@@ -181,7 +190,7 @@ public class Inventory
     }
 }
 
-public class PlayerStats : Dictionary<string, float> { }
+public class PlayerStats { public readonly Dictionary<string, float> m_knownWorldKeys = new Dictionary<string, float>(); }
 
 public class PlayerProfile
 {
@@ -189,7 +198,8 @@ public class PlayerProfile
     public long m_playerID = 1;
     public string GetName() { return m_playerName; }
     public Vector3? CustomSpawn, DeathPoint;
-    public PlayerStats m_playerStats = new PlayerStats();
+    public readonly Dictionary<long, PlayerStats> Stats = new Dictionary<long, PlayerStats>();
+    public IEnumerable<PlayerStats> m_playerStats { get { return Stats.Values; } }
     public bool HaveCustomSpawnPoint() { return CustomSpawn.HasValue; }
     public Vector3 GetCustomSpawnPoint() { return CustomSpawn ?? Vector3.zero; }
     public bool HaveDeathPoint() { return DeathPoint.HasValue; }

@@ -358,11 +358,16 @@ public static class ZInput
     public static bool IsNonClassicFunctionality() { return false; }
 }
 
+public class LRUCache<T> : Dictionary<string, T>
+{
+    public void EvictAll() { Clear(); }
+}
+
 public class Localization
 {
     public static Localization m_instance = new Localization();
     public static Localization instance { get { return m_instance; } set { m_instance = value; } }
-    public readonly Dictionary<string, string> m_cache = new Dictionary<string, string>();
+    public readonly LRUCache<string> m_cache = new LRUCache<string>();
     public static event Action OnLanguageChange;
     public readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
     public void AddWord(string key, string text) { m_translations[key] = text; }

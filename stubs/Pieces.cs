@@ -504,3 +504,10 @@ public class TreeBase : MonoBehaviour { }
 public class TreeLog : MonoBehaviour { }
 
 public enum GlobalKeys { PlayerEvents, NoPortals, NoMap, Preset }
+
+public class Thunder : MonoBehaviour { public EffectList m_thunderEffect = new EffectList(); }
+public class FollowPlayer : MonoBehaviour { }
+public class Projectile : MonoBehaviour { }
+public class Aoe : MonoBehaviour { }
+public class CinderSpawner : MonoBehaviour { }
+public class Cinder : MonoBehaviour { }

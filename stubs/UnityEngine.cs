@@ -60,6 +60,7 @@ namespace UnityEngine
             clone.name = original.name + "(Clone)";
             return clone;
         }
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return Instantiate(original, parent); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T clone = Instantiate(original, null);
@@ -604,6 +605,10 @@ namespace UnityEngine
     public class Texture2DArray : Texture
     {
         public int depth { get; }
+        public UnityEngine.Experimental.Rendering.GraphicsFormat graphicsFormat { get; set; } = UnityEngine.Experimental.Rendering.GraphicsFormat.R8G8B8A8_UNorm;
+        public int mipmapCount { get; set; } = 1;
+        public int anisoLevel { get; set; }
+        public float mipMapBias { get; set; }
         public Texture2DArray(int width, int height, int depth, TextureFormat format, bool mipChain) { this.width = width; this.height = height; this.depth = depth; }
     }
 
@@ -913,4 +918,10 @@ namespace UnityEngine.Audio
         public readonly List<AudioMixerGroup> Groups = new List<AudioMixerGroup> { new AudioMixerGroup { name = "Master" }, new AudioMixerGroup { name = "SFX" } };
         public AudioMixerGroup[] FindMatchingGroups(string path) { return Groups.Where(g => g.name.StartsWith(path ?? "")).ToArray(); }
     }
+}
+
+namespace MagicaCloth2
+{
+    // Stand-in for the MagicaCloth2 cloth component that the game's armour uses.
+    public class MagicaCloth : UnityEngine.Behaviour { }
 }
