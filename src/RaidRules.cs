@@ -55,6 +55,11 @@ namespace CyriBex.World
             return !showingBossHud && time > 3f && !string.IsNullOrEmpty(hudText);
         }
 
+        // The whole second a countdown shows, as FormatCountdown truncates it.
+        public static int CountdownSecond(float seconds) { return float.IsNaN(seconds) || seconds <= 0f ? 0 : (int)seconds; }
+
+        public static string FormatSecond(int second) { return FormatCountdown(second); }
+
         // MM:SS for time remaining; negative or NaN input shows "00:00".
         public static string FormatCountdown(float seconds)
         {

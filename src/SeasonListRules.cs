@@ -9,6 +9,9 @@ namespace CyriBex.World;
 public static class SeasonListRules
 {
     public const int DefaultPrice = 100;
+    // No seasonal raid events or trader offers until the table names some.
+    public const string DefaultRaidTemplate = "";
+    public const string DefaultTraderTemplate = "";
 
     public readonly struct Entry
     {

@@ -46,7 +46,7 @@ namespace CyriBex.World
             SettingsPage page = Settings.Page(Config, "world", "World");
             UnownedBeds.Init(page);
             BedRespawn.Init(page);
-            Sleep.Init(page);
+            SleepWeather.Init();
             BedSleep.Init(page);
             DistantCloth.Init();
             SavedStatuses.Init();
