@@ -237,6 +237,13 @@ public class ZRoutedRpc
         if (m_functions.TryGetValue(StableHash.Of(method), out var f)) { f(ZDOMan.GetSessionID(), p); }
     }
     public void InvokeRoutedRPC(string method, params object[] args) { InvokeRoutedRPC(Everybody, method, args); }
+    /// <summary>A routed package that came in over a peer's connection: the method hash, then the arguments.</summary>
+    public void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
+    {
+        int hash = pkg.ReadInt();
+        if (m_functions.TryGetValue(hash, out var f)) { f(RoutedSender(rpc), pkg); }
+    }
+    static long RoutedSender(ZRpc rpc) { ZNetPeer peer = ZNet.instance == null ? null : ZNet.instance.GetPeers().FirstOrDefault(p => p.m_rpc == rpc); return peer == null ? 0L : peer.m_uid; }
     static void Add(ZPackage p, object a)
     {
         switch (a)
@@ -325,12 +332,35 @@ public class ZNetScene : MonoBehaviour
         m_instances[zdo] = view;
         return go;
     }
+    public int m_maxCreatedPerFrame = 10;
     public void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
-        foreach (ZDO z in currentNearObjects.Concat(currentDistantObjects)) { if (!m_instances.ContainsKey(z)) { CreateObject(z); } }
+        int created = 0;
+        CreateObjectsSorted(currentNearObjects, m_maxCreatedPerFrame, ref created);
+        CreateDistantObjects(currentDistantObjects, m_maxCreatedPerFrame, ref created);
     }
-    public void CreateObjectsSorted(List<ZDO> currentNearObjects, int maxCreatedPerFrame, ref int created) { }
-    public void CreateDistantObjects(List<ZDO> objects, int maxCreatedPerFrame, ref int created) { }
+    public void CreateObjectsSorted(List<ZDO> currentNearObjects, int maxCreatedPerFrame, ref int created)
+    {
+        for (int i = 0; i < currentNearObjects.Count; i++)
+        {
+            ZDO zdo = currentNearObjects[i];
+            if (m_instances.ContainsKey(zdo)) continue;
+            CreateObject(zdo);
+            created++;
+            if (created >= maxCreatedPerFrame) break;
+        }
+    }
+    public void CreateDistantObjects(List<ZDO> objects, int maxCreatedPerFrame, ref int created)
+    {
+        for (int i = 0; i < objects.Count; i++)
+        {
+            ZDO zdo = objects[i];
+            if (m_instances.ContainsKey(zdo)) continue;
+            CreateObject(zdo);
+            created++;
+            if (created >= maxCreatedPerFrame) break;
+        }
+    }
     public void RemoveObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
         foreach (ZDO z in m_instances.Keys.Except(currentNearObjects).Except(currentDistantObjects).ToList())

@@ -68,26 +68,28 @@ public class Bed : MonoBehaviour
     public bool CheckFire(Player human) { if (!FireNear) { human.Message(MessageHud.MessageType.Center, "$msg_bednofire"); } return FireNear; }
     public bool CheckWet(Player human) { bool wet = human.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet); if (wet) { human.Message(MessageHud.MessageType.Center, "$msg_bedwet"); } return !wet; }
     public string GetHoverText() { return GetOwner() == 0 ? "$piece_bed_unclaimed" : GetOwnerName() + "'s $piece_bed"; }
-    /// <summary>Claims an unowned bed and sets the spawn there, or sleeps in one's own bed.</summary>
+    /// <summary>Claims an unowned bed as spawn, sleeps in the current spawn bed, or makes one's own bed the spawn.</summary>
     public bool Interact(Humanoid human, bool repeat, bool alt)
     {
         if (repeat) { return false; }
         Player player = human as Player;
-        long owner = GetOwner();
-        if (owner == 0L)
+        if (GetOwner() == 0L)
         {
             if (!CheckExposure(player)) { return false; }
             SetOwner(player.GetPlayerID(), player.GetPlayerName());
             player.m_bedSpawn = m_nview.GetZDO().m_uid;
-            return true;
+            return false;
         }
-        if (IsMine())
+        if (!IsMine()) { return false; }
+        if (IsCurrent())
         {
             if (!EnvMan.CanSleep()) { human.Message(MessageHud.MessageType.Center, "$msg_cantsleep"); return false; }
             if (!CheckEnemies(player) || !CheckExposure(player) || !CheckFire(player) || !CheckWet(player)) { return false; }
             human.AttachStart(m_spawnPoint, gameObject, true, true, false, "attach_bed", new Vector3(0f, 0.5f, 0f));
             return false;
         }
+        if (!CheckExposure(player)) { return false; }
+        player.m_bedSpawn = m_nview.GetZDO().m_uid;
         return false;
     }
 }
@@ -148,21 +150,29 @@ public class Smelter : MonoBehaviour
 {
     public ZNetView m_nview;
     public float m_secPerProduct = 30f;
+    public float m_fuelPerProduct = 2f;
     public int Produced;
-    double _last = -1, _progress;
+    double _last = -1;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     public int GetQueueSize() { return m_nview.GetZDO().GetInt(ZDOVars.s_content); }
     public void AddOre(int n) { m_nview.GetZDO().Set(ZDOVars.s_content, GetQueueSize() + n); }
+    public float GetFuel() { return m_nview.GetZDO().GetFloat(ZDOVars.s_fuel); }
     private void Update() { UpdateSmelter(); }
+    /// <summary>Burns fuel and bakes the queued ore while both last; each full bake turns one ore into a product.</summary>
     public void UpdateSmelter()
     {
         if (m_nview == null || !m_nview.IsOwner()) { return; }
         double now = ZNet.instance.GetTimeSeconds();
-        double dt = _last < 0 ? 0 : now - _last;
+        float dt = _last < 0 ? 0f : (float)(now - _last);
         _last = now;
-        if (GetQueueSize() <= 0) { _progress = 0; return; }
-        _progress += dt;
-        while (_progress >= m_secPerProduct && GetQueueSize() > 0) { _progress -= m_secPerProduct; AddOre(-1); Produced++; }
+        ZDO zdo = m_nview.GetZDO();
+        float fuel = zdo.GetFloat(ZDOVars.s_fuel);
+        if (GetQueueSize() <= 0 || fuel <= 0f) { return; }
+        float bake = zdo.GetFloat(ZDOVars.s_bakeTimer) + dt;
+        fuel = fuel - dt / (m_secPerProduct / m_fuelPerProduct);
+        if (bake >= m_secPerProduct) { bake = 0f; AddOre(-1); Produced++; }
+        zdo.Set(ZDOVars.s_bakeTimer, bake);
+        zdo.Set(ZDOVars.s_fuel, Mathf.Max(0f, fuel));
     }
 }
 
@@ -277,6 +287,8 @@ public class Ship : MonoBehaviour
 
 public class Fish : MonoBehaviour
 {
+    public float m_swimTimer;
+    public FishingFloat m_waypointFF;
     public bool Hooked;
     public bool RandomizeWaypoint(bool canHook, DateTime now) { Hooked = canHook; return canHook; }
 }
@@ -422,6 +434,10 @@ public class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance;
     public float m_amountScale = 1f;
+    class PatchData { public GameObject m_root; public bool m_reset; }
+    readonly Dictionary<Vector2Int, PatchData> m_patches = new Dictionary<Vector2Int, PatchData>();
+    public void AddPatch(Vector2Int key) { m_patches[key] = new PatchData(); }
+    public int ResetCount { get { return m_patches.Values.Count(p => p.m_reset); } }
     public int Cleared;
     public void ClearAll() { Cleared++; }
     public Vector3 GetVegPatchCenter(Vector2Int patch) { return new Vector3(patch.x * 16f, 0f, patch.y * 16f); }

@@ -76,7 +76,7 @@ public class EnvMan : MonoBehaviour
     public EnvSetup SelectWeightedEnvironment(List<EnvEntry> environments) { return environments.OrderByDescending(e => e.m_weight).Select(e => e.m_env).FirstOrDefault(); }
     public string GetEnvironmentOverride() { return m_forceEnv.Length > 0 ? m_forceEnv : null; }
     public float RescaleDayFraction(float fraction) { return fraction; }
-    public EnvSetup InterpolateEnvironment(EnvSetup from, EnvSetup to, float t) { EnvSetup e = from.Clone(); e.m_fogDensityDay = from.m_fogDensityDay + (to.m_fogDensityDay - from.m_fogDensityDay) * t; e.m_fogColorDay = Color.Lerp(from.m_fogColorDay, to.m_fogColorDay, t); e.m_name = t < 0.5f ? from.m_name : to.m_name; return e; }
+    public EnvSetup InterpolateEnvironment(EnvSetup a, EnvSetup b, float i) { EnvSetup e = a.Clone(); e.m_fogDensityDay = a.m_fogDensityDay + (b.m_fogDensityDay - a.m_fogDensityDay) * i; e.m_fogColorDay = Color.Lerp(a.m_fogColorDay, b.m_fogColorDay, i); e.m_name = i < 0.5f ? a.m_name : b.m_name; return e; }
     public void QueueEnvironment(string name) { EnvSetup e = GetEnv(name); if (e != null) { QueueEnvironment(e); } }
     public void QueueEnvironment(EnvSetup env) { m_prevEnv = m_currentEnv; m_nextEnv = env; m_currentEnv = env; m_transitionTimer = 0f; }
     public void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
