@@ -74,12 +74,6 @@ namespace CyriBex.World {
       _allowed = _suppressed = 0;
     }
 
-    public static string Status() {
-      return "movement on=" + (_on != null && _on.Value)
-          + " allowed=" + _allowed
-          + " suppressed=" + _suppressed;
-    }
-
     /// <summary>
     /// Pushes each published, still-owned transform once so the ZDO holds current values when this
     /// feature is torn down.

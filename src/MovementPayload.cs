@@ -13,6 +13,7 @@ using System.Runtime.CompilerServices;
 using HarmonyLib;
 using CyriBex.Core;
 using UnityEngine;
+using System.Linq;
 
 namespace CyriBex.World
 {
@@ -304,6 +305,12 @@ namespace CyriBex.World
             [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.ShutDown))] [HarmonyPostfix]
             private static void Shutdown() { Reset(); }
         }
+
+    public static string Status() {
+      return "movement on=" + (_on != null && _on.Value)
+          + " allowed=" + _allowed
+          + " suppressed=" + _suppressed;
+    }
     }
 
 }

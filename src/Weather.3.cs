@@ -141,61 +141,6 @@ namespace CyriBex.World
                    " freq=" + Frequency.ToString("0.00", CultureInfo.InvariantCulture);
         }
 
-        public static string DebugVerb(string arg, string second = null)
-        {
-            if (string.IsNullOrEmpty(arg) || arg == "status") return Describe();
-            if (arg == "list")
-            {
-                var list = new StringBuilder();
-                for (var i = 0; i < WeatherCatalog.All.Length; i++)
-                {
-                    var def = WeatherCatalog.All[i];
-                    if (i > 0) list.Append(", ");
-                    list.Append(def.Id).Append('=').Append(def.Name);
-                }
-                return list.ToString();
-            }
-            // status and list work on any peer; every verb below changes state and is host only.
-            if (!IsServer()) return "weather host only";
-            if (arg == "clear")
-            {
-                Clear(true);
-                return Describe();
-            }
-            if (arg == "warn")
-            {
-                WeatherDef def;
-                var ready = false;
-                if (!string.IsNullOrEmpty(second)) ready = WeatherCatalog.TryGet(second, out def);
-                else
-                {
-                    // Default value only for definite assignment; ready stays false unless a match
-                    // is found.
-                    def = new WeatherDef();
-                    // With no id given, the first severe weather in catalog order that allows the
-                    // local biome is used.
-                    foreach (var item in WeatherCatalog.All)
-                    {
-                        if (!item.IsSevere || !item.AllowsBiome(LocalBiome)) continue;
-                        def = item;
-                        ready = true;
-                        break;
-                    }
-                }
-                if (!ready || !def.IsSevere) return "no such severe weather " + second;
-                if (!def.AllowsBiome(LocalBiome)) return "weather does not apply in this biome";
-                ScheduleWarning(LocalBiome, def, Now(), true);
-                return Describe();
-            }
-            WeatherDef selected;
-            if (!WeatherCatalog.TryGet(arg, out selected)) return "unknown weather " + arg;
-            // Permanent weather is never forced through this command.
-            if (selected.Permanent) return "W13 is biome-local, not forced";
-            if (!selected.AllowsBiome(LocalBiome)) return "weather does not apply in this biome";
-            Start(LocalBiome, selected, Now(), true);
-            return Describe();
-        }
-
         public static void Clear(bool broadcast)
         {
             States.Clear();
@@ -293,33 +238,6 @@ namespace CyriBex.World
             if (!broadcast || !IsServer()) return;
             EnsureRpc();
             if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcName, packed ?? "");
-        }
-
-        /// <summary>
-        /// When the text is not in the biome format, it is read as one state and copied to every
-        /// biome that weather allows. A "v2;" payload that fails biome decoding is dropped.
-        /// </summary>
-        private static void ApplyPacked(string packed)
-        {
-            Dictionary<int, WeatherRules.State> next;
-            if (!BiomeWeatherRules.TryUnpack(packed, out next))
-            {
-                var state = WeatherRules.Unpack(packed, WeatherRules.KnownId);
-                if (packed != null && packed.StartsWith("v2;", StringComparison.OrdinalIgnoreCase)) return;
-                foreach (var biome in BiomeWeatherRules.Biomes)
-                {
-                    var def = WeatherCatalog.Find(state.Id);
-                    if (def != null && def.Value.AllowsBiome(biome))
-                        next[biome] = new WeatherRules.State { Id = def.Value.Id, EndsAt = state.EndsAt, NextAt = state.EndsAt };
-                }
-            }
-            // Compared before replacing States, so Changed fires only when the contents differ.
-            var changed = BiomeWeatherRules.Pack(States) != BiomeWeatherRules.Pack(next);
-            States.Clear();
-            foreach (var item in next) States.Add(item.Key, item.Value);
-            // Storing the raw text stops PullKey from reapplying the same value every poll.
-            _lastPacked = packed ?? "";
-            if (changed) Raise();
         }
 
         private static void PruneProfileKeys()
@@ -437,29 +355,6 @@ namespace CyriBex.World
             var date = Seasons.Calculate(env.GetDay(at + SleepWeather.Offset));
             var raw = WeatherSeasonRules.Pick(eligible, date.Season, Seasons.Enabled, Rng.NextDouble());
             States[biome] = WeatherForecastRules.Plan(raw, at);
-        }
-
-        /// <summary>
-        /// True when any living boss is within 80 units of any player; false when there are no
-        /// players.
-        /// </summary>
-        internal static bool BossFightNearby()
-        {
-            var players = Player.GetAllPlayers();
-            if (players == null || players.Count == 0) return false;
-            var characters = Character.GetAllCharacters();
-            if (characters == null) return false;
-            for (var i = 0; i < characters.Count; i++)
-            {
-                var boss = characters[i];
-                if (boss == null || boss.IsDead() || !boss.IsBoss()) continue;
-                for (var j = 0; j < players.Count; j++)
-                {
-                    var player = players[j];
-                    if (player != null && Vector3.Distance(player.transform.position, boss.transform.position) < 80f) return true;
-                }
-            }
-            return false;
         }
 
         public static WeatherDef? DisplayDef(Player player)

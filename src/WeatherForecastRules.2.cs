@@ -2,7 +2,6 @@ namespace CyriBex.World;
 
 public static class WeatherForecastRules
 {
-    internal const string W13Environment = "CyriBex_W13";
 
     public static string BackgroundEnvironment(int biome)
     {

@@ -30,8 +30,6 @@ namespace CyriBex.World
         public const float DayStart = 0.25f;
         public const float DayEnd = 0.75f;
 
-        const int DeepNorthBiome = 64;
-
         /// <summary>
         /// Host-owned weather state sent to clients. Times use the same clock as the now passed in.
         /// An empty Id means no event, and EndsAt is then 0. WarnAt is when a severe event hits,
@@ -203,14 +201,6 @@ namespace CyriBex.World
             if (Active(state, now) && string.Equals(state.Id, state.WarnId, StringComparison.OrdinalIgnoreCase)) return false;
             // For example, WarnAt 1000 shows from 820 up to, but not at, 1000.
             return now >= state.WarnAt - WarningLeadSec && now < state.WarnAt;
-        }
-
-        /// <summary>Normalized 0..1 day progress for the HUD track.</summary>
-        public static float DayTrack(float dayFraction)
-        {
-            if (dayFraction < 0f) return 0f;
-            if (dayFraction > 1f) return 1f;
-            return dayFraction;
         }
 
         public static string FormatClock(float dayFraction, bool clock24) => WeatherDisplay.FormatClock(dayFraction, clock24);

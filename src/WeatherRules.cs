@@ -11,6 +11,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using System.Globalization;
+using CyriBex.Core;
 
 namespace CyriBex.World;
 
@@ -359,6 +361,16 @@ public static class WeatherRules
         public string NextId;
         public double NextAt;
         public int Shift;
+    }
+
+    const int DeepNorthBiome = 64;
+
+    /// <summary>Normalized 0..1 day progress for the HUD track.</summary>
+    public static float DayTrack(float dayFraction)
+    {
+        if (dayFraction < 0f) return 0f;
+        if (dayFraction > 1f) return 1f;
+        return dayFraction;
     }
 }
 

@@ -45,7 +45,7 @@ public class EnvMan : MonoBehaviour
     public float m_debugTime = 0.5f;
     public bool m_skipTime;
     public double m_skipTarget;
-    public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
+    public BiomeSector m_currentBiome = Heightmap.Biome.Meadows;
     public bool m_inAshlandsOrDeepnorth;
     bool _skipping;
     private void Awake() { instance = this; }
