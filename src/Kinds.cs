@@ -11,7 +11,8 @@ namespace CyriBex.World
 
     public enum WeatherStage { None, Building, Full, Clearing }
 
-    public enum WeatherStep { None, Inactive, Wait, Plan, Start }
+    // Wait is the step with nothing to do; the host tick calls it None (and another version Inactive).
+    public enum WeatherStep { Wait, None = Wait, Inactive = Wait, Plan, Start }
 
     public enum WeatherAlertKind { None, Approaching, Begun }
 

@@ -118,7 +118,8 @@ public class EnvMan : MonoBehaviour
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
-    public readonly HashSet<string> m_globalKeys = new HashSet<string>();
+    /// <summary>Global keys by their lower-cased name, each with the value written after the name.</summary>
+    public readonly Dictionary<string, string> m_globalKeysValues = new Dictionary<string, string>();
     public readonly HashSet<Vector2s> m_loadedZones = new HashSet<Vector2s>();
     public float m_waterLevel = 30f;
     private void Awake() { instance = this; }
@@ -128,15 +129,20 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGroundHeight(Vector3 p, out float height) { height = WorldGenerator.instance == null ? 32f : WorldGenerator.instance.GetHeight(p.x, p.z); return true; }
     public bool IsZoneLoaded(Vector3 point) { return m_loadedZones.Contains(GetZone(point)); }
     public bool IsZoneLoaded(Vector2s zone) { return m_loadedZones.Contains(zone); }
-    public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLowerInvariant()); }
-    public bool GetGlobalKey(string name, out string value) { value = m_globalKeys.Where(k => k.StartsWith(name.ToLowerInvariant() + " ")).Select(k => k.Substring(name.Length + 1)).FirstOrDefault(); return value != null || GetGlobalKey(name); }
+    static string Name(string keyStr) { int space = keyStr.IndexOf(' '); return (space < 0 ? keyStr : keyStr.Substring(0, space)).ToLowerInvariant(); }
+    public bool GetGlobalKey(string name) { return m_globalKeysValues.ContainsKey(Name(name)); }
+    public bool GetGlobalKey(string name, out string value) { return m_globalKeysValues.TryGetValue(Name(name), out value); }
     public bool GetGlobalKey(GlobalKeys key) { return GetGlobalKey(key.ToString()); }
     public void SetGlobalKey(string name) { RPC_SetGlobalKey(ZDOMan.GetSessionID(), name); }
     public void RemoveGlobalKey(string name) { RPC_RemoveGlobalKey(ZDOMan.GetSessionID(), name); }
     public void RPC_SetGlobalKey(long sender, string name) { GlobalKeyAdd(name, true); }
-    public void RPC_RemoveGlobalKey(long sender, string name) { m_globalKeys.Remove(name.ToLowerInvariant()); }
-    public void GlobalKeyAdd(string keyStr, bool canSaveToServerOptionKeys = true) { m_globalKeys.Add(keyStr.ToLowerInvariant()); }
-    public List<string> GetGlobalKeys() { return m_globalKeys.ToList(); }
+    public void RPC_RemoveGlobalKey(long sender, string name) { m_globalKeysValues.Remove(Name(name)); }
+    public void GlobalKeyAdd(string keyStr, bool canSaveToServerOptionKeys = true)
+    {
+        int space = keyStr.IndexOf(' ');
+        m_globalKeysValues[Name(keyStr)] = space < 0 ? "" : keyStr.Substring(space + 1);
+    }
+    public List<string> GetGlobalKeys() { return m_globalKeysValues.Keys.ToList(); }
     public readonly Dictionary<Vector2s, float> m_zoneTTL = new Dictionary<Vector2s, float>();
     public float m_zoneTTL_seconds = 4f;
     /// <summary>Unloads a loaded zone that has held no object instance for the TTL.</summary>
