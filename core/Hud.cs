@@ -53,8 +53,8 @@ namespace CyriBex.Core
 
     public static class HudParts
     {
-        /// <summary>True where the minimap's own text is drawn, so a module's copy would repeat it.</summary>
-        public static bool MinimapText { get; set; }
+        /// <summary>True while the core's "HUD text lines" setting is on: modules draw their text lines beside the minimap.</summary>
+        public static bool MinimapText => Settings.Find("core.hud_text") is Setting<bool> text && text.Value;
         static readonly List<GameObject> MapHidden = new List<GameObject>();
         public static void HideOnMap(GameObject go) { MapHidden.Add(go); }
 

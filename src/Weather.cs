@@ -175,8 +175,12 @@ public static class Weather
         WeatherRules.State state = DisplayState(Player.m_localPlayer);
         bool warns = WeatherCatalog.TryGet(state.WarnId ?? "", out var warning)
             && warning.IsSevere && WeatherRules.WarningActive(state, Now());
+        string shown = EnvMan.instance?.GetCurrentEnvironment()?.m_name;
         var data = new Core.WeatherDisplayData
         {
+            Id = WeatherRules.Active(state, Now()) ? state.Id : null,
+            Environment = shown,
+            Name = Core.WeatherEnvironmentRules.Name(shown, EnvironmentName),
             WarnId = state.WarnId,
             WarnName = WorldHudText.Text(
                 "mw_weather_" + (state.WarnId ?? "").ToLowerInvariant(), warning.Name),

@@ -212,10 +212,10 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public void Invoke(string method, float delay) { Call(method); }
-        public void InvokeRepeating(string method, float delay, float rate) { }
-        public void CancelInvoke(string method) { }
-        public void CancelInvoke() { }
+        public void Invoke(string method, float delay) { Frames.Invocations.Add(new Frames.Invocation { Target = this, Method = method, Due = Time.timeAsDouble + delay, Rate = -1f }); }
+        public void InvokeRepeating(string method, float delay, float rate) { Frames.Invocations.Add(new Frames.Invocation { Target = this, Method = method, Due = Time.timeAsDouble + delay, Rate = rate }); }
+        public void CancelInvoke(string method) { Frames.Invocations.RemoveAll(i => i.Target == (object)this && i.Method == method); }
+        public void CancelInvoke() { Frames.Invocations.RemoveAll(i => i.Target == (object)this); }
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine) { Frames.Routines.Add(routine); return new Coroutine(routine); }
         public void StopCoroutine(Coroutine routine) { Frames.Routines.Remove(routine.Routine); }
         public void StopAllCoroutines() { }
@@ -229,6 +229,8 @@ namespace UnityEngine
     public static class Frames
     {
         internal static readonly List<System.Collections.IEnumerator> Routines = new List<System.Collections.IEnumerator>();
+        internal sealed class Invocation { public MonoBehaviour Target; public string Method; public double Due; public float Rate; }
+        internal static readonly List<Invocation> Invocations = new List<Invocation>();
         public static void Tick(float dt = 0.02f)
         {
             Time.deltaTime = dt;
@@ -242,6 +244,13 @@ namespace UnityEngine
                 {
                     if (!c.destroyed && (!(c is Behaviour b) || b.enabled)) { c.Call("Update"); }
                 }
+            }
+            foreach (Invocation i in Invocations.ToArray())
+            {
+                if (i.Target.destroyed) { Invocations.Remove(i); continue; }
+                if (i.Due > Time.timeAsDouble || !i.Target.isActiveAndEnabled) { continue; }
+                if (i.Rate < 0f) { Invocations.Remove(i); } else { i.Due += Math.Max(i.Rate, 1e-3f); }
+                i.Target.Call(i.Method);
             }
             foreach (System.Collections.IEnumerator r in Routines.ToArray()) { if (!r.MoveNext()) { Routines.Remove(r); } }
             foreach (GameObject go in GameObject.Live.ToArray())

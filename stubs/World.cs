@@ -54,22 +54,27 @@ public class EnvMan : MonoBehaviour
     {
         long sec = (long)(ZNet.instance == null ? 0 : ZNet.instance.GetTimeSeconds());
         if (_skipping) { UpdateTimeSkip(Time.deltaTime); }
+        if (m_nextEnv != null) { m_prevEnv = m_currentEnv; m_currentEnv = m_nextEnv; m_nextEnv = null; m_transitionTimer = 0f; }
         UpdateEnvironment(sec, m_currentBiome);
     }
     public EnvSetup GetEnv(string name) { return m_environments.FirstOrDefault(e => e.m_name == name); }
     public EnvSetup GetCurrentEnvironment() { return m_currentEnv; }
     public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; }
-    /// <summary>Moves to the forced environment, or the biome's first, and sets the cold and wet flags from it.</summary>
+    /// <summary>When the period moves on (or was expired to -1), queues the forced environment or a weighted pick among the biome's; then applies the current one. The queue moves to current on the next frame.</summary>
     public void UpdateEnvironment(long sec, Heightmap.Biome biome)
     {
-        m_environmentPeriod = sec / Math.Max(1, m_environmentDuration);
-        EnvSetup env = m_forceEnv.Length > 0 ? GetEnv(m_forceEnv) : null;
-        if (env == null)
+        long period = sec / Math.Max(1, m_environmentDuration);
+        if (period != m_environmentPeriod || m_currentEnv == null)
         {
-            BiomeEnvSetup b = m_biomes.FirstOrDefault(x => x.m_biome == biome);
-            env = b != null && b.m_environments.Count > 0 ? b.m_environments[0].m_env : m_environments.FirstOrDefault(e => e.m_default) ?? m_environments.FirstOrDefault();
+            m_environmentPeriod = period;
+            EnvSetup env = m_forceEnv.Length > 0 ? GetEnv(m_forceEnv) : null;
+            if (env == null)
+            {
+                List<EnvEntry> entries = GetAvailableEnvironments(biome);
+                env = entries != null && entries.Count > 0 ? SelectWeightedEnvironment(entries) : m_environments.FirstOrDefault(e => e.m_default) ?? m_environments.FirstOrDefault();
+            }
+            if (env != null && env != m_currentEnv) { QueueEnvironment(env); }
         }
-        if (env != null && env != m_currentEnv) { QueueEnvironment(env); }
         if (m_currentEnv != null) { SetEnv(m_currentEnv, 1f, 0f, 0f, 0f, Time.deltaTime); }
     }
     public List<EnvEntry> GetAvailableEnvironments(Heightmap.Biome biome) { BiomeEnvSetup b = m_biomes.FirstOrDefault(x => x.m_biome == biome); return b == null ? null : b.m_environments; }
@@ -78,7 +83,7 @@ public class EnvMan : MonoBehaviour
     public float RescaleDayFraction(float fraction) { return fraction; }
     public EnvSetup InterpolateEnvironment(EnvSetup a, EnvSetup b, float i) { EnvSetup e = a.Clone(); e.m_fogDensityDay = a.m_fogDensityDay + (b.m_fogDensityDay - a.m_fogDensityDay) * i; e.m_fogColorDay = Color.Lerp(a.m_fogColorDay, b.m_fogColorDay, i); e.m_name = i < 0.5f ? a.m_name : b.m_name; return e; }
     public void QueueEnvironment(string name) { EnvSetup e = GetEnv(name); if (e != null) { QueueEnvironment(e); } }
-    public void QueueEnvironment(EnvSetup env) { m_prevEnv = m_currentEnv; m_nextEnv = env; m_currentEnv = env; m_transitionTimer = 0f; }
+    public void QueueEnvironment(EnvSetup env) { m_nextEnv = env; }
     public void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
     {
         s_isWet = env.m_isWet;

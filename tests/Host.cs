@@ -29,10 +29,12 @@ internal sealed class Host : System.IDisposable
         World.AddComponent<RandEventSystem>();
         World.AddComponent<Game>();
         World.AddComponent<Hud>();
+        World.AddComponent<MessageHud>();
         World.AddComponent<ObjectDB>();
         Player = new GameObject("Player").AddComponent<Player>();
         Player.SetPlayerID(7L, "Tester");
         Player.m_localPlayer = Player;
+        new GameObject("CyriBex.Core").AddComponent<CyriBex.Core.CorePlugin>();
         Plugin = new GameObject("CyriBex.World");
         Plugin.AddComponent<WorldPlugin>();
     }
