@@ -330,11 +330,11 @@ namespace CyriBex.Core
         public static int ModuleRevision { get; private set; }
         public static bool ServerLacksCyriBex { get { return Presence == ServerPresence.WithoutCyriBex; } }
 
-        /// <summary>What the server of this session holds of a module: Active on this machine's own world.</summary>
+        /// <summary>What the server of this session holds of a module: Server where this machine's own world runs it, else what the server reported (Active where it runs it).</summary>
         public static ModulePresence ServerModule(string module)
         {
             if (ServerModules.TryGetValue(module, out ModulePresence p)) { return p; }
-            return Presence == ServerPresence.Offline && ModuleLife.IsStarted(module) ? ModulePresence.Active : ModulePresence.Absent;
+            return Presence == ServerPresence.Offline && ModuleLife.IsStarted(module) ? ModulePresence.Server : ModulePresence.Absent;
         }
 
         /// <summary>Records what the server reported of itself and its modules.</summary>

@@ -366,7 +366,9 @@ public class Game : MonoBehaviour
     private void Awake() { instance = this; }
     private void Start() { }
     public PlayerProfile GetPlayerProfile() { return m_playerProfile; }
-    public bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt) { point = Spawn; usedLogoutPoint = false; return true; }
+    /// <summary>The loading wait the last respawn showed.</summary>
+    public float LoadWait;
+    public bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt) { LoadWait = m_respawnLoadDuration; point = Spawn; usedLogoutPoint = false; return true; }
 }
 
 public class VisEquipment : MonoBehaviour

@@ -30,7 +30,8 @@ internal sealed class Host : System.IDisposable
         World.AddComponent<Game>();
         World.AddComponent<Hud>();
         World.AddComponent<MessageHud>();
-        World.AddComponent<ObjectDB>();
+        ObjectDB db = World.AddComponent<ObjectDB>();
+        foreach (string name in new[] { "Wet", "Cold", "Freezing" }) db.m_StatusEffects.Add(new StatusEffect { name = name });
         Player = new GameObject("Player").AddComponent<Player>();
         Player.SetPlayerID(7L, "Tester");
         Player.m_localPlayer = Player;
