@@ -251,18 +251,18 @@ public class OfferingBowl : MonoBehaviour
     public bool m_useItemStands;
     public string m_useItemText = "";
     public int Spawned;
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return item != null && Interact(user, false, false); }
-    public string GetHoverText() { return m_name + "\n[E] " + m_useItemText; }
-    /// <summary>Takes the boss items from the user's inventory and summons.</summary>
-    public bool Interact(Humanoid user, bool hold, bool alt)
+    /// <summary>Takes the boss items from the user's inventory and summons when the used item is the boss item.</summary>
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
-        if (hold || m_bossItem == null) { return false; }
-        string item = m_bossItem.m_itemData.m_shared.m_name;
-        if (user.GetInventory().CountItems(item) < m_bossItems) { user.Message(MessageHud.MessageType.Center, "$msg_incompleteoffering"); return false; }
-        user.GetInventory().RemoveItem(item, m_bossItems);
+        if (m_bossItem == null || item.m_shared.m_name != m_bossItem.m_itemData.m_shared.m_name) { return false; }
+        if (user.GetInventory().CountItems(item.m_shared.m_name) < m_bossItems) { user.Message(MessageHud.MessageType.Center, "$msg_incompleteoffering"); return false; }
+        user.GetInventory().RemoveItem(item.m_shared.m_name, m_bossItems);
         Spawned++;
         return true;
     }
+    public string GetHoverText() { return m_name + "\n[E] " + m_useItemText; }
+    /// <summary>A plain use only tells what the altar wants; the offering is made by using the item on it.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt) { if (!hold) { user.Message(MessageHud.MessageType.Center, m_useItemText); } return false; }
 }
 
 public class Trader : MonoBehaviour
