@@ -317,7 +317,8 @@ public class ZNetScene : MonoBehaviour
     private void Awake() { instance = this; }
     public GameObject GetPrefab(string name) { return m_prefabs.FirstOrDefault(p => p.name == name); }
     public GameObject GetPrefab(int hash) { return m_prefabs.FirstOrDefault(p => StableHash.Of(p.name) == hash); }
-    public bool InLoadingScreen() { return false; }
+    public bool Loading;
+    public bool InLoadingScreen() { return Loading; }
     public bool HaveInstanceInSector(Vector2s sector) { return m_instances.Keys.Any(z => z.GetSector() == sector); }
     public ZNetView FindInstance(ZDO zdo) { return m_instances.TryGetValue(zdo, out ZNetView v) ? v : null; }
     /// <summary>Creates a live object for a ZDO from the prefab its hash names.</summary>

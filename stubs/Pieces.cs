@@ -421,7 +421,7 @@ public class ZSyncTransform : MonoBehaviour, IMonoUpdater
     public int Writes;
     private void Awake() { m_nview = GetComponent<ZNetView>(); Instances.Add(this); }
     public void OnDisable() { Instances.Remove(this); }
-    private void Update() { if (m_nview != null && m_nview.IsOwner()) { OwnerSync(); } }
+    private void Update() { bool owner = m_nview != null && m_nview.IsOwner(); if (owner) { OwnerSync(); } m_wasOwner = owner; }
     /// <summary>Writes the transform into the ZDO when it moved.</summary>
     public void OwnerSync()
     {

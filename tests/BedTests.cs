@@ -13,8 +13,6 @@ public class BedTests
         return bed;
     }
 
-    static void Set(string key, bool value) { ((Setting<bool>)Settings.Find("world." + key)).Value = value; }
-
     [Fact]
     public void APlainUseSleepsWithoutClaimingAndTheClaimSkipsTheRoof()
     {
@@ -28,7 +26,7 @@ public class BedTests
         open.Interact(host.Player, false, true);
         Assert.Equal(7L, open.GetOwner());
 
-        Set("claim_beds_without_roof", false);
+        Host.Set("claim_beds_without_roof", false);
         Bed other = MakeBed(roofed: false);
         other.Interact(host.Player, false, true);
         Assert.Equal(0L, other.GetOwner());
@@ -43,7 +41,7 @@ public class BedTests
         bed.Interact(host.Player, false, false);
         Assert.False(host.Player.IsAttached());
 
-        Set("sleep_near_enemies", true);
+        Host.Set("sleep_near_enemies", true);
         bed.Interact(host.Player, false, false);
         Assert.True(host.Player.IsAttached());
     }

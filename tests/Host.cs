@@ -47,5 +47,7 @@ internal sealed class Host : System.IDisposable
         Frames.Tick(0.5f);
     }
 
+    public static void Set<T>(string key, T value) { ((CyriBex.Core.Setting<T>)CyriBex.Core.Settings.Find("world." + key)).Value = value; }
+
     public void Dispose() { Object.Destroy(Plugin); }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -57,5 +58,70 @@ public class WorldFeatureTests
         Frames.Tick();
         Assert.All(owned, z => Assert.Equal((0L, 0), (z.GetOwner(), z.GetInt(ZDOVars.s_inUse))));
         Assert.Equal(43L, other.GetOwner());
+    }
+
+    [Fact]
+    public void ZonesThePlayerStayedInStayLoadedAfterLeaving()
+    {
+        using var host = new Host();
+        Host.Set("zone_residency", true);
+        ZoneSystem zones = ZoneSystem.instance;
+        ZDO body = ZDOMan.instance.CreateNewZDO(Vector3.zero, 0);
+        ZNetScene.instance.m_instances[body] = host.Player.gameObject.AddComponent<ZNetView>();
+        var stayed = new Vector2s(0, 0);
+        zones.m_loadedZones.Add(stayed);
+        zones.m_loadedZones.Add(new Vector2s(5, 0));
+        for (int i = 0; i < 40; i++) Frames.Tick(0.5f);
+        host.Player.transform.position = new Vector3(320, 0, 0);
+        body.SetPosition(host.Player.transform.position);
+        for (int i = 0; i < 20; i++) Frames.Tick(0.5f);
+        Assert.True(zones.IsZoneLoaded(stayed));
+
+        Host.Set("zone_residency", false);
+        for (int i = 0; i < 20; i++) Frames.Tick(0.5f);
+        Assert.False(zones.IsZoneLoaded(stayed));
+    }
+
+    sealed class Slow : MonoBehaviour { void Awake() { System.Threading.Thread.Sleep(2); } }
+
+    [Fact]
+    public void TheArrivalBudgetCutsObjectCreationInTheLoadingScreen()
+    {
+        using var host = new Host();
+        Host.Set("arrival_scene_budget", 0.5f);
+        ZNetScene scene = ZNetScene.instance;
+        var prefab = new GameObject("slow");
+        prefab.AddComponent<Slow>();
+        scene.m_prefabs.Add(prefab);
+        var near = Enumerable.Range(0, 5).Select(i => ZDOMan.instance.CreateNewZDO(Vector3.zero, "slow".GetStableHashCode())).ToList();
+        var distant = new List<ZDO> { ZDOMan.instance.CreateNewZDO(Vector3.zero, "slow".GetStableHashCode()) };
+
+        scene.Loading = true;
+        scene.CreateObjects(near, distant);
+        Assert.Equal(1, near.Concat(distant).Count(scene.m_instances.ContainsKey));
+
+        scene.Loading = false;
+        scene.CreateObjects(near, distant);
+        Assert.Equal(6, near.Concat(distant).Count(scene.m_instances.ContainsKey));
+    }
+
+    [Fact]
+    public void TinyMovesAreHeldBackWhileTheToggleIsOn()
+    {
+        using var host = new Host();
+        var go = new GameObject("cart");
+        ZDO zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, 0);
+        zdo.SetOwner(ZDOMan.GetSessionID());
+        go.AddComponent<ZNetView>().SetZDO(zdo);
+        ZSyncTransform sync = go.AddComponent<ZSyncTransform>();
+        int Moves()
+        {
+            int before = sync.Writes;
+            for (int i = 0; i < 10; i++) { go.transform.position += new Vector3(0.005f, 0, 0); Frames.Tick(0.005f); }
+            return sync.Writes - before;
+        }
+        Assert.Equal(10, Moves());
+        Host.Set("movement_payload", true);
+        Assert.InRange(Moves(), 1, 5);
     }
 }
