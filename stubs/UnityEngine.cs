@@ -539,11 +539,12 @@ namespace UnityEngine
     }
 
     public class Rigidbody : Component { public Vector3 velocity { get; set; } public Vector3 angularVelocity { get; set; } public Quaternion rotation { get; set; } = Quaternion.identity; }
+    public class BoxCollider : Collider { public Vector3 size { get; set; } = Vector3.one; public Vector3 center { get; set; } }
     public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; public Vector3 center { get; set; } }
 
     public class Collider : Component
     {
-        public Bounds bounds { get { return new Bounds(transform.position, Vector3.one); } }
+        public Bounds bounds { get { return this is BoxCollider box ? new Bounds(transform.position + box.center, new Vector3(box.size.x * transform.lossyScale.x, box.size.y * transform.lossyScale.y, box.size.z * transform.lossyScale.z)) : new Bounds(transform.position, Vector3.one); } }
         public Vector3 ClosestPoint(Vector3 p) { return transform.position; }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
@@ -558,12 +559,43 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask)
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask) { return Raycast(origin, direction, out hit, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal); }
+        /// <summary>The nearest live collider on the mask that the ray enters within maxDistance: spheres as spheres, others as their bounds.</summary>
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
-            hit = default(RaycastHit);
-            return false;
+            hit = new RaycastHit { distance = float.PositiveInfinity };
+            Vector3 d = direction.normalized;
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+            {
+                if (!c.enabled || (c.isTrigger && q == QueryTriggerInteraction.Ignore) || ((1 << c.gameObject.layer) & layerMask) == 0) { continue; }
+                float t = Enter(c, origin, d);
+                if (t >= 0f && t <= maxDistance && t < hit.distance) { hit.distance = t; hit.point = origin + d * t; hit.collider = c; }
+            }
+            return hit.collider != null;
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q) { return Raycast(origin, direction, out hit, maxDistance, layerMask); }
+        static float Enter(Collider c, Vector3 o, Vector3 d)
+        {
+            if (c is SphereCollider s)
+            {
+                Vector3 scale = s.transform.lossyScale;
+                float r = s.radius * Math.Max(Math.Abs(scale.x), Math.Max(Math.Abs(scale.y), Math.Abs(scale.z)));
+                Vector3 m = o - (s.transform.position + s.center);
+                float b = Vector3.Dot(m, d), k = m.sqrMagnitude - r * r, disc = b * b - k;
+                return (k > 0f && b > 0f) || disc < 0f ? -1f : Math.Max(0f, -b - (float)Math.Sqrt(disc));
+            }
+            Bounds box = c.bounds;
+            float near = 0f, far = float.MaxValue;
+            float[] from = { o.x, o.y, o.z }, dir = { d.x, d.y, d.z }, lo = { box.min.x, box.min.y, box.min.z }, hi = { box.max.x, box.max.y, box.max.z };
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(dir[i]) < 1e-8f) { if (from[i] < lo[i] || from[i] > hi[i]) { return -1f; } continue; }
+                float t1 = (lo[i] - from[i]) / dir[i], t2 = (hi[i] - from[i]) / dir[i];
+                near = Math.Max(near, Math.Min(t1, t2));
+                far = Math.Min(far, Math.Max(t1, t2));
+                if (near > far) { return -1f; }
+            }
+            return near;
+        }
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction q) { return OverlapSphereNonAlloc(position, radius, results, layerMask); }
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
         {
@@ -924,8 +956,9 @@ namespace UnityEngine.Audio
 {
     public class AudioMixer : Object
     {
-        public readonly List<AudioMixerGroup> Groups = new List<AudioMixerGroup> { new AudioMixerGroup { name = "Master" }, new AudioMixerGroup { name = "SFX" } };
-        public AudioMixerGroup[] FindMatchingGroups(string path) { return Groups.Where(g => g.name.StartsWith(path ?? "")).ToArray(); }
+        /// <summary>The groups by their path from the master group.</summary>
+        readonly Dictionary<string, AudioMixerGroup> Groups = new[] { "Master", "Master/Effects", "Master/Effects/SFX" }.ToDictionary(p => p, p => new AudioMixerGroup { name = p.Substring(p.LastIndexOf('/') + 1) });
+        public AudioMixerGroup[] FindMatchingGroups(string path) { return Groups.Where(g => ("/" + g.Key).Contains("/" + path)).Select(g => g.Value).ToArray(); }
     }
 }
 

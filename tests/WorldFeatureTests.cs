@@ -124,4 +124,47 @@ public class WorldFeatureTests
         Host.Set("movement_payload", true);
         Assert.InRange(Moves(), 1, 5);
     }
+
+    [Fact]
+    public void ASoundBehindAWallIsMuffledUntilTheToggleIsOff()
+    {
+        using var host = new Host();
+        AudioMan audio = host.World.AddComponent<AudioMan>();
+        var wall = new GameObject("wall");
+        wall.transform.position = new Vector3(5, 0, 0);
+        wall.AddComponent<BoxCollider>().size = new Vector3(1, 10, 10);
+        var sfx = new GameObject("sfx");
+        sfx.transform.position = new Vector3(10, 0, 0);
+        AudioSource source = sfx.AddComponent<AudioSource>();
+        source.clip = new AudioClip { length = 5f };
+        source.spatialBlend = 1f;
+        source.outputAudioMixerGroup = audio.m_masterMixer.FindMatchingGroups("SFX")[0];
+        source.Play();
+        sfx.AddComponent<ZSFX>();
+        for (int i = 0; i < 4; i++) Frames.Tick(0.1f);
+        Assert.True(sfx.GetComponent<AudioLowPassFilter>().cutoffFrequency < 22000f);
+        Assert.True(source.volume < 1f);
+
+        Host.Set("room_sound", false);
+        Assert.Equal(1f, source.volume);
+    }
+
+    [Fact]
+    public void ObjectsOnAnotherLayerWaitBeforeTheyAreSent()
+    {
+        using var host = new Host();
+        Host.Set("dungeon_layers", true);
+        ZNetScene.instance.m_prefabs.Add(new GameObject("rock"));
+        ZDO deep = ZDOMan.instance.CreateNewZDO(new Vector3(0, 5000, 0), "rock".GetStableHashCode());
+        ZDO near = ZDOMan.instance.CreateNewZDO(Vector3.zero, "rock".GetStableHashCode());
+        var peer = new ZDOMan.ZDOPeer { m_peer = new ZNetPeer(null, false) { m_uid = 9L } };
+        peer.m_zdos[deep.m_uid] = default;
+        List<ZDO> Sync() { var list = new List<ZDO>(); ZDOMan.instance.CreateSyncList(peer, list); return list; }
+
+        Assert.Contains(deep, Sync());
+        Frames.Tick(11f);
+        Assert.Equal(new[] { near }, Sync());
+        Frames.Tick(6f);
+        Assert.Contains(deep, Sync());
+    }
 }
