@@ -167,4 +167,21 @@ public class WorldFeatureTests
         Frames.Tick(6f);
         Assert.Contains(deep, Sync());
     }
+
+    [Fact]
+    public void AFarPlayersClothIsSwitchedOffAndBackWhenNear()
+    {
+        using var host = new Host();
+        Player far = new GameObject("Other").AddComponent<Player>();
+        far.transform.position = new Vector3(100, 0, 0);
+        var cloth = new GameObject("cape");
+        cloth.transform.SetParent(far.transform, false);
+        MagicaCloth2.MagicaCloth cape = cloth.AddComponent<MagicaCloth2.MagicaCloth>();
+        Frames.Tick(0.6f);
+        Assert.False(cape.enabled);
+
+        far.transform.position = new Vector3(10, 0, 0);
+        Frames.Tick(0.6f);
+        Assert.True(cape.enabled);
+    }
 }
