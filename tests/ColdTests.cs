@@ -9,11 +9,11 @@ public class ColdTests
     {
         using var host = new Host();
         host.Advance(1200 * 32);
-        host.Advance(1);
+        host.Player.UpdateEnvStatusEffects(0f);
         Assert.True(host.Player.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectFreezing));
 
         host.Player.m_currentBiome = Heightmap.Biome.AshLands;
-        host.Advance(1);
+        host.Player.UpdateEnvStatusEffects(0f);
         Assert.False(host.Player.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectFreezing));
     }
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using CyriBex.Core;
 using CyriBex.World;
 using UnityEngine;
@@ -20,5 +21,27 @@ public class SeasonTests
         Assert.Equal(1.5f, SeasonModifiers.Fuel());
         Assert.NotEqual(springFuel, SeasonModifiers.Fuel());
         Assert.Equal("Winter", WeatherDisplay.Season(host.Env.GetDay()));
+    }
+
+    [Fact]
+    public void TheStatusLineAndTheTradersStockFollowTheSeason()
+    {
+        using var host = new Host();
+        Host.Set("season_trader_stock", "Winter=Lantern:250|-Helmet");
+        var lantern = new GameObject("Lantern");
+        lantern.AddComponent<ItemDrop>();
+        ZNetScene.instance.m_prefabs.Add(lantern);
+        var trader = new GameObject("Haldor").AddComponent<Trader>();
+        var helmet = new GameObject("Helmet").AddComponent<ItemDrop>();
+        trader.m_items.Add(new Trader.TradeItem { m_prefab = helmet });
+
+        host.Advance(Day * 2);
+        Assert.Contains("Spring", HudDock.Text(SeasonStatus.WidgetId));
+        Assert.Equal(new[] { "Helmet" }, trader.GetAvailableItems().Select(i => i.m_prefab.name));
+
+        host.Advance(Day * 30);
+        Assert.Contains("Winter", HudDock.Text(SeasonStatus.WidgetId));
+        Trader.TradeItem offer = trader.GetAvailableItems().Single();
+        Assert.Equal(("Lantern", 250), (offer.m_prefab.name, offer.m_price));
     }
 }
