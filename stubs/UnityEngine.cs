@@ -539,12 +539,17 @@ namespace UnityEngine
     }
 
     public class Rigidbody : Component { public Vector3 velocity { get; set; } public Vector3 angularVelocity { get; set; } public Quaternion rotation { get; set; } = Quaternion.identity; }
-    public class BoxCollider : Collider { public Vector3 size { get; set; } = Vector3.one; public Vector3 center { get; set; } }
+    public class BoxCollider : Collider
+    {
+        public Vector3 size { get; set; } = Vector3.one;
+        public Vector3 center { get; set; }
+        public override Bounds bounds { get { Vector3 scale = transform.lossyScale; return new Bounds(transform.position + center, new Vector3(size.x * scale.x, size.y * scale.y, size.z * scale.z)); } }
+    }
     public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; public Vector3 center { get; set; } }
 
     public class Collider : Component
     {
-        public Bounds bounds { get { return this is BoxCollider box ? new Bounds(transform.position + box.center, new Vector3(box.size.x * transform.lossyScale.x, box.size.y * transform.lossyScale.y, box.size.z * transform.lossyScale.z)) : new Bounds(transform.position, Vector3.one); } }
+        public virtual Bounds bounds { get { return new Bounds(transform.position, Vector3.one); } }
         public Vector3 ClosestPoint(Vector3 p) { return transform.position; }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }

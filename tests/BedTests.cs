@@ -1,4 +1,3 @@
-using CyriBex.Core;
 using UnityEngine;
 using Xunit;
 
