@@ -80,8 +80,16 @@ namespace CyriBex.World
         {
             GameObject marker = new GameObject("CyriBex.StormStrikeMarker");
             marker.transform.position = point;
+            marker.AddComponent<Marker>().Owner = owner;
             if (water != null) marker.transform.SetParent(water.transform, true);
             return marker;
+        }
+
+        /// <summary>Each frame the pending strike checks its warning and lands once its impact time is reached.</summary>
+        sealed class Marker : MonoBehaviour
+        {
+            internal StormStrikes Owner;
+            void Update() { Owner.AdvanceWarning(); }
         }
 
         /// <summary>The strike itself: the game's lightning effect where its prefab is loaded.</summary>

@@ -60,7 +60,7 @@ public class EnvMan : MonoBehaviour
     public EnvSetup GetEnv(string name) { return m_environments.FirstOrDefault(e => e.m_name == name); }
     public EnvSetup GetCurrentEnvironment() { return m_currentEnv; }
     public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; }
-    /// <summary>When the period moves on (or was expired to -1), queues the forced environment or a weighted pick among the biome's; then applies the current one. The queue moves to current on the next frame.</summary>
+    /// <summary>When the period moves on (or was expired to -1), queues the forced environment or a weighted pick among the biome's, seeded by the period; then applies the current one. The queue moves to current on the next frame.</summary>
     public void UpdateEnvironment(long sec, Heightmap.Biome biome)
     {
         long period = sec / Math.Max(1, m_environmentDuration);
@@ -71,14 +71,23 @@ public class EnvMan : MonoBehaviour
             if (env == null)
             {
                 List<EnvEntry> entries = GetAvailableEnvironments(biome);
+                UnityEngine.Random.State saved = UnityEngine.Random.state;
+                UnityEngine.Random.InitState((int)period);
                 env = entries != null && entries.Count > 0 ? SelectWeightedEnvironment(entries) : m_environments.FirstOrDefault(e => e.m_default) ?? m_environments.FirstOrDefault();
+                UnityEngine.Random.state = saved;
             }
             if (env != null && env != m_currentEnv) { QueueEnvironment(env); }
         }
         if (m_currentEnv != null) { SetEnv(m_currentEnv, 1f, 0f, 0f, 0f, Time.deltaTime); }
     }
     public List<EnvEntry> GetAvailableEnvironments(Heightmap.Biome biome) { BiomeEnvSetup b = m_biomes.FirstOrDefault(x => x.m_biome == biome); return b == null ? null : b.m_environments; }
-    public EnvSetup SelectWeightedEnvironment(List<EnvEntry> environments) { return environments.OrderByDescending(e => e.m_weight).Select(e => e.m_env).FirstOrDefault(); }
+    /// <summary>A wheel over the entries' weights, drawn from the engine's random state.</summary>
+    public EnvSetup SelectWeightedEnvironment(List<EnvEntry> environments)
+    {
+        float roll = UnityEngine.Random.Range(0f, environments.Sum(e => e.m_weight));
+        foreach (EnvEntry e in environments) { roll -= e.m_weight; if (roll <= 0f) { return e.m_env; } }
+        return environments.LastOrDefault()?.m_env;
+    }
     public string GetEnvironmentOverride() { return m_forceEnv.Length > 0 ? m_forceEnv : null; }
     public float RescaleDayFraction(float fraction) { return fraction; }
     public EnvSetup InterpolateEnvironment(EnvSetup a, EnvSetup b, float i) { EnvSetup e = a.Clone(); e.m_fogDensityDay = a.m_fogDensityDay + (b.m_fogDensityDay - a.m_fogDensityDay) * i; e.m_fogColorDay = Color.Lerp(a.m_fogColorDay, b.m_fogColorDay, i); e.m_name = i < 0.5f ? a.m_name : b.m_name; return e; }
