@@ -9,10 +9,19 @@ public class WeatherTests
     public void AWarningRaisesTheAlertAndTheHudLine()
     {
         using var host = new Host();
+        host.World.AddComponent<AudioMan>();
+        var thunder = new UnityEngine.AudioClip { name = "Thunder10" };
+        UnityEngine.Resources.Loaded.Add(thunder);
         host.Advance(600);
         Weather.DebugVerb("warn", "W3");
         host.Advance(10);
         Assert.Contains("Hailstorm approaches. Seek shelter.", MessageHud.Shown);
+        UnityEngine.AudioSource sound = UnityEngine.Object.FindObjectsOfType<UnityEngine.AudioSource>().Single(a => a.name == "Weather warning");
+        Assert.Equal(("Thunder10", "SFX"), (sound.clip.name, sound.outputAudioMixerGroup.name));
+        Assert.True(sound.isPlaying);
+        for (int i = 0; i < 5; i++) host.Advance(0);
+        Assert.False(sound.isPlaying);
+        UnityEngine.Resources.Loaded.Remove(thunder);
         Assert.True(HudMapSide.Showing);
         Assert.Contains(HudMapSide.Lines, l => l.Text.StartsWith("Hailstorm in "));
         Assert.True(WeatherDisplay.Read().HasWarning);
