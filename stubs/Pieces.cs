@@ -345,15 +345,27 @@ public class RandEventSystem : MonoBehaviour
     public RandomEvent GetActiveEvent() { return m_randomEvent; }
     public RandomEvent GetEvent(string name) { return m_events.FirstOrDefault(e => e.m_name == name); }
     public void SetRandomEvent(RandomEvent ev, Vector3 pos) { m_randomEvent = ev; if (ev != null) { ev.m_time = 0f; } }
+    private float m_eventTimer;
+    /// <summary>Runs the active event out, else every m_eventIntervalMin minutes rolls m_eventChance
+    /// and starts a random event that is enabled, has its world keys and a ready player.</summary>
     public void UpdateRandomEvent(float dt)
     {
-        if (m_randomEvent == null) { return; }
-        m_randomEvent.m_time += dt;
-        if (m_randomEvent.m_time > m_randomEvent.m_duration) { m_randomEvent = null; }
+        if (m_randomEvent != null)
+        {
+            m_randomEvent.m_time += dt;
+            if (m_randomEvent.m_time > m_randomEvent.m_duration) { SetRandomEvent(null, Vector3.zero); }
+            return;
+        }
+        m_eventTimer += dt;
+        if (m_eventTimer < m_eventIntervalMin * 60f) { return; }
+        m_eventTimer = 0f;
+        if (UnityEngine.Random.Range(0f, 100f) > m_eventChance) { return; }
+        List<RandomEvent> ready = m_events.Where(e => e.m_enabled && HaveGlobalKeys(e) && Player.GetAllPlayers().Any(p => PlayerIsReadyForEvent(p, e))).ToList();
+        if (ready.Count > 0) { SetRandomEvent(ready[UnityEngine.Random.Range(0, ready.Count)], Vector3.zero); }
     }
     public bool HaveGlobalKeys(RandomEvent ev) { return true; }
     public bool PlayerIsReadyForEvent(Player player, RandomEvent ev) { return true; }
-    public void Load(ZPackage pkg, int version) { string name = pkg.ReadString(); float time = pkg.ReadSingle(); RandomEvent ev = GetEvent(name); if (ev != null) { m_randomEvent = ev.Clone(); m_randomEvent.m_time = time; } }
+    public void Load(ZPackage pkg, int version) { string name = pkg.ReadString(); float time = pkg.ReadSingle(); RandomEvent ev = GetEvent(name); if (ev != null) { SetRandomEvent(ev.Clone(), Vector3.zero); m_randomEvent.m_time = time; } }
 }
 
 public class Game : MonoBehaviour
