@@ -155,6 +155,11 @@ public class ZoneSystem : MonoBehaviour
     {
         int space = keyStr.IndexOf(' ');
         m_globalKeysValues[Name(keyStr)] = space < 0 ? "" : keyStr.Substring(space + 1);
+        // The profile learns each key of the world it stands in.
+        PlayerProfile profile = Game.instance == null || ZNet.instance == null ? null : Game.instance.GetPlayerProfile();
+        if (profile == null) { return; }
+        if (!profile.Stats.TryGetValue(ZNet.instance.GetWorldUID(), out PlayerStats stats)) { profile.Stats[ZNet.instance.GetWorldUID()] = stats = new PlayerStats(); }
+        stats.m_knownWorldKeys[keyStr] = 1f;
     }
     public List<string> GetGlobalKeys() { return m_globalKeysValues.Keys.ToList(); }
     public readonly Dictionary<Vector2s, float> m_zoneTTL = new Dictionary<Vector2s, float>();

@@ -184,4 +184,18 @@ public class WorldFeatureTests
         Frames.Tick(0.6f);
         Assert.True(cape.enabled);
     }
+
+    [Fact]
+    public void TheProfileForgetsTheWorldsTransientKeys()
+    {
+        using var host = new Host();
+        ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
+        ZoneSystem.instance.SetGlobalKey("MWRaidDuration army_eikthyr|300");
+        Dictionary<string, float> known = Game.instance.GetPlayerProfile().m_playerStats.Single().m_knownWorldKeys;
+        Assert.Equal(new[] { "defeated_bonemass" }, known.Keys);
+
+        Assert.True(CyriBex.World.WorldProfileKeyRules.Transient("mwweatherclock 2"));
+        Assert.False(CyriBex.World.WorldProfileKeyRules.Transient("MWWeatherX"));
+        CyriBex.World.WorldProfileKeyRules.Prune(null);
+    }
 }
