@@ -19,7 +19,11 @@ namespace CyriBex.World
         public float[] Production = { 1f, 1f, 1f, 1f };
         public float[] Yield = { 1f, 1f, 1f, 1f };
         public float[] Fuel = { 1f, 1f, 1f, 1f };
-        public int[] Foliage, Grass, GroundMultiply, GroundAdd;
+        // A file without a palette keeps the built-in one.
+        public int[] Foliage = (int[])SeasonVisualRules.BuiltinFoliageTints.Clone();
+        public int[] Grass = (int[])SeasonVisualRules.BuiltinGrassTints.Clone();
+        public int[] GroundMultiply = (int[])SeasonVisualRules.BuiltinGroundMultiply.Clone();
+        public int[] GroundAdd = (int[])SeasonVisualRules.BuiltinGroundAdd.Clone();
         public Dictionary<string, float>[] Weather;
     }
 

@@ -695,6 +695,7 @@ namespace UnityEngine
         public RenderTextureDescriptor(int width, int height, UnityEngine.Experimental.Rendering.GraphicsFormat format, int depth) : this(width, height) { graphicsFormat = format; depthBufferBits = depth; }
     }
 
+    public static class RenderSettings { public static Color fogColor = Color.white; public static float fogDensity; }
     public static class QualitySettings { public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Linear; }
 
     public class Material : Object

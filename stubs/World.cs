@@ -98,9 +98,9 @@ public class EnvMan : MonoBehaviour
         s_isWet = env.m_isWet;
         s_isCold = env.m_isCold || (IsNight() && env.m_isColdAtNight);
         s_isFreezing = env.m_isFreezing || (IsNight() && env.m_isFreezingAtNight);
-        RenderSettingsLog.Add(env.m_name + " fog " + env.m_fogDensityDay.ToString("0.####"));
+        RenderSettings.fogColor = env.m_fogColorDay;
+        RenderSettings.fogDensity = env.m_fogDensityDay;
     }
-    public static readonly List<string> RenderSettingsLog = new List<string>();
     public int GetDay() { return GetDay(ZNet.instance == null ? 0 : ZNet.instance.GetTimeSeconds()); }
     public int GetDay(double time) { return (int)(time / m_dayLengthSec); }
     public float GetDayFraction() { return m_debugTimeOfDay ? m_debugTime : (float)((ZNet.instance == null ? 0 : ZNet.instance.GetTimeSeconds()) % m_dayLengthSec / m_dayLengthSec); }

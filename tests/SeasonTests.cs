@@ -44,4 +44,43 @@ public class SeasonTests
         Trader.TradeItem offer = trader.GetAvailableItems().Single();
         Assert.Equal(("Lantern", 250), (offer.m_prefab.name, offer.m_price));
     }
+
+    [Fact]
+    public void AChosenPresetFileSetsTheSeasonLengthsAndModifiers()
+    {
+        using var host = new Host();
+        System.IO.File.WriteAllText(System.IO.Path.Combine(SeasonPresets.Folder, "short.json"),
+            "{ \"Days\": [1, 1, 1, 1], \"Fuel\": [1, 1, 1, 2.5] }");
+        Host.Set("season_preset", "Short");
+        Assert.Equal("short", SeasonPresets.ActiveName);
+        host.Advance(Day * 4);
+        Assert.Equal(Season.Winter, Seasons.Current);
+        Assert.Equal(2.5f, SeasonModifiers.Fuel());
+        Assert.StartsWith("season preset: short (source file", SeasonPresets.Status());
+
+        Host.Set("season_preset", "Built-in");
+        Assert.Null(SeasonPresets.Active);
+        Assert.Equal(Season.Spring, Seasons.Current);
+    }
+
+    [Fact]
+    public void SummerWarmsTheFogAndWinterSnowsUntilTheTintIsOff()
+    {
+        using var host = new Host();
+        host.Advance(Day * 15);
+        for (int i = 0; i < 4; i++) host.Advance(1);
+        Assert.Equal(Season.Summer, Seasons.Current);
+        EnvSetup env = host.Env.GetCurrentEnvironment();
+        Assert.True(RenderSettings.fogColor.b < env.m_fogColorDay.b);
+        Assert.True(RenderSettings.fogDensity > env.m_fogDensityDay);
+
+        host.Advance(Day * 20);
+        for (int i = 0; i < 4; i++) host.Advance(1);
+        Assert.Contains("snow=1.00 haze=0.00", SeasonVisuals.Status());
+
+        Host.Set("visual_tint", false);
+        for (int i = 0; i < 4; i++) host.Advance(1);
+        Assert.Contains("tint=False snow=0.00", SeasonVisuals.Status());
+        Assert.Equal(host.Env.GetCurrentEnvironment().m_fogColorDay, RenderSettings.fogColor);
+    }
 }
