@@ -101,7 +101,7 @@ public class Fermenter : MonoBehaviour
     public float m_fermentationDuration = 2400f;
     public bool Exposed;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
-    public int GetContent() { string c = m_nview.GetZDO().GetString(ZDOVars.s_content); return string.IsNullOrEmpty(c) ? 0 : StableHash.Of(c); }
+    public int GetContent() { return m_nview.GetZDO().GetInt(ZDOVars.s_content); }
     public double GetFermentationTime()
     {
         DateTime start = new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_startTime));
@@ -116,12 +116,12 @@ public class Fermenter : MonoBehaviour
     public void RPC_AddItem(long sender, string name)
     {
         if (GetStatus() != Status.Empty) { return; }
-        m_nview.GetZDO().Set(ZDOVars.s_content, name);
+        m_nview.GetZDO().Set(ZDOVars.s_content, StableHash.Of(name));
         m_nview.GetZDO().Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks);
     }
     public void ResetFermentationTimer() { if (GetStatus() == Status.Fermenting) { m_nview.GetZDO().Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks); } }
     public void RPC_Tap(long sender) { if (GetStatus() == Status.Ready) { DropAllItems(); } }
-    public void DropAllItems() { m_nview.GetZDO().Set(ZDOVars.s_content, ""); m_nview.GetZDO().Set(ZDOVars.s_startTime, 0L); }
+    public void DropAllItems() { m_nview.GetZDO().Set(ZDOVars.s_content, 0); m_nview.GetZDO().Set(ZDOVars.s_startTime, 0L); }
 }
 
 public class Fireplace : MonoBehaviour

@@ -83,4 +83,39 @@ public class SeasonTests
         Assert.Contains("tint=False snow=0.00", SeasonVisuals.Status());
         Assert.Equal(host.Env.GetCurrentEnvironment().m_fogColorDay, RenderSettings.fogColor);
     }
+
+    [Fact]
+    public void ANewSeasonIsAnnouncedOnItsFirstMorningAndABadListIsWarnedOnce()
+    {
+        using var host = new Host();
+        MessageHud.Shown.Clear();
+        Host.Set("season_raid_events", "Midsummer=army_eikthyr");
+        host.Advance(Day * 10 + 400);
+        host.Advance(1);
+        host.Advance(Day);
+        for (int i = 0; i < 3; i++) host.Advance(1);
+        Assert.Equal(new[] { "Summer begins" }, MessageHud.Shown);
+        Assert.Single(MwLog.Lines, l => l.EndsWith("season list \"Season raid events\" dropped \"Midsummer=army_eikthyr\" (\"Midsummer\" is not a season)"));
+    }
+
+    [Fact]
+    public void AWinterBatchFermentsAtHalfSpeedAndKeepsItsRecordUntilTapped()
+    {
+        using var host = new Host();
+        host.Advance(Day * 32);
+        var go = new GameObject("fermenter");
+        go.AddComponent<ZNetView>().SetZDO(ZDOMan.instance.CreateNewZDO(Vector3.zero, 0));
+        Fermenter fermenter = go.AddComponent<Fermenter>();
+        fermenter.RPC_AddItem(0L, "MeadBaseTasty");
+        ZDO zdo = fermenter.m_nview.GetZDO();
+        Assert.NotEqual("", zdo.GetString(FermenterBatchRules.Key, ""));
+
+        host.Advance(2500);
+        Assert.Equal(Fermenter.Status.Fermenting, fermenter.GetStatus());
+        host.Advance(2400);
+        Assert.Equal(Fermenter.Status.Ready, fermenter.GetStatus());
+        Assert.Equal(2400f, fermenter.m_fermentationDuration);
+        fermenter.RPC_Tap(0L);
+        Assert.Equal("", zdo.GetString(FermenterBatchRules.Key, ""));
+    }
 }
