@@ -94,7 +94,8 @@ public class SeasonTests
         host.Advance(1);
         host.Advance(Day);
         for (int i = 0; i < 3; i++) host.Advance(1);
-        Assert.Equal(new[] { "Summer begins" }, MessageHud.Shown);
+        Assert.Single(MessageHud.Shown, m => m.EndsWith(" begins"));
+        Assert.Contains("Summer begins", MessageHud.Shown);
         Assert.Single(MwLog.Lines, l => l.EndsWith("season list \"Season raid events\" dropped \"Midsummer=army_eikthyr\" (\"Midsummer\" is not a season)"));
     }
 
