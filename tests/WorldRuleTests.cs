@@ -45,4 +45,62 @@ public class WorldRuleTests
         Assert.False(TorchHeatRules.Gives("piece_brazierceiling01", false, false));
         Assert.False(TorchHeatRules.Gives("piece_groundtorch", true, true));
     }
+
+    [Fact]
+    public void DisconnectsFreeOnlyAKnownPeersObjectsInBatches()
+    {
+        Assert.False(DisconnectedOwnershipRules.ShouldHandle(false, true, 1, 5));
+        Assert.False(DisconnectedOwnershipRules.ShouldHandle(true, false, 1, 5));
+        Assert.False(DisconnectedOwnershipRules.ShouldHandle(true, true, 1, 0));
+        Assert.False(DisconnectedOwnershipRules.ShouldHandle(true, true, 5, 5));
+        Assert.Equal((DisconnectedOwnershipRules.Plan.None, DisconnectedOwnershipRules.Plan.Free, DisconnectedOwnershipRules.Plan.ClearUse),
+            (DisconnectedOwnershipRules.PlanFor(5, 6, 0), DisconnectedOwnershipRules.PlanFor(5, 5, 0), DisconnectedOwnershipRules.PlanFor(5, 5, 1)));
+        Assert.Equal((250, 100, 0), (DisconnectedOwnershipRules.Batch(600), DisconnectedOwnershipRules.Batch(100), DisconnectedOwnershipRules.Batch(-3)));
+    }
+
+    [Fact]
+    public void MovementPublishesOnEdgesStalenessAndBadValues()
+    {
+        var still = new MovementPayloadRules.Change();
+        Assert.False(MovementPayloadRules.ShouldPublish(still, 0.05, false));
+        Assert.True(MovementPayloadRules.ShouldPublish(still, 0.05, true));
+        Assert.True(MovementPayloadRules.ShouldPublish(new MovementPayloadRules.Change { ContextChanged = true }, 0.05, false));
+        Assert.True(MovementPayloadRules.ShouldPublish(still, double.NaN, false));
+        Assert.True(MovementPayloadRules.ShouldPublish(still, -1, false));
+        Assert.True(MovementPayloadRules.ShouldPublish(still, 0.1, false));
+        Assert.False(MovementPayloadRules.ShouldPublish(new MovementPayloadRules.Change { Position = 0.01, Rotation = 0.4 }, 0.05, false));
+        Assert.True(MovementPayloadRules.ShouldPublish(new MovementPayloadRules.Change { Rotation = 0.5 }, 0.05, false));
+        Assert.True(MovementPayloadRules.ShouldPublish(new MovementPayloadRules.Change { Velocity = double.NaN }, 0.05, false));
+        Assert.True(MovementPayloadRules.Stopped(1, 0));
+        Assert.False(MovementPayloadRules.Stopped(0, 0));
+    }
+
+    [Fact]
+    public void MufflingRanksFadesAndGivesBackALiveVolume()
+    {
+        Assert.True(MufflingRules.Eligible(true, true, true, false, false, 2f));
+        Assert.False(MufflingRules.Eligible(true, true, true, true, true, 5f));
+        Assert.False(MufflingRules.Eligible(true, true, true, false, false, 1f));
+        Assert.Equal(2, MufflingRules.NearestIndex(new float[] { 4, 9, 16 }, 3, 10));
+        Assert.Equal(-1, MufflingRules.NearestIndex(new float[12], MufflingRules.SourceLimit, 1));
+        Assert.Equal((1f, 0f), (MufflingRules.Blend(0.9f, true, 0.1f), MufflingRules.Blend(0.1f, false, 0.1f)));
+        var volume = new MufflingRules.Volume();
+        Assert.Equal(0.76f, volume.Apply(1f, 1f), 3);
+        Assert.Equal(1f, volume.Restore(0.76f));
+        volume.Apply(1f, 1f);
+        Assert.Equal(0.5f, volume.Restore(0.5f));
+    }
+
+    [Fact]
+    public void ZonesHoldLongerAfterDeathAndOnlyTheLatestEight()
+    {
+        var zones = new ZoneResidencyRules<int>();
+        zones.Remember(1, 0, true);
+        zones.Remember(2, 0, false);
+        Assert.True(zones.Holds(1, 500));
+        Assert.False(zones.Holds(2, 500));
+        for (int zone = 10; zone < 18; zone++) zones.Remember(zone, 400 + zone, false);
+        Assert.False(zones.Holds(1, 500));
+        Assert.True(zones.Holds(10, 500));
+    }
 }
