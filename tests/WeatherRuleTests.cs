@@ -127,4 +127,26 @@ public class WeatherRuleTests
         Assert.Equal(0f, HeatwaveRules.Evaluate("W1", true, false, false, false).ExtraWetTime(0.5f));
         Assert.False(HeatwaveRules.Evaluate("W1", false, true, false, false).Hot);
     }
+
+    [Fact]
+    public void StormStrikesWarnThenHitOnlyTheUnshelteredNearby()
+    {
+        long slot = StormStrikeRules.Slot(64);
+        Assert.Equal(2, slot);
+        Assert.True(StormStrikeRules.WarningOpen(slot, 64));
+        Assert.False(StormStrikeRules.WarningOpen(slot, 65));
+        Assert.True(StormStrikeRules.ImpactOpen(slot, 66.9));
+        Assert.False(StormStrikeRules.ImpactOpen(slot, 67));
+        Assert.Equal((-1, 0, -60f, 60f), StormStrikeRules.Cell(1, slot, -10, 10));
+        Assert.True(StormStrikeRules.Spares(false, false, 1000, false, 144));
+        Assert.False(StormStrikeRules.Spares(false, false, 1000, false, 1000));
+        Assert.True(StormStrikeRules.Hits(1000, 25, false, false));
+        Assert.False(StormStrikeRules.Hits(1000, 25, false, true));
+        Assert.True(StormStrikeRules.Hits(400, 1000, true, false));
+        Assert.False(StormStrikeRules.Hits(400, 1000, false, false));
+        Assert.Equal(12.0, SleepWeatherRules.Advance(2, 100, 110));
+        Assert.Equal(2.0, SleepWeatherRules.Advance(2, 110, 100));
+        Assert.False(SleepWeatherRules.Valid(double.NaN, 0, 10));
+        Assert.False(SleepWeatherRules.Valid(0, 11, 10));
+    }
 }
