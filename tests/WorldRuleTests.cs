@@ -85,8 +85,9 @@ public class WorldRuleTests
         Assert.Equal(-1, MufflingRules.NearestIndex(new float[12], MufflingRules.SourceLimit, 1));
         Assert.Equal((1f, 0f), (MufflingRules.Blend(0.9f, true, 0.1f), MufflingRules.Blend(0.1f, false, 0.1f)));
         var volume = new MufflingRules.Volume();
-        Assert.Equal(0.76f, volume.Apply(1f, 1f), 3);
-        Assert.Equal(1f, volume.Restore(0.76f));
+        float applied = volume.Apply(1f, 1f);
+        Assert.Equal(0.76f, applied, 3);
+        Assert.Equal(1f, volume.Restore(applied));
         volume.Apply(1f, 1f);
         Assert.Equal(0.5f, volume.Restore(0.5f));
     }
