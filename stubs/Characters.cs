@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class HitData
@@ -44,7 +45,7 @@ public class StatusEffect : ScriptableObject
     public virtual void Setup(Character character) { m_character = character; m_time = 0f; }
     public virtual bool CanAdd(Character character) { return true; }
     public virtual bool IsDone() { return m_ttl > 0f && m_time > m_ttl; }
-    public virtual void UpdateStatusEffect(float dt) { m_time += dt; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void UpdateStatusEffect(float dt) { m_time += dt; }
     public virtual void ResetTime() { m_time = 0f; }
     public float GetRemaningTime() { return m_ttl - m_time; }
     public StatusEffect Clone() { return (StatusEffect)MemberwiseClone(); }
@@ -62,7 +63,7 @@ public class SE_Poison : StatusEffect { public float m_damageLeft, m_damagePerHi
 
 public class SE_Wet : SE_Stats
 {
-    public override void UpdateStatusEffect(float dt) { base.UpdateStatusEffect(dt); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void UpdateStatusEffect(float dt) { base.UpdateStatusEffect(dt); }
 }
 
 public class SEMan
@@ -99,17 +100,17 @@ public class SEMan
     {
         foreach (StatusEffect s in m_statusEffects.ToList()) { s.UpdateStatusEffect(dt); if (s.IsDone()) { m_statusEffects.Remove(s); } }
     }
-    public void ModifyStaminaRegen(ref float staminaMultiplier) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { staminaMultiplier *= s.m_staminaRegenMultiplier; } }
-    public void ModifyEitrRegen(ref float eitrMultiplier) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { eitrMultiplier *= s.m_eitrRegenMultiplier; } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ModifyStaminaRegen(ref float staminaMultiplier) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { staminaMultiplier *= s.m_staminaRegenMultiplier; } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ModifyEitrRegen(ref float eitrMultiplier) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { eitrMultiplier *= s.m_eitrRegenMultiplier; } }
     public void ModifyHealthRegen(ref float regenMultiplier) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { regenMultiplier *= s.m_healthRegenMultiplier; } }
-    public void ModifyNoise(float baseNoise, ref float noise) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { noise += baseNoise * s.m_noiseModifier; } }
-    public void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { drain += baseDrain * s.m_runStaminaDrainModifier; } }
-    public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ModifyNoise(float baseNoise, ref float noise) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { noise += baseNoise * s.m_noiseModifier; } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { drain += baseDrain * s.m_runStaminaDrainModifier; } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir)
     {
         float mod = m_statusEffects.OfType<SE_Stats>().Sum(s => s.m_speedModifier);
         speed *= 1f + mod;
     }
-    public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
     public void ModifyMaxCarryWeight(float baseLimit, ref float limit) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { limit += s.m_addMaxCarryWeight; } }
 }
 
@@ -219,8 +220,8 @@ public class Player : Humanoid
     public bool m_loading;
     public static List<Player> GetAllPlayers() { return s_players; }
     protected override void Awake() { base.Awake(); s_players.Add(this); }
-    protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) { m_localPlayer = null; } }
-    private void Update() { UpdateEnvStatusEffects(Time.deltaTime); m_seman.Update(Time.deltaTime); }
+    [MethodImpl(MethodImplOptions.NoInlining)] protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) { m_localPlayer = null; } }
+    [MethodImpl(MethodImplOptions.NoInlining)] private void Update() { UpdateEnvStatusEffects(Time.deltaTime); m_seman.Update(Time.deltaTime); }
     public string GetPlayerName() { return m_playerName; }
     public long GetPlayerID() { return m_playerID; }
     public bool HaveUniqueKey(string name) { return m_uniques.Contains(name); }
@@ -230,22 +231,23 @@ public class Player : Humanoid
     public ItemDrop.ItemData GetAttachedItem() { return null; }
     public Animator m_animator;
     public bool m_underRoof;
-    /// <summary>Adds or removes the native wet, cold and freezing effects as the environment says.</summary>
-    public void UpdateEnvStatusEffects(float dt)
+    /// <summary>Adds or removes the native wet, cold and freezing effects as the environment says; a heat area keeps cold off.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateEnvStatusEffects(float dt)
     {
+        bool warm = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Heat) != null;
         Set(SEMan.s_statusEffectWet, EnvMan.IsWet() && !InShelter());
-        Set(SEMan.s_statusEffectFreezing, EnvMan.IsFreezing() && !InShelter());
-        Set(SEMan.s_statusEffectCold, EnvMan.IsCold() && !InShelter());
+        Set(SEMan.s_statusEffectFreezing, EnvMan.IsFreezing() && !InShelter() && !warm);
+        Set(SEMan.s_statusEffectCold, EnvMan.IsCold() && !InShelter() && !warm);
     }
     void Set(int hash, bool on)
     {
         if (on && !m_seman.HaveStatusEffect(hash)) { m_seman.AddStatusEffect(hash); }
         else if (!on && m_seman.HaveStatusEffect(hash)) { m_seman.RemoveStatusEffect(hash); }
     }
-    public void OnSpawned(bool spawnValkyrie) { }
-    public void OnDeath() { m_health = 0f; }
-    public void Save(ZPackage pkg) { pkg.Write(m_customData.Count); foreach (var kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); } }
-    public void Load(ZPackage pkg) { int n = pkg.ReadInt(); m_customData.Clear(); for (int i = 0; i < n; i++) { m_customData[pkg.ReadString()] = pkg.ReadString(); } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnSpawned(bool spawnValkyrie) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnDeath() { m_health = 0f; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Save(ZPackage pkg) { pkg.Write(m_customData.Count); foreach (var kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Load(ZPackage pkg) { int n = pkg.ReadInt(); m_customData.Clear(); for (int i = 0; i < n; i++) { m_customData[pkg.ReadString()] = pkg.ReadString(); } }
     public void SetPlayerID(long id, string name) { m_playerID = id; m_playerName = name; }
 }
 
@@ -264,12 +266,12 @@ public class Hud : MonoBehaviour
     public GameObject m_eventBar = new GameObject("EventBar");
     public TMPro.TextMeshProUGUI m_eventName;
     public bool BossHud;
-    private void Awake() { instance = this; }
+    [MethodImpl(MethodImplOptions.NoInlining)] private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) { instance = null; } }
     public bool ShowingBossHud() { return BossHud; }
     public void ShowMessage(MessageHud.MessageType type, string text) { MessageHud.Shown.Add(text); }
     private void Update() { UpdateEvent(Time.deltaTime); }
-    public void UpdateEvent(float dt)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateEvent(float dt)
     {
         RandomEvent ev = RandEventSystem.instance == null ? null : RandEventSystem.instance.GetActiveEvent();
         m_eventBar.SetActive(ev != null);

@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public static class StringExtensionMethods
@@ -67,7 +68,7 @@ public class ZDO
     public long GetOwner() { return _owner; }
     public bool HasOwner() { return _owner != 0; }
     public bool IsOwner() { return ZDOMan.instance != null && _owner == ZDOMan.GetSessionID(); }
-    public void SetOwner(long uid) { if (_owner == uid) { return; } _owner = uid; OwnerRevision++; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetOwner(long uid) { if (_owner == uid) { return; } _owner = uid; OwnerRevision++; }
     public void SetOwnerInternal(long uid) { _owner = uid; }
     public bool IsValid() { return ZDOMan.instance != null && ZDOMan.instance.m_objectsByID.ContainsKey(m_uid); }
     T Get<T>(int hash, T fallback) { return _values.TryGetValue(hash, out object v) && v is T t ? t : fallback; }
@@ -131,9 +132,9 @@ public class ZDOMan
     public ZDO GetZDO(ZDOID id) { return m_objectsByID.TryGetValue(id, out ZDO z) ? z : null; }
     public void DestroyZDO(ZDO zdo) { m_objectsByID.Remove(zdo.m_uid); }
     public List<ZDO> GetAllZDOs() { return m_objectsByID.Values.ToList(); }
-    public void CreateSyncList(ZDOPeer peer, List<ZDO> toSync) { toSync.AddRange(m_objectsByID.Values.Where(z => z.GetOwner() != peer.m_peer.m_uid)); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void CreateSyncList(ZDOPeer peer, List<ZDO> toSync) { toSync.AddRange(m_objectsByID.Values.Where(z => z.GetOwner() != peer.m_peer.m_uid)); }
     public bool SendZDOs(ZDOPeer peer, bool flush) { var list = new List<ZDO>(); CreateSyncList(peer, list); list.RemoveAll(z => !peer.ShouldSend(z)); foreach (ZDO z in list) { peer.m_zdos[z.m_uid] = new ZDOPeer.PeerZDOInfo { m_dataRevision = z.DataRevision, m_ownerRevision = z.OwnerRevision, m_syncTime = Time.time }; } return list.Count > 0; }
-    public void ShutDown() { m_objectsByID.Clear(); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ShutDown() { m_objectsByID.Clear(); }
 }
 
 public class ZPackage
@@ -238,7 +239,7 @@ public class ZRoutedRpc
     }
     public void InvokeRoutedRPC(string method, params object[] args) { InvokeRoutedRPC(Everybody, method, args); }
     /// <summary>A routed package that came in over a peer's connection: the method hash, then the arguments.</summary>
-    public void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
     {
         int hash = pkg.ReadInt();
         if (m_functions.TryGetValue(hash, out var f)) { f(RoutedSender(rpc), pkg); }
@@ -267,8 +268,8 @@ public class ZNet : MonoBehaviour
     public double WorldTime;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public static bool m_isServer = true;
-    public void Awake() { instance = this; }
-    private void OnDestroy() { if (instance == this) { instance = null; } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { instance = this; }
+    [MethodImpl(MethodImplOptions.NoInlining)] private void OnDestroy() { if (instance == this) { instance = null; } }
     public bool IsServer() { return IsServerInstance; }
     public bool IsDedicated() { return Dedicated; }
     public double GetTimeSeconds() { return WorldTime; }
@@ -280,11 +281,11 @@ public class ZNet : MonoBehaviour
     public ZNetPeer GetServerPeer() { return IsServer() ? null : m_peers.FirstOrDefault(p => p.m_server); }
     public ZNetPeer GetPeer(long uid) { return m_peers.FirstOrDefault(p => p.m_uid == uid); }
     public int GetNrOfPlayers() { return m_peers.Count + (Dedicated ? 0 : 1); }
-    public void OnNewConnection(ZNetPeer peer) { m_peers.Add(peer); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnNewConnection(ZNetPeer peer) { m_peers.Add(peer); }
     public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg) { ZNetPeer peer = m_peers.FirstOrDefault(p => p.m_rpc == rpc); if (peer != null) { peer.m_uid = pkg.ReadLong(); peer.m_playerName = pkg.ReadString(); } }
     /// <summary>A peer leaves: it is dropped from the list and its socket closed.</summary>
-    public void Disconnect(ZNetPeer peer) { if (m_peers.Remove(peer)) { peer.m_socket?.Close(); } }
-    public void StopAll() { foreach (ZNetPeer p in m_peers.ToList()) { Disconnect(p); } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Disconnect(ZNetPeer peer) { if (m_peers.Remove(peer)) { peer.m_socket?.Close(); } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void StopAll() { foreach (ZNetPeer p in m_peers.ToList()) { Disconnect(p); } }
 }
 
 public class ZNetView : MonoBehaviour
@@ -334,13 +335,19 @@ public class ZNetScene : MonoBehaviour
         return go;
     }
     public int m_maxCreatedPerFrame = 10;
-    public void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
+    /// <summary>The frame's scene pass: creates the objects of the ZDOs whose prefab it holds, near ones before distant ones.</summary>
+    private void Update()
+    {
+        List<ZDO> known = ZDOMan.instance == null ? new List<ZDO>() : ZDOMan.instance.m_objectsByID.Values.Where(z => GetPrefab(z.GetPrefab()) != null).ToList();
+        CreateObjects(known.Where(z => !z.Distant).ToList(), known.Where(z => z.Distant).ToList());
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
         int created = 0;
         CreateObjectsSorted(currentNearObjects, m_maxCreatedPerFrame, ref created);
         CreateDistantObjects(currentDistantObjects, m_maxCreatedPerFrame, ref created);
     }
-    public void CreateObjectsSorted(List<ZDO> currentNearObjects, int maxCreatedPerFrame, ref int created)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void CreateObjectsSorted(List<ZDO> currentNearObjects, int maxCreatedPerFrame, ref int created)
     {
         for (int i = 0; i < currentNearObjects.Count; i++)
         {
@@ -351,7 +358,7 @@ public class ZNetScene : MonoBehaviour
             if (created >= maxCreatedPerFrame) break;
         }
     }
-    public void CreateDistantObjects(List<ZDO> objects, int maxCreatedPerFrame, ref int created)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void CreateDistantObjects(List<ZDO> objects, int maxCreatedPerFrame, ref int created)
     {
         for (int i = 0; i < objects.Count; i++)
         {
@@ -370,7 +377,7 @@ public class ZNetScene : MonoBehaviour
             m_instances.Remove(z);
         }
     }
-    public void Shutdown() { foreach (ZNetView v in m_instances.Values.ToList()) { UnityEngine.Object.Destroy(v.gameObject); } m_instances.Clear(); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Shutdown() { foreach (ZNetView v in m_instances.Values.ToList()) { UnityEngine.Object.Destroy(v.gameObject); } m_instances.Clear(); }
 }
 
 public static class Utils
@@ -404,8 +411,7 @@ public class Localization
     public void AddWord(string key, string text) { m_translations[key] = text; }
     public string Localize(string text)
     {
-        foreach (var kv in m_translations.OrderByDescending(k => k.Key.Length)) { text = text.Replace("$" + kv.Key, kv.Value); }
-        return text;
+        return System.Text.RegularExpressions.Regex.Replace(text, @"\$(\w+)", m => m_translations.TryGetValue(m.Groups[1].Value, out string word) ? word : m.Value);
     }
     public static void ChangeLanguage() { OnLanguageChange?.Invoke(); }
 }

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ItemDrop : MonoBehaviour
@@ -31,8 +32,8 @@ public class ObjectDB : MonoBehaviour
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
-    public void Awake() { instance = this; }
-    public void CopyOtherDB(ObjectDB other) { m_items = other.m_items.ToList(); m_StatusEffects = other.m_StatusEffects.ToList(); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { instance = this; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void CopyOtherDB(ObjectDB other) { m_items = other.m_items.ToList(); m_StatusEffects = other.m_StatusEffects.ToList(); }
     public GameObject GetItemPrefab(string name) { return m_items.FirstOrDefault(i => i.name == name); }
     public GameObject GetItemPrefab(int hash) { return m_items.FirstOrDefault(i => StableHash.Of(i.name) == hash); }
     public StatusEffect GetStatusEffect(int hash) { return m_StatusEffects.FirstOrDefault(s => s.NameHash() == hash); }
@@ -46,7 +47,7 @@ public class Piece : MonoBehaviour
     public static readonly List<Piece> s_allPieces = new List<Piece>();
     private void Awake() { m_nview = GetComponent<ZNetView>(); s_allPieces.Add(this); }
     private void OnDestroy() { s_allPieces.Remove(this); }
-    public void SetCreator(long uid) { m_creator = uid; m_nview?.GetZDO()?.Set(ZDOVars.s_creator, uid); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetCreator(long uid) { m_creator = uid; m_nview?.GetZDO()?.Set(ZDOVars.s_creator, uid); }
     public long GetCreator() { return m_creator; }
     public bool IsPlacedByPlayer() { return m_creator != 0; }
     public bool IsCreator() { return m_creator == Player.m_localPlayer?.GetPlayerID(); }
@@ -63,13 +64,13 @@ public class Bed : MonoBehaviour
     public bool IsMine() { Player p = Player.m_localPlayer; return p != null && GetOwner() == p.GetPlayerID(); }
     public bool IsCurrent() { return IsMine() && Player.m_localPlayer.m_bedSpawn == m_nview.GetZDO().m_uid; }
     public void SetOwner(long uid, string name) { m_nview.GetZDO().Set(ZDOVars.s_owner, uid); m_nview.GetZDO().Set(ZDOVars.s_ownerName, name); }
-    public bool CheckEnemies(Player human) { if (EnemiesNear) { human.Message(MessageHud.MessageType.Center, "$msg_bedenemiesnearby"); } return !EnemiesNear; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool CheckEnemies(Player human) { if (EnemiesNear) { human.Message(MessageHud.MessageType.Center, "$msg_bedenemiesnearby"); } return !EnemiesNear; }
     public bool CheckExposure(Player human) { if (!Roofed) { human.Message(MessageHud.MessageType.Center, "$msg_cantsleep $msg_bedneedroof"); } return Roofed; }
     public bool CheckFire(Player human) { if (!FireNear) { human.Message(MessageHud.MessageType.Center, "$msg_bednofire"); } return FireNear; }
-    public bool CheckWet(Player human) { bool wet = human.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet); if (wet) { human.Message(MessageHud.MessageType.Center, "$msg_bedwet"); } return !wet; }
-    public string GetHoverText() { return GetOwner() == 0 ? "$piece_bed_unclaimed" : GetOwnerName() + "'s $piece_bed"; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool CheckWet(Player human) { bool wet = human.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet); if (wet) { human.Message(MessageHud.MessageType.Center, "$msg_bedwet"); } return !wet; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public string GetHoverText() { return GetOwner() == 0 ? "$piece_bed_unclaimed" : GetOwnerName() + "'s $piece_bed"; }
     /// <summary>Claims an unowned bed as spawn, sleeps in the current spawn bed, or makes one's own bed the spawn.</summary>
-    public bool Interact(Humanoid human, bool repeat, bool alt)
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid human, bool repeat, bool alt)
     {
         if (repeat) { return false; }
         Player player = human as Player;
@@ -107,21 +108,21 @@ public class Fermenter : MonoBehaviour
         DateTime start = new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_startTime));
         return start.Ticks == 0 ? -1.0 : (ZNet.instance.GetTime() - start).TotalSeconds;
     }
-    public Status GetStatus()
+    [MethodImpl(MethodImplOptions.NoInlining)] public Status GetStatus()
     {
         if (GetContent() == 0) { return Status.Empty; }
         if (GetFermentationTime() > m_fermentationDuration) { return Status.Ready; }
         return Exposed ? Status.Exposed : Status.Fermenting;
     }
-    public void RPC_AddItem(long sender, string name)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void RPC_AddItem(long sender, string name)
     {
         if (GetStatus() != Status.Empty) { return; }
         m_nview.GetZDO().Set(ZDOVars.s_content, StableHash.Of(name));
         m_nview.GetZDO().Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks);
     }
-    public void ResetFermentationTimer() { if (GetStatus() == Status.Fermenting) { m_nview.GetZDO().Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks); } }
-    public void RPC_Tap(long sender) { if (GetStatus() == Status.Ready) { DropAllItems(); } }
-    public void DropAllItems() { m_nview.GetZDO().Set(ZDOVars.s_content, 0); m_nview.GetZDO().Set(ZDOVars.s_startTime, 0L); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ResetFermentationTimer() { if (GetStatus() == Status.Fermenting) { m_nview.GetZDO().Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks); } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void RPC_Tap(long sender) { if (GetStatus() == Status.Ready) { DropAllItems(); } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void DropAllItems() { m_nview.GetZDO().Set(ZDOVars.s_content, 0); m_nview.GetZDO().Set(ZDOVars.s_startTime, 0L); }
 }
 
 public class Fireplace : MonoBehaviour
@@ -131,11 +132,11 @@ public class Fireplace : MonoBehaviour
     public float m_maxFuel = 10f;
     public GameObject m_enabledObject;
     double _last = -1;
-    public void Awake() { m_nview = GetComponent<ZNetView>(); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { m_nview = GetComponent<ZNetView>(); }
     public float GetFuel() { return m_nview.GetZDO().GetFloat(ZDOVars.s_fuel); }
     public bool IsBurning() { return GetFuel() > 0f; }
     private void Update() { UpdateFireplace(); }
-    public void UpdateFireplace()
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateFireplace()
     {
         if (m_nview == null || !m_nview.IsOwner()) { return; }
         double now = ZNet.instance.GetTimeSeconds();
@@ -159,7 +160,7 @@ public class Smelter : MonoBehaviour
     public float GetFuel() { return m_nview.GetZDO().GetFloat(ZDOVars.s_fuel); }
     private void Update() { UpdateSmelter(); }
     /// <summary>Burns fuel and bakes the queued ore while both last; each full bake turns one ore into a product.</summary>
-    public void UpdateSmelter()
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateSmelter()
     {
         if (m_nview == null || !m_nview.IsOwner()) { return; }
         double now = ZNet.instance.GetTimeSeconds();
@@ -184,7 +185,7 @@ public class CookingStation : MonoBehaviour
     public Transform[] m_slots = new Transform[1];
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     private void Update() { UpdateCooking(); }
-    public void UpdateCooking() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateCooking() { }
 }
 
 public class Beehive : MonoBehaviour
@@ -193,7 +194,7 @@ public class Beehive : MonoBehaviour
     public float m_secPerUnit = 1200f;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     private void Update() { UpdateBees(); }
-    public void UpdateBees() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateBees() { }
 }
 
 public class Plant : MonoBehaviour
@@ -204,8 +205,8 @@ public class Plant : MonoBehaviour
     public GameObject[] m_grownPrefabs = new GameObject[0];
     public Status m_status;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
-    public float GetGrowTime() { return m_growTime; }
-    public void UpdateHealth(double timeSincePlanted) { m_status = Status.Healthy; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public float GetGrowTime() { return m_growTime; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateHealth(double timeSincePlanted) { m_status = Status.Healthy; }
     public double TimeSincePlanted() { return (ZNet.instance.GetTime() - new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_plantTime))).TotalSeconds; }
     public bool Grown() { return TimeSincePlanted() > GetGrowTime(); }
 }
@@ -220,14 +221,14 @@ public class Pickable : MonoBehaviour
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     public bool m_picked;
     public bool GetPicked() { return m_nview.GetZDO().GetBool("picked"); }
-    public void RPC_Pick(long sender, int bonus)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void RPC_Pick(long sender, int bonus)
     {
         if (GetPicked()) { return; }
         Dropped += m_amount + bonus;
         m_nview.GetZDO().Set("picked", true);
         m_nview.GetZDO().Set(ZDOVars.s_pickedTime, ZNet.instance.GetTime().Ticks);
     }
-    public void UpdateRespawn() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateRespawn() { }
 }
 
 public class ItemStand : MonoBehaviour
@@ -236,10 +237,10 @@ public class ItemStand : MonoBehaviour
     public string m_visualName = "";
     public GameObject m_visualItem;
     public StatusEffect m_guardianPower;
-    public void Awake() { m_nview = GetComponent<ZNetView>(); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { m_nview = GetComponent<ZNetView>(); }
     public bool HaveAttachment() { return m_visualName.Length > 0; }
     public int GetAttachedItem() { return m_visualName.Length == 0 ? 0 : StableHash.Of(m_visualName); }
-    public void SetVisualItem(string itemName, int variant, int quality) { m_visualName = itemName ?? ""; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetVisualItem(string itemName, int variant, int quality) { m_visualName = itemName ?? ""; }
 }
 
 public class OfferingBowl : MonoBehaviour
@@ -260,16 +261,16 @@ public class OfferingBowl : MonoBehaviour
         Spawned++;
         return true;
     }
-    public string GetHoverText() { return m_name + "\n[E] " + m_useItemText; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public string GetHoverText() { return m_name + "\n[E] " + m_useItemText; }
     /// <summary>A plain use only tells what the altar wants; the offering is made by using the item on it.</summary>
-    public bool Interact(Humanoid user, bool hold, bool alt) { if (!hold) { user.Message(MessageHud.MessageType.Center, m_useItemText); } return false; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid user, bool hold, bool alt) { if (!hold) { user.Message(MessageHud.MessageType.Center, m_useItemText); } return false; }
 }
 
 public class Trader : MonoBehaviour
 {
     [Serializable] public class TradeItem { public ItemDrop m_prefab; public int m_stack = 1; public int m_price = 100; public string m_requiredGlobalKey = ""; public string m_tooltip = ""; public EffectList m_buyPlayerEffects = new EffectList(); }
     public List<TradeItem> m_items = new List<TradeItem>();
-    public List<TradeItem> GetAvailableItems()
+    [MethodImpl(MethodImplOptions.NoInlining)] public List<TradeItem> GetAvailableItems()
     {
         return m_items.Where(i => string.IsNullOrEmpty(i.m_requiredGlobalKey) || ZoneSystem.instance.GetGlobalKey(i.m_requiredGlobalKey)).ToList();
     }
@@ -282,7 +283,7 @@ public class Ship : MonoBehaviour
     public Vector3 Wind = Vector3.forward;
     private void Awake() { m_nview = GetComponent<ZNetView>(); s_currentShips.Add(this); }
     private void OnDestroy() { s_currentShips.Remove(this); }
-    public Vector3 GetSailForce(float sailSize, float dt) { return Wind * sailSize; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public Vector3 GetSailForce(float sailSize, float dt) { return Wind * sailSize; }
 }
 
 public class Fish : MonoBehaviour
@@ -290,7 +291,7 @@ public class Fish : MonoBehaviour
     public float m_swimTimer;
     public FishingFloat m_waypointFF;
     public bool Hooked;
-    public bool RandomizeWaypoint(bool canHook, DateTime now) { Hooked = canHook; return canHook; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool RandomizeWaypoint(bool canHook, DateTime now) { Hooked = canHook; return canHook; }
 }
 
 public class FishingFloat : MonoBehaviour
@@ -306,7 +307,7 @@ public class FishingFloat : MonoBehaviour
 
 public class BaseAI : MonoBehaviour
 {
-    public static bool CanSeeTarget(Transform me, Vector3 eyePoint, float hearRange, float viewRange, bool isAlerted, bool mistVision, Character target)
+    [MethodImpl(MethodImplOptions.NoInlining)] public static bool CanSeeTarget(Transform me, Vector3 eyePoint, float hearRange, float viewRange, bool isAlerted, bool mistVision, Character target)
     {
         return target != null && Vector3.Distance(me.position, target.transform.position) <= viewRange;
     }
@@ -316,7 +317,7 @@ public class SpawnSystem : MonoBehaviour
 {
     [Serializable] public class SpawnData { public string m_name = ""; public GameObject m_prefab; public bool m_enabled = true; public string m_requiredGlobalKey = ""; }
     public readonly List<string> Spawned = new List<string>();
-    public void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner) { Spawned.Add(critter.m_prefab != null ? critter.m_prefab.name : critter.m_name); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner) { Spawned.Add(critter.m_prefab != null ? critter.m_prefab.name : critter.m_name); }
 }
 
 public class RandomEvent
@@ -344,11 +345,11 @@ public class RandEventSystem : MonoBehaviour
     private void Update() { UpdateRandomEvent(Time.deltaTime); }
     public RandomEvent GetActiveEvent() { return m_randomEvent; }
     public RandomEvent GetEvent(string name) { return m_events.FirstOrDefault(e => e.m_name == name); }
-    public void SetRandomEvent(RandomEvent ev, Vector3 pos) { m_randomEvent = ev; if (ev != null) { ev.m_time = 0f; } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetRandomEvent(RandomEvent ev, Vector3 pos) { m_randomEvent = ev; if (ev != null) { ev.m_time = 0f; } }
     private float m_eventTimer;
     /// <summary>Runs the active event out, else every m_eventIntervalMin minutes rolls m_eventChance
     /// and starts a random event that is enabled, has its world keys and a ready player.</summary>
-    public void UpdateRandomEvent(float dt)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateRandomEvent(float dt)
     {
         if (m_randomEvent != null)
         {
@@ -363,9 +364,9 @@ public class RandEventSystem : MonoBehaviour
         List<RandomEvent> ready = m_events.Where(e => e.m_enabled && HaveGlobalKeys(e) && Player.GetAllPlayers().Any(p => PlayerIsReadyForEvent(p, e))).ToList();
         if (ready.Count > 0) { SetRandomEvent(ready[UnityEngine.Random.Range(0, ready.Count)], Vector3.zero); }
     }
-    public bool HaveGlobalKeys(RandomEvent ev) { return true; }
-    public bool PlayerIsReadyForEvent(Player player, RandomEvent ev) { return true; }
-    public void Load(ZPackage pkg, int version) { string name = pkg.ReadString(); float time = pkg.ReadSingle(); RandomEvent ev = GetEvent(name); if (ev != null) { SetRandomEvent(ev.Clone(), Vector3.zero); m_randomEvent.m_time = time; } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool HaveGlobalKeys(RandomEvent ev) { return true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool PlayerIsReadyForEvent(Player player, RandomEvent ev) { return true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Load(ZPackage pkg, int version) { string name = pkg.ReadString(); float time = pkg.ReadSingle(); RandomEvent ev = GetEvent(name); if (ev != null) { SetRandomEvent(ev.Clone(), Vector3.zero); m_randomEvent.m_time = time; } }
 }
 
 public class Game : MonoBehaviour
@@ -376,18 +377,18 @@ public class Game : MonoBehaviour
     public bool m_respawnAfterDeath;
     public Vector3 Spawn;
     private void Awake() { instance = this; }
-    private void Start() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] private void Start() { }
     public PlayerProfile GetPlayerProfile() { return m_playerProfile; }
     /// <summary>The loading wait the last respawn showed.</summary>
     public float LoadWait;
-    public bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt) { LoadWait = m_respawnLoadDuration; point = Spawn; usedLogoutPoint = false; return true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt) { LoadWait = m_respawnLoadDuration; point = Spawn; usedLogoutPoint = false; return true; }
 }
 
 public class VisEquipment : MonoBehaviour
 {
     public float SnowLevel;
-    public void UpdateLodgroup() { }
-    public void RefreshSnowLevel() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateLodgroup() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void RefreshSnowLevel() { }
 }
 
 public class WaterVolume : MonoBehaviour
@@ -432,16 +433,16 @@ public class ZSyncTransform : MonoBehaviour, IMonoUpdater
     public bool m_wasOwner;
     public int Writes;
     private void Awake() { m_nview = GetComponent<ZNetView>(); Instances.Add(this); }
-    public void OnDisable() { Instances.Remove(this); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnDisable() { Instances.Remove(this); }
     private void Update() { bool owner = m_nview != null && m_nview.IsOwner(); if (owner) { OwnerSync(); } m_wasOwner = owner; }
     /// <summary>Writes the transform into the ZDO when it moved.</summary>
-    public void OwnerSync()
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OwnerSync()
     {
         ZDO zdo = m_nview.GetZDO();
         if (zdo == null) { return; }
         if (m_syncPosition && zdo.GetPosition() != transform.position) { zdo.SetPosition(transform.position); Writes++; }
     }
-    public void SyncNow() { OwnerSync(); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SyncNow() { OwnerSync(); }
 }
 
 public class ClutterSystem : MonoBehaviour
@@ -502,9 +503,12 @@ public class EffectArea : MonoBehaviour
 {
     [Flags] public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128 }
     public Type m_type;
-    public static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
-    private void Awake() { s_allAreas.Add(this); }
-    private void OnDestroy() { s_allAreas.Remove(this); }
+    /// <summary>The first enabled area of the type whose sphere collider holds the point.</summary>
+    public static EffectArea IsPointInsideArea(Vector3 point, Type type, float radius = 0f)
+    {
+        return FindObjectsOfType<EffectArea>().FirstOrDefault(a => a.isActiveAndEnabled && (a.m_type & type) != 0
+            && a.GetComponent<SphereCollider>() is SphereCollider s && Vector3.Distance(a.transform.position, point) <= s.radius + radius);
+    }
 }
 
 public class PrivateArea : MonoBehaviour

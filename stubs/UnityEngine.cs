@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine, UnityEngine.UI, UnityEngine.Audio, UnityEngine.Rendering,
 // TMPro): plain objects that hold their state so that the plug-in's code runs outside the engine. Nothing
-// is drawn or played. GameObject.AddComponent runs Awake; Frames.Tick runs Update on live components.
+// is drawn or played. GameObject.AddComponent runs Awake; Frames.Tick runs Start once, then Update, on live components.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,7 +21,7 @@ namespace UnityEngine
     {
         public string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
-        internal bool destroyed;
+        internal bool destroyed, started;
         public static implicit operator bool(Object o) { return !ReferenceEquals(o, null) && !o.destroyed; }
         public static bool operator ==(Object a, Object b)
         {
@@ -225,7 +225,7 @@ namespace UnityEngine
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { public WaitForSeconds(float seconds) { } }
 
-    /// <summary>The engine's frame loop, which the host calls: Tick advances Time and runs Update on live components.</summary>
+    /// <summary>The engine's frame loop, which the host calls: Tick advances Time and runs Start (once) and Update on live components.</summary>
     public static class Frames
     {
         internal static readonly List<System.Collections.IEnumerator> Routines = new List<System.Collections.IEnumerator>();
@@ -242,7 +242,9 @@ namespace UnityEngine
                 if (!go.activeInHierarchy) { continue; }
                 foreach (Component c in go.Components.ToArray())
                 {
-                    if (!c.destroyed && (!(c is Behaviour b) || b.enabled)) { c.Call("Update"); }
+                    if (c.destroyed || (c is Behaviour b && !b.enabled)) { continue; }
+                    if (!c.started) { c.started = true; c.Call("Start"); }
+                    c.Call("Update");
                 }
             }
             foreach (Invocation i in Invocations.ToArray())

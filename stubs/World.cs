@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class EnvSetup
@@ -49,7 +50,7 @@ public class EnvMan : MonoBehaviour
     public bool m_inAshlandsOrDeepnorth;
     bool _skipping;
     private void Awake() { instance = this; }
-    private void OnDestroy() { if (instance == this) { instance = null; } }
+    [MethodImpl(MethodImplOptions.NoInlining)] private void OnDestroy() { if (instance == this) { instance = null; } }
     private void Update()
     {
         long sec = (long)(ZNet.instance == null ? 0 : ZNet.instance.GetTimeSeconds());
@@ -61,7 +62,7 @@ public class EnvMan : MonoBehaviour
     public EnvSetup GetCurrentEnvironment() { return m_currentEnv; }
     public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; }
     /// <summary>When the period moves on (or was expired to -1), queues the forced environment or a weighted pick among the biome's, seeded by the period; then applies the current one. The queue moves to current on the next frame.</summary>
-    public void UpdateEnvironment(long sec, Heightmap.Biome biome)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateEnvironment(long sec, Heightmap.Biome biome)
     {
         long period = sec / Math.Max(1, m_environmentDuration);
         if (period != m_environmentPeriod || m_currentEnv == null)
@@ -82,18 +83,18 @@ public class EnvMan : MonoBehaviour
     }
     public List<EnvEntry> GetAvailableEnvironments(Heightmap.Biome biome) { BiomeEnvSetup b = m_biomes.FirstOrDefault(x => x.m_biome == biome); return b == null ? null : b.m_environments; }
     /// <summary>A wheel over the entries' weights, drawn from the engine's random state.</summary>
-    public EnvSetup SelectWeightedEnvironment(List<EnvEntry> environments)
+    [MethodImpl(MethodImplOptions.NoInlining)] public EnvSetup SelectWeightedEnvironment(List<EnvEntry> environments)
     {
         float roll = UnityEngine.Random.Range(0f, environments.Sum(e => e.m_weight));
         foreach (EnvEntry e in environments) { roll -= e.m_weight; if (roll <= 0f) { return e.m_env; } }
         return environments.LastOrDefault()?.m_env;
     }
     public string GetEnvironmentOverride() { return m_forceEnv.Length > 0 ? m_forceEnv : null; }
-    public float RescaleDayFraction(float fraction) { return fraction; }
-    public EnvSetup InterpolateEnvironment(EnvSetup a, EnvSetup b, float i) { EnvSetup e = a.Clone(); e.m_fogDensityDay = a.m_fogDensityDay + (b.m_fogDensityDay - a.m_fogDensityDay) * i; e.m_fogColorDay = Color.Lerp(a.m_fogColorDay, b.m_fogColorDay, i); e.m_name = i < 0.5f ? a.m_name : b.m_name; return e; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public float RescaleDayFraction(float fraction) { return fraction; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public EnvSetup InterpolateEnvironment(EnvSetup a, EnvSetup b, float i) { EnvSetup e = a.Clone(); e.m_fogDensityDay = a.m_fogDensityDay + (b.m_fogDensityDay - a.m_fogDensityDay) * i; e.m_fogColorDay = Color.Lerp(a.m_fogColorDay, b.m_fogColorDay, i); e.m_name = i < 0.5f ? a.m_name : b.m_name; return e; }
     public void QueueEnvironment(string name) { EnvSetup e = GetEnv(name); if (e != null) { QueueEnvironment(e); } }
     public void QueueEnvironment(EnvSetup env) { m_nextEnv = env; }
-    public void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
     {
         s_isWet = env.m_isWet;
         s_isCold = env.m_isCold || (IsNight() && env.m_isColdAtNight);
@@ -103,16 +104,16 @@ public class EnvMan : MonoBehaviour
     }
     public int GetDay() { return GetDay(ZNet.instance == null ? 0 : ZNet.instance.GetTimeSeconds()); }
     public int GetDay(double time) { return (int)(time / m_dayLengthSec); }
-    public float GetDayFraction() { return m_debugTimeOfDay ? m_debugTime : (float)((ZNet.instance == null ? 0 : ZNet.instance.GetTimeSeconds()) % m_dayLengthSec / m_dayLengthSec); }
+    public float GetDayFraction() { return m_debugTimeOfDay ? m_debugTime : RescaleDayFraction((float)((ZNet.instance == null ? 0 : ZNet.instance.GetTimeSeconds()) % m_dayLengthSec / m_dayLengthSec)); }
     public static bool IsDay() { return instance != null && instance.GetDayFraction() >= 0.25f && instance.GetDayFraction() < 0.75f; }
     public static bool IsNight() { return !IsDay(); }
-    public static bool IsCold() { return s_isCold && !s_isFreezing; }
-    public static bool IsFreezing() { return s_isFreezing; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public static bool IsCold() { return s_isCold && !s_isFreezing; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public static bool IsFreezing() { return s_isFreezing; }
     public static bool IsWet() { return s_isWet; }
     public static bool CanSleep() { return IsNight() || (instance != null && instance.GetDayFraction() > 0.7f); }
     public bool IsTimeSkipping() { return _skipping; }
     /// <summary>Starts the sleep skip: the world's clock moves on to the next morning over the following frames.</summary>
-    public void SkipToMorning()
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SkipToMorning()
     {
         double now = ZNet.instance.GetTimeSeconds();
         double morning = (GetDay(now) + 1) * (double)m_dayLengthSec + m_dayLengthSec * 0.25;
@@ -120,7 +121,7 @@ public class EnvMan : MonoBehaviour
         m_skipTime = true;
         _skipping = true;
     }
-    public void UpdateTimeSkip(float dt)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateTimeSkip(float dt)
     {
         if (!_skipping) { return; }
         ZNet.instance.WorldTime = m_skipTarget;
@@ -137,7 +138,7 @@ public class ZoneSystem : MonoBehaviour
     public readonly HashSet<Vector2s> m_loadedZones = new HashSet<Vector2s>();
     public float m_waterLevel = 30f;
     private void Awake() { instance = this; }
-    private void OnDestroy() { if (instance == this) { instance = null; } }
+    [MethodImpl(MethodImplOptions.NoInlining)] private void OnDestroy() { if (instance == this) { instance = null; } }
     public static Vector2s GetZone(Vector3 point) { return new Vector2s(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f)); }
     public static Vector2s GetSectorIndex(Vector3 point) { return GetZone(point); }
     public bool GetGroundHeight(Vector3 p, out float height) { height = WorldGenerator.instance == null ? 32f : WorldGenerator.instance.GetHeight(p.x, p.z); return true; }
@@ -149,9 +150,9 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key) { return GetGlobalKey(key.ToString()); }
     public void SetGlobalKey(string name) { RPC_SetGlobalKey(ZDOMan.GetSessionID(), name); }
     public void RemoveGlobalKey(string name) { RPC_RemoveGlobalKey(ZDOMan.GetSessionID(), name); }
-    public void RPC_SetGlobalKey(long sender, string name) { GlobalKeyAdd(name, true); }
-    public void RPC_RemoveGlobalKey(long sender, string name) { m_globalKeysValues.Remove(Name(name)); }
-    public void GlobalKeyAdd(string keyStr, bool canSaveToServerOptionKeys = true)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void RPC_SetGlobalKey(long sender, string name) { GlobalKeyAdd(name, true); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void RPC_RemoveGlobalKey(long sender, string name) { m_globalKeysValues.Remove(Name(name)); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void GlobalKeyAdd(string keyStr, bool canSaveToServerOptionKeys = true)
     {
         int space = keyStr.IndexOf(' ');
         m_globalKeysValues[Name(keyStr)] = space < 0 ? "" : keyStr.Substring(space + 1);
@@ -165,7 +166,7 @@ public class ZoneSystem : MonoBehaviour
     public readonly Dictionary<Vector2s, float> m_zoneTTL = new Dictionary<Vector2s, float>();
     public float m_zoneTTL_seconds = 4f;
     /// <summary>Unloads a loaded zone that has held no object instance for the TTL.</summary>
-    public void UpdateTTL(float dt)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateTTL(float dt)
     {
         foreach (Vector2s zone in m_loadedZones.ToList())
         {
@@ -221,6 +222,12 @@ public class Heightmap : MonoBehaviour, IMonoUpdater
     public static List<Heightmap> GetAllHeightmaps() { return Instances.OfType<Heightmap>().ToList(); }
     public static Color GetBiomeColor(Biome biome) { return new Color(((int)biome & 7) / 7f, ((int)biome >> 3 & 7) / 7f, ((int)biome >> 6 & 7) / 7f, 0f); }
     public static bool GetHeight(Vector3 p, out float height) { height = 32f; return true; }
-    public void RebuildRenderMesh() { }
+    /// <summary>Gives the render mesh the heightmap's own vertex colours: each vertex takes its nearest corner biome's colour.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void RebuildRenderMesh()
+    {
+        var uvs = new List<Vector2>();
+        m_renderMesh.GetUVs(0, uvs);
+        m_renderMesh.SetColors(uvs.Select(uv => (Color32)GetBiomeColor(m_cornerBiomes[(uv.x >= 0.5f ? 1 : 0) + (uv.y >= 0.5f ? 2 : 0)])).ToList());
+    }
     public bool IsDistantLod;
 }

@@ -32,16 +32,23 @@ public class BedTests
     }
 
     [Fact]
-    public void SleepNearEnemiesFollowsItsToggle()
+    public void SleepNearEnemiesFollowsItsToggleInOnesOwnBed()
     {
         using var host = new Host();
+        Host.Set("unowned_beds", false);
         Bed bed = MakeBed(roofed: true);
-        bed.EnemiesNear = true;
         bed.Interact(host.Player, false, false);
+        Assert.Equal(7L, bed.GetOwner());
+        bed.EnemiesNear = true;
+        host.Advance(1100);
+        bed.Interact(host.Player, false, false);
+        Frames.Tick();
         Assert.False(host.Player.IsAttached());
+        Assert.Contains("$msg_bedenemiesnearby", MessageHud.Shown);
 
         Host.Set("sleep_near_enemies", true);
         bed.Interact(host.Player, false, false);
+        Frames.Tick();
         Assert.True(host.Player.IsAttached());
     }
 

@@ -67,6 +67,10 @@ public class SeasonTests
     public void SummerWarmsTheFogAndWinterSnowsUntilTheTintIsOff()
     {
         using var host = new Host();
+        Heightmap ground = new GameObject("ground").AddComponent<Heightmap>();
+        ground.m_renderMesh.vertices = ground.m_collisionMesh.vertices = new[] { Vector3.zero, Vector3.right, Vector3.forward, Vector3.one };
+        ground.RebuildRenderMesh();
+        Color32[] own = ground.m_renderMesh.colors32;
         host.Advance(Day * 15);
         for (int i = 0; i < 4; i++) host.Advance(1);
         Assert.Equal(Season.Summer, Seasons.Current);
@@ -77,11 +81,34 @@ public class SeasonTests
         host.Advance(Day * 20);
         for (int i = 0; i < 4; i++) host.Advance(1);
         Assert.Contains("snow=1.00 haze=0.00", SeasonVisuals.Status());
+        Color32[] snowed = ground.m_renderMesh.colors32;
+        Assert.NotEqual(own, snowed);
+        ground.RebuildRenderMesh();
+        Assert.Equal(snowed, ground.m_renderMesh.colors32);
 
         Host.Set("visual_tint", false);
         for (int i = 0; i < 4; i++) host.Advance(1);
         Assert.Contains("tint=False snow=0.00", SeasonVisuals.Status());
+        Assert.Equal(own, ground.m_renderMesh.colors32);
         Assert.Equal(host.Env.GetCurrentEnvironment().m_fogColorDay, RenderSettings.fogColor);
+    }
+
+    [Fact]
+    public void AWinterNightIsLongerThanASummerOne()
+    {
+        using var host = new Host();
+        int NightSteps(int day)
+        {
+            host.Advance(day * Day - ZNet.instance.WorldTime);
+            int night = 0;
+            for (int i = 0; i < 120; i++) { host.Advance(10); if (EnvMan.IsNight()) night++; }
+            return night;
+        }
+        int summer = NightSteps(15);
+        Assert.Equal(Season.Summer, Seasons.Current);
+        int winter = NightSteps(33);
+        Assert.Equal(Season.Winter, Seasons.Current);
+        Assert.True(winter > summer, winter + " night steps in winter, " + summer + " in summer");
     }
 
     [Fact]

@@ -88,21 +88,21 @@ public class WorldFeatureTests
     public void TheArrivalBudgetCutsObjectCreationInTheLoadingScreen()
     {
         using var host = new Host();
-        Host.Set("arrival_scene_budget", 0.5f);
+        Host.Set("arrival_scene_budget", 1f);
         ZNetScene scene = ZNetScene.instance;
         var prefab = new GameObject("slow");
         prefab.AddComponent<Slow>();
         scene.m_prefabs.Add(prefab);
-        var near = Enumerable.Range(0, 5).Select(i => ZDOMan.instance.CreateNewZDO(Vector3.zero, "slow".GetStableHashCode())).ToList();
-        var distant = new List<ZDO> { ZDOMan.instance.CreateNewZDO(Vector3.zero, "slow".GetStableHashCode()) };
+        var objects = Enumerable.Range(0, 10).Select(i => ZDOMan.instance.CreateNewZDO(Vector3.zero, "slow".GetStableHashCode())).ToList();
+        objects[9].Distant = true;
 
         scene.Loading = true;
-        scene.CreateObjects(near, distant);
-        Assert.Equal(1, near.Concat(distant).Count(scene.m_instances.ContainsKey));
+        Frames.Tick();
+        Assert.Equal(1, objects.Count(scene.m_instances.ContainsKey));
 
         scene.Loading = false;
-        scene.CreateObjects(near, distant);
-        Assert.Equal(6, near.Concat(distant).Count(scene.m_instances.ContainsKey));
+        Frames.Tick();
+        Assert.Equal(10, objects.Count(scene.m_instances.ContainsKey));
     }
 
     [Fact]
@@ -186,9 +186,19 @@ public class WorldFeatureTests
     }
 
     [Fact]
-    public void TheProfileForgetsTheWorldsTransientKeys()
+    public void TheProfileForgetsTheWorldsTransientKeysOnceAtGameStart()
     {
         using var host = new Host();
+        var saved = new PlayerStats();
+        saved.m_knownWorldKeys["MWSeason 3"] = 1f;
+        Game.instance.GetPlayerProfile().Stats[ZNet.instance.GetWorldUID()] = saved;
+        Frames.Tick();
+        Assert.Empty(saved.m_knownWorldKeys);
+        saved.m_knownWorldKeys["MWWeather 2"] = 1f;
+        Frames.Tick();
+        Assert.Single(saved.m_knownWorldKeys);
+        saved.m_knownWorldKeys.Clear();
+
         ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
         ZoneSystem.instance.SetGlobalKey("MWRaidDuration army_eikthyr|300");
         Dictionary<string, float> known = Game.instance.GetPlayerProfile().m_playerStats.Single().m_knownWorldKeys;
