@@ -21,10 +21,10 @@ public static class SeasonModifierRules
         return value;
     }
 
-    // The settings' defaults: the built-in season profile; yield is neutral.
-    public const string DefaultProductionText = "Spring=1, Summer=1.25, Fall=1, Winter=0.5";
-    public const string DefaultYieldText = "Spring=1, Summer=1, Fall=1, Winter=1";
-    public const string DefaultFuelText = "Spring=1, Summer=0.9, Fall=1.1, Winter=1.5";
+    // The settings' defaults are empty, so the built-in season profile stands until a table is written.
+    public const string DefaultProductionText = "";
+    public const string DefaultYieldText = "";
+    public const string DefaultFuelText = "";
 
     // The problem strings are the parts of the setting it dropped, for the log line
     public static Dictionary<Season, float> Parse(string text, List<string> problems, List<string> whys = null)

@@ -93,7 +93,7 @@ namespace CyriBex.World
 
     public static class SeasonRaidRules
     {
-        // The built-in season profile's raid chance scale.
-        public const string DefaultChanceTemplate = "Spring=0.5, Summer=0.5, Fall=0.625, Winter=0.375";
+        // Empty, so the built-in raid interval stands until a table is written.
+        public const string DefaultChanceTemplate = "";
     }
 }

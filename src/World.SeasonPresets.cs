@@ -587,8 +587,8 @@ namespace CyriBex.World
     // Built-in per-season multipliers as pure helpers.
     public static class SeasonProfileRules
     {
-        // The night lengths below as the season night ratio setting's default.
-        public const string DefaultNightText = "Spring=1, Summer=0.75, Fall=1.1, Winter=1.4";
+        // The season night ratio setting's default: empty, so the built-in night lengths below stand.
+        public const string DefaultNightText = "";
 
         // Default per-season production multiplier (winter 0.5, summer 1.25, otherwise 1).
         public static float Production(Season s)

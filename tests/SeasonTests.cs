@@ -24,6 +24,24 @@ public class SeasonTests
     }
 
     [Fact]
+    public void TheBuiltInSeasonProfileStandsUntilATableIsWritten()
+    {
+        using var host = new Host();
+        host.Advance(Day * 32 + 600);
+        host.Advance(1);
+        Assert.Equal(Season.Winter, Seasons.Current);
+        Assert.InRange(SeasonModifiers.NightRatio(Season.Winter), 1.68f, 1.70f);
+        Assert.Equal(0.25f, SeasonModifiers.Honey());
+        Assert.Equal(2f / 3f, SeasonModifiers.RaidInterval(), 3);
+        Assert.Null(SeasonModifiers.CropRateOverride());
+        Host.Set("growth_winter", 1f);
+        Assert.Equal(3000f, new GameObject("plant").AddComponent<Plant>().GetGrowTime());
+
+        Host.Set("season_night_ratio", "Winter=1.4");
+        Assert.Equal(1.4f, SeasonModifiers.NightRatio(Season.Winter));
+    }
+
+    [Fact]
     public void TheStatusLineAndTheTradersStockFollowTheSeason()
     {
         using var host = new Host();
