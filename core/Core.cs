@@ -22,6 +22,7 @@ namespace CyriBex.Core
             {
                 SettingsPage page = Settings.Page(Config, "core", "Core");
                 page.Toggle("hud_text", "HUD text lines", true);
+                ServerReport.Init();
             });
         }
         private void OnDestroy() { ModuleLife.End("core"); }
@@ -103,7 +104,7 @@ namespace CyriBex.Core
 
     public static class ModuleLife
     {
-        static readonly HashSet<string> Started = new HashSet<string>();
+        internal static readonly HashSet<string> Started = new HashSet<string>();
         public static bool IsStarted(string module) { return Started.Contains(module); }
 
         /// <summary>Runs the module's Init with its Ledger open; a failing Init is undone and logged.</summary>
@@ -324,7 +325,7 @@ namespace CyriBex.Core
     public static class ModuleSetParity
     {
         public enum ServerPresence { Unknown, Offline, WithCyriBex, WithoutCyriBex }
-        static readonly Dictionary<string, string> Protocols = new Dictionary<string, string>();
+        internal static readonly Dictionary<string, string> Protocols = new Dictionary<string, string>();
         static readonly Dictionary<string, ModulePresence> ServerModules = new Dictionary<string, ModulePresence>();
         public static ServerPresence Presence { get; private set; } = ServerPresence.Offline;
         public static int ModuleRevision { get; private set; }
@@ -348,6 +349,64 @@ namespace CyriBex.Core
 
         public static void RegisterProtocol(string module, string name, string version) { Protocols[module + "/" + name] = version; ModuleRevision++; }
         public static void UnregisterProtocol(string module, string name) { Protocols.Remove(module + "/" + name); ModuleRevision++; }
+    }
+
+    /// <summary>
+    /// The exchange behind ModuleSetParity: a server tells each client that connects which modules it has started and
+    /// the protocols registered with RegisterProtocol; the client records it as WithCyriBex, each module Active. A server
+    /// that sent no report by the time the connection completes (its PeerInfo) counts as WithoutCyriBex; leaving the
+    /// server, or being the server, is Offline.
+    /// </summary>
+    static class ServerReport
+    {
+        const string Rpc = "CyriBex_Modules";
+        static readonly Dictionary<string, ModulePresence> None = new Dictionary<string, ModulePresence>();
+
+        internal static void Init()
+        {
+            var harmony = new Harmony("miteren.cyribex.core.serverreport");
+            LedgerTrack.Patch(harmony, "core server report");
+            harmony.PatchAll(typeof(ServerReport));
+        }
+
+        static void Set(ModuleSetParity.ServerPresence presence) { ModuleSetParity.ServerReported(presence, None); }
+
+        [HarmonyPatch(typeof(ZNet), "OnNewConnection"), HarmonyPostfix]
+        static void Connected(ZNet __instance, ZNetPeer peer)
+        {
+            if (__instance.IsServer())
+            {
+                peer.m_rpc.Invoke(Rpc, string.Join(",", ModuleLife.Started),
+                    string.Join(",", ModuleSetParity.Protocols.Select(p => p.Key + "=" + p.Value)));
+                return;
+            }
+            if (!peer.m_server) { return; }
+            Set(ModuleSetParity.ServerPresence.Unknown);
+            peer.m_rpc.Register(Rpc, delegate (ZRpc rpc, ZPackage pkg)
+            {
+                ModuleSetParity.ServerReported(ModuleSetParity.ServerPresence.WithCyriBex,
+                    pkg.ReadString().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToDictionary(m => m, m => ModulePresence.Active));
+            });
+        }
+
+        [HarmonyPatch(typeof(ZNet), "RPC_PeerInfo"), HarmonyPostfix]
+        static void Completed(ZNet __instance, ZRpc rpc)
+        {
+            ZNetPeer server = __instance.GetServerPeer();
+            if (server != null && server.m_rpc == rpc && ModuleSetParity.Presence == ModuleSetParity.ServerPresence.Unknown)
+            {
+                Set(ModuleSetParity.ServerPresence.WithoutCyriBex);
+            }
+        }
+
+        [HarmonyPatch(typeof(ZNet), "Disconnect"), HarmonyPostfix]
+        static void Left(ZNet __instance, ZNetPeer peer) { if (!__instance.IsServer() && peer.m_server) { Set(ModuleSetParity.ServerPresence.Offline); } }
+
+        [HarmonyPatch(typeof(ZNet), "Awake"), HarmonyPostfix]
+        static void Entered() { Set(ModuleSetParity.ServerPresence.Offline); }
+
+        [HarmonyPatch(typeof(ZNet), "OnDestroy"), HarmonyPostfix]
+        static void Closed() { Set(ModuleSetParity.ServerPresence.Offline); }
     }
 
     public static class HudShell

@@ -200,7 +200,7 @@ public class ZRpc : IDisposable
     public ZRpc(ISocket socket) { m_socket = socket; }
     public ISocket GetSocket() { return m_socket; }
     public void Register(string name, Action<ZRpc, ZPackage> f) { m_functions[StableHash.Of(name)] = f; }
-    public void Invoke(string method, params object[] args) { ZPackage p = new ZPackage(); p.Write(StableHash.Of(method)); foreach (object a in args) { p.Write(a + ""); } m_socket.Send(p); }
+    public void Invoke(string method, params object[] args) { ZPackage p = new ZPackage(); p.Write(StableHash.Of(method)); foreach (object a in args) { ZRoutedRpc.Add(p, a); } m_socket.Send(p); }
     public void HandlePackage(ZPackage package) { int hash = package.ReadInt(); if (m_functions.TryGetValue(hash, out var f)) { f(this, package); } }
     public void Dispose() { m_socket?.Close(); }
 }
@@ -245,7 +245,7 @@ public class ZRoutedRpc
         if (m_functions.TryGetValue(hash, out var f)) { f(RoutedSender(rpc), pkg); }
     }
     static long RoutedSender(ZRpc rpc) { ZNetPeer peer = ZNet.instance == null ? null : ZNet.instance.GetPeers().FirstOrDefault(p => p.m_rpc == rpc); return peer == null ? 0L : peer.m_uid; }
-    static void Add(ZPackage p, object a)
+    internal static void Add(ZPackage p, object a)
     {
         switch (a)
         {
@@ -281,8 +281,11 @@ public class ZNet : MonoBehaviour
     public ZNetPeer GetServerPeer() { return IsServer() ? null : m_peers.FirstOrDefault(p => p.m_server); }
     public ZNetPeer GetPeer(long uid) { return m_peers.FirstOrDefault(p => p.m_uid == uid); }
     public int GetNrOfPlayers() { return m_peers.Count + (Dedicated ? 0 : 1); }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void OnNewConnection(ZNetPeer peer) { m_peers.Add(peer); }
-    public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg) { ZNetPeer peer = m_peers.FirstOrDefault(p => p.m_rpc == rpc); if (peer != null) { peer.m_uid = pkg.ReadLong(); peer.m_playerName = pkg.ReadString(); } }
+    /// <summary>Each frame, every peer's connection hands what came in to its RPCs.</summary>
+    private void Update() { foreach (ZNetPeer peer in m_peers.ToList()) { for (ZPackage p; peer.m_socket != null && (p = peer.m_socket.Recv()) != null;) { peer.m_rpc.HandlePackage(p); } } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnNewConnection(ZNetPeer peer) { m_peers.Add(peer); peer.m_rpc.Register("PeerInfo", RPC_PeerInfo); }
+    /// <summary>The other end's PeerInfo completes the connection: the peer takes its id and name.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg) { ZNetPeer peer = m_peers.FirstOrDefault(p => p.m_rpc == rpc); if (peer != null) { peer.m_uid = pkg.ReadLong(); peer.m_playerName = pkg.ReadString(); } }
     /// <summary>A peer leaves: it is dropped from the list and its socket closed.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] public void Disconnect(ZNetPeer peer) { if (m_peers.Remove(peer)) { peer.m_socket?.Close(); } }
     [MethodImpl(MethodImplOptions.NoInlining)] public void StopAll() { foreach (ZNetPeer p in m_peers.ToList()) { Disconnect(p); } }
