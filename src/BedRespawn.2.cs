@@ -19,6 +19,12 @@ namespace CyriBex.World
 
     internal static class BedRespawn
     {
+        public static void Init()
+        {
+            var harmony = new Harmony("miteren.cyribex.world.bedrespawn");
+            LedgerTrack.Patch(harmony, "world nearby bed respawn");
+            harmony.PatchAll(typeof(Patches));
+        }
 
         [HarmonyPatch(typeof(Game), "FindSpawnPoint")]
         static class Patches

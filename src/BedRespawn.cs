@@ -7,7 +7,6 @@
 using System;
 using HarmonyLib;
 using CyriBex.Core;
-using UnityEngine;
 
 namespace CyriBex.World
 {
@@ -78,12 +77,6 @@ namespace CyriBex.World
             {
                 __instance.m_respawnLoadDuration = __state;
             }
-        }
-        public static void Init()
-        {
-            var harmony = new Harmony("miteren.cyribex.world.bedrespawn");
-            LedgerTrack.Patch(harmony, "world nearby bed respawn");
-            harmony.PatchAll(typeof(Patches));
         }
     }
 }

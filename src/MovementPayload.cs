@@ -13,7 +13,6 @@ using System.Runtime.CompilerServices;
 using HarmonyLib;
 using CyriBex.Core;
 using UnityEngine;
-using System.Linq;
 
 namespace CyriBex.World
 {
@@ -306,11 +305,11 @@ namespace CyriBex.World
             private static void Shutdown() { Reset(); }
         }
 
-    public static string Status() {
-      return "movement on=" + (_on != null && _on.Value)
-          + " allowed=" + _allowed
-          + " suppressed=" + _suppressed;
+        public static string Status()
+        {
+            return "movement on=" + (_on != null && _on.Value)
+                + " allowed=" + _allowed
+                + " suppressed=" + _suppressed;
+        }
     }
-    }
-
 }

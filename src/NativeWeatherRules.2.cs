@@ -52,8 +52,36 @@ namespace CyriBex.World {
             return new HudSideLine(text, f.Freezing || f.FreezingAtNight ? HudEffectTone.Cold : HudEffectTone.Neutral, true);
         }
 
+        /// <summary>
+        /// The full card, eight lines or fewer: the title, the felt hazards,
+        /// then up to seven lines from the tail, which keep precedence.
+        /// </summary>
+        public static List<HudSideLine> Card(string name, bool hasTime, double secondsLeft, Flags f, IList<HudSideLine> tail) {
+            var lines = new List<HudSideLine> { Title(name, hasTime, secondsLeft, f) };
+            lines.AddRange(Lines(f));
+            int extra = Min(tail?.Count ?? 0, 7);
+            // The tail keeps precedence, and the title and hazards are cut to fit. For example, a
+            // tail of 3 leaves the title plus 4 hazards. A tail of 7 leaves the title alone.
+            int room = 8 - extra;
+            if (lines.Count > room) lines.RemoveRange(room, lines.Count - room);
+            for (int i = 0; i < extra; i++) lines.Add(tail[i]);
+            return lines;
+        }
+
         /// <summary>The "changes to" line.</summary>
         public static HudSideLine Next(string forecast) => new HudSideLine(forecast, HudEffectTone.Attention, false);
+
+        /// <summary>Steps from <paramref name="current"/> to the first env shown differently.</summary>
+        public static int ChangeStep(string current, Func<int, string> nameAt, int maxSteps) {
+            // Zero means no "changes to" line.
+            if (nameAt == null || string.IsNullOrEmpty(current)) return 0;
+            for (int step = 1; step <= maxSteps; step++) {
+                string name = nameAt(step);
+                if (string.IsNullOrEmpty(name)) return 0; // the lookup ran out; say nothing rather than guess
+                if (WeatherHudRules.ForecastShown(current, name, null)) return step;
+            }
+            return 0;
+        }
 
         /// <summary>
         /// World seconds until a step's fixed boundary. Zero for a step below

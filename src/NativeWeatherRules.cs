@@ -7,7 +7,6 @@
 using System;
 using System.Collections.Generic;
 using CyriBex.Core;
-using static System.Math;
 
 namespace CyriBex.World
 {
@@ -119,33 +118,5 @@ namespace CyriBex.World
         /// </summary>
         public static double SecondsToStep(double now, double duration, int step)
         { return duration <= 0 || step < 1 ? 0 : Math.Max(0, (Math.Floor(now / duration) + step) * duration - now); }
-
-        /// <summary>
-        /// The full card, eight lines or fewer: the title, the felt hazards,
-        /// then up to seven lines from the tail, which keep precedence.
-        /// </summary>
-        public static List<HudSideLine> Card(string name, bool hasTime, double secondsLeft, Flags f, IList<HudSideLine> tail) {
-            var lines = new List<HudSideLine> { Title(name, hasTime, secondsLeft, f) };
-            lines.AddRange(Lines(f));
-            int extra = Min(tail?.Count ?? 0, 7);
-            // The tail keeps precedence, and the title and hazards are cut to fit. For example, a
-            // tail of 3 leaves the title plus 4 hazards. A tail of 7 leaves the title alone.
-            int room = 8 - extra;
-            if (lines.Count > room) lines.RemoveRange(room, lines.Count - room);
-            for (int i = 0; i < extra; i++) lines.Add(tail[i]);
-            return lines;
-        }
-
-        /// <summary>Steps from <paramref name="current"/> to the first env shown differently.</summary>
-        public static int ChangeStep(string current, Func<int, string> nameAt, int maxSteps) {
-            // Zero means no "changes to" line.
-            if (nameAt == null || string.IsNullOrEmpty(current)) return 0;
-            for (int step = 1; step <= maxSteps; step++) {
-                string name = nameAt(step);
-                if (string.IsNullOrEmpty(name)) return 0; // the lookup ran out; say nothing rather than guess
-                if (WeatherHudRules.ForecastShown(current, name, null)) return step;
-            }
-            return 0;
-        }
     }
 }

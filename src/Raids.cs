@@ -13,23 +13,6 @@ namespace CyriBex.World
     // and a countdown. The client polls its own copy of the active RandomEvent.
     public static partial class RaidBanner
     {
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
         // Diagnostic line telling whether the banner has an event to show and how long is left.
         public static string Status()
         {
@@ -61,11 +44,6 @@ namespace CyriBex.World
                 (active ? " event=" + name + " left=" + RaidRules.FormatCountdown(left) : "") +
                 " on=" + Enabled;
         }
-
-
-
-
-
     }
 
     // The server rolls each event's duration and writes it to a world key; clients apply it to

@@ -240,6 +240,33 @@ namespace CyriBex.World
             if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcName, packed ?? "");
         }
 
+        /// <summary>
+        /// When the text is not in the biome format, it is read as one state and copied to every
+        /// biome that weather allows. A "v2;" payload that fails biome decoding is dropped.
+        /// </summary>
+        private static void ApplyPacked(string packed)
+        {
+            Dictionary<int, WeatherRules.State> next;
+            if (!BiomeWeatherRules.TryUnpack(packed, out next))
+            {
+                var state = WeatherRules.Unpack(packed, WeatherRules.KnownId);
+                if (packed != null && packed.StartsWith("v2;", StringComparison.OrdinalIgnoreCase)) return;
+                foreach (var biome in BiomeWeatherRules.Biomes)
+                {
+                    var def = WeatherCatalog.Find(state.Id);
+                    if (def != null && def.Value.AllowsBiome(biome))
+                        next[biome] = new WeatherRules.State { Id = def.Value.Id, EndsAt = state.EndsAt, NextAt = state.EndsAt };
+                }
+            }
+            // Compared before replacing States, so Changed fires only when the contents differ.
+            var changed = BiomeWeatherRules.Pack(States) != BiomeWeatherRules.Pack(next);
+            States.Clear();
+            foreach (var item in next) States.Add(item.Key, item.Value);
+            // Storing the raw text stops PullKey from reapplying the same value every poll.
+            _lastPacked = packed ?? "";
+            if (changed) Raise();
+        }
+
         private static void PruneProfileKeys()
         {
             var profile = Game.instance == null ? null : Game.instance.GetPlayerProfile();
@@ -355,6 +382,29 @@ namespace CyriBex.World
             var date = Seasons.Calculate(env.GetDay(at + SleepWeather.Offset));
             var raw = WeatherSeasonRules.Pick(eligible, date.Season, Seasons.Enabled, Rng.NextDouble());
             States[biome] = WeatherForecastRules.Plan(raw, at);
+        }
+
+        /// <summary>
+        /// True when any living boss is within 80 units of any player; false when there are no
+        /// players.
+        /// </summary>
+        internal static bool BossFightNearby()
+        {
+            var players = Player.GetAllPlayers();
+            if (players == null || players.Count == 0) return false;
+            var characters = Character.GetAllCharacters();
+            if (characters == null) return false;
+            for (var i = 0; i < characters.Count; i++)
+            {
+                var boss = characters[i];
+                if (boss == null || boss.IsDead() || !boss.IsBoss()) continue;
+                for (var j = 0; j < players.Count; j++)
+                {
+                    var player = players[j];
+                    if (player != null && Vector3.Distance(player.transform.position, boss.transform.position) < 80f) return true;
+                }
+            }
+            return false;
         }
 
         public static WeatherDef? DisplayDef(Player player)

@@ -13,9 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using System.Globalization;
 using System.Text;
-using CyriBex.Core;
 
 namespace CyriBex.World;
 
@@ -850,55 +848,5 @@ public static class Weather
         if (!selected.AllowsBiome(LocalBiome)) return "weather does not apply in this biome";
         Start(LocalBiome, selected, Now(), true);
         return Describe();
-    }
-
-    /// <summary>
-    /// When the text is not in the biome format, it is read as one state and copied to every
-    /// biome that weather allows. A "v2;" payload that fails biome decoding is dropped.
-    /// </summary>
-    private static void ApplyPacked(string packed)
-    {
-        Dictionary<int, WeatherRules.State> next;
-        if (!BiomeWeatherRules.TryUnpack(packed, out next))
-        {
-            var state = WeatherRules.Unpack(packed, WeatherRules.KnownId);
-            if (packed != null && packed.StartsWith("v2;", StringComparison.OrdinalIgnoreCase)) return;
-            foreach (var biome in BiomeWeatherRules.Biomes)
-            {
-                var def = WeatherCatalog.Find(state.Id);
-                if (def != null && def.Value.AllowsBiome(biome))
-                    next[biome] = new WeatherRules.State { Id = def.Value.Id, EndsAt = state.EndsAt, NextAt = state.EndsAt };
-            }
-        }
-        // Compared before replacing States, so Changed fires only when the contents differ.
-        var changed = BiomeWeatherRules.Pack(States) != BiomeWeatherRules.Pack(next);
-        States.Clear();
-        foreach (var item in next) States.Add(item.Key, item.Value);
-        // Storing the raw text stops PullKey from reapplying the same value every poll.
-        _lastPacked = packed ?? "";
-        if (changed) Raise();
-    }
-
-    /// <summary>
-    /// True when any living boss is within 80 units of any player; false when there are no
-    /// players.
-    /// </summary>
-    internal static bool BossFightNearby()
-    {
-        var players = Player.GetAllPlayers();
-        if (players == null || players.Count == 0) return false;
-        var characters = Character.GetAllCharacters();
-        if (characters == null) return false;
-        for (var i = 0; i < characters.Count; i++)
-        {
-            var boss = characters[i];
-            if (boss == null || boss.IsDead() || !boss.IsBoss()) continue;
-            for (var j = 0; j < players.Count; j++)
-            {
-                var player = players[j];
-                if (player != null && Vector3.Distance(player.transform.position, boss.transform.position) < 80f) return true;
-            }
-        }
-        return false;
     }
 }

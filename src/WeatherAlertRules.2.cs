@@ -36,6 +36,27 @@ public static class WeatherAlertRules
     };
 
     /// <summary>
+    /// A pending severe warning takes priority over a severe weather already running. Permanent
+    /// weather never raises either alert.
+    /// </summary>
+    public static Alert Select(WeatherRules.State state, int biome, double now, bool enabled)
+    {
+        // A NaN or infinite time returns no alert rather than comparing against it.
+        if (!enabled || double.IsNaN(now) || double.IsInfinity(now)) return default(Alert);
+        var warn = WeatherCatalog.Find(state.WarnId);
+        if (warn.HasValue && warn.Value.IsSevere && warn.Value.Implemented && !warn.Value.Permanent &&
+            WeatherHudRules.WarningShown(warn.Value.Id, biome) && WeatherRules.WarningActive(state, now))
+            return new Alert(WeatherAlertKind.Approaching, warn.Value.Id, state.WarnAt, state.WarnAt);
+        var current = WeatherCatalog.Find(state.Id);
+        // An infinite EndsAt is excluded because it would make the start time, and therefore the
+        // receipt key, infinite.
+        if (current.HasValue && current.Value.IsSevere && current.Value.Implemented && !current.Value.Permanent &&
+            current.Value.AllowsBiome(biome) && WeatherRules.Active(state, now) && !double.IsInfinity(state.EndsAt))
+            return new Alert(WeatherAlertKind.Begun, current.Value.Id, state.EndsAt - current.Value.DurationSec, state.EndsAt);
+        return default(Alert);
+    }
+
+    /// <summary>
     /// Returns true only the first time an alert is seen for this world, weather, start time and
     /// kind. It records a receipt whose value is the expiry time.
     /// </summary>

@@ -21,6 +21,11 @@ public static class WeatherEffects
     public const string WaypointFloatField = "m_waypointFF";
 
     private static Harmony _harmony;
+    /// <summary>
+    /// Seconds of exposure toward the next damage tick. It is reset whenever damage stops applying,
+    /// so every new exposure waits a full interval.
+    /// </summary>
+    private static float _dmgAcc;
 
     public static void Init()
     {
@@ -108,6 +113,62 @@ public static class WeatherEffects
         return Math.Max(0.05f, def.Value.RestedMult);
     }
 
+    // ---- damage ----------------------------------------------------------------
+
+    private static void TickDamage(Player player, float dt)
+    {
+        WeatherDef? def = Local();
+        // Every failing condition also resets the accumulator, so stepping under shelter and back
+        // out restarts the wait.
+        if (player == null || !Outdoors(player) || player.InShelter() || def == null
+            || def.Value.Damage <= 0f || def.Value.DamageEvery <= 0f)
+        {
+            _dmgAcc = 0f;
+            return;
+        }
+        // A change of weather restarts the count, so time spent under one weather never pays
+        // toward another's interval.
+        if (!string.Equals(_dmgId, def.Value.Id, StringComparison.Ordinal)) { _dmgId = def.Value.Id; _dmgAcc = 0f; }
+
+        _dmgAcc += dt;
+        if (_dmgAcc < def.Value.DamageEvery) return;
+        // Subtracting keeps the overshoot. With an interval of 2 and an accumulator of 2.3, one
+        // hit lands and 0.3 carries over. A long frame still deals only one hit, and the surplus
+        // is paid out over the following frames.
+        _dmgAcc -= def.Value.DamageEvery;
+
+        WeatherDamage kind = def.Value.DamageKind;
+        // The interval has already been consumed here, so a None kind just skips that tick.
+        if (kind == WeatherDamage.None) return;
+
+        float v = def.Value.Damage;
+        // Wet players take half again as much lightning damage.
+        if (kind == WeatherDamage.Lightning && player.GetSEMan() != null
+            && player.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet)) v *= 1.5f;
+
+        // Fire damage is skipped outright for players whose gear ignores or is immune to fire.
+        if (kind == WeatherDamage.Fire)
+        {
+            HitData.DamageModifier fire = player.GetDamageModifiers().GetModifier(HitData.DamageType.Fire);
+            if (fire == HitData.DamageModifier.Ignore || fire == HitData.DamageModifier.Immune) return;
+        }
+
+        var hit = new HitData();
+        hit.m_point = player.GetCenterPoint();
+        hit.m_dir = Vector3.down;
+        hit.m_hitType = DamageHitType(kind);
+        switch (kind)
+        {
+            case WeatherDamage.Fire: hit.m_damage.m_fire = v; break;
+            case WeatherDamage.Frost: hit.m_damage.m_frost = v; break;
+            case WeatherDamage.Lightning: hit.m_damage.m_lightning = v; break;
+            case WeatherDamage.Poison: hit.m_damage.m_poison = v; break;
+            // Blunt and any kind without its own case deal blunt damage.
+            default: hit.m_damage.m_blunt = v; break;
+        }
+        player.Damage(hit);
+    }
+
     /// <summary>Valheim's own hit type for a weather damage kind.</summary>
     internal static HitData.HitType DamageHitType(WeatherDamage kind)
     {
@@ -184,6 +245,10 @@ public static class WeatherEffects
         bool wet = local && player.GetSEMan() != null && player.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet);
         return HeatwaveRules.Evaluate(weather, ours, open, roofed, wet);
     }
+
+    // ---- Heatwave's one Hot -----------------------------------------------------
+
+    internal const string HotName = "MW_Hot";
     /// <summary>
     /// Derived from HotName, which RegisterHot also gives the effect as its name, so the two must
     /// stay in step.

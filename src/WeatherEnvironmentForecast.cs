@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using CyriBex.Core;
 
 namespace CyriBex.World
 {
@@ -207,32 +206,5 @@ namespace CyriBex.World
                 UnityEngine.Random.state = saved;
             }
         }
-    private static Dictionary<string, float> _terms;
-
-    private static void SetEnvironmentTime(ref WeatherDisplayData data, EnvMan env, double now, double at,
-        string current, string next, bool native)
-    {
-        // Without a next name there is nothing to time.
-        if (string.IsNullOrEmpty(next)) return;
-        double seconds = Math.Max(0, at - now);
-        if (!WeatherHudRules.ForecastShown(current, next, null))
-        {
-            if (native)
-            {
-                // Looks ahead up to 4 periods. Period 1 is the name already picked; later ones are
-                // read through the cache.
-                int step = NativeWeatherRules.ChangeStep(current, i => i == 1
-                    ? next : CachedAt(env, at + (i - 1) * (double)env.m_environmentDuration), 4);
-                // Zero means no change within the lookahead, so no time is shown.
-                if (step == 0) return;
-                // Step 3 with 100 seconds to the boundary and a duration of 600 gives 100 + 2 *
-                // 600 = 1300 seconds.
-                seconds += (step - 1) * (double)env.m_environmentDuration;
-            }
-            else return;
-        }
-        data.EnvironmentSeconds = seconds;
-        data.HasEnvironmentSeconds = true;
-    }
     }
 }

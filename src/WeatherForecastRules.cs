@@ -61,6 +61,7 @@ namespace CyriBex.World
             // ends.
             return new WeatherRules.State { Id = def.Id, EndsAt = WeatherRules.EndTime(now, def), NextAt = WeatherRules.EndTime(now, def) };
         }
-    internal const string W13Environment = "CyriBex_W13";
+
+        internal const string W13Environment = "CyriBex_W13";
     }
 }

@@ -152,6 +152,31 @@ namespace CyriBex.World
             }
         }
 
+        /// <summary>Block content: the active weather with its effects, then the warning.</summary>
+        public static List<HudSideLine> Lines(
+            WeatherDef? active, string activeName, double activeLeft,
+            WeatherDef? warned, string warnName, double warnLeft)
+        {
+            var lines = new List<HudSideLine>();
+            if (active != null)
+            {
+                lines.Add(new HudSideLine(Title(activeName, activeLeft), Tone(active.Value), true));
+                foreach (var effect in EffectLines(active.Value))
+                    lines.Add(new HudSideLine(effect, HudEffectTone.Normal, false));
+            }
+
+            if (warned != null)
+            {
+                lines.Add(new HudSideLine(WarningTitle(warnName, warnLeft), HudEffectTone.Severe, true));
+                // The warned weather's effects are listed only when no weather is active, so the
+                // block never holds two effect lists.
+                if (active == null)
+                    foreach (var effect in EffectLines(warned.Value))
+                        lines.Add(new HudSideLine(effect, HudEffectTone.Normal, false));
+            }
+            return lines;
+        }
+
         /// <summary>Glyph of the active weather, else of the warned one.</summary>
         public static string BlockGlyph(WeatherDef? active, WeatherDef? warned) =>
             active != null ? Glyph(active.Value) : warned != null ? Glyph(warned.Value) : "";

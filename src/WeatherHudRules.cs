@@ -7,8 +7,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using CyriBex.Core;
-using static CyriBex.Core.Lang;
 
 namespace CyriBex.World
 {
@@ -267,31 +265,6 @@ namespace CyriBex.World
             // reads "1.5".
             return Math.Round(value, 2, MidpointRounding.AwayFromZero)
                 .ToString("0.##", CultureInfo.InvariantCulture);
-        }
-
-        /// <summary>Block content: the active weather with its effects, then the warning.</summary>
-        public static List<HudSideLine> Lines(
-            WeatherDef? active, string activeName, double activeLeft,
-            WeatherDef? warned, string warnName, double warnLeft)
-        {
-            var lines = new List<HudSideLine>();
-            if (active != null)
-            {
-                lines.Add(new HudSideLine(Title(activeName, activeLeft), Tone(active.Value), true));
-                foreach (var effect in EffectLines(active.Value))
-                    lines.Add(new HudSideLine(effect, HudEffectTone.Normal, false));
-            }
-
-            if (warned != null)
-            {
-                lines.Add(new HudSideLine(WarningTitle(warnName, warnLeft), HudEffectTone.Severe, true));
-                // The warned weather's effects are listed only when no weather is active, so the
-                // block never holds two effect lists.
-                if (active == null)
-                    foreach (var effect in EffectLines(warned.Value))
-                        lines.Add(new HudSideLine(effect, HudEffectTone.Normal, false));
-            }
-            return lines;
         }
     }
 }

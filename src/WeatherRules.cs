@@ -11,8 +11,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Object = UnityEngine.Object;
-using System.Globalization;
-using CyriBex.Core;
 
 namespace CyriBex.World;
 

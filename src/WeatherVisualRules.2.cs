@@ -194,6 +194,18 @@ namespace CyriBex.World
 
         public enum Step { Keep, CancelNext, Queue }
 
+        /// <summary>Whether to keep things as they are, cancel the queued event, or queue a new one.</summary>
+        public static Step Decide(bool hasNext, bool nextIsLook, bool currentIsLook, bool currentNamedLook)
+        {
+            // A queued look always stays. With nothing queued and the current look named, nothing
+            // changes. A queued event is cancelled when the current one is already a look.
+            // Everything else queues.
+            if (nextIsLook) return Step.Keep;
+            if (!hasNext && currentNamedLook) return Step.Keep;
+            if (hasNext && currentIsLook) return Step.CancelNext;
+            return Step.Queue;
+        }
+
         /// <summary>
         /// Splits 0xRRGGBB into 0..1 channels, so 0xFF8000 gives 1, about 0.5, and 0. A Tint of -1
         /// must be tested first, since it reads as white.

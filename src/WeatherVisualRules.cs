@@ -273,34 +273,22 @@ public static class WeatherVisualRules
 			biome.AlwaysDark);
 	}
 
-    /// <summary>Whether to keep things as they are, cancel the queued event, or queue a new one.</summary>
-    public static Step Decide(bool hasNext, bool nextIsLook, bool currentIsLook, bool currentNamedLook)
-    {
-        // A queued look always stays. With nothing queued and the current look named, nothing
-        // changes. A queued event is cancelled when the current one is already a look.
-        // Everything else queues.
-        if (nextIsLook) return Step.Keep;
-        if (!hasNext && currentNamedLook) return Step.Keep;
-        if (hasNext && currentIsLook) return Step.CancelNext;
-        return Step.Queue;
-    }
+	/// <summary>Every native any recipe may reference — the capture gate before cloning can run.</summary>
+	public static IEnumerable<string> AllSourceNames()
+	{
+		foreach (var recipe in All)
+		{
+			// Names repeat across recipes.
+			foreach (var s in recipe.Sources) yield return s;
+			// Only Adds with a valid native env count, and only that env is yielded, not the
+			// object.
+			foreach (var add in recipe.Adds) if (ParseAdd(add, out string env, out _)) yield return env;
+		}
+	}
 
-    /// <summary>Every native any recipe may reference — the capture gate before cloning can run.</summary>
-    public static IEnumerable<string> AllSourceNames()
-    {
-        foreach (var recipe in All)
-        {
-            // Names repeat across recipes.
-            foreach (var s in recipe.Sources) yield return s;
-            // Only Adds with a valid native env count, and only that env is yielded, not the
-            // object.
-            foreach (var add in recipe.Adds) if (ParseAdd(add, out string env, out _)) yield return env;
-        }
-    }
+	public static readonly string[] Planned =
+		{ "W35", "W36", "W37", "W38", "W39", "W40", "W41", "W42", "W43", "W44", "W45", "W46" };
 
-    public static readonly string[] Planned =
-        { "W35", "W36", "W37", "W38", "W39", "W40", "W41", "W42", "W43", "W44", "W45", "W46" };
-
-    public static readonly string[] GameplayTypes =
-        { "ZNetView", "Projectile", "Aoe", "CinderSpawner", "Cinder" };
+	public static readonly string[] GameplayTypes =
+		{ "ZNetView", "Projectile", "Aoe", "CinderSpawner", "Cinder" };
 }
