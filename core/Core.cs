@@ -162,13 +162,6 @@ namespace CyriBex.Core
         public T ServerValue { get; private set; }
         public string ServerText { get { return ServerHasValue ? Convert.ToString(ServerValue, CultureInfo.InvariantCulture) : null; } }
         public string LocalText { get { return Convert.ToString(Entry.Value, CultureInfo.InvariantCulture); } }
-        /// <summary>Takes the value that the server sent, or drops it with null.</summary>
-        public void ReceiveServer(T value, bool has = true)
-        {
-            ServerValue = value;
-            ServerHasValue = has;
-            RaiseChanged();
-        }
         /// <summary>Stores a new local value from its text; false with the reason where the text does not fit the setting.</summary>
         public bool TrySetLocal(string text, out string reason)
         {
@@ -190,12 +183,10 @@ namespace CyriBex.Core
     {
         public ConfigFile Config { get; }
         public string Module { get; }
-        public string Title { get; }
         public List<Setting> Items { get; } = new List<Setting>();
-        readonly Dictionary<Setting, float> _zeroLabels = new Dictionary<Setting, float>();
         string _group, _showOn;
 
-        internal SettingsPage(ConfigFile config, string module, string title) { Config = config; Module = module; Title = title; }
+        internal SettingsPage(ConfigFile config, string module) { Config = config; Module = module; }
 
         S Add<S>(S s, string key, string label, SettingPolicy policy, bool advanced) where S : Setting
         {
@@ -246,8 +237,7 @@ namespace CyriBex.Core
         public void ShowOn(string surface) { _showOn = surface; }
         public void Hide(Setting s) { s.Hidden = true; }
         public void Depends(Setting s, Setting<bool> on) { s.DependsOn = on; }
-        public void LabelZero(Setting s, string label) { ZeroLabel = label; }
-        public string ZeroLabel { get; private set; }
+        public void LabelZero(Setting s, string label) { }
     }
 
     public static class Settings
@@ -259,7 +249,7 @@ namespace CyriBex.Core
         /// <summary>The module's page; it leaves the list of pages when the module ends.</summary>
         public static SettingsPage Page(ConfigFile config, string module, string title)
         {
-            SettingsPage page = new SettingsPage(config, module, title);
+            SettingsPage page = new SettingsPage(config, module);
             Pages.Add(page);
             Ledger.Add(module + " settings page", delegate { Pages.Remove(page); });
             return page;
@@ -424,7 +414,6 @@ namespace CyriBex.Core
         public static void SetLine(string id, int order, Func<string> read, string after) { Lines[id] = new Line { Order = order, Read = read, After = after }; }
         public static void ClearLine(string id) { Lines.Remove(id); }
         public static string Text(string id) { return Lines.TryGetValue(id, out Line l) ? l.Read() : null; }
-        public static IEnumerable<string> Draw() { return Lines.OrderBy(l => l.Value.Order).Select(l => l.Value.Read()); }
     }
 
     public struct WeatherDisplayData

@@ -30,7 +30,6 @@ namespace CyriBex.Core
     {
         static readonly HashSet<string> Names = new HashSet<string>();
         public static void Register(params string[] names) { foreach (string n in names) { Names.Add(n); } }
-        public static bool IsOwned(string name) { return Names.Contains(name); }
     }
 
     public static class RoutedSender
@@ -50,7 +49,6 @@ namespace CyriBex.Core
         public static Func<string> WeatherOverride;
         public static Func<(string Id, string Name)[]> WeatherCatalog;
         public static event Action Changed;
-        public static void NotifyChanged() { Changed?.Invoke(); }
     }
 
     /// <summary>Speeds that a module sets on the production stations; null leaves a station at its own pace.</summary>
@@ -66,7 +64,6 @@ namespace CyriBex.Core
         static readonly Dictionary<Trader.TradeItem, string> Marks = new Dictionary<Trader.TradeItem, string>();
         /// <summary>Marks an offer as seasonal, so the trader's list shows it with the season's name.</summary>
         public static void MarkSeasonal(Trader.TradeItem item, string season) { Marks[item] = season; }
-        public static string Mark(Trader.TradeItem item) { return Marks.TryGetValue(item, out string s) ? s : null; }
     }
 
     public static class ItemIcons

@@ -26,7 +26,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { HardDependency = 1 }
         public string DependencyGUID { get; }
         public DependencyFlags Flags { get; }
         public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { DependencyGUID = guid; Flags = flags; }
@@ -76,20 +76,15 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public string Description { get; }
-        public object[] Tags { get; }
-        public ConfigDescription(string description, object acceptableValues = null, params object[] tags) { Description = description; Tags = tags; }
+        public ConfigDescription(string description, object acceptableValues = null, params object[] tags) { }
     }
 
     public abstract class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
-        public ConfigDescription Description { get; }
-        public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
         public abstract Type SettingType { get; }
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition def, object defaultValue, ConfigDescription d) { ConfigFile = file; Definition = def; DefaultValue = defaultValue; Description = d; }
+        protected ConfigEntryBase(ConfigFile file, ConfigDefinition def, object defaultValue, ConfigDescription d) { ConfigFile = file; }
         public string GetSerializedValue() { return Convert.ToString(BoxedValue, System.Globalization.CultureInfo.InvariantCulture); }
         public void SetSerializedValue(string text)
         {
@@ -118,12 +113,6 @@ namespace BepInEx.Configuration
         public override Type SettingType { get { return typeof(T); } }
     }
 
-    public class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase e) { ChangedSetting = e; }
-    }
-
     public class ConfigFile
     {
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
@@ -131,7 +120,6 @@ namespace BepInEx.Configuration
         public bool SaveOnConfigSet { get; set; } = true;
         /// <summary>Values read from the file whose keys nothing has bound yet.</summary>
         public Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string path, bool saveOnInit)
         {
@@ -140,18 +128,11 @@ namespace BepInEx.Configuration
             else if (saveOnInit) { Save(); }
         }
 
-        public ConfigEntryBase this[ConfigDefinition key] { get { return _entries[key]; } }
         public ICollection<ConfigDefinition> Keys { get { return _entries.Keys; } }
-        public int Count { get { return _entries.Count; } }
-        public bool ContainsKey(ConfigDefinition key) { return _entries.ContainsKey(key); }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             return Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-        }
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description = null)
-        {
-            return Bind(new ConfigDefinition(section, key), defaultValue, description);
         }
         public ConfigEntry<T> Bind<T>(ConfigDefinition def, T defaultValue, ConfigDescription description = null)
         {
@@ -193,7 +174,6 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
             if (SaveOnConfigSet) { Save(); }
         }
 

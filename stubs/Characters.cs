@@ -9,9 +9,9 @@ using UnityEngine;
 
 public class HitData
 {
-    public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128, Poison = 256, Spirit = 512 }
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak }
+    public enum DamageType { Blunt = 1, Fire = 32, Frost = 64, Lightning = 128, Poison = 256 }
+    public enum HitType { Undefined, Fall, Burning, Freezing, Poisoned, Water, Impact, Cart }
+    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore }
     public struct DamageModPair { public DamageType m_type; public DamageModifier m_modifier; }
     public struct DamageModifiers
     {
@@ -47,7 +47,6 @@ public class StatusEffect : ScriptableObject
     public virtual bool IsDone() { return m_ttl > 0f && m_time > m_ttl; }
     [MethodImpl(MethodImplOptions.NoInlining)] public virtual void UpdateStatusEffect(float dt) { m_time += dt; }
     public virtual void ResetTime() { m_time = 0f; }
-    public float GetRemaningTime() { return m_ttl - m_time; }
     public StatusEffect Clone() { return (StatusEffect)MemberwiseClone(); }
 }
 
@@ -69,12 +68,10 @@ public class SE_Wet : SE_Stats
 public class SEMan
 {
     public static readonly int s_statusEffectWet = StableHash.Of("Wet"), s_statusEffectCold = StableHash.Of("Cold"),
-        s_statusEffectFreezing = StableHash.Of("Freezing"), s_statusEffectBurning = StableHash.Of("Burning"),
-        s_statusEffectRested = StableHash.Of("Rested"), s_statusEffectResting = StableHash.Of("Resting"), s_statusEffectShelter = StableHash.Of("Shelter");
+        s_statusEffectFreezing = StableHash.Of("Freezing"), s_statusEffectBurning = StableHash.Of("Burning");
     public readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     public Character m_character;
     public SEMan(Character character) { m_character = character; }
-    public List<StatusEffect> GetStatusEffects() { return m_statusEffects; }
     public bool HaveStatusEffect(int nameHash) { return m_statusEffects.Any(s => s.NameHash() == nameHash); }
     public bool HaveStatusEffect(string name) { return HaveStatusEffect(StableHash.Of(name)); }
     public StatusEffect GetStatusEffect(int nameHash) { return m_statusEffects.FirstOrDefault(s => s.NameHash() == nameHash); }
@@ -95,14 +92,12 @@ public class SEMan
         return copy;
     }
     public bool RemoveStatusEffect(int nameHash, bool quiet = false) { return m_statusEffects.RemoveAll(s => s.NameHash() == nameHash) > 0; }
-    public bool RemoveStatusEffect(StatusEffect se, bool quiet = false) { return se != null && RemoveStatusEffect(se.NameHash(), quiet); }
     public void Update(float dt)
     {
         foreach (StatusEffect s in m_statusEffects.ToList()) { s.UpdateStatusEffect(dt); if (s.IsDone()) { m_statusEffects.Remove(s); } }
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ModifyStaminaRegen(ref float staminaMultiplier) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { staminaMultiplier *= s.m_staminaRegenMultiplier; } }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ModifyEitrRegen(ref float eitrMultiplier) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { eitrMultiplier *= s.m_eitrRegenMultiplier; } }
-    public void ModifyHealthRegen(ref float regenMultiplier) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { regenMultiplier *= s.m_healthRegenMultiplier; } }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ModifyNoise(float baseNoise, ref float noise) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { noise += baseNoise * s.m_noiseModifier; } }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { drain += baseDrain * s.m_runStaminaDrainModifier; } }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir)
@@ -111,14 +106,12 @@ public class SEMan
         speed *= 1f + mod;
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
-    public void ModifyMaxCarryWeight(float baseLimit, ref float limit) { foreach (SE_Stats s in m_statusEffects.OfType<SE_Stats>()) { limit += s.m_addMaxCarryWeight; } }
 }
 
-public class Skills { public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed, Pickaxes, WoodCutting, Crossbows, Jump = 100, Sneak, Run, Swim, Fishing, Cooking, Farming, Crafting, Ride = 110, All = 999 } }
+public class Skills { public enum SkillType { None, Run, Fishing, All = 999 } }
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss }
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
     public float m_health = 100f;
@@ -138,11 +131,8 @@ public class Character : MonoBehaviour
     public bool IsDead() { return m_health <= 0f; }
     public bool IsBoss() { return m_boss; }
     public bool IsTamed() { return m_tamed; }
-    public bool IsPlayer() { return this is Player; }
-    public bool IsOwner() { return m_nview == null || m_nview.IsOwner(); }
     public bool InInterior() { return Interior; }
     public static bool InInterior(Vector3 p) { return s_characters.Any(c => c.Interior && Vector3.Distance(c.transform.position, p) < 1f); }
-    public static bool InInterior(Transform t) { Character c = t.GetComponent<Character>(); return c != null && c.Interior; }
     public bool InAttack() { return false; }
     public bool IsBlocking() { return false; }
     public bool IsRunning() { return false; }
@@ -169,13 +159,11 @@ public class Humanoid : Character
     public bool IsAttached() { return AttachedTo != null; }
     public Inventory GetInventory() { return m_inventory; }
     protected Inventory m_inventory = new Inventory();
-    public bool UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui) { return item != null && (inventory ?? m_inventory).RemoveItem(item.m_shared.m_name, 1); }
 }
 
 public class Inventory
 {
     readonly List<ItemDrop.ItemData> _items = new List<ItemDrop.ItemData>();
-    public List<ItemDrop.ItemData> GetAllItems() { return _items; }
     public void AddItem(ItemDrop.ItemData item) { _items.Add(item); }
     public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false) { return _items.FirstOrDefault(i => i.m_shared.m_name == name); }
     public int CountItems(string name) { return _items.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack); }
@@ -197,7 +185,6 @@ public class PlayerProfile
 {
     public string m_playerName = "";
     public long m_playerID = 1;
-    public string GetName() { return m_playerName; }
     public Vector3? CustomSpawn, DeathPoint;
     public readonly Dictionary<long, PlayerStats> Stats = new Dictionary<long, PlayerStats>();
     public IEnumerable<PlayerStats> m_playerStats { get { return Stats.Values; } }
@@ -205,7 +192,6 @@ public class PlayerProfile
     public Vector3 GetCustomSpawnPoint() { return CustomSpawn ?? Vector3.zero; }
     public bool HaveDeathPoint() { return DeathPoint.HasValue; }
     public Vector3 GetDeathPoint() { return DeathPoint ?? Vector3.zero; }
-    public long GetPlayerID() { return m_playerID; }
 }
 
 public class Player : Humanoid
@@ -217,7 +203,6 @@ public class Player : Humanoid
     public string m_playerName = "";
     public long m_playerID = 1;
     public ZDOID m_bedSpawn = ZDOID.None;
-    public bool m_loading;
     public static List<Player> GetAllPlayers() { return s_players; }
     protected override void Awake() { base.Awake(); s_players.Add(this); }
     [MethodImpl(MethodImplOptions.NoInlining)] protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) { m_localPlayer = null; } }
@@ -225,10 +210,7 @@ public class Player : Humanoid
     public string GetPlayerName() { return m_playerName; }
     public long GetPlayerID() { return m_playerID; }
     public bool HaveUniqueKey(string name) { return m_uniques.Contains(name); }
-    public void AddUniqueKey(string name) { m_uniques.Add(name); }
     public bool InShelter() { return Sheltered; }
-    public bool InLoadingScreen() { return m_loading; }
-    public ItemDrop.ItemData GetAttachedItem() { return null; }
     public Animator m_animator;
     public bool m_underRoof;
     /// <summary>Adds or removes the native wet, cold and freezing effects as the environment says; a heat area keeps cold off.</summary>
@@ -253,7 +235,7 @@ public class Player : Humanoid
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
     public static MessageHud instance;
     public static readonly List<string> Shown = new List<string>();
     private void Awake() { instance = this; }
@@ -264,12 +246,8 @@ public class Hud : MonoBehaviour
 {
     public static Hud instance;
     public GameObject m_eventBar = new GameObject("EventBar");
-    public TMPro.TextMeshProUGUI m_eventName;
-    public bool BossHud;
     [MethodImpl(MethodImplOptions.NoInlining)] private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) { instance = null; } }
-    public bool ShowingBossHud() { return BossHud; }
-    public void ShowMessage(MessageHud.MessageType type, string text) { MessageHud.Shown.Add(text); }
     private void Update() { UpdateEvent(Time.deltaTime); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateEvent(float dt)
     {
@@ -282,4 +260,4 @@ public class Minimap : MonoBehaviour { public static Minimap instance; public Un
 
 public class EnemyHud : MonoBehaviour { public static EnemyHud instance; public bool BossShown; public bool ShowingBossHud() { return BossShown; } private void Awake() { instance = this; } }
 public class GameCamera : MonoBehaviour { public static GameCamera instance; private void Awake() { instance = this; } }
-public class ClosedCaptions { public enum CaptionType { Default, Dialogue, Text, Enemy } }
+public class ClosedCaptions { public enum CaptionType { Default, Dialogue, Text } }

@@ -34,23 +34,19 @@ public struct ZDOID : IEquatable<ZDOID>
 
 public static class ZDOVars
 {
-    public static readonly int s_alert = StableHash.Of("alert"), s_bakeTimer = StableHash.Of("bakeTimer"), s_content = StableHash.Of("Content"),
-        s_creator = StableHash.Of("creator"), s_follow = StableHash.Of("follow"), s_fuel = StableHash.Of("fuel"),
-        s_haveTargetHash = StableHash.Of("haveTarget"), s_inUse = StableHash.Of("inUse"), s_ownerZDOId = StableHash.Of("owner"),
+    public static readonly int s_bakeTimer = StableHash.Of("bakeTimer"), s_content = StableHash.Of("Content"),
+        s_creator = StableHash.Of("creator"), s_fuel = StableHash.Of("fuel"), s_inUse = StableHash.Of("inUse"), s_ownerZDOId = StableHash.Of("owner"),
         s_ownerZDOUserId = StableHash.Of("ownerUser"), s_pickedTime = StableHash.Of("picked_time"), s_plantTime = StableHash.Of("plantTime"),
-        s_product = StableHash.Of("product"), s_startTime = StableHash.Of("StartTime"), s_tamed = StableHash.Of("tamed"), s_user = StableHash.Of("user"),
+        s_product = StableHash.Of("product"), s_startTime = StableHash.Of("StartTime"),
         s_owner = StableHash.Of("owner"), s_ownerName = StableHash.Of("ownerName");
 }
 
 public class ZDO
 {
-    public enum ObjectType : sbyte { Default, Prioritized, Solid, Terrain }
     readonly Dictionary<int, object> _values = new Dictionary<int, object>();
     public ZDOID m_uid;
     public uint DataRevision { get; set; }
     public ushort OwnerRevision { get; set; }
-    public ObjectType Type { get; set; }
-    public bool Persistent { get; set; } = true;
     public bool Distant { get; set; }
     long _owner;
     int _prefab;
@@ -61,48 +57,31 @@ public class ZDO
     public void SetPrefab(int prefab) { _prefab = prefab; }
     public Vector3 GetPosition() { return _position; }
     public void SetPosition(Vector3 p) { _position = p; DataRevision++; }
-    public Quaternion GetRotation() { return Get(StableHash.Of("rotation"), Quaternion.identity); }
     public Vector2s GetSector() { return ZoneSystem.GetZone(_position); }
     public Vector2s GetSectorIndex() { return ZoneSystem.GetZone(_position); }
-    public int TempRemoveEarmark = -1;
     public long GetOwner() { return _owner; }
-    public bool HasOwner() { return _owner != 0; }
     public bool IsOwner() { return ZDOMan.instance != null && _owner == ZDOMan.GetSessionID(); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetOwner(long uid) { if (_owner == uid) { return; } _owner = uid; OwnerRevision++; }
-    public void SetOwnerInternal(long uid) { _owner = uid; }
     public bool IsValid() { return ZDOMan.instance != null && ZDOMan.instance.m_objectsByID.ContainsKey(m_uid); }
     T Get<T>(int hash, T fallback) { return _values.TryGetValue(hash, out object v) && v is T t ? t : fallback; }
     void Put(int hash, object v) { _values[hash] = v; DataRevision++; }
     public int GetInt(int hash, int defaultValue = 0) { return Get(hash, defaultValue); }
-    public int GetInt(string name, int defaultValue = 0) { return GetInt(StableHash.Of(name), defaultValue); }
     public void Set(int hash, int value) { Put(hash, value); }
     public void Set(int hash, int value, bool okForNotOwner) { Put(hash, value); }
-    public void Set(string name, int value) { Put(StableHash.Of(name), value); }
     public float GetFloat(int hash, float defaultValue = 0f) { return Get(hash, defaultValue); }
     public float GetFloat(string name, float defaultValue = 0f) { return GetFloat(StableHash.Of(name), defaultValue); }
     public void Set(int hash, float value) { Put(hash, value); }
     public void Set(string name, float value) { Put(StableHash.Of(name), value); }
     public long GetLong(int hash, long defaultValue = 0L) { return Get(hash, defaultValue); }
-    public long GetLong(string name, long defaultValue = 0L) { return GetLong(StableHash.Of(name), defaultValue); }
     public void Set(int hash, long value) { Put(hash, value); }
-    public void Set(string name, long value) { Put(StableHash.Of(name), value); }
     public string GetString(int hash, string defaultValue = "") { return Get(hash, defaultValue); }
     public string GetString(string name, string defaultValue = "") { return GetString(StableHash.Of(name), defaultValue); }
     public void Set(int hash, string value) { Put(hash, value); }
     public void Set(string name, string value) { Put(StableHash.Of(name), value); }
     public bool GetBool(int hash, bool defaultValue = false) { return Get(hash, defaultValue); }
     public bool GetBool(string name, bool defaultValue = false) { return GetBool(StableHash.Of(name), defaultValue); }
-    public void Set(int hash, bool value) { Put(hash, value); }
     public void Set(string name, bool value) { Put(StableHash.Of(name), value); }
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) { return Get(hash, defaultValue); }
-    public void Set(int hash, Vector3 value) { Put(hash, value); }
-    public void Set(int hash, Quaternion value) { Put(hash, value); }
-    public ZDOID GetZDOID(int hash) { return Get(hash, ZDOID.None); }
-    public void Set(int hash, ZDOID value) { Put(hash, value); }
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) { return Get(hash, defaultValue); }
-    public void Set(int hash, byte[] value) { Put(hash, value); }
 }
-
 
 public class ZDOMan
 {
@@ -115,11 +94,10 @@ public class ZDOMan
     public static long GetSessionID() { return s_sessionID; }
     public class ZDOPeer
     {
-        public struct PeerZDOInfo { public uint m_dataRevision; public long m_ownerRevision; public float m_syncTime; }
+        public struct PeerZDOInfo { public uint m_dataRevision; public long m_ownerRevision; }
         public ZNetPeer m_peer;
         public readonly Dictionary<ZDOID, PeerZDOInfo> m_zdos = new Dictionary<ZDOID, PeerZDOInfo>();
         public readonly HashSet<ZDOID> m_forceSend = new HashSet<ZDOID>();
-        public bool ShouldSend(ZDO zdo) { return !m_zdos.TryGetValue(zdo.m_uid, out PeerZDOInfo i) || zdo.DataRevision > i.m_dataRevision || zdo.OwnerRevision > i.m_ownerRevision; }
     }
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
@@ -130,10 +108,7 @@ public class ZDOMan
         return zdo;
     }
     public ZDO GetZDO(ZDOID id) { return m_objectsByID.TryGetValue(id, out ZDO z) ? z : null; }
-    public void DestroyZDO(ZDO zdo) { m_objectsByID.Remove(zdo.m_uid); }
-    public List<ZDO> GetAllZDOs() { return m_objectsByID.Values.ToList(); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void CreateSyncList(ZDOPeer peer, List<ZDO> toSync) { toSync.AddRange(m_objectsByID.Values.Where(z => z.GetOwner() != peer.m_peer.m_uid)); }
-    public bool SendZDOs(ZDOPeer peer, bool flush) { var list = new List<ZDO>(); CreateSyncList(peer, list); list.RemoveAll(z => !peer.ShouldSend(z)); foreach (ZDO z in list) { peer.m_zdos[z.m_uid] = new ZDOPeer.PeerZDOInfo { m_dataRevision = z.DataRevision, m_ownerRevision = z.OwnerRevision, m_syncTime = Time.time }; } return list.Count > 0; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ShutDown() { m_objectsByID.Clear(); }
 }
 
@@ -142,7 +117,6 @@ public class ZPackage
     readonly List<object> _items = new List<object>();
     int _read;
     public ZPackage() { }
-    public ZPackage(byte[] data) { _items.Add(data); }
     public void Write(int v) { _items.Add(v); }
     public void Write(long v) { _items.Add(v); }
     public void Write(float v) { _items.Add(v); }
@@ -157,28 +131,17 @@ public class ZPackage
     public int ReadInt() { return Next<int>(); }
     public long ReadLong() { return Next<long>(); }
     public float ReadSingle() { return Next<float>(); }
-    public double ReadDouble() { return Next<double>(); }
-    public bool ReadBool() { return Next<bool>(); }
     public string ReadString() { return Next<string>(); }
-    public byte[] ReadByteArray() { return Next<byte[]>(); }
-    public ZPackage ReadPackage() { return Next<ZPackage>(); }
-    public Vector3 ReadVector3() { return Next<Vector3>(); }
-    public ZDOID ReadZDOID() { return Next<ZDOID>(); }
-    public int Size() { return _items.Count; }
     public System.IO.BinaryReader m_reader = new System.IO.BinaryReader(new System.IO.MemoryStream());
     public int GetPos() { return _read; }
-    public void SetPos(int pos) { _read = pos; }
-    public byte[] GetArray() { return _items.OfType<byte[]>().FirstOrDefault() ?? new byte[0]; }
     internal object[] Items { get { return _items.ToArray(); } }
 }
 
 public interface ISocket
 {
-    bool IsConnected();
     void Send(ZPackage pkg);
     ZPackage Recv();
     void Close();
-    string GetHostName();
 }
 
 public class ZSteamSocket : ISocket
@@ -186,11 +149,9 @@ public class ZSteamSocket : ISocket
     readonly Queue<ZPackage> _in = new Queue<ZPackage>();
     public ZSteamSocket Other;
     bool _open = true;
-    public bool IsConnected() { return _open; }
     public void Send(ZPackage pkg) { if (Other != null) { Other._in.Enqueue(pkg); } }
     public ZPackage Recv() { return _in.Count > 0 ? _in.Dequeue() : null; }
     public void Close() { _open = false; }
-    public string GetHostName() { return "steam"; }
 }
 
 public class ZRpc : IDisposable
@@ -198,7 +159,6 @@ public class ZRpc : IDisposable
     public ISocket m_socket;
     public readonly Dictionary<int, Action<ZRpc, ZPackage>> m_functions = new Dictionary<int, Action<ZRpc, ZPackage>>();
     public ZRpc(ISocket socket) { m_socket = socket; }
-    public ISocket GetSocket() { return m_socket; }
     public void Register(string name, Action<ZRpc, ZPackage> f) { m_functions[StableHash.Of(name)] = f; }
     public void Invoke(string method, params object[] args) { ZPackage p = new ZPackage(); p.Write(StableHash.Of(method)); foreach (object a in args) { ZRoutedRpc.Add(p, a); } m_socket.Send(p); }
     public void HandlePackage(ZPackage package) { int hash = package.ReadInt(); if (m_functions.TryGetValue(hash, out var f)) { f(this, package); } }
@@ -210,7 +170,6 @@ public class ZNetPeer
     public ZRpc m_rpc;
     public ISocket m_socket;
     public long m_uid;
-    public long m_playerID;
     public string m_playerName = "";
     public Vector3 m_refPos;
     public ZDOID m_characterID;
@@ -226,10 +185,7 @@ public class ZRoutedRpc
     public const long Everybody = 0L;
     public readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
     public ZRoutedRpc() { instance = this; }
-    public void Register(string name, Action<long> f) { m_functions[StableHash.Of(name)] = (s, p) => f(s); }
-    public void Register(string name, Action<long, ZPackage> f) { m_functions[StableHash.Of(name)] = f; }
     public void Register<T>(string name, Action<long, T> f) { m_functions[StableHash.Of(name)] = (s, p) => f(s, (T)p.Items[p.GetPos()]); }
-    public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[StableHash.Of(name)] = (s, p) => f(s, (T)p.Items[0], (U)p.Items[1]); }
     /// <summary>Runs the handler on this machine, the only one in the stand-in world.</summary>
     public void InvokeRoutedRPC(long target, string method, params object[] args)
     {
@@ -237,7 +193,6 @@ public class ZRoutedRpc
         foreach (object a in args) { Add(p, a); }
         if (m_functions.TryGetValue(StableHash.Of(method), out var f)) { f(ZDOMan.GetSessionID(), p); }
     }
-    public void InvokeRoutedRPC(string method, params object[] args) { InvokeRoutedRPC(Everybody, method, args); }
     /// <summary>A routed package that came in over a peer's connection: the method hash, then the arguments.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] public void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
     {
@@ -256,18 +211,14 @@ public class ZRoutedRpc
     }
 }
 
-public enum OnlineBackendType { Steamworks, PlayFab, CustomSocket }
-
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
-    public static OnlineBackendType m_onlineBackend = OnlineBackendType.Steamworks;
     public bool IsServerInstance = true;
     public bool Dedicated;
     public long WorldUID = 1;
     public double WorldTime;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
-    public static bool m_isServer = true;
     [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { instance = this; }
     [MethodImpl(MethodImplOptions.NoInlining)] private void OnDestroy() { if (instance == this) { instance = null; } }
     public bool IsServer() { return IsServerInstance; }
@@ -279,8 +230,6 @@ public class ZNet : MonoBehaviour
     public List<ZNetPeer> GetConnectedPeers() { return m_peers.Where(p => p.IsReady()).ToList(); }
     public List<ZNetPeer> GetPeers() { return m_peers.ToList(); }
     public ZNetPeer GetServerPeer() { return IsServer() ? null : m_peers.FirstOrDefault(p => p.m_server); }
-    public ZNetPeer GetPeer(long uid) { return m_peers.FirstOrDefault(p => p.m_uid == uid); }
-    public int GetNrOfPlayers() { return m_peers.Count + (Dedicated ? 0 : 1); }
     /// <summary>Each frame, every peer's connection hands what came in to its RPCs.</summary>
     private void Update() { foreach (ZNetPeer peer in m_peers.ToList()) { for (ZPackage p; peer.m_socket != null && (p = peer.m_socket.Recv()) != null;) { peer.m_rpc.HandlePackage(p); } } }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnNewConnection(ZNetPeer peer) { m_peers.Add(peer); peer.m_rpc.Register("PeerInfo", RPC_PeerInfo); }
@@ -298,18 +247,7 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() { return _zdo; }
     public void SetZDO(ZDO zdo) { _zdo = zdo; }
     public bool IsValid() { return _zdo != null && _zdo.IsValid(); }
-    public void ResetZDO() { _zdo = null; }
     public bool IsOwner() { return _zdo != null && _zdo.IsOwner(); }
-    public void ClaimOwnership() { _zdo?.SetOwner(ZDOMan.GetSessionID()); }
-    public string GetPrefabName() { return Utils.GetPrefabName(gameObject); }
-    public void Register(string name, Action<long> f) { _rpcs[StableHash.Of(name)] = f; }
-    public void Register<T>(string name, Action<long, T> f) { _rpcs[StableHash.Of(name)] = f; }
-    public void Register<T, U>(string name, Action<long, T, U> f) { _rpcs[StableHash.Of(name)] = f; }
-    public void InvokeRPC(string name, params object[] args)
-    {
-        if (_rpcs.TryGetValue(StableHash.Of(name), out Delegate d)) { d.DynamicInvoke(new object[] { ZDOMan.GetSessionID() }.Concat(args).ToArray()); }
-    }
-    public void InvokeRPC(long target, string name, params object[] args) { InvokeRPC(name, args); }
 }
 
 public class ZNetScene : MonoBehaviour
@@ -324,7 +262,6 @@ public class ZNetScene : MonoBehaviour
     public bool Loading;
     public bool InLoadingScreen() { return Loading; }
     public bool HaveInstanceInSector(Vector2s sector) { return m_instances.Keys.Any(z => z.GetSector() == sector); }
-    public ZNetView FindInstance(ZDO zdo) { return m_instances.TryGetValue(zdo, out ZNetView v) ? v : null; }
     /// <summary>Creates a live object for a ZDO from the prefab its hash names.</summary>
     public GameObject CreateObject(ZDO zdo)
     {
@@ -372,14 +309,6 @@ public class ZNetScene : MonoBehaviour
             if (created >= maxCreatedPerFrame) break;
         }
     }
-    public void RemoveObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
-    {
-        foreach (ZDO z in m_instances.Keys.Except(currentNearObjects).Except(currentDistantObjects).ToList())
-        {
-            UnityEngine.Object.Destroy(m_instances[z].gameObject);
-            m_instances.Remove(z);
-        }
-    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Shutdown() { foreach (ZNetView v in m_instances.Values.ToList()) { UnityEngine.Object.Destroy(v.gameObject); } m_instances.Clear(); }
 }
 
@@ -416,5 +345,4 @@ public class Localization
     {
         return System.Text.RegularExpressions.Regex.Replace(text, @"\$(\w+)", m => m_translations.TryGetValue(m.Groups[1].Value, out string word) ? word : m.Value);
     }
-    public static void ChangeLanguage() { OnLanguageChange?.Invoke(); }
 }

@@ -14,14 +14,11 @@ public class ItemDrop : MonoBehaviour
     {
         public int m_stack = 1;
         public SharedData m_shared = new SharedData();
-        public GameObject m_dropPrefab;
         public class SharedData
         {
             public string m_name = "";
             public float m_weight = 1f;
-            public int m_maxStackSize = 1;
             public Sprite[] m_icons = new Sprite[0];
-            public StatusEffect m_equipStatusEffect;
         }
         public Sprite GetIcon() { return m_shared.m_icons.FirstOrDefault(); }
     }
@@ -35,7 +32,6 @@ public class ObjectDB : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { instance = this; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void CopyOtherDB(ObjectDB other) { m_items = other.m_items.ToList(); m_StatusEffects = other.m_StatusEffects.ToList(); }
     public GameObject GetItemPrefab(string name) { return m_items.FirstOrDefault(i => i.name == name); }
-    public GameObject GetItemPrefab(int hash) { return m_items.FirstOrDefault(i => StableHash.Of(i.name) == hash); }
     public StatusEffect GetStatusEffect(int hash) { return m_StatusEffects.FirstOrDefault(s => s.NameHash() == hash); }
 }
 
@@ -48,9 +44,7 @@ public class Piece : MonoBehaviour
     private void Awake() { m_nview = GetComponent<ZNetView>(); s_allPieces.Add(this); }
     private void OnDestroy() { s_allPieces.Remove(this); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetCreator(long uid) { m_creator = uid; m_nview?.GetZDO()?.Set(ZDOVars.s_creator, uid); }
-    public long GetCreator() { return m_creator; }
     public bool IsPlacedByPlayer() { return m_creator != 0; }
-    public bool IsCreator() { return m_creator == Player.m_localPlayer?.GetPlayerID(); }
 }
 
 public class Bed : MonoBehaviour
@@ -129,12 +123,10 @@ public class Fireplace : MonoBehaviour
 {
     public ZNetView m_nview;
     public float m_secPerFuel = 3f;
-    public float m_maxFuel = 10f;
     public GameObject m_enabledObject;
     double _last = -1;
     [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { m_nview = GetComponent<ZNetView>(); }
     public float GetFuel() { return m_nview.GetZDO().GetFloat(ZDOVars.s_fuel); }
-    public bool IsBurning() { return GetFuel() > 0f; }
     private void Update() { UpdateFireplace(); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateFireplace()
     {
@@ -157,7 +149,6 @@ public class Smelter : MonoBehaviour
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     public int GetQueueSize() { return m_nview.GetZDO().GetInt(ZDOVars.s_content); }
     public void AddOre(int n) { m_nview.GetZDO().Set(ZDOVars.s_content, GetQueueSize() + n); }
-    public float GetFuel() { return m_nview.GetZDO().GetFloat(ZDOVars.s_fuel); }
     private void Update() { UpdateSmelter(); }
     /// <summary>Burns fuel and bakes the queued ore while both last; each full bake turns one ore into a product.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateSmelter()
@@ -179,7 +170,7 @@ public class Smelter : MonoBehaviour
 
 public class CookingStation : MonoBehaviour
 {
-    [Serializable] public class ItemConversion { public ItemDrop m_from, m_to; public float m_cookTime = 10f; }
+    [Serializable] public class ItemConversion { public float m_cookTime = 10f; }
     public ZNetView m_nview;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public Transform[] m_slots = new Transform[1];
@@ -199,16 +190,14 @@ public class Beehive : MonoBehaviour
 
 public class Plant : MonoBehaviour
 {
-    public enum Status { Healthy, NoSun, NotCultivated, WrongBiome, NoSpace, TooHot, TooCold }
+    public enum Status { Healthy }
     public ZNetView m_nview;
-    public float m_growTime = 3000f, m_growTimeMax = 3000f;
+    public float m_growTime = 3000f;
     public GameObject[] m_grownPrefabs = new GameObject[0];
     public Status m_status;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     [MethodImpl(MethodImplOptions.NoInlining)] public float GetGrowTime() { return m_growTime; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateHealth(double timeSincePlanted) { m_status = Status.Healthy; }
-    public double TimeSincePlanted() { return (ZNet.instance.GetTime() - new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_plantTime))).TotalSeconds; }
-    public bool Grown() { return TimeSincePlanted() > GetGrowTime(); }
 }
 
 public class Pickable : MonoBehaviour
@@ -216,7 +205,6 @@ public class Pickable : MonoBehaviour
     public ZNetView m_nview;
     public int m_amount = 1;
     public float m_respawnTimeMinutes;
-    public GameObject m_itemPrefab;
     public int Dropped;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     public bool m_picked;
@@ -235,10 +223,8 @@ public class ItemStand : MonoBehaviour
 {
     public ZNetView m_nview;
     public string m_visualName = "";
-    public GameObject m_visualItem;
     public StatusEffect m_guardianPower;
     [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { m_nview = GetComponent<ZNetView>(); }
-    public bool HaveAttachment() { return m_visualName.Length > 0; }
     public int GetAttachedItem() { return m_visualName.Length == 0 ? 0 : StableHash.Of(m_visualName); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetVisualItem(string itemName, int variant, int quality) { m_visualName = itemName ?? ""; }
 }
@@ -248,7 +234,6 @@ public class OfferingBowl : MonoBehaviour
     public string m_name = "";
     public ItemDrop m_bossItem;
     public int m_bossItems = 1;
-    public GameObject m_bossPrefab;
     public bool m_useItemStands;
     public string m_useItemText = "";
     public int Spawned;
@@ -386,7 +371,6 @@ public class Game : MonoBehaviour
 
 public class VisEquipment : MonoBehaviour
 {
-    public float SnowLevel;
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateLodgroup() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void RefreshSnowLevel() { }
 }
@@ -398,7 +382,6 @@ public class WaterVolume : MonoBehaviour
     public float Level = 30f;
     private void Awake() { Instances.Add(this); }
     private void OnDestroy() { Instances.Remove(this); }
-    public static List<WaterVolume> GetAllInstances() { return Instances; }
     public float GetWaterSurface(Vector3 point, float waveFactor = 1f) { return Level; }
 }
 
@@ -413,7 +396,6 @@ public class ZSFX : MonoBehaviour
     private void Awake() { Instances.Add(this); m_audioSource = GetComponent<AudioSource>(); }
     private void OnDestroy() { Instances.Remove(this); }
     public float GetVolumeModifier() { return 1f; }
-    public void Play() { if (m_audioSource != null && m_audioClips.Length > 0) { m_audioSource.clip = m_audioClips[0]; m_audioSource.Play(); } }
 }
 
 public interface IMonoUpdater { }
@@ -429,7 +411,6 @@ public class ZSyncTransform : MonoBehaviour, IMonoUpdater
     public static readonly List<ZSyncTransform> Instances = new List<ZSyncTransform>();
     public bool m_syncPosition = true, m_syncRotation = true, m_syncScale, m_syncBodyVelocity;
     public ZNetView m_nview;
-    public float m_syncTime;
     public bool m_wasOwner;
     public int Writes;
     private void Awake() { m_nview = GetComponent<ZNetView>(); Instances.Add(this); }
@@ -449,10 +430,8 @@ public class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance;
     public float m_amountScale = 1f;
-    class PatchData { public GameObject m_root; public bool m_reset; }
+    class PatchData { public bool m_reset; }
     readonly Dictionary<Vector2Int, PatchData> m_patches = new Dictionary<Vector2Int, PatchData>();
-    public void AddPatch(Vector2Int key) { m_patches[key] = new PatchData(); }
-    public int ResetCount { get { return m_patches.Values.Count(p => p.m_reset); } }
     public int Cleared;
     public void ClearAll() { Cleared++; }
     public Vector3 GetVegPatchCenter(Vector2Int patch) { return new Vector3(patch.x * 16f, 0f, patch.y * 16f); }
@@ -466,16 +445,6 @@ public class AudioMan : MonoBehaviour
     public static AudioMan instance;
     public UnityEngine.Audio.AudioMixer m_masterMixer = new UnityEngine.Audio.AudioMixer();
     private void Awake() { instance = this; }
-}
-
-public class ZSteamMatchmaking
-{
-    public static ZSteamMatchmaking instance;
-    public int MaxPlayers;
-    public void RegisterServer(string name, bool password, string gameVersion, uint networkVersion, bool publicServer, string worldName, bool crossplay)
-    {
-        MaxPlayers = 10;
-    }
 }
 
 public struct Vector2s : IEquatable<Vector2s>
@@ -493,15 +462,11 @@ public class EffectList
 {
     [Serializable] public class EffectData { public GameObject m_prefab; public bool m_enabled = true; }
     public EffectData[] m_effectPrefabs = new EffectData[0];
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
-    {
-        return m_effectPrefabs.Where(e => e.m_enabled && e.m_prefab != null).Select(e => UnityEngine.Object.Instantiate(e.m_prefab, basePos, baseRot)).ToArray();
-    }
 }
 
 public class EffectArea : MonoBehaviour
 {
-    [Flags] public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128 }
+    [Flags] public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16 }
     public Type m_type;
     /// <summary>The first enabled area of the type whose sphere collider holds the point.</summary>
     public static EffectArea IsPointInsideArea(Vector3 point, Type type, float radius = 0f)
@@ -520,7 +485,6 @@ public class PrivateArea : MonoBehaviour
     private void OnDestroy() { m_allAreas.Remove(this); }
     public bool IsEnabled() { return Enabled; }
     public bool IsInside(Vector3 point, float radius) { return Vector3.Distance(transform.position, point) < m_radius + radius; }
-    public static bool InsideFactionArea(Vector3 point, Character.Faction faction) { return false; }
 }
 
 public class Floating : MonoBehaviour
@@ -537,7 +501,7 @@ public class LocationProxy : MonoBehaviour { }
 public class TreeBase : MonoBehaviour { }
 public class TreeLog : MonoBehaviour { }
 
-public enum GlobalKeys { PlayerEvents, NoPortals, NoMap, Preset }
+public enum GlobalKeys { PlayerEvents, Preset }
 
 public class Thunder : MonoBehaviour { public EffectList m_thunderEffect = new EffectList(); }
 public class FollowPlayer : MonoBehaviour { }

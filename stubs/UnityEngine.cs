@@ -9,13 +9,12 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
-    public enum ColorSpace { Gamma, Linear }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum TextureFormat { RGBA32 = 4, RGBAHalf = 17, R8 = 63 }
-    public enum RenderTextureFormat { ARGB32, Default, R8 = 16 }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum ColorSpace { Linear }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Clamp }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum PrimitiveType { Cylinder, Quad }
+    public enum AnimatorCullingMode { CullUpdateTransforms }
 
     public class Object
     {
@@ -42,7 +41,6 @@ namespace UnityEngine
             else if (o is Component c) { c.gameObject.RemoveComponent(c); }
             o.destroyed = true;
         }
-        public static void Destroy(Object o, float delay) { Destroy(o); }
         public static void DestroyImmediate(Object o) { Destroy(o); }
         public static void DontDestroyOnLoad(Object o) { }
         public static T Instantiate<T>(T original) where T : Object { return Instantiate(original, null); }
@@ -67,7 +65,6 @@ namespace UnityEngine
             if (clone is GameObject go) { go.transform.position = position; go.transform.rotation = rotation; }
             return clone;
         }
-        public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             return GameObject.Live.SelectMany(g => g.Components).OfType<T>().ToArray();
@@ -91,9 +88,7 @@ namespace UnityEngine
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy { get { return activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public Transform transform { get; private set; }
-        public GameObject gameObject { get { return this; } }
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
@@ -132,11 +127,8 @@ namespace UnityEngine
         }
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
         public T GetComponent<T>() { return Components.OfType<T>().FirstOrDefault(); }
-        public Component GetComponent(Type t) { return Components.FirstOrDefault(t.IsInstanceOfType); }
-        public T GetComponentInChildren<T>() { return GetComponentsInChildren<T>().FirstOrDefault(); }
         public T GetComponentInParent<T>() { return transform.GetComponentInParent<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> into) { into.Clear(); into.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -174,14 +166,8 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
-        public string tag { get { return gameObject.tag; } set { gameObject.tag = value; } }
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
-        public Component GetComponent(Type t) { return gameObject.GetComponent(t); }
-        public T GetComponentInChildren<T>() { return gameObject.GetComponentInChildren<T>(); }
-        public T GetComponentInChildren<T>(bool includeInactive) { return gameObject.GetComponentInChildren<T>(includeInactive); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> into) { into.Clear(); into.AddRange(gameObject.GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> into) { GetComponentsInChildren(false, into); }
-        public T[] GetComponentsInChildren<T>() { return gameObject.GetComponentsInChildren<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
         public T GetComponentInParent<T>()
         {
@@ -212,23 +198,13 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public void Invoke(string method, float delay) { Frames.Invocations.Add(new Frames.Invocation { Target = this, Method = method, Due = Time.timeAsDouble + delay, Rate = -1f }); }
         public void InvokeRepeating(string method, float delay, float rate) { Frames.Invocations.Add(new Frames.Invocation { Target = this, Method = method, Due = Time.timeAsDouble + delay, Rate = rate }); }
         public void CancelInvoke(string method) { Frames.Invocations.RemoveAll(i => i.Target == (object)this && i.Method == method); }
-        public void CancelInvoke() { Frames.Invocations.RemoveAll(i => i.Target == (object)this); }
-        public Coroutine StartCoroutine(System.Collections.IEnumerator routine) { Frames.Routines.Add(routine); return new Coroutine(routine); }
-        public void StopCoroutine(Coroutine routine) { Frames.Routines.Remove(routine.Routine); }
-        public void StopAllCoroutines() { }
     }
-
-    public class Coroutine { internal readonly System.Collections.IEnumerator Routine; internal Coroutine(System.Collections.IEnumerator r) { Routine = r; } }
-    public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { public WaitForSeconds(float seconds) { } }
 
     /// <summary>The engine's frame loop, which the host calls: Tick advances Time and runs Start (once) and Update on live components.</summary>
     public static class Frames
     {
-        internal static readonly List<System.Collections.IEnumerator> Routines = new List<System.Collections.IEnumerator>();
         internal sealed class Invocation { public MonoBehaviour Target; public string Method; public double Due; public float Rate; }
         internal static readonly List<Invocation> Invocations = new List<Invocation>();
         public static void Tick(float dt = 0.02f)
@@ -254,7 +230,6 @@ namespace UnityEngine
                 if (i.Rate < 0f) { Invocations.Remove(i); } else { i.Due += Math.Max(i.Rate, 1e-3f); }
                 i.Target.Call(i.Method);
             }
-            foreach (System.Collections.IEnumerator r in Routines.ToArray()) { if (!r.MoveNext()) { Routines.Remove(r); } }
             foreach (GameObject go in GameObject.Live.ToArray())
             {
                 if (!go.activeInHierarchy) { continue; }
@@ -273,58 +248,36 @@ namespace UnityEngine
         public static float time { get { return (float)timeAsDouble; } }
         public static float unscaledTime { get { return (float)timeAsDouble; } }
         public static double realtimeSinceStartupAsDouble { get; set; }
-        public static float realtimeSinceStartup { get { return (float)realtimeSinceStartupAsDouble; } }
         public static int frameCount { get; set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     public static class Application
     {
         public static bool isBatchMode { get; set; }
-        public static bool isPlaying { get; set; } = true;
     }
 
     public static class Debug
     {
         public static readonly List<string> Lines = new List<string>();
-        public static void Log(object message) { Lines.Add(message + ""); }
-        public static void LogWarning(object message) { Lines.Add("Warning: " + message); }
-        public static void LogError(object message) { Lines.Add("Error: " + message); }
     }
 
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
-        public const float Infinity = float.PositiveInfinity;
         public const float Epsilon = float.Epsilon;
         public static float Abs(float v) { return Math.Abs(v); }
-        public static int Abs(int v) { return Math.Abs(v); }
         public static float Min(float a, float b) { return Math.Min(a, b); }
-        public static int Min(int a, int b) { return Math.Min(a, b); }
         public static float Max(float a, float b) { return Math.Max(a, b); }
         public static float Max(params float[] values) { return values.Max(); }
-        public static int Max(int a, int b) { return Math.Max(a, b); }
         public static float Clamp(float v, float min, float max) { return v < min ? min : v > max ? max : v; }
-        public static int Clamp(int v, int min, int max) { return v < min ? min : v > max ? max : v; }
         public static float Clamp01(float v) { return Clamp(v, 0f, 1f); }
         public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
-        public static float InverseLerp(float a, float b, float v) { return a == b ? 0f : Clamp01((v - a) / (b - a)); }
-        public static float MoveTowards(float c, float target, float d) { return Math.Abs(target - c) <= d ? target : c + Math.Sign(target - c) * d; }
-        public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = t * t * (3f - 2f * t); return from + (to - from) * t; }
         public static float Sqrt(float v) { return (float)Math.Sqrt(v); }
         public static float Sin(float v) { return (float)Math.Sin(v); }
         public static float Cos(float v) { return (float)Math.Cos(v); }
         public static float Pow(float a, float b) { return (float)Math.Pow(a, b); }
-        public static float Exp(float v) { return (float)Math.Exp(v); }
-        public static float Floor(float v) { return (float)Math.Floor(v); }
         public static int FloorToInt(float v) { return (int)Math.Floor(v); }
-        public static int CeilToInt(float v) { return (int)Math.Ceiling(v); }
         public static int RoundToInt(float v) { return (int)Math.Round(v, MidpointRounding.ToEven); }
-        public static float Round(float v) { return (float)Math.Round(v, MidpointRounding.ToEven); }
-        public static float Repeat(float t, float length) { return Clamp(t - Floor(t / length) * length, 0f, length); }
-        public static float PerlinNoise(float x, float y) { return 0.5f + 0.5f * (float)Math.Sin(x * 12.9898 + y * 78.233); }
-        public static bool Approximately(float a, float b) { return Math.Abs(a - b) < 1e-6f * Math.Max(1f, Math.Max(Math.Abs(a), Math.Abs(b))); }
-        public static float Sign(float v) { return v >= 0f ? 1f : -1f; }
     }
 
     public static class Random
@@ -339,11 +292,8 @@ namespace UnityEngine
         }
         public static void InitState(int seed) { state = new State { Seed = seed }; }
         static double Next() { _state.Draws++; return _rng.Next() / (double)int.MaxValue; }
-        public static float value { get { return (float)Next(); } }
         public static float Range(float min, float max) { return min + (float)Next() * (max - min); }
         public static int Range(int min, int max) { return max <= min ? min : min + (int)(Next() * (max - min - 1) + 0.5); }
-        public static Vector3 insideUnitSphere { get { return new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)) * 0.57f; } }
-        public static Vector2 insideUnitCircle { get { return new Vector2(Range(-1f, 1f), Range(-1f, 1f)) * 0.7f; } }
     }
 
     public struct Vector2
@@ -352,11 +302,9 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero { get { return new Vector2(0f, 0f); } }
         public static Vector2 one { get { return new Vector2(1f, 1f); } }
-        public float magnitude { get { return Mathf.Sqrt(x * x + y * y); } }
         public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
         public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.x - b.x, a.y - b.y); }
         public static Vector2 operator *(Vector2 a, float d) { return new Vector2(a.x * d, a.y * d); }
-        public static float Distance(Vector2 a, Vector2 b) { return (a - b).magnitude; }
         public static implicit operator Vector2(Vector3 v) { return new Vector2(v.x, v.y); }
         public override string ToString() { return "(" + x + ", " + y + ")"; }
     }
@@ -364,8 +312,6 @@ namespace UnityEngine
     public struct Vector2Int : IEquatable<Vector2Int>
     {
         public int x, y;
-        public Vector2Int(int x, int y) { this.x = x; this.y = y; }
-        public static Vector2Int zero { get { return new Vector2Int(0, 0); } }
         public static bool operator ==(Vector2Int a, Vector2Int b) { return a.x == b.x && a.y == b.y; }
         public static bool operator !=(Vector2Int a, Vector2Int b) { return !(a == b); }
         public bool Equals(Vector2Int o) { return this == o; }
@@ -378,7 +324,6 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) : this(x, y, 0f) { }
         public static Vector3 zero { get { return new Vector3(0f, 0f, 0f); } }
         public static Vector3 one { get { return new Vector3(1f, 1f, 1f); } }
         public static Vector3 up { get { return new Vector3(0f, 1f, 0f); } }
@@ -407,7 +352,6 @@ namespace UnityEngine
             float n = Dot(normal, normal);
             return n < 1e-10f ? v : v - normal * (Dot(v, normal) / n);
         }
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public override string ToString() { return "(" + x.ToString("0.0") + ", " + y.ToString("0.0") + ", " + z.ToString("0.0") + ")"; }
     }
 
@@ -422,7 +366,6 @@ namespace UnityEngine
             double cz = Math.Cos(z * Math.PI / 360), sz = Math.Sin(z * Math.PI / 360);
             return new Quaternion((float)(sx * cy * cz + cx * sy * sz), (float)(cx * sy * cz - sx * cy * sz), (float)(cx * cy * sz - sx * sy * cz), (float)(cx * cy * cz + sx * sy * sz));
         }
-        public static Quaternion Euler(Vector3 e) { return Euler(e.x, e.y, e.z); }
         public static float Angle(Quaternion a, Quaternion b)
         {
             float dot = Math.Min(Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w), 1f);
@@ -442,7 +385,6 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color white { get { return new Color(1f, 1f, 1f); } }
         public static Color black { get { return new Color(0f, 0f, 0f); } }
-        public static Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
         public static Color gray { get { return new Color(0.5f, 0.5f, 0.5f); } }
         public float grayscale { get { return 0.299f * r + 0.587f * g + 0.114f * b; } }
         public Color linear { get { return new Color(Mathf.Pow(r, 2.2f), Mathf.Pow(g, 2.2f), Mathf.Pow(b, 2.2f), a); } }
@@ -481,13 +423,12 @@ namespace UnityEngine
         public Vector3 min { get { return center - extents; } }
         public Vector3 max { get { return center + extents; } }
         public float SqrDistance(Vector3 p) { Vector3 a = min, b = max; float dx = Math.Max(0f, Math.Max(a.x - p.x, p.x - b.x)), dy = Math.Max(0f, Math.Max(a.y - p.y, p.y - b.y)), dz = Math.Max(0f, Math.Max(a.z - p.z, p.z - b.z)); return dx * dx + dy * dy + dz * dz; }
-        public bool Contains(Vector3 p) { Vector3 a = min, b = max; return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z; }
     }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum CubemapFace { Unknown = -1, PositiveX, NegativeX, PositiveY, NegativeY, PositiveZ, NegativeZ }
+    public enum ParticleSystemRenderMode { Stretch, Mesh, None }
+    public enum CubemapFace { Unknown = -1 }
     public static class GL { public const int QUADS = 7; public static bool sRGBWrite { get; set; } public static void Begin(int mode) { } public static void End() { } public static void Color(UnityEngine.Color c) { } public static void Vertex3(float x, float y, float z) { } public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { } public static void PushMatrix() { } public static void PopMatrix() { } public static void LoadOrtho() { } }
     public struct Rect
     {
@@ -508,7 +449,6 @@ namespace UnityEngine
         Transform _parent;
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Vector3 localPosition { get { return position; } set { position = value; } }
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 forward { get { return rotation * Vector3.forward; } }
         public Transform parent
@@ -516,13 +456,8 @@ namespace UnityEngine
             get { return _parent; }
             set { if (_parent != null) { _parent.children.Remove(this); } _parent = value; if (value != null) { value.children.Add(this); } }
         }
-        public void SetParent(Transform p) { parent = p; }
         public void SetParent(Transform p, bool worldPositionStays) { parent = p; }
         public int childCount { get { return children.Count; } }
-        public Transform GetChild(int i) { return children[i]; }
-        public Transform Find(string n) { return children.FirstOrDefault(c => c.gameObject.name == n); }
-        public Transform root { get { return _parent == null ? this : _parent.root; } }
-        public void SetAsLastSibling() { }
         public bool hasChanged { get; set; }
         public Vector3 lossyScale { get { return localScale; } }
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.parent) { if (t == p) { return true; } } return false; }
@@ -540,7 +475,7 @@ namespace UnityEngine
         public Vector2 offsetMax { get; set; }
     }
 
-    public class Rigidbody : Component { public Vector3 velocity { get; set; } public Vector3 angularVelocity { get; set; } public Quaternion rotation { get; set; } = Quaternion.identity; }
+    public class Rigidbody : Component { public Vector3 angularVelocity { get; set; } public Quaternion rotation { get; set; } = Quaternion.identity; }
     public class BoxCollider : Collider
     {
         public Vector3 size { get; set; } = Vector3.one;
@@ -566,7 +501,6 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask) { return Raycast(origin, direction, out hit, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal); }
         /// <summary>The nearest live collider on the mask that the ray enters within maxDistance: spheres as spheres, others as their bounds.</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
@@ -604,10 +538,6 @@ namespace UnityEngine
             return near;
         }
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction q) { return OverlapSphereNonAlloc(position, radius, results, layerMask); }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
-        {
-            return false;
-        }
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask)
         {
             int n = 0;
@@ -640,13 +570,7 @@ namespace UnityEngine
         Color[] _pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; _pixels = new Color[width * height]; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
-        public void SetPixel(int x, int y, Color c) { _pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) { return _pixels[y * width + x]; }
-        public void SetPixels(Color[] colors) { _pixels = (Color[])colors.Clone(); }
         public void SetPixels32(Color32[] colors) { _pixels = colors.Select(c => (Color)c).ToArray(); }
-        public Color[] GetPixels() { return (Color[])_pixels.Clone(); }
-        public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
@@ -657,15 +581,12 @@ namespace UnityEngine
         public int mipmapCount { get; set; } = 1;
         public int anisoLevel { get; set; }
         public float mipMapBias { get; set; }
-        public Texture2DArray(int width, int height, int depth, TextureFormat format, bool mipChain) { this.width = width; this.height = height; this.depth = depth; }
     }
 
     public class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { }
-        public RenderTexture(int width, int height, int depth, UnityEngine.Experimental.Rendering.GraphicsFormat format) : this(width, height, depth) { }
         public bool Create() { return true; }
         public int anisoLevel { get; set; }
         public float mipMapBias { get; set; }
@@ -679,18 +600,14 @@ namespace UnityEngine
     {
         public static readonly List<string> Calls = new List<string>();
         public static void Blit(Texture source, RenderTexture dest) { Calls.Add("Blit " + (source == null ? "" : source.name)); }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { Calls.Add("Blit " + (mat == null ? "" : mat.name)); }
-        public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
         public static void SetRenderTarget(RenderTexture rt, int mip, CubemapFace face, int depthSlice) { RenderTexture.active = rt; }
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { Blit(source, dest, mat); }
         public static void Blit(Texture source, RenderTexture dest, int sourceDepthSlice, int destDepthSlice) { Blit(source, dest); }
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass, int destDepthSlice) { Blit(source, dest, mat); }
     }
 
     public struct RenderTextureDescriptor
     {
-        public int width, height, depthBufferBits, volumeDepth, mipCount, msaaSamples;
-        public bool useMipMap, autoGenerateMips, sRGB;
+        public int width, height, depthBufferBits, volumeDepth, msaaSamples;
+        public bool useMipMap, autoGenerateMips;
         public UnityEngine.Experimental.Rendering.GraphicsFormat graphicsFormat;
         public UnityEngine.Rendering.TextureDimension dimension;
         public RenderTextureDescriptor(int width, int height) : this() { this.width = width; this.height = height; volumeDepth = 1; }
@@ -707,38 +624,20 @@ namespace UnityEngine
         public int renderQueue { get; set; }
         public Material(Shader shader) { this.shader = shader; name = shader == null ? "" : shader.name; }
         public Material(Material source) { shader = source.shader; name = source.name; foreach (var kv in source._values) { _values[kv.Key] = kv.Value; } }
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
         public bool HasProperty(string n) { return _values.ContainsKey(n); }
         public bool HasProperty(int id) { return _values.ContainsKey("#" + id); }
         T Get<T>(string n) { return _values.TryGetValue(n, out object v) && v is T t ? t : default(T); }
-        public void SetColor(string n, Color c) { _values[n] = c; }
         public void SetColor(int id, Color c) { _values["#" + id] = c; }
-        public Color GetColor(string n) { return Get<Color>(n); }
         public Color GetColor(int id) { return Get<Color>("#" + id); }
         public void SetFloat(string n, float v) { _values[n] = v; }
         public void SetFloat(int id, float v) { _values["#" + id] = v; }
         public float GetFloat(string n) { return Get<float>(n); }
         public float GetFloat(int id) { return Get<float>("#" + id); }
-        public void SetInt(string n, int v) { _values[n] = v; }
         public void SetInt(int id, int v) { _values["#" + id] = v; }
-        public void SetTexture(string n, Texture t) { _values[n] = t; }
         public void SetTexture(int id, Texture t) { _values["#" + id] = t; }
-        public Texture GetTexture(string n) { return Get<Texture>(n); }
         public Texture GetTexture(int id) { return Get<Texture>("#" + id); }
-        public void SetVector(string n, Vector4 v) { _values[n] = v; }
-        public void SetVector(int id, Vector4 v) { _values["#" + id] = v; }
-        public void EnableKeyword(string k) { _values["kw:" + k] = true; }
         public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") { return _values.TryGetValue("tag:" + tag, out object v) ? (string)v : defaultValue; }
-        public void SetOverrideTag(string tag, string value) { _values["tag:" + tag] = value; }
         public bool SetPass(int pass) { return true; }
-        public void DisableKeyword(string k) { _values.Remove("kw:" + k); }
-    }
-
-    public struct Vector4
-    {
-        public float x, y, z, w;
-        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     }
 
     public class MaterialPropertyBlock
@@ -747,14 +646,8 @@ namespace UnityEngine
         public void Clear() { _values.Clear(); }
         public bool HasProperty(int id) { return _values.ContainsKey(id); }
         public bool isEmpty { get { return _values.Count == 0; } }
-        public void SetColor(int id, Color c) { _values[id] = c; }
-        public void SetColor(string n, Color c) { _values[Shader.PropertyToID(n)] = c; }
-        public Color GetColor(int id) { return _values.TryGetValue(id, out object v) ? (Color)v : default(Color); }
         public void SetFloat(int id, float v) { _values[id] = v; }
-        public void SetFloat(string n, float v) { _values[Shader.PropertyToID(n)] = v; }
         public float GetFloat(int id) { return _values.TryGetValue(id, out object v) ? (float)v : 0f; }
-        public void SetTexture(int id, Texture t) { _values[id] = t; }
-        public void SetVector(int id, Vector4 v) { _values[id] = v; }
     }
 
     public class Renderer : Component
@@ -763,10 +656,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get { return sharedMaterials.FirstOrDefault(); } set { sharedMaterials = new[] { value }; } }
         public Material[] sharedMaterials { get; set; } = new Material[0];
-        public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
-        public Material[] materials { get { return sharedMaterials; } set { sharedMaterials = value; } }
         public UnityEngine.Rendering.ShadowCastingMode shadowCastingMode { get; set; }
-        public bool HasPropertyBlock() { return !_block.isEmpty; }
         public void GetSharedMaterials(List<Material> into) { into.Clear(); into.AddRange(sharedMaterials); }
         public void GetPropertyBlock(MaterialPropertyBlock block) { block.Clear(); CopyInto(_block, block); }
         public void SetPropertyBlock(MaterialPropertyBlock block) { _block = new MaterialPropertyBlock(); if (block != null) { CopyInto(block, _block); } }
@@ -778,21 +668,18 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { public bool receiveShadows { get; set; } = true; }
-    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
-    public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } } }
+    public class SkinnedMeshRenderer : Renderer { }
+    public class MeshFilter : Component { public Mesh sharedMesh { get; set; } }
     public class ParticleSystemRenderer : Renderer { public float lengthScale { get; set; } = 2f; public float velocityScale { get; set; } public float maxParticleSize { get; set; } = 0.5f; public ParticleSystemRenderMode renderMode { get; set; } }
 
     public class Mesh : Object
     {
         public Vector3[] vertices { get; set; } = new Vector3[0];
         public Color32[] colors32 { get; set; } = new Color32[0];
-        public Color[] colors { get; set; } = new Color[0];
         public int vertexCount { get { return vertices.Length; } }
         public void GetUVs(int channel, List<Vector2> into) { into.Clear(); into.AddRange(vertices.Select(v => new Vector2(v.x, v.z))); }
         public void GetColors(List<Color32> into) { into.Clear(); into.AddRange(colors32); }
-        public void GetColors(List<Color> into) { into.Clear(); into.AddRange(colors); }
         public void SetColors(List<Color32> from) { colors32 = from.ToArray(); }
-        public void SetColors(List<Color> from) { colors = from.ToArray(); }
     }
 
     public class Sprite : Object
@@ -805,8 +692,8 @@ namespace UnityEngine
 
     public class Cloth : Behaviour { }
     public class Animator : Behaviour { public AnimatorCullingMode cullingMode { get; set; } }
-    public class Canvas : Behaviour { public int sortingOrder { get; set; } }
-    public class Light : Behaviour { public Color color { get; set; } public float intensity { get; set; } }
+    public class Canvas : Behaviour { }
+    public class Light : Behaviour { }
 
     public class ParticleSystem : Component
     {
@@ -815,20 +702,17 @@ namespace UnityEngine
         public void Play() { isPlaying = true; }
         public void Play(bool withChildren) { Play(); }
         public void Clear(bool withChildren) { Clear(); }
-        public void Stop() { isPlaying = false; }
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { isPlaying = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { Clear(); } }
         public void Clear() { particleCount = 0; }
-        public void Emit(int count) { particleCount += count; }
         public void Emit(EmitParams p, int count) { particleCount += count; }
         public MainModule main { get { return new MainModule(this); } }
         public EmissionModule emission { get { return new EmissionModule(this); } }
         public ShapeModule shape { get { return new ShapeModule(this); } }
-        internal float rate; internal Color startColor; internal float radius; internal bool emitting = true;
+        internal float rate; internal float radius; internal bool emitting = true;
         public struct MainModule
         {
             readonly ParticleSystem _s;
             internal MainModule(ParticleSystem s) { _s = s; }
-            public MinMaxGradient startColor { get { return new MinMaxGradient(_s.startColor); } set { _s.startColor = value.color; } }
             public int maxParticles { get; set; }
             public bool playOnAwake { get; set; }
             public ParticleSystemSimulationSpace simulationSpace { get; set; }
@@ -841,7 +725,6 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem s) { _s = s; }
             public bool enabled { get { return _s.emitting; } set { _s.emitting = value; } }
             public MinMaxCurve rateOverTime { get { return new MinMaxCurve(_s.rate); } set { _s.rate = value.constant; } }
-            public float rateOverTimeMultiplier { get { return _s.rate; } set { _s.rate = value; } }
         }
         public struct ShapeModule
         {
@@ -862,15 +745,12 @@ namespace UnityEngine
         public struct MinMaxGradient
         {
             public Color color;
-            public MinMaxGradient(Color c) { color = c; }
-            public static implicit operator MinMaxGradient(Color c) { return new MinMaxGradient(c); }
+            public static implicit operator MinMaxGradient(Color c) { return new MinMaxGradient { color = c }; }
         }
         public struct EmitParams
         {
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
-            public Color32 startColor { get; set; }
-            public float startSize { get; set; }
             public float startLifetime { get; set; }
         }
     }
@@ -878,8 +758,6 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         public float length { get; set; } = 1f;
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) { return new AudioClip { name = name, length = lengthSamples / (float)frequency }; }
-        public bool SetData(float[] data, int offsetSamples) { return true; }
     }
 
     public class AudioSource : Behaviour
@@ -895,8 +773,6 @@ namespace UnityEngine
         public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public readonly List<AudioClip> Played = new List<AudioClip>();
         public void Play() { isPlaying = clip != null; if (clip != null) { Played.Add(clip); } }
-        public void PlayOneShot(AudioClip c) { if (c != null) { Played.Add(c); } }
-        public void PlayOneShot(AudioClip c, float volumeScale) { PlayOneShot(c); }
         public void Stop() { isPlaying = false; }
     }
 
@@ -911,15 +787,15 @@ namespace UnityEngine.Audio
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On }
-    public enum TextureDimension { Unknown = -1, None, Any, Tex2D, Tex3D, Cube, Tex2DArray }
-    public enum CullMode { Off, Front, Back }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
+    public enum TextureDimension { Unknown = -1, None, Any, Tex2DArray }
+    public enum CullMode { Off }
+    public enum CompareFunction { Never, Equal, NotEqual, Always }
+    public enum BlendMode { Zero = 0, One = 1, DstColor = 2 }
 }
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { R8_UNorm = 1, R8G8B8A8_UNorm = 8, R8G8B8A8_SRGB = 29, R16G16B16A16_SFloat = 48 }
+    public enum GraphicsFormat { R8G8B8A8_UNorm = 8, R8G8B8A8_SRGB = 29 }
     public static class GraphicsFormatUtility { public static bool IsSRGBFormat(GraphicsFormat f) { return f == GraphicsFormat.R8G8B8A8_SRGB; } }
 }
 
@@ -928,26 +804,23 @@ namespace UnityEngine.UI
     public class Graphic : Behaviour
     {
         public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform { get { return transform as RectTransform; } }
     }
-    public class Image : Graphic { public Sprite sprite { get; set; } public bool preserveAspect { get; set; } }
-    public class RawImage : Graphic { public Texture texture { get; set; } public Material material { get; set; } public Material defaultMaterial { get; } = new Material(Shader.Find("UI/Default")); }
-    public class Text : Graphic { public string text { get; set; } }
+    public class Image : Graphic { }
+    public class RawImage : Graphic { public Material material { get; set; } public Material defaultMaterial { get; } = new Material(Shader.Find("UI/Default")); }
+    public class Text : Graphic { }
 }
 
 namespace TMPro
 {
     public enum TextWrappingModes { Normal, NoWrap }
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
-    public enum TextAlignmentOptions { Left = 513, Center = 514, Right = 516, TopLeft = 257, Top = 258 }
+    public enum TextOverflowModes { Ellipsis }
+    public enum TextAlignmentOptions { Left = 513, Center = 514, Top = 258 }
     public class TMP_Text : UnityEngine.UI.Graphic
     {
         public string text { get; set; } = "";
         public float fontSize { get; set; } = 18f;
-        public bool enableWordWrapping { get; set; } = true;
         public TextAlignmentOptions alignment { get; set; }
-        public bool richText { get; set; } = true;
         public TextWrappingModes textWrappingMode { get; set; }
         public TextOverflowModes overflowMode { get; set; }
     }

@@ -60,7 +60,6 @@ public class EnvMan : MonoBehaviour
     }
     public EnvSetup GetEnv(string name) { return m_environments.FirstOrDefault(e => e.m_name == name); }
     public EnvSetup GetCurrentEnvironment() { return m_currentEnv; }
-    public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; }
     /// <summary>When the period moves on (or was expired to -1), queues the forced environment or a weighted pick among the biome's, seeded by the period; then applies the current one. The queue moves to current on the next frame.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateEnvironment(long sec, Heightmap.Biome biome)
     {
@@ -92,7 +91,6 @@ public class EnvMan : MonoBehaviour
     public string GetEnvironmentOverride() { return m_forceEnv.Length > 0 ? m_forceEnv : null; }
     [MethodImpl(MethodImplOptions.NoInlining)] public float RescaleDayFraction(float fraction) { return fraction; }
     [MethodImpl(MethodImplOptions.NoInlining)] public EnvSetup InterpolateEnvironment(EnvSetup a, EnvSetup b, float i) { EnvSetup e = a.Clone(); e.m_fogDensityDay = a.m_fogDensityDay + (b.m_fogDensityDay - a.m_fogDensityDay) * i; e.m_fogColorDay = Color.Lerp(a.m_fogColorDay, b.m_fogColorDay, i); e.m_name = i < 0.5f ? a.m_name : b.m_name; return e; }
-    public void QueueEnvironment(string name) { EnvSetup e = GetEnv(name); if (e != null) { QueueEnvironment(e); } }
     public void QueueEnvironment(EnvSetup env) { m_nextEnv = env; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
     {
@@ -142,7 +140,6 @@ public class ZoneSystem : MonoBehaviour
     public static Vector2s GetZone(Vector3 point) { return new Vector2s(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f)); }
     public static Vector2s GetSectorIndex(Vector3 point) { return GetZone(point); }
     public bool GetGroundHeight(Vector3 p, out float height) { height = WorldGenerator.instance == null ? 32f : WorldGenerator.instance.GetHeight(p.x, p.z); return true; }
-    public bool IsZoneLoaded(Vector3 point) { return m_loadedZones.Contains(GetZone(point)); }
     public bool IsZoneLoaded(Vector2s zone) { return m_loadedZones.Contains(zone); }
     static string Name(string keyStr) { int space = keyStr.IndexOf(' '); return (space < 0 ? keyStr : keyStr.Substring(0, space)).ToLowerInvariant(); }
     public bool GetGlobalKey(string name) { return m_globalKeysValues.ContainsKey(Name(name)); }
@@ -162,7 +159,6 @@ public class ZoneSystem : MonoBehaviour
         if (!profile.Stats.TryGetValue(ZNet.instance.GetWorldUID(), out PlayerStats stats)) { profile.Stats[ZNet.instance.GetWorldUID()] = stats = new PlayerStats(); }
         stats.m_knownWorldKeys[keyStr] = 1f;
     }
-    public List<string> GetGlobalKeys() { return m_globalKeysValues.Keys.ToList(); }
     public readonly Dictionary<Vector2s, float> m_zoneTTL = new Dictionary<Vector2s, float>();
     public float m_zoneTTL_seconds = 4f;
     /// <summary>Unloads a loaded zone that has held no object instance for the TTL.</summary>
@@ -202,10 +198,7 @@ public class WorldGenerator
         return d < 2000f ? Heightmap.Biome.Meadows : d < 4000f ? Heightmap.Biome.BlackForest : d < 6000f ? Heightmap.Biome.Plains : Heightmap.Biome.Mountain;
     };
     public BiomeSector GetBiomeSector(Vector3 p, bool includeOcean = true) { return new BiomeSector(BiomeAt(p.x, p.z)); }
-    public BiomeSector GetBiomeSector(float x, float z, bool includeOcean = true) { return new BiomeSector(BiomeAt(x, z)); }
     public BiomeSector GetBiomeSector(int mapX, int mapY, bool includeOcean) { return new BiomeSector(BiomeAt(mapX * AltBiomeWorldData.CellSize, mapY * AltBiomeWorldData.CellSize)); }
-    public Heightmap.Biome GetBiome(Vector3 p) { return BiomeAt(p.x, p.z); }
-    public Heightmap.Biome GetBiome(float x, float z) { return BiomeAt(x, z); }
     public float GetHeight(float x, float z) { return 32f; }
 }
 
@@ -219,7 +212,6 @@ public class Heightmap : MonoBehaviour, IMonoUpdater
     public Biome[] m_cornerBiomes = { Biome.Meadows, Biome.Meadows, Biome.Meadows, Biome.Meadows };
     private void Awake() { Instances.Add(this); }
     private void OnDestroy() { Instances.Remove(this); }
-    public static List<Heightmap> GetAllHeightmaps() { return Instances.OfType<Heightmap>().ToList(); }
     public static Color GetBiomeColor(Biome biome) { return new Color(((int)biome & 7) / 7f, ((int)biome >> 3 & 7) / 7f, ((int)biome >> 6 & 7) / 7f, 0f); }
     public static bool GetHeight(Vector3 p, out float height) { height = 32f; return true; }
     /// <summary>Gives the render mesh the heightmap's own vertex colours: each vertex takes its nearest corner biome's colour.</summary>
