@@ -469,10 +469,10 @@ public class EffectArea : MonoBehaviour
     [Flags] public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16 }
     public Type m_type;
     /// <summary>The first enabled area of the type whose sphere collider holds the point.</summary>
-    public static EffectArea IsPointInsideArea(Vector3 point, Type type, float radius = 0f)
+    public static EffectArea IsPointInsideArea(Vector3 point, Type type)
     {
         return FindObjectsOfType<EffectArea>().FirstOrDefault(a => a.isActiveAndEnabled && (a.m_type & type) != 0
-            && a.GetComponent<SphereCollider>() is SphereCollider s && Vector3.Distance(a.transform.position, point) <= s.radius + radius);
+            && a.GetComponent<SphereCollider>() is SphereCollider s && Vector3.Distance(a.transform.position, point) <= s.radius);
     }
 }
 
