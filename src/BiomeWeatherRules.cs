@@ -164,6 +164,11 @@ namespace CyriBex.World
                 state.NextId = null;
                 state.NextAt = 0;
             }
+            if (IsLeafStorm(state.WarnId))
+            {
+                state.WarnId = null;
+                state.WarnAt = 0;
+            }
         }
 
         static bool Allows(string id, int biome)

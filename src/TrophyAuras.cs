@@ -129,7 +129,7 @@ public static class TrophyAuras
                 // stops being applied.
                 effect.m_ttl = 3f;
                 effect.m_tooltip = AuraRules.Tooltip(a);
-                if (a.Kind == AuraKind.Run) effect.m_speedModifier = a.Strength;
+                if (a.Kind == AuraKind.Move) effect.m_speedModifier = a.Strength;
                 if (a.Kind == AuraKind.Stamina) effect.m_staminaRegenMultiplier = 1f + a.Strength;
                 if (a.Kind == AuraKind.Health) effect.m_healthRegenMultiplier = 1f + a.Strength;
                 // Example: strength 0.5 adds 150 carry weight.

@@ -421,7 +421,7 @@ namespace CyriBex.World
         {
             var def = DisplayDef(player);
             // W13 is shown as never ending for the player's biome.
-            if (def.HasValue && def.Value.Id == "W13")
+            if (player != null && def.HasValue && def.Value.Id == "W13")
             {
                 var state = StateFor((int)player.GetCurrentBiome());
                 state.Id = "W13";

@@ -30,6 +30,8 @@ public class WeatherRuleTests
         Assert.True(BiomeWeatherRules.TryUnpack(BiomeWeatherRules.Pack(states), out var unpacked));
         Assert.Equal(state, unpacked[8]);
         Assert.False(BiomeWeatherRules.TryUnpack("v2;+8=W3|1", out _));
+        Assert.True(BiomeWeatherRules.TryUnpackSave("v2;8=W3|1200|W40|1500", out var saved));
+        Assert.Equal(new WeatherRules.State { Id = "W3", EndsAt = 1200 }, saved[8]);
     }
 
     [Fact]
