@@ -1,14 +1,24 @@
-using System;
-using System.Collections.Generic;
-using HarmonyLib;
-using UnityEngine;
-using CyriBex.Core;
-
 namespace CyriBex.World
 {
-    /// <summary>Frees only ZDO ownership left by the observed disconnected player.</summary>
-    internal static partial class DisconnectedOwnership
+    /// <summary>
+    /// Public entry points that forward to season effects and weather and add no logic of their
+    /// own.
+    /// </summary>
+    public static class World
     {
-        public static string Status() { return "release on=" + Enabled + " queued=" + Queue.Count + " lastGone=" + _lastGone + " released=" + _released; }
+        public static bool IsWinterFreezing(Player player)
+        {
+            return SeasonEffects.WinterFreezing(player);
+        }
+
+        public static bool IsWinterCold(Player player)
+        {
+            return SeasonEffects.WinterCold(player);
+        }
+
+        public static WeatherDef? CurrentWeather(Player player)
+        {
+            return Weather.DisplayDef(player);
+        }
     }
 }
