@@ -121,7 +121,7 @@ namespace CyriBex.World
                 string value = e.Substring(eq + 1);
                 bool oldSave = fromSave && biome == 8;
                 var s = WeatherRules.Unpack(
-                    value, oldSave ? (Func<string, bool>)KnownSavedId
+                    value, oldSave ? KnownSavedId
                     : WeatherRules.KnownId);
                 // The catalog codec is intentionally forgiving; this
                 // rejects out-of-range or precision-changing text rather

@@ -36,17 +36,12 @@ namespace CyriBex.World {
       _prefabs =
           page.Text("dungeon_layer_prefabs",
                     "Always sync prefabs",
-                    "Player,Player_tombstone,Raft,Karve,VikingShip,"
-                        + "VikingShip_Ashlands,Cart,portal,portal_wood,"
-                        + "portal_stone,LocationProxy,"
-                        + "dungeon_forestcrypt_door,"
-                        + "dungeon_sunkencrypt_irongate,dungeon_queen_door,"
-                        + "sunken_crypt_gate",
+                    DungeonLayerRules.DefaultPrefabs,
                     SettingPolicy.Advertised,
                     true);
       _hysteresis = page.Slider("dungeon_layer_hysteresis",
                                 "Layer height margin (meters)",
-                                100f,
+                                DungeonLayerRules.DefaultHysteresis,
                                 0f,
                                 500f,
                                 10f,
@@ -54,7 +49,7 @@ namespace CyriBex.World {
                                 true);
       _grace = page.Slider("dungeon_layer_grace",
                            "Layer transition grace (seconds)",
-                           10f,
+                           DungeonLayerRules.DefaultGrace,
                            2f,
                            30f,
                            1f,
@@ -62,7 +57,7 @@ namespace CyriBex.World {
                            true);
       _wait = page.Slider("dungeon_layer_wait",
                           "Other layer maximum deferral (seconds)",
-                          5f,
+                          DungeonLayerRules.DefaultMaxWait,
                           1f,
                           30f,
                           1f,

@@ -103,30 +103,30 @@ namespace CyriBex.World
             // the canvas top.
             _rt.anchorMin = _rt.anchorMax = new Vector2(0.5f, 1f);
             _rt.pivot = new Vector2(0.5f, 1f);
-            _rt.sizeDelta = new Vector2(600, 72);
-            _rt.anchoredPosition = new Vector2(0, -196);
+            _rt.sizeDelta = new Vector2(RaidRules.Width, RaidRules.Height);
+            _rt.anchoredPosition = new Vector2(0, -RaidRules.Top);
 
             #region The raid banner (live text)
             HudParts.HideOnMap(_root);
-            _title = HudParts.Label(_root.transform, "Title", "", 24f);
+            _title = HudParts.Label(_root.transform, "Title", "", RaidRules.TitleSize);
             HudText.Style(_title, bold: true);
             _title.textWrappingMode = TextWrappingModes.NoWrap;
             _title.overflowMode = TextOverflowModes.Ellipsis;
             // The title band spans the full width at the top and is 30 high.
-            Band(_title.rectTransform, 0f, 30f, 0f);
+            Band(_title.rectTransform, 0f, RaidRules.TitleHeight, 0f);
 
             // Time draining beneath the title, then MM:SS.
             _barFill = HudParts.Bar(_root.transform, "Line", 4f);
             _barFill.color = Theme.Bad;
             // Band positions the bar's parent rather than the fill image: 36 below the top and 8
             // high.
-            Band((RectTransform)_barFill.transform.parent, 36f, 8f, 0f);
+            Band((RectTransform)_barFill.transform.parent, RaidRules.LineTop, RaidRules.Line, 0f);
 
             GameObject timeBox = new("Time", typeof(RectTransform));
             timeBox.transform.SetParent(_root.transform, false);
             HudParts.Box(timeBox.transform, Theme.PanelHud, Theme.Border, Theme.Radius);
             // The time box is a centred band 64 wide, starting 50 below the top and 22 high.
-            Band((RectTransform)timeBox.transform, 50, 22, 64);
+            Band((RectTransform)timeBox.transform, RaidRules.ChipTop, RaidRules.ChipHeight, RaidRules.ChipWidth);
             // The cached second is reset whenever a new label is built, so a later different
             // second rewrites it.
             _shownSecond = 0;

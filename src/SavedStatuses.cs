@@ -89,10 +89,9 @@ namespace CyriBex.World
                 if (!Local(__instance) || _ready != __instance) return;
                 Dictionary<string, string> data = __instance.m_customData;
                 string previous;
-                SavedStatusRules.Snapshot old;
                 // Stored data that cannot be read is left untouched instead of overwritten,
                 // matching Spawn, which keeps it without applying it.
-                if (data.TryGetValue(SavedStatusRules.Key, out previous) && !SavedStatusRules.TryRead(previous, out old)) return;
+                if (data.TryGetValue(SavedStatusRules.Key, out previous) && !SavedStatusRules.TryRead(previous, out _)) return;
                 SavedStatusRules.Snapshot snapshot = new SavedStatusRules.Snapshot();
                 // A dead player saves no effects, so the key is removed below.
                 if (!__instance.IsDead())

@@ -239,7 +239,7 @@ namespace CyriBex.World
             float rate;
             // Only an explicit entry for the current season counts, with no profile fallback: a
             // table that has no entry for this season yields null.
-            return values != null && values.TryGetValue(Seasons.Current, out rate) ? rate : (float?)null;
+            return values != null && values.TryGetValue(Seasons.Current, out rate) ? rate : null;
         }
 
         internal static float Yield()

@@ -92,7 +92,7 @@ namespace CyriBex.World
         // Water
         private static readonly int[] WaterIds = Ids("_ColorTop", "_ColorBottom",
             "_ColorBottomShallow", "_SurfaceColor", "_FoamColor");
-        private static readonly Color IceTone = ToColor(0xB8DCF0);
+        private static readonly Color IceTone = ToColor(SeasonVisualRules.IceColor);
 
         // Ice floes in the cells around the player
         private static GameObject _floeRoot;
@@ -1088,7 +1088,7 @@ namespace CyriBex.World
                 Material water = WaterOf(instances[i]);
                 // A white tint keeps the water colors as they are, and the ice share pulls them
                 // toward IceTone. For example, full ice of 1 moves them 60% of the way.
-                if (water != null) Multiply(water, WaterIds, Color.white, ice * 0.6f, IceTone);
+                if (water != null) Multiply(water, WaterIds, Color.white, ice * SeasonVisualRules.IceShare, IceTone);
             }
 
             // The root is made only once per restore cycle. CheckWater calls this every second,
@@ -1185,7 +1185,7 @@ namespace CyriBex.World
                     SeasonVisualRules.FloeReject reason = FloeSourceReason(r, mats[i]);
                     // Only the primitive tier, step 200, logs its tries, and that log goes to
                     // _floeAttempts for diagnostics.
-                    if (step >= 200 && mats[i] != null)
+                    if (step >= SeasonVisualRules.FloeStepPrimitive && mats[i] != null)
                         FloeAttemptLog.Append(SeasonVisualRules.FloeAttemptText(owner.name, mats[i].name,
                             mats[i].shader == null ? "?" : mats[i].shader.name, mats[i].renderQueue,
                             mats[i].GetTag("RenderType", false), reason)).Append("; ");
@@ -1234,12 +1234,12 @@ namespace CyriBex.World
             foreach (GameObject alive in Resources.FindObjectsOfTypeAll<GameObject>())
             {
                 if (alive == null || !SeasonVisualRules.IsFloeRockPrefab(alive.name)) continue;
-                AddFloeCandidates(alive, 100, scene != null
+                AddFloeCandidates(alive, SeasonVisualRules.FloeStepRock, scene != null
                     && scene.GetPrefab(alive.name) == alive);
             }
             if (FloeCandidates.Count > 0 && PickFloeCandidate(out chosen)) return true;
             GameObject probe = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
-            AddFloeCandidates(probe, 200, true);
+            AddFloeCandidates(probe, SeasonVisualRules.FloeStepPrimitive, true);
             bool got = PickFloeCandidate(out chosen);
             // The probe is destroyed at once so it never renders for a frame.
             if (probe != null) UnityEngine.Object.DestroyImmediate(probe);
@@ -1298,7 +1298,7 @@ namespace CyriBex.World
                 _floeCz = cz;
                 // Two cells each way gives a 5x5 block of 25 cells, and cells outside it are
                 // dropped.
-                const int grid = 2;   // 5x5
+                const int grid = SeasonVisualRules.FloeRadiusCells;   // 5x5
                 // The keys are collected first because the dictionary cannot be changed while it
                 // is being enumerated.
                 FloeDrop.Clear();
@@ -1431,7 +1431,7 @@ namespace CyriBex.World
             if (FloeMaterial() == null || FloeShape() == null) return;
             // Six sites per one-second pass bound the ground queries and object creation the queue
             // can cost.
-            SeasonVisualRules.RetryRound(FloeTodo, 6, site =>
+            SeasonVisualRules.RetryRound(FloeTodo, SeasonVisualRules.FloeRetryBudget, site =>
                 !LiveSite(site) ? SeasonVisualRules.Retry.Dropped
                     : Place(site) ? SeasonVisualRules.Retry.Resolved : SeasonVisualRules.Retry.Unresolved);
         }

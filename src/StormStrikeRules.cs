@@ -45,7 +45,7 @@ namespace CyriBex.World
         {
             unchecked
             {
-                ulong h = (ulong)seed * 0x9E3779B97F4A7C15UL ^ (ulong)slot * 0xBF58476D1CE4E5B9UL ^ (ulong)(uint)cell.Item1 << 20 ^ (ulong)(uint)cell.Item2;
+                ulong h = (ulong)seed * 0x9E3779B97F4A7C15UL ^ (ulong)slot * 0xBF58476D1CE4E5B9UL ^ (ulong)(uint)cell.Item1 << 20 ^ (uint)cell.Item2;
                 foreach (char c in weather.Id ?? "") { h = (h ^ c) * 0x100000001B3UL; }
                 h ^= h >> 31;
                 float u = (h & 0xFFFF) / 65536f, v = (h >> 16 & 0xFFFF) / 65536f;

@@ -42,7 +42,7 @@ internal sealed class WallMuffling
     {
       // The next deadline counts from now, not from the previous deadline, so a long frame skips
       // missed passes instead of running several in a row.
-      _nextSelection = now + 0.25f;
+      _nextSelection = now + MufflingRules.SelectionInterval;
       Select(listener, player, playerId);
     }
 
@@ -85,11 +85,11 @@ internal sealed class WallMuffling
 
       Vector3 offset = source.transform.position - listener;
       float sqrDistance = offset.sqrMagnitude;
-      float reach = Mathf.Min(35f, source.maxDistance);
+      float reach = Mathf.Min(MufflingRules.Reach, source.maxDistance);
       // Squared distances avoid a square root. A source counts only within the smaller of 35 units
       // and its own maxDistance, and only beyond 0.35 units, the same margin Trace leaves short of
       // the source.
-      if (sqrDistance > reach * reach || sqrDistance < 0.35f * 0.35f) continue;
+      if (sqrDistance > reach * reach || sqrDistance < MufflingRules.EndClearance * MufflingRules.EndClearance) continue;
 
       // The rank is where this source would sit among the candidates found so far, ordered by
       // distance. A negative rank skips the source.
@@ -177,7 +177,7 @@ internal sealed class WallMuffling
     // The player owns the object only when both owner values stored on its ZDO match the player's
     // ZDOID.
     return zdo.GetLong(ZDOVars.s_ownerZDOUserId) == playerId.UserID &&
-           zdo.GetLong(ZDOVars.s_ownerZDOId) == (long)playerId.ID;
+           zdo.GetLong(ZDOVars.s_ownerZDOId) == playerId.ID;
   }
 
   /// <summary>
@@ -190,8 +190,8 @@ internal sealed class WallMuffling
     float length = direction.magnitude;
     // The ray stops 0.35 units short of the source, so geometry right at the source does not
     // count. Trigger colliders are ignored.
-    slot.Blocked = length > 0.35f && Physics.Raycast(
-      listener, direction / length, out RaycastHit hit, length - 0.35f, _mask,
+    slot.Blocked = length > MufflingRules.EndClearance && Physics.Raycast(
+      listener, direction / length, out RaycastHit hit, length - MufflingRules.EndClearance, _mask,
       QueryTriggerInteraction.Ignore) &&
       BlocksSource(hit.collider.transform, slot.Source.transform);
 
@@ -203,7 +203,7 @@ internal sealed class WallMuffling
     slot.Filter = slot.Source.gameObject.AddComponent<AudioLowPassFilter>();
     // The filter starts fully open at 22000 Hz. Fade then moves the cutoff through
     // MufflingRules.Cutoff as Amount grows.
-    slot.Filter.cutoffFrequency = 22000f;
+    slot.Filter.cutoffFrequency = MufflingRules.ClearHz;
   }
 
   /// <summary>
@@ -350,7 +350,7 @@ internal sealed class WallMuffling
   /// </summary>
   private readonly int _mask;
   private readonly AudioMixerGroup[] _effects;
-  private readonly Slot[] _slots = new Slot[12];
+  private readonly Slot[] _slots = new Slot[MufflingRules.SourceLimit];
   /// <summary>
   /// _nextRay is the rotating cursor that picks which slot Tick traces next.
   /// </summary>
@@ -366,15 +366,15 @@ internal sealed class WallMuffling
 
   // What is currently followed, by sound rather than by slot: a slot is reused for a new source
   // the moment its old one moves out of the cast list.
-  private readonly Dictionary<ZSFX, Slot> _selected = new(12);
+  private readonly Dictionary<ZSFX, Slot> _selected = new(MufflingRules.SourceLimit);
 
   // The twelve nearest of the candidates found this pass, kept in order of distance while they
   // are found.
-  private readonly Candidate[] _nearest = new Candidate[12];
+  private readonly Candidate[] _nearest = new Candidate[MufflingRules.SourceLimit];
   /// <summary>
   /// _distances[i] is the squared distance of _nearest[i], and the two arrays are shifted together.
   /// </summary>
-  private readonly float[] _distances = new float[12];
+  private readonly float[] _distances = new float[MufflingRules.SourceLimit];
 
   private struct Candidate
   {

@@ -132,7 +132,7 @@ public static class Weather
         // Both settings are server-synced. The frequency slider runs from 0.25 to 3 in steps of
         // 0.05 and defaults to 0.5.
         _on = page.Toggle("weather", "Weather effects", true, Core.SettingPolicy.ServerSynced, false);
-        _frequency = page.Slider("weather_frequency", "Weather frequency", 0.5f, 0.25f, 3f, 0.05f, Core.SettingPolicy.ServerSynced, true);
+        _frequency = page.Slider("weather_frequency", "Weather frequency", WeatherRules.DefaultFrequency, 0.25f, 3f, 0.05f, Core.SettingPolicy.ServerSynced, true);
         // Only the effects this build implements are offered.
         Core.CheatWorld.WeatherCatalog = () => WeatherCatalog.All
             .Where(d => d.Implemented)
@@ -493,7 +493,7 @@ public static class Weather
         // A severe event is boss-blocked by a fight in this biome. The W38 event is also blocked
         // by a fight on any coastal tile. A season weight of zero also refuses the start.
         bool boss = def.IsSevere && (BossFightNearby(biome, false)
-            || (def.Id == "W38" && BossFightNearby(biome, true)));
+            || (def.Id == WeatherRules.Squall && BossFightNearby(biome, true)));
         return WeatherRules.CanStart(def, biome, EnvMan.instance.GetDayFraction(),
                 EnvMan.IsDay(), EnvMan.IsNight(), boss, Enabled)
             && WeatherSeasonRules.Weight(def.Id, Seasons.Current, Seasons.Enabled) > 0f;
@@ -517,7 +517,7 @@ public static class Weather
         // When the ocean has no boss fight of its own but a coastal tile does, W38 is still
         // dropped from the ocean's candidates. This matches the coast check in CanRoll.
         if (biome == (int)Heightmap.Biome.Ocean && !boss && BossFightNearby(biome, true))
-            eligible.RemoveAll(def => def.Id == "W38");
+            eligible.RemoveAll(def => def.Id == WeatherRules.Squall);
 
         // The season is the one at the slot time, not the current one. The pick uses a fresh
         // random draw each time.
@@ -619,7 +619,7 @@ public static class Weather
         // While W38 is active in the Ocean state, coastal points count as Ocean.
         int biome = (int)gen.GetBiomeSector(point, false).Biome;
         var coast = StateFor((int)Heightmap.Biome.Ocean);
-        return coast.Id == "W38" && WeatherRules.Active(coast, now)
+        return coast.Id == WeatherRules.Squall && WeatherRules.Active(coast, now)
             && IsCoast(gen, point, biome) ? (int)Heightmap.Biome.Ocean : biome;
     }
 
@@ -682,7 +682,7 @@ public static class Weather
         string active = WeatherRules.Active(state, Now()) ? state.Id : null;
         // For the local player, W38 is mapped through LocalScheduleBiome before
         // WeatherRules.Displayed picks the definition.
-        if (active == "W38" && player == Player.m_localPlayer)
+        if (active == WeatherRules.Squall && player == Player.m_localPlayer)
             biome = LocalScheduleBiome(active);
         return WeatherCatalog.TryGet(WeatherRules.Displayed(Enabled, active, biome), out var def)
             ? def : null;

@@ -128,7 +128,7 @@ namespace CyriBex.World
                 .Where(prefab => prefab != null).SelectMany(prefab => prefab.GetComponentsInChildren<ZSFX>(true)));
             if (_thunder == null) _thunder = FindThunder(Resources.FindObjectsOfTypeAll<ZSFX>());
             if (_thunder == null) _thunder = Resources.FindObjectsOfTypeAll<AudioClip>()
-                .FirstOrDefault(clip => clip != null && clip.name == "Thunder10");
+                .FirstOrDefault(clip => clip != null && clip.name == WeatherSoundRules.ClipName);
             return _thunder;
         }
         internal static AudioMixerGroup ResolveMixer()
@@ -185,7 +185,7 @@ namespace CyriBex.World
             source.pitch = pitch;
             // Starts at 40% of the base volume. From the next frame on, WeatherAlertSound sets the
             // volume.
-            source.volume = volume * 0.4f;
+            source.volume = volume * WeatherSoundRules.Volume;
             WeatherAlertSound fade = host.AddComponent<WeatherAlertSound>();
             fade.Source = source;
             fade.BaseVolume = volume;

@@ -39,14 +39,14 @@ public static class WeatherEffects
 	/// place.
 	/// </summary>
 	private static readonly AccessTools.FieldRef<Fish, float> SwimTimer =
-		AccessTools.FieldRefAccess<Fish, float>("m_swimTimer");
+		AccessTools.FieldRefAccess<Fish, float>(SwimTimerField);
 
 	/// <summary>
 	/// The float a fish is already heading for; while this is set, ShortenBiteWait leaves the timer
 	/// alone.
 	/// </summary>
 	private static readonly AccessTools.FieldRef<Fish, FishingFloat?> WaypointFloat =
-		AccessTools.FieldRefAccess<Fish, FishingFloat?>("m_waypointFF");
+		AccessTools.FieldRefAccess<Fish, FishingFloat?>(WaypointFloatField);
 
 	private static Harmony? _harmony;
 	/// <summary>

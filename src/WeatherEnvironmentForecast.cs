@@ -121,7 +121,7 @@ namespace CyriBex.World
             double duration = env.m_environmentDuration;
             double period = Math.Floor(now / duration);
             if (NativeWeatherRules.TimeToChange(current, now, duration, due,
-                step => CachedAt(env, (period + step) * duration), 64, out double time))
+                step => CachedAt(env, (period + step) * duration), NativeWeatherRules.MaxChangeSteps, out double time))
             {
                 data.EnvironmentSeconds = time;
                 data.HasEnvironmentSeconds = true;

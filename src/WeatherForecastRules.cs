@@ -24,7 +24,7 @@ namespace CyriBex.World
         public static string BackgroundEnvironment(int biome)
         {
             return (Heightmap.Biome)biome == Heightmap.Biome.DeepNorth
-                ? "CyriBex_" + OnlyClearId : null;
+                ? W13Environment : null;
         }
 
         /// <summary>

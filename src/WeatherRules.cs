@@ -323,10 +323,10 @@ public static class WeatherRules
     {
         // When the override is on and the biome has bit 64 set, any weather whose row does not
         // allow biome 64 is shown as W13. Ids the catalog does not know also become W13.
-        if (deepNorthOverride && (biome & 64) != 0)
+        if (deepNorthOverride && (biome & DeepNorthBiome) != 0)
         {
             var def = WeatherCatalog.Find(globalId);
-            return def is not null && def.Value.AllowsBiome(64) ? def.Value.Id : "W13";
+            return def is not null && def.Value.AllowsBiome(DeepNorthBiome) ? def.Value.Id : "W13";
         }
         // Outside that case the id passes through as given, with null turned into an empty string.
         return globalId ?? "";
@@ -340,7 +340,7 @@ public static class WeatherRules
     {
         // A biome with bit 64 always takes the override path, so W13 may show there even when the
         // biome's other bits allow the weather.
-        if ((biome & 64) != 0) return DisplayId(globalId, biome, true);
+        if ((biome & DeepNorthBiome) != 0) return DisplayId(globalId, biome, true);
         var def = WeatherCatalog.Find(globalId);
         // Biome 0 and unknown ids show nothing.
         return def is not null && biome != 0 && def.Value.AllowsBiome(biome) ? def.Value.Id : "";

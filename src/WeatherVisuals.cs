@@ -155,7 +155,7 @@ namespace CyriBex.World
         {
             _dirty = false;
             Player player = Player.m_localPlayer;
-            _biome = player != null ? player.GetCurrentBiome() : (Heightmap.Biome)0;
+            _biome = player != null ? player.GetCurrentBiome() : Heightmap.Biome.None;
             WeatherDef? displayed = player != null ? Weather.DisplayDef(player) : null;
             _stage = WeatherStage.None;
             _stageChangesAt = double.PositiveInfinity;
@@ -513,10 +513,9 @@ namespace CyriBex.World
             FollowPlayer follow = source.GetComponentInParent<FollowPlayer>();
             ParticleSystemRenderer renderer = source.GetComponent<ParticleSystemRenderer>();
             Material material = renderer != null ? renderer.sharedMaterial : null;
-            ParticleSystem particles;
             // A missing FollowPlayer ancestor, particle system, renderer material or either
             // distortion property returns null, and the caller falls back to the native object.
-            if (follow == null || !source.TryGetComponent(out particles) || material == null
+            if (follow == null || !source.TryGetComponent(out ParticleSystem _) || material == null
                 || !material.HasProperty("_DistortionStrength") || !material.HasProperty("_DistortionStrengthScaled"))
             {
                 return null;
@@ -531,8 +530,8 @@ namespace CyriBex.World
             // copy. It is held separately because destroying the object does not destroy a
             // material made this way.
             _heatShimmerMaterial = new Material(material);
-            _heatShimmerMaterial.SetFloat("_DistortionStrength", material.GetFloat("_DistortionStrength") * 10f);
-            _heatShimmerMaterial.SetFloat("_DistortionStrengthScaled", material.GetFloat("_DistortionStrengthScaled") * 10f);
+            _heatShimmerMaterial.SetFloat("_DistortionStrength", material.GetFloat("_DistortionStrength") * HeatwaveRules.ShimmerStrengthMultiplier);
+            _heatShimmerMaterial.SetFloat("_DistortionStrengthScaled", material.GetFloat("_DistortionStrengthScaled") * HeatwaveRules.ShimmerStrengthMultiplier);
             _heatShimmerRenderer = _heatShimmer.GetComponent<ParticleSystemRenderer>();
             _heatShimmerRenderer.sharedMaterial = _heatShimmerMaterial;
             _heatShimmerRenderer.maxParticleSize = 0.25f;
