@@ -51,7 +51,7 @@ namespace CyriBex.World
         /// <summary>Day counts of the four seasons: the preset's, or the setting's for each.</summary>
         public static int[] Lengths(SeasonPreset preset, int daysPerSeason)
         {
-            return preset != null && preset.Days != null && preset.Days.Length == 4
+            return preset != null && preset.Days != null && preset.Days.Length == SeasonClock.Count
                 ? (int[])preset.Days.Clone() : new[] { daysPerSeason, daysPerSeason, daysPerSeason, daysPerSeason };
         }
 
@@ -118,7 +118,7 @@ namespace CyriBex.World
 
     public static class SeasonPresetIcons
     {
-        static readonly Sprite[] Icons = new Sprite[4];
+        static readonly Sprite[] Icons = new Sprite[SeasonClock.Count];
         public static int LoadedCount { get { return Icons.Count(i => i != null); } }
         public static Sprite Glyph(Season season) { return Icons[(int)season]; }
         public static void Clear() { Array.Clear(Icons, 0, Icons.Length); }
@@ -129,7 +129,7 @@ namespace CyriBex.World
             Clear();
             SeasonPreset p = SeasonPresets.Active;
             if (p == null || p.Name == null || !Directory.Exists(SeasonPresets.Folder)) { return; }
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < SeasonClock.Count; i++)
             {
                 string path = Path.Combine(SeasonPresets.Folder, p.Name + "." + ((Season)i).ToString().ToLowerInvariant() + ".png");
                 if (!File.Exists(path)) { continue; }

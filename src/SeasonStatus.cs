@@ -21,7 +21,7 @@ namespace CyriBex.World
         public static void Init(SettingsPage page)
         {
             _live = true;
-            _timer = page.Choice("season_time_left", "Season time left", "Day of season", TimerOptions,
+            _timer = page.Choice("season_time_left", "Season time left", SeasonRules.DayOfSeasonName, TimerOptions,
                 SettingPolicy.ClientOnly);
             HudShell.EnabledChanged += Refresh;
             if (!Application.isBatchMode)

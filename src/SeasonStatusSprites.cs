@@ -16,7 +16,7 @@ namespace CyriBex.World
         /// One slot per season, indexed by the enum value, so a sprite is built once per season and
         /// reused. Preset icons are never stored here.
         /// </summary>
-        private static readonly Sprite[] Cache = new Sprite[4];
+        private static readonly Sprite[] Cache = new Sprite[SeasonClock.Count];
 
         internal static Sprite Glyph(Season season)
         {

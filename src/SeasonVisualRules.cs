@@ -74,7 +74,7 @@ namespace CyriBex.World
 
         private static int[] Fill(int[] source, int[] fallback)
         {
-            var values = new int[4];
+            var values = new int[SeasonClock.Count];
             for (int i = 0; i < values.Length; i++)
             {
                 // A missing or short source takes the builtin entry at that index, and entries

@@ -797,11 +797,11 @@ namespace CyriBex.World
             for (int i = 0; i < 4; i++)
             {
                 // A missing corner gets an empty color instead of a lookup.
-                Color32 warp = corners == null || i >= corners.Length || corners[i] == null
+                Color32 biomeColor = corners == null || i >= corners.Length || corners[i] == null
                     ? new Color32() : Heightmap.GetBiomeColor(corners[i]);
                 float ashShare;
                 float mistShare;
-                SeasonVisualRules.LodShares(warp.r, warp.g, warp.b, warp.a, out ashShare, out mistShare);
+                SeasonVisualRules.LodShares(biomeColor.r, biomeColor.g, biomeColor.b, biomeColor.a, out ashShare, out mistShare);
                 ash[i] = ashShare > 0f;
                 mist[i] = mistShare > 0f;
             }
@@ -1143,7 +1143,7 @@ namespace CyriBex.World
             _floeSource = SeasonVisualRules.FloeSourceLabel(chosen);
             // The candidate is copied, so setting the ice tone never touches the in-game material
             // it came from; DestroyFloes destroys only this copy.
-            _floeMaterial = new Material(FloeCandidateMaterial) { name = "CyriBex.IceFloe" };
+            _floeMaterial = new Material(FloeCandidateMaterial) { name = SeasonVisualRules.FloeMaterialName };
             if (_floeMaterial.HasProperty(FloeColorId)) _floeMaterial.SetColor(FloeColorId, IceTone);
             else FloeWarn("color", "the copied floe material has no _Color");
             // A cutoff of 0 keeps alpha testing from cutting holes in the floe.

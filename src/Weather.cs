@@ -196,8 +196,8 @@ public static class Weather
     {
         // Only names with the CyriBex_ prefix are translated. For "CyriBex_W13" the id "W13"
         // is looked up. Null lets the caller fall back to its own name.
-        if (string.IsNullOrEmpty(environment) || !environment.StartsWith("CyriBex_", StringComparison.Ordinal)) return null;
-        var def = WeatherCatalog.Find(environment.Substring("CyriBex_".Length));
+        if (string.IsNullOrEmpty(environment) || !environment.StartsWith(WeatherVisualRules.Prefix, StringComparison.Ordinal)) return null;
+        var def = WeatherCatalog.Find(environment.Substring(WeatherVisualRules.Prefix.Length));
         return def.HasValue
             ? WorldHudText.Text("mw_weather_" + def.Value.Id.ToLowerInvariant(), def.Value.Name)
             : null;
@@ -705,7 +705,7 @@ public static class Weather
         if (Enabled && biome == (int)Heightmap.Biome.DeepNorth
             && !WeatherRules.Active(state, Now()))
         {
-            state.Id = "W13";
+            state.Id = WeatherLookRules.Fimbulwinter;
             state.EndsAt = double.PositiveInfinity;
         }
         return state;

@@ -75,7 +75,7 @@ namespace CyriBex.World
             // The queued weather is named only when its start time is exactly the boundary chosen
             // above.
             if (Weather.Enabled && state.NextAt == boundaryAt && !string.IsNullOrEmpty(state.NextId))
-                next = Weather.EnvironmentName("CyriBex_" + state.NextId);
+                next = Weather.EnvironmentName(WeatherVisualRules.Prefix + state.NextId);
             else
             {
                 // Only for a pack environment with nothing queued. In the Deep North this yields
@@ -86,7 +86,7 @@ namespace CyriBex.World
                 {
                     // The background always names W13, so if W13 is already current the forecast
                     // would repeat it and none is shown.
-                    if (state.Id == "W13")
+                    if (state.Id == WeatherLookRules.Fimbulwinter)
                         return;
                     next = Weather.EnvironmentName(background);
                 }

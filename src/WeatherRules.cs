@@ -326,7 +326,7 @@ public static class WeatherRules
         if (deepNorthOverride && (biome & DeepNorthBiome) != 0)
         {
             var def = WeatherCatalog.Find(globalId);
-            return def is not null && def.Value.AllowsBiome(DeepNorthBiome) ? def.Value.Id : "W13";
+            return def is not null && def.Value.AllowsBiome(DeepNorthBiome) ? def.Value.Id : WeatherLookRules.Fimbulwinter;
         }
         // Outside that case the id passes through as given, with null turned into an empty string.
         return globalId ?? "";

@@ -241,7 +241,7 @@ namespace CyriBex.World
             WeatherVisualRules.Recipe recipe;
             // The clone name carries a fixed prefix; stripping it leaves the id, which is looked
             // up as a recipe, the same key Recompute used with the displayed weather's id.
-            if (!WeatherVisualRules.TryGet(name.Substring("CyriBex_".Length), out recipe))
+            if (!WeatherVisualRules.TryGet(name.Substring(WeatherVisualRules.Prefix.Length), out recipe))
             {
                 return null;
             }
